@@ -1,0 +1,297 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace GaldeRel
+{
+    public class Output
+    {
+        private const string DATA_ALIGNMENT = ". = ALIGN(4);";
+
+        /// <summary>
+        /// Writes the whole linker script to ldFile.FilePath, replacing any existing file.
+        /// </summary>
+        public void WriteLDFile(LDFile ldFile)
+        {
+            List<string> s = new List<string>();
+            s.Add("ENTRY(__vector)");
+
+            int ramsize = 0; ;
+            foreach (RamMemory item in ldFile.RamMemories)
+            {
+                // "0x0" is turned into "0" because Convert.ToInt32 with no base cannot parse a hex
+                // string; any other hex size throws here.
+                item.ramSize = item.ramSize == "0x0" ? "0" : item.ramSize;
+                ramsize += Convert.ToInt32(item.ramSize);
+            }
+            // The stack end is the fixed base 0x20000000 plus the sum of all RAM sizes, e.g. two
+            // regions of 16384 and 4096 give 0x20000000 + 20480.
+            s.Add($"   __stack_end__ = 0x20000000  +  {ramsize};");
+            s.Add("MEMORY {");
+            foreach (FlashMemory item in ldFile.FlashMemories)
+            {
+                s.Add("  " + item.flashName + "  (rx) :  ORIGIN = " + item.flashAddr + " , LENGTH = " + item.flashSize);
+            }
+            foreach (RamMemory item in ldFile.RamMemories)
+            {
+                s.Add("  " + item.ramName + "  (wx) :   ORIGIN = " + item.ramAddr + " , LENGTH = " + item.ramSize);
+            }
+            s.Add("}");
+
+            s.Add("SECTIONS {");
+            s.Add(WriteDefaultString(ldFile));
+
+            // Load addresses chain: each custom section loads right after the previous one's flash
+            // image, starting at the end of the default read-only sections.
+            string addrString = "_my_rom_end";
+            if (ldFile.Sections != null && ldFile.Sections.Length != 0)
+            {
+                foreach (var section in ldFile.Sections)
+                {
+                    s.Add(CreateMemoryAllocation(section, addrString, ldFile));
+                    addrString = WriteAddrString(section, addrString);
+                }
+                // The default .data is loaded after every custom section, so it follows them in
+                // flash. With no custom sections, the data, bss, heap and stack sections are not
+                // written at all.
+                s.Add(WriteDefaultStringByData(ldFile, addrString));
+            }
+            s.Add("}");
+            File.WriteAllLines(ldFile.FilePath, s);
+
+        }
+
+        #region WriteDefaultString
+        /// <summary>
+        /// Emits only the flash-resident defaults; the RAM defaults are written later by
+        /// WriteDefaultStringByData so custom sections can sit between them.
+        /// </summary>
+        private string WriteDefaultString(LDFile ld)
+        {
+            List<string> data = new List<string>();
+            List<Section> ss = GetDefaultSections();
+            foreach (var sections in ss)
+            {
+                switch (sections.Name)
+                {
+                    case DefaultSections.Text:
+                        string k1 = "KEEP( *(.vectors));\n";
+                        string s2 = WriteEXCLUDE_FILE(ld);
+                        // .text always goes to FLASH1 and starts with the kept vector table; files
+                        // that have custom placements are kept out of its .text* match.
+                        data.Add(" ." + sections.Name + " : \n { \n\t" + k1 + s2 + sections.Segment + "\n\n } > FLASH1\n");
+                        break;
+                    case DefaultSections.Init_array:
+                        data.Add(" ." + sections.Name + " :  \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        break;
+                    case DefaultSections.ARM_extab:
+                        data.Add(" ." + sections.Name + " :  \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        break;
+                    case DefaultSections.ARM_exidx:
+                        data.Add(" ." + sections.Name + " :  \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        data.Add(DATA_ALIGNMENT);
+                        data.Add("_etext = . ;");
+                        data.Add(" PROVIDE (etext = .);");
+                        data.Add("_sidata = .;\n");
+                        // _my_rom_end is the first load address for the chain of custom sections
+                        // and the source address in the generated RamMemcpy.
+                        data.Add("_my_rom_end = _etext;\n");
+                        break;
+                }
+            }
+            return string.Join("\n", data);
+        }
+        private string WriteDefaultStringByData(LDFile ld, string addrString)
+        {
+            List<string> data = new List<string>();
+            List<Section> ss = GetDefaultSections();
+            foreach (var sections in ss)
+            {
+                switch (sections.Name)
+                {
+                    case DefaultSections.Data:
+                        data.Add(" ." + sections.Name + " : AT (" + addrString + ") \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        data.Add(DATA_ALIGNMENT);
+                        data.Add("_edata = . ;");
+                        data.Add("PROVIDE (edata = .);\n");
+                        break;
+                    case DefaultSections.Bss:
+                        data.Add(" ." + sections.Name + " : AT (_edata) \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        // Bss and heap are NOLOAD-style regions here, so their AT load address is
+                        // only a running placeholder.
+                        data.Add("_ram_current = ALIGN(4);\n");
+                        break;
+                    case DefaultSections.Heap:
+                        data.Add(" ." + sections.Name + " : AT (_ram_current) \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        data.Add("_ram_current = ALIGN(4);\n");
+                        break;
+                    case DefaultSections.Stack:
+                        data.Add(" ." + sections.Name + " : AT (_ram_current) \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        break;
+                }
+            }
+            return string.Join("\n", data);
+        }
+
+        private List<Section> GetDefaultSections()
+        {
+            List<Section> defaultSections = new List<Section>();
+            Section t = new Section();
+            t.Name = DefaultSections.Text;
+            t.Segment = DefaultSectionContent.Text;
+            t.Memory = DefaultSectionMemory.Text;
+            defaultSections.Add(t);
+            Section t1 = new Section();
+            t1.Name = DefaultSections.Init_array;
+            t1.Segment = DefaultSectionContent.Init_array;
+            t1.Memory = DefaultSectionMemory.Init_array;
+            defaultSections.Add(t1);
+            Section t2 = new Section();
+            t2.Name = DefaultSections.ARM_extab;
+            t2.Segment = DefaultSectionContent.ARM_extab;
+            t2.Memory = DefaultSectionMemory.ARM_extab;
+            defaultSections.Add(t2);
+            Section t3 = new Section();
+            t3.Name = DefaultSections.ARM_exidx;
+            t3.Segment = DefaultSectionContent.ARM_exidx;
+            t3.Memory = DefaultSectionMemory.ARM_exidx;
+            defaultSections.Add(t3);
+            Section t4 = new Section();
+            t4.Name = DefaultSections.Data;
+            t4.Segment = DefaultSectionContent.Data;
+            t4.Memory = DefaultSectionMemory.Data;
+            defaultSections.Add(t4);
+            Section t5 = new Section();
+            t5.Name = DefaultSections.Bss;
+            t5.Segment = DefaultSectionContent.Bss;
+            t5.Memory = DefaultSectionMemory.Bss;
+            defaultSections.Add(t5);
+            Section t6 = new Section();
+            t6.Name = DefaultSections.Heap;
+            t6.Segment = DefaultSectionContent.Heap;
+            t6.Memory = DefaultSectionMemory.Heap;
+            defaultSections.Add(t6);
+            Section t7 = new Section();
+            t7.Name = DefaultSections.Stack;
+            t7.Segment = DefaultSectionContent.Stack;
+            t7.Memory = DefaultSectionMemory.Stack;
+            defaultSections.Add(t7);
+            return defaultSections;
+        }
+        #endregion
+        #region WriteMemoryAllocation
+        /// <summary>
+        /// Within each section, a file entry adds all of that file's .text* only once per section,
+        /// while variable and function entries may repeat.
+        /// </summary>
+        public string CreateMemoryAllocation(Section section, string addr, LDFile ld)
+        {
+            List<string> s = new List<string>();
+            s.Add(DATA_ALIGNMENT);
+            s.Add("_my_" + section.Name + "_start = .;");
+            HashSet<string> set = new HashSet<string>();
+            var memAlloc = ld.MemoryAllocations.Where(a => a.RuntimeClass == section.Name);
+            foreach (var item in memAlloc)
+            {
+                // Replace changes every ".c" in the name, not only the extension.
+                string fil = item.FileName.Replace(".c", ".o");
+                // The allocation type strings must match the JSON exactly; entries with any other
+                // value add nothing.
+                if (item.AllocationType == "文件" && !set.Contains(fil))
+                {
+                    s.Add("*" + fil + "(.text*);");
+                    s.Add(DATA_ALIGNMENT);
+                    set.Add(fil);
+                }
+                if (item.AllocationType == "变量")
+                {
+                    s.Add("*" + fil + "(.data." + item.ContentName + ");");
+                    s.Add(DATA_ALIGNMENT);
+                }
+                if (item.AllocationType == "函数")
+                {
+                    s.Add("*" + fil + "(.text." + item.ContentName + ");");
+                    s.Add(DATA_ALIGNMENT);
+                }
+            }
+            string size = WriteSizeString(section);
+            // The section runs in section.Memory but is loaded at addr in flash, and its size
+            // symbol feeds the next load address.
+            return "." + section.Name + " : AT (" + addr + ") \n {\n \n\t" + string.Join("\n\t", s) + "\n\n } > " + section.Memory + "\n\n" + size;
+        }
+        private string WriteSizeString(Section section)
+        {
+            return "_my_" + section.Name + "_size = SIZEOF(." + section.Name + ");\n";
+        }
+        private string WriteAddrString(Section section, string addrString)
+        {
+            return addrString + " + _my_" + section.Name + "_size";
+        }
+        /// <summary>
+        /// Every file named in any allocation is excluded from the default .text, even a
+        /// variable-only entry, so all .text* of that file must be placed by a file entry
+        /// somewhere.
+        /// </summary>
+        private string WriteEXCLUDE_FILE(LDFile ld)
+        {
+            string k = "";
+            HashSet<string> set = new HashSet<string>();
+            for (int i = 0; i < ld.MemoryAllocations.Length; i++)
+            {
+                string fil = ld.MemoryAllocations[i].FileName.Replace(".c", ".o");
+                if (!set.Contains(fil))
+                {
+                    k += " *" + fil;
+                    set.Add(fil);
+                }
+            }
+            if (k == "")
+            {
+                return "";
+            }
+            string s = "*(EXCLUDE_FILE(" + k + ").text*)";
+            return s;
+        }
+        #endregion
+        /// <summary>
+        /// Sections must hold at least one entry; index 0 is read without a check.
+        /// </summary>
+        public void GenerateText(LDFile ld, string path)
+        {
+            List<string> s = new List<string>();
+
+            s.Add("#ifndef __DEFAULT_H__");
+            s.Add("#define __DEFAULT_H__");
+
+            for (int i = 0; i < ld.Sections.Length; i++)
+            {
+                s.Add("extern unsigned long _my_" + ld.Sections[i].Name + "_start;");
+                s.Add("extern unsigned long _my_" + ld.Sections[i].Name + "_size;");
+            }
+            s.Add("extern unsigned long _my_rom_end;");
+            s.Add("unsigned int volatile _my_rom_address;");
+            s.Add("void RamMemcpy (void) {");
+            // The size is passed as the address of the linker symbol, which only works if the
+            // consumer treats that address as the byte count.
+            s.Add("memcpy(&_my_" + ld.Sections[0].Name + "_start,&_my_rom_end, &_my_" + ld.Sections[0].Name + "_size);");
+            string addrString = "_my_rom_address = (unsigned int)&_my_rom_end";
+            // The source address is the running sum of earlier section sizes, matching the AT
+            // chain in the linker script; e.g. sizes 0x100 and 0x40 put the third copy at
+            // _my_rom_end + 0x140.
+            for (int i = 0; i < ld.Sections.Length - 1; i++)
+            {
+                addrString += " + (unsigned int)&_my_" + ld.Sections[i].Name + "_size";
+                s.Add(addrString+";");
+                s.Add(WriteMemcpy(ld.Sections[i + 1].Name));
+            }
+            s.Add("}");
+            s.Add("#endif");
+            File.WriteAllLines(path, s);
+        }
+        private string WriteMemcpy(string ramName)
+        {
+            return "memcpy(&_my_" + ramName + "_start,_my_rom_address, &_my_" + ramName + "_size);";
+        }
+    }
+}

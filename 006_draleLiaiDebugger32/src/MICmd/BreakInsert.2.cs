@@ -1,0 +1,70 @@
+using System;
+using draleLia.iDebugger32.MI;
+
+namespace draleLia.iDebugger32.MICmd
+{
+    public class BreakInsert : Command
+    {
+        public BreakInsert(CmdPara cmd_para)
+        {
+            my_cmd_para = cmd_para;
+        }
+
+        public override string Generate()
+        {
+            return Generate(my_cmd_para);
+        }
+
+        public override string Generate(CmdPara cmd_para)
+        {
+            string strCmd = "";
+            // A hard breakpoint option takes precedence over a soft one when both are set.
+            object obj1 = cmd_para.GetVal(CmdPara.K_BreakInsertHardBP);
+            object obj = cmd_para.GetVal(CmdPara.K_BreakInsertSoftBP);
+
+            if (obj1 != null)
+            {
+                strCmd += ((string)obj1) + " ";
+            }
+            else if (obj != null)
+            {
+                strCmd += ((string)obj) + " ";
+            }
+
+			// The location must contain "0x"; the text from there on is parsed as the address.
+			obj = cmd_para.GetVal(CmdPara.K_BreakInsertLoc);
+
+			if (obj != null)
+            {
+                strCmd += ((string)obj);
+            }
+            else
+            {
+                throw new Exception("-break-insert: location is invalid");
+            }
+
+            int addr;
+            // With no "0x", IndexOf returns -1 and Substring throws.
+            int n = obj.ToString().IndexOf("0x");
+            addr = Convert.ToInt32(obj.ToString().Substring(n), 16);
+
+            //切换软件断点
+            if ((uint)addr < 0x20000000)
+            {
+                return ("-break-insert -h " + strCmd);
+            }
+            else if ((uint)addr >= 0x20000000)
+            {
+                return ("-break-insert " + strCmd);
+            }
+            else return ("-break-insert");
+        }
+
+        public override bool Check(MIOutput output)
+        {
+            my_mi_output = output;
+            my_mi_info = new MIBreakInsertInfo(output);
+            return my_mi_info.IsDone();
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using draleLia.iDebugger32.MI;
+
+namespace draleLia.iDebugger32.MICmd
+{
+    class ExecStep : Command
+    {
+        public ExecStep(CmdPara cmd_para)
+        {
+            my_cmd_para = cmd_para;
+        }
+
+        public override string Generate()
+        {
+            return Generate(my_cmd_para);
+        }
+
+        public override string Generate(CmdPara cmd_para)
+        {
+            string strCmd = "";
+            return ("-exec-step " + strCmd);
+        }
+
+        /// <summary>
+        /// Source-level step into succeeds once the target is running.
+        /// </summary>
+        public override bool Check(MIOutput output)
+        {
+            my_mi_output = output;
+            my_mi_info = new MIInfo(output);
+            return my_mi_info.IsRunning();
+        }
+
+    }
+}

@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+
+namespace draleLia.iDebugger
+{
+	internal class Utils
+	{
+		internal static string GetAssemblyPath()
+		{
+			string text = Assembly.GetExecutingAssembly().CodeBase;
+			// The first 8 characters of the CodeBase URI are removed to leave a local path.
+			text = text.Substring(8);
+			return Path.GetDirectoryName(text);
+		}
+
+		internal static byte[] ConvertToBytes(string source)
+		{
+			List<byte> list = new List<byte>();
+			// An odd final character is ignored.
+			for (int i = 0; i < source.Length / 2; i++)
+			{
+				string s = source.Substring(i * 2, 2);
+				int num = Convert.ToInt32(s, 16);
+				list.Add(Convert.ToByte(num));
+			}
+			return list.ToArray();
+		}
+
+		internal static void EndianConvert(ref byte[] val, int start, int length)
+		{
+			if (start + length > val.Length)
+			{
+				return;
+			}
+			byte b;
+			switch (length)
+			{
+			case 2:
+				b = val[start];
+				val[start] = val[start + 1];
+				val[start + 1] = b;
+				return;
+			case 4:
+				b = val[start];
+				val[start] = val[start + 3];
+				val[start + 3] = b;
+				b = val[start + 1];
+				val[start + 1] = val[start + 2];
+				val[start + 2] = b;
+				return;
+			default:
+				return;
+			}
+		}
+
+		internal static string FixHexString(string str, int length)
+		{
+			if (str.Length > length)
+			{
+				// Only the rightmost length characters are kept, so higher digits are lost.
+				str = str.Substring(str.Length - length);
+			}
+			return "0x" + str.PadLeft(length, '0').ToUpper();
+		}
+
+		internal static string ConvertToHexString(byte[] bytes)
+		{
+			string text = "0x";
+			for (int i = 0; i < bytes.Length; i++)
+			{
+				// Bytes are written from the last to the first, so the array is read as
+				// little-endian. Example: {0x34, 0x12} gives "0x1234".
+				text += Convert.ToString(bytes[bytes.Length - 1 - i], 16).ToUpper().PadLeft(2, '0');
+			}
+			return text;
+		}
+
+		internal static bool IsValidHex(string hex, int count)
+		{
+			if (hex.ToUpper().StartsWith("0X"))
+			{
+				if (hex.Length > count * 2 + 2)
+				{
+					return false;
+				}
+			}
+			else if (hex.Length > count * 2)
+			{
+				return false;
+			}
+			return Utils.hex_regex.IsMatch(hex);
+		}
+
+		internal static bool IsValidInteger(string integer, int count)
+		{
+			return integer.Length <= count && Utils.int_regex.IsMatch(integer);
+		}
+
+		internal static bool IsValidUnsigned(string integer, int count)
+		{
+			return integer.Length <= count && Utils.uint_regex.IsMatch(integer);
+		}
+
+		internal static bool IsValidFloat(string value)
+		{
+			return Utils.float_regex.IsMatch(value);
+		}
+
+		internal static byte GetChecksum(string data)
+		{
+			byte b = 0;
+			for (int i = 0; i < data.Length / 2; i++)
+			{
+				b += Convert.ToByte(data.Substring(i * 2, 2), 16);
+			}
+			return b;
+		}
+
+		internal static int LoadHex(string hex_string, ref byte[] data)
+		{
+			int result;
+			try
+			{
+				bool flag = false;
+				string[] array = hex_string.Split(new char[]
+				{
+					':'
+				});
+				// With no ':' in the text there are no records, so the result is -1.
+				if (array.Length <= 1)
+				{
+					result = -1;
+				}
+				else
+				{
+					int num = 0;
+					for (int i = 1; i < array.Length; i++)
+					{
+						string text = array[i];
+						if (text.EndsWith("\r\n"))
+						{
+							text = text.Substring(0, text.Length - 2);
+						}
+						else if (text.EndsWith("\n"))
+						{
+							text = text.Substring(0, text.Length - 1);
+						}
+						int num2 = int.Parse(text.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+						// The line length must equal 2 hex digits per byte for the count, the two
+						// address bytes, the type byte, the data bytes and the checksum. Example:
+						// count 0x10 needs 42 characters.
+						if (text.Length != (4 + num2 + 1) * 2)
+						{
+							result = -1;
+							return result;
+						}
+						byte checksum = Utils.GetChecksum(text.Substring(0, text.Length - 2));
+						byte b = Convert.ToByte(text.Substring((num2 + 4) * 2, 2), 16);
+						// Intel HEX rule: the low byte of all record bytes plus the checksum byte
+						// must be zero. Example: record bytes summing to 0x3C need checksum 0xC4.
+						if ((byte)(checksum + b) != 0)
+						{
+							result = -1;
+							return result;
+						}
+						string a;
+						if ((a = text.Substring(6, 2)) != null)
+						{
+							if (!(a == "00"))
+							{
+								if (!(a == "01"))
+								{
+									if (a == "04")
+									{
+										// A type 04 record sets the upper 16 bits of the address
+										// for later 00 records. Example: 0x0001 gives a base of
+										// 0x10000.
+										num = Convert.ToInt32(text.Substring(8, 4), 16) << 16;
+									}
+								}
+							}
+							else
+							{
+								int num3 = Convert.ToInt32(text.Substring(2, 4), 16);
+								for (int j = 0; j < num2; j++)
+								{
+									int num4 = num + num3 + j;
+									// Writing stops at the first address of 98304 or more, and the
+									// whole load then returns -1, but bytes already written remain
+									// in data.
+									if (num4 >= 98304)
+									{
+										flag = true;
+										break;
+									}
+									int num5 = num4;
+									data[num5] = Convert.ToByte(text.Substring((4 + j) * 2, 2), 16);
+								}
+							}
+						}
+					}
+					if (flag)
+					{
+						result = -1;
+					}
+					else
+					{
+						result = 0;
+					}
+				}
+			}
+			catch
+			{
+				result = -1;
+			}
+			return result;
+		}
+
+		public static void LogSymbolMessage(string message)
+		{
+			string text = Application.StartupPath + "\\Log";
+			if (!Directory.Exists(text))
+			{
+				Directory.CreateDirectory(text);
+			}
+			string path = text + "\\SymbolMessage.txt";
+			// This overwrites the file on each call, while TerminateLog appends.
+			File.WriteAllText(path, message);
+		}
+
+		public static void TerminateLog(string message)
+		{
+			string text = Application.StartupPath + "\\Log";
+			if (!Directory.Exists(text))
+			{
+				Directory.CreateDirectory(text);
+			}
+			string path = text + "\\TerminateLog.txt";
+			File.AppendAllText(path, message);
+		}
+
+		private static Regex hex_regex = new Regex("^((0[x,X])?[0-9a-fA-F]+)$");
+
+		private static Regex float_regex = new Regex("^((-)?[0-9]+)((.[0-9]+)?)$");
+
+		private static Regex int_regex = new Regex("^((-)?[0-9]+)$");
+
+		private static Regex uint_regex = new Regex("^([0-9]+)$");
+	}
+}
