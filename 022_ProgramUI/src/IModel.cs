@@ -1,6 +1,5 @@
 using System;
 using System.Timers;
-using PmOtpProg;
 using System.Windows;
 
 namespace ProgramUI

@@ -41,7 +41,7 @@ namespace ProgramUI
         private int iErrorData = 0;
         public BufferData bufferData;
         public Grid dataEditGrid;
-        public AutoProConfig autoConfig;
+        public AutoProgramConfig autoConfig;
         public SerialNumber serialNum;
         public DataFormat format;
         bool isSetSequenceNum = false;
@@ -57,7 +57,7 @@ namespace ProgramUI
         string tmphexFile = Application.StartupPath + "\\tmp.hex";
         string readHexPath = "";
         byte[] hex_fromDll;
-        public DeviceSelect chipselect;
+        public ChipSelect chipselect;
         string[] infos_chip;
         bool isReadFromRom = false;
         bool isFromBuffer = false;
@@ -717,11 +717,11 @@ namespace ProgramUI
         public void SelectChip()
         {
             dialog_shown = true;
-            chipselect = new DeviceSelect(this);
+            chipselect = new ChipSelect(this);
             chipselect.ShowInTaskbar = false;
-            if (chipselect.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            if (chipselect.ShowDialog() == true)
             {
-                SetCurrentChip(chipselect.CurChip);
+                SetCurrentChip(chipselect.Curchip);
                 if (DllCaller.IsDeviceOpened() != 0)
                 {
                     controller.DisplayUIInformation("设备未连接");
@@ -2349,8 +2349,8 @@ namespace ProgramUI
             {
                 chipOtpConfigEnable = false;
             }
-            AutoProConfig config = new AutoProConfig(isClearRom, isCheckRom, isEncrypt, isProConfig, chipOtpConfigEnable, chipOtpEnable, is32Bit);
-            if (config.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            AutoProgramConfig config = new AutoProgramConfig(isClearRom, isCheckRom, isEncrypt, isProConfig, currentChip, isOtp);
+            if (config.ShowDialog() == true)
             {
                 isClearRom = config.IsClearRomSelected;
                 isCheckRom = config.IsCheckRomSelected;
