@@ -66,6 +66,28 @@ namespace CommunicationDLL
             }
         }
 
+        /// <summary>
+        /// The probe model behind a listed name, by the transport that serves it: ES-Link II on
+        /// WinUSB, ES-Link II Pro on HID. Other names (SiUSB, serial, TCP) give
+        /// ESSEMIDEVICE_UNKNOWN, and the caller tries each device type's handshake.
+        /// </summary>
+        public QUAVONIXDeviceType GetDeviceType(string name)
+        {
+            ICommDevice device;
+            if (name != null && m_devices.TryGetValue(name, out device))
+            {
+                if (device == winhid_sim_comm)
+                {
+                    return QUAVONIXDeviceType.ESSEMIDEVICE_ESLINK2PRO;
+                }
+                if (device == winusb_sim_comm)
+                {
+                    return QUAVONIXDeviceType.ESSEMIDEVICE_ESLINK2;
+                }
+            }
+            return QUAVONIXDeviceType.ESSEMIDEVICE_UNKNOWN;
+        }
+
         public string[] GetDevices(int device_type)
         {
             WinHIDSimComm.Log("DEVICE Manager:GetDevices");
@@ -214,8 +236,17 @@ namespace CommunicationDLL
                 }
             }
 
+            // Probes reached over TCP (tcp_devices.ini, COMM_TCP_DEVICES) are listed for every type.
+            foreach (string name in TCPComm.Instance.GetDeviceList())
+            {
+                if (!m_devices.ContainsKey(name))
+                {
+                    m_devices.Add(name, TCPComm.Instance);
+                }
+            }
+
             WinHIDSimComm.Log("Utils.GetArray(m_devices.Keys);");
-            // Any device_type other than 1 or 0x20xx leaves the map empty after the clear above.
+            // Any device_type other than 1 or 0x20xx leaves only the TCP probes in the map.
             return Utils.GetArray(m_devices.Keys);
         }
 

@@ -49,16 +49,19 @@ namespace CommunicationDLL
         };
 
         /// <summary>
-        /// A failed driver call is reported as zero devices, so callers see nothing to open.
+        /// A failed driver call, or no driver DLL at all, is reported as zero devices, so callers
+        /// see nothing to open.
         /// </summary>
         public static int GetDeviceCount()
         {
             uint count = 0;
-            if (SiCaller.SI_GetNumDevices(out count) == (int)SiCaller.SI_Success) {
-                return (int)count;
-            } else {
-                return 0;
+            try {
+                if (SiCaller.SI_GetNumDevices(out count) == (int)SiCaller.SI_Success) {
+                    return (int)count;
+                }
+            } catch (DllNotFoundException) {
             }
+            return 0;
         }
 
         /// <summary>

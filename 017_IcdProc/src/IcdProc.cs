@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace IcdProc
 {
-    using CommunicationDLL.Comm;
+    using static CommunicationDLL.Comm;
 
     /// <summary>
     /// Entry points called once per transfer step. Loaded files are cached by file name between
@@ -137,7 +137,7 @@ namespace IcdProc
             for (int i = 0; i < func_count; i++)
             {
                 int idx = i * 2;
-                System.Diagnostics.Trace.Assert(buf_list[i].Length == 4);
+                System.Diagnostics.Trace.Assert(buf_list[idx].Length == 4);
                 buf_list[idx].CopyTo(buf, idx * 4);
                 CommunicationDLL.Utils.endian_proc(1, ref buf, idx * 4, 4);
 

@@ -24,9 +24,8 @@ namespace IcdProc
 
 		public void GetReadInfo(ref UInt32 length, ref UInt32 read_address)
 		{
-			// The + 1 asks for one more byte than is left, so the last request can exceed
-			// rom_size. SetBuffer then rejects that block with -2.
-			UInt32 left_buffer = m_rom_size - m_current_address + 1;
+			// Asks for what is left, at most max_length, so the last block ends at rom_size.
+			UInt32 left_buffer = m_rom_size - m_current_address;
 			length = (left_buffer > max_length) ? max_length : left_buffer;
 			read_address = m_current_address;
 		}
