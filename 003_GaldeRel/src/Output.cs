@@ -52,11 +52,10 @@ namespace GaldeRel
                     s.Add(CreateMemoryAllocation(section, addrString, ldFile));
                     addrString = WriteAddrString(section, addrString);
                 }
-                // The default .data is loaded after every custom section, so it follows them in
-                // flash. With no custom sections, the data, bss, heap and stack sections are not
-                // written at all.
-                s.Add(WriteDefaultStringByData(ldFile, addrString));
             }
+            // The default .data is loaded after every custom section, so it follows them in
+            // flash; with no custom sections it loads at _my_rom_end.
+            s.Add(WriteDefaultStringByData(ldFile, addrString));
             s.Add("}");
             File.WriteAllLines(ldFile.FilePath, s);
 
@@ -255,7 +254,7 @@ namespace GaldeRel
         }
         #endregion
         /// <summary>
-        /// Sections must hold at least one entry; index 0 is read without a check.
+        /// With no custom sections RamMemcpy copies nothing.
         /// </summary>
         public void GenerateText(LDFile ld, string path)
         {
@@ -274,7 +273,8 @@ namespace GaldeRel
             s.Add("void RamMemcpy (void) {");
             // The size is passed as the address of the linker symbol, which only works if the
             // consumer treats that address as the byte count.
-            s.Add("memcpy(&_my_" + ld.Sections[0].Name + "_start,&_my_rom_end, &_my_" + ld.Sections[0].Name + "_size);");
+            if (ld.Sections.Length != 0)
+                s.Add("memcpy(&_my_" + ld.Sections[0].Name + "_start,&_my_rom_end, &_my_" + ld.Sections[0].Name + "_size);");
             string addrString = "_my_rom_address = (unsigned int)&_my_rom_end";
             // The source address is the running sum of earlier section sizes, matching the AT
             // chain in the linker script; e.g. sizes 0x100 and 0x40 put the third copy at

@@ -351,6 +351,9 @@ namespace QUAVONIX.UpdateDevice
                         get = reader.ReadLine();
 
                     }
+                    // ReadLine gives null once the tool has ended before its last line.
+                    callback("设备错误", -1);
+                    return;
                 }
             }
             catch (Exception)

@@ -307,7 +307,7 @@ namespace Configuration
                                                     XmlReader config5 = config4.ReadSubtree();//读取复选框里面的内容
                                                     while (config5.Read())
                                                     {
-                                                        if ((config5.Name == "configbit" || config5.Name == "enterbyte") && config4.IsStartElement())
+                                                        if ((config5.Name == "configbit" || config5.Name == "enterbyte") && config5.IsStartElement())
                                                         {
                                                             string bitName = config5.GetAttribute("name");
                                                             string bitType = config5.GetAttribute("type");

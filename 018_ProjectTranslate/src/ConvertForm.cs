@@ -418,8 +418,8 @@ namespace ProjectTranslate
 					}
 					
 				}
-				reader.Close();
 			}			
+			reader.Close();
 			return item;
 		}
 		#endregion 
@@ -526,7 +526,7 @@ namespace ProjectTranslate
 							if (TargetArmAds.IsStartElement() && TargetArmAds.Name =="Aads")
 							{
 								XmlReader Aads = TargetArmAds.ReadSubtree();
-								if (Aads.IsStartElement() && Aads.Name=="VariousControls")
+								if (Aads.ReadToDescendant("VariousControls"))
 								{
 									XmlReader VariousControls = Aads.ReadSubtree();
 									while(VariousControls.Read())
@@ -543,7 +543,7 @@ namespace ProjectTranslate
 							if (TargetArmAds.IsStartElement() && TargetArmAds.Name=="LDads")
 							{
 								XmlReader LDads = TargetArmAds.ReadSubtree();
-								if (LDads.IsStartElement() && LDads.Name=="Misc")
+								if (LDads.ReadToDescendant("Misc"))
 									item.gcc.Add("GCCLinkerExtraOption",LDads.ReadElementContentAsString());
 							}
 						}
