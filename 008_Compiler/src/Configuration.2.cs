@@ -356,12 +356,18 @@ namespace Compiler
         public String Information;
         public String Code;
 
+        public static string NormalizePath(string fileName)
+        {
+            string s = fileName.Replace("\\\\", "\\").Replace("/", "\\");
+            return System.IO.Path.DirectorySeparatorChar == '\\' ? s : s.Replace('\\', '/');
+        }
+
         public ErrorInfo(String Type, String FileName, int Line, int Column, String Information, String Code)
         {
             this.Type = Type;
-            // Collapses doubled backslashes and turns forward slashes into backslashes, so the
-            // same file reported in different styles compares equal. A null FileName throws.
-            this.FileName = FileName.Replace("\\\\", "\\").Replace("/", "\\");
+            // Collapses doubled backslashes and turns all slashes into the platform's separator, so
+            // the same file reported in different styles compares equal. A null FileName throws.
+            this.FileName = NormalizePath(FileName);
             this.Column = Column;
             this.Line = Line;
             this.Information = Information;

@@ -6,13 +6,11 @@ using System.Linq;
 using System.IO;
 using System.Text.RegularExpressions;
 
-using TANGO_GCC.Configures;
 
 using System.Windows.Forms;
 
 
 
-using GCCCPPCompiler.Comps.GCCC;
 using Newtonsoft.Json;
 namespace Compiler
 {

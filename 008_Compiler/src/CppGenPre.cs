@@ -658,7 +658,7 @@ namespace Compiler
                             int line = int.Parse(match1.Result("${line}"));
                             int column = int.Parse(match1.Result("${column}"));
                             string name = match1.Result("${error}");
-                            lastErr = new ErrorInfo(name, file, line, column, message);
+                            lastErr = new ErrorInfo(name, file, line, column, message, "");
 
                         }
                         else if (match2.Success)
@@ -668,7 +668,7 @@ namespace Compiler
                             int line = int.Parse(match2.Result("${line}"));
                             int column = int.Parse(match2.Result("${column}"));
                             string name = match2.Result("${warning}");
-                            lastErr = new ErrorInfo(name, file, line, column, message);
+                            lastErr = new ErrorInfo(name, file, line, column, message, "");
 
                         }
                         else if (match4.Success)
@@ -676,7 +676,7 @@ namespace Compiler
                             string message = match4.Result("${message}");
                             Regex fileReg = new Regex(@"^(?<fpath>([a-zA-Z]:\\)([\s\.\-\w]+\\)*)(?<fname>[\w]+.[\w]+)", RegexOptions.Compiled);
                             string file = fileReg.Match(errorLine).Value;
-                            lastErr = new ErrorInfo("Error", file, 1, 0, message);
+                            lastErr = new ErrorInfo("Error", file, 1, 0, message, "");
                             if (Configuration.ErrorCount < 50)
                             {
                                 Configuration.ErrorCount++;

@@ -4,7 +4,6 @@ using Microsoft.Build.Utilities;
 using Microsoft.Build.Framework;
 using System.IO;
 using System.Windows.Forms;
-using MDK_ARM_BUILD.Core;
 using System.Text.RegularExpressions;
 using System.Threading;
 

@@ -10,9 +10,8 @@ using System.Threading.Tasks;
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
 using Newtonsoft.Json;
-using LdFile;
+using static Compiler.LdFile;
 using System.Windows.Forms;
-using EnvManager;
 
 namespace Compiler
 {
@@ -622,8 +621,8 @@ namespace Compiler
                 jsonString = Regex.Replace(jsonString, @"(\\*)""", m => m.Groups[1].Value + m.Groups[1].Value + "\\\"");
                 string ldFilePath = Path.Combine(Configuration.OutputPath, "Default.ld");
 
-                string appDir = AppDomain.CurrentDomain.BaseDirectory;
-                string serverPath = Path.Combine(appDir, "GaldeRel", "GaldeRel", "bin", "Debug", "GaldeRel.exe");
+                // GaldeRel.exe (part 003) ships beside this task assembly.
+                string serverPath = Path.Combine(Path.GetDirectoryName(typeof(GccGenH).Assembly.Location), "GaldeRel.exe");
 
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.StartInfo.FileName = serverPath;
@@ -631,6 +630,9 @@ namespace Compiler
                 string arguments = string.Format("\"{0}\" \"{1}\"", jsonString, ldFilePath);
                 process.StartInfo.Arguments = arguments;
                 process.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.CreateNoWindow = true;
+                ProcessInfo.Fit(process.StartInfo);
 
                 process.Start();
                 // The call blocks until the server has written Default.ld, so the script is in
@@ -644,9 +646,9 @@ namespace Compiler
             LogFile.LogMessage("生成编译参数");
             string para = "";
 
-            if (Configuration.tool_chain_type == Configuration.ToolChainType.TC_LLVM)
+            if (Configuration.tool_chain_type == Configuration.ToolChainType.TC_GCC)
             {
-                // The optimisation level is passed at link time only for the LLVM tool chain.
+                // The optimisation level is passed at link time only for the GCC tool chain.
                 para = " -" + Configuration.OptimizationLevel + " ";
             }
             if (Configuration.InputSwitch(UseUserLDFile, Configuration.SearchOptions("UseUserLDFile").defaultval))
@@ -695,21 +697,22 @@ namespace Compiler
                 para += LinkerExtraOption;
             para += @" -T """ + Configuration.ldFileName + @""" ";
             // Every processor other than Cortex-M0 is linked as ARMv7-M Cortex-M3.
+            // --target is clang's: GNU gcc (TC_GCC) rejects it.
             if (Configuration.processor == "Cortex-M0")
             {
-                para += @" --target=armv6m-none-eabi -mcpu=cortex-m0 -mfloat-abi=soft -gdwarf-3 ";
+                para += (Configuration.tool_chain_type == Configuration.ToolChainType.TC_GCC ? "" : @" --target=armv6m-none-eabi") + @" -mcpu=cortex-m0 -mthumb -mfloat-abi=soft -gdwarf-3 ";
             }
             else
             {
-                para += @" --target=armv7m-none-eabi -mcpu=cortex-m3 -mfloat-abi=soft -gdwarf-3 ";
+                para += (Configuration.tool_chain_type == Configuration.ToolChainType.TC_GCC ? "" : @" --target=armv7m-none-eabi") + @" -mcpu=cortex-m3 -mthumb -mfloat-abi=soft -gdwarf-3 ";
             }
-            if (Configuration.tool_chain_type == Configuration.ToolChainType.TC_LLVM)
+            if (Configuration.tool_chain_type == Configuration.ToolChainType.TC_GCC)
             {
                 para += "-nostartfiles -Xlinker --print-map ";
                 para += "-Xlinker --no-enum-size-warning ";
                 para += "-mthumb  -mthumb-interwork ";
             }
-            if (Configuration.tool_chain_type == Configuration.ToolChainType.TC_Thumb || Configuration.tool_chain_type == Configuration.ToolChainType.TC_ES32CC)
+            if (Configuration.tool_chain_type == Configuration.ToolChainType.TC_GCC || Configuration.tool_chain_type == Configuration.ToolChainType.TC_ES32CC)
             {
                 para += "-Wl,--gc-sections ";
             }

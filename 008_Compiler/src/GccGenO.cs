@@ -954,10 +954,11 @@ namespace Compiler
         }
         /// <summary>
         /// Unlike llvmerrl, line and column are optional and may contain spaces. The path class is
-        /// narrower: it has no $, ^, brackets, braces, parentheses, + or -.
+        /// narrower: it has no $, ^, brackets, braces, parentheses or +. The path starts at a drive
+        /// letter or, on Unix, at '/'; '-' is allowed in it.
         /// </summary>
         Regex gccerr = new Regex(
-            @"[\w\s]*(?<file>[\w]:[\\\w\s\./]+\.[HhCcSs]):((?<line>\s*\d+\s*):)?((?<col>\s*\d+\s*):)?(?<err>\s*[Ee]rror\s*:)?(?<war>\s*[Ww]arning\s*:)?(?<msg>.*)",
+            @"[\w\s]*(?<file>(?:[\w]:|/)[\\\w\s\./\-]+\.[HhCcSs]):((?<line>\s*\d+\s*):)?((?<col>\s*\d+\s*):)?(?<err>\s*[Ee]rror\s*:)?(?<war>\s*[Ww]arning\s*:)?(?<msg>.*)",
             RegexOptions.Compiled);
         public void GCCPrint(CProcess cp)
         {
@@ -1005,7 +1006,7 @@ namespace Compiler
                     else
                     {
                         // Every stderr line that does not match gccerr, such as a source echo or a
-                        // path without a drive letter, is logged as a build error. Any such output
+                        // relative path, is logged as a build error. Any such output
                         // makes Execute return false.
                         Log.LogError(sLine, null);
                     }

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
 using System.IO;
-using HR.Utils.Driver;
 
 namespace Compiler
 {
@@ -27,7 +26,7 @@ namespace Compiler
         public int continueSwitch { get; set; }//  0 stop build ,1 continue build 
 
         //工程污染引起的错误全部进行过滤输出，防止识别错误
-        private Regex FileRegex = new Regex(@"[C-Zc-z]:[\\\w\.\s\-/]+\.[cChHsS]", RegexOptions.Compiled);
+        private Regex FileRegex = new Regex(@"[C-Zc-z]:[\\\w\.\s\-/]+\.[cChHsS]|/[\w\.\-/]+\.[cChHsS]\b", RegexOptions.Compiled);
         /// <summary>
         /// The file group takes paths ending in a C, header or assembly extension, or "exe", so
         /// that messages from the compiler driver itself are matched too.
@@ -237,8 +236,8 @@ namespace Compiler
             string regexstring = line;
             // Each pass matches the first absolute drive path in what is left, then removes as
             // many characters as the match has from the start of the string. For "C:\a.c D:\b.h"
-            // the first match is "C:\a.c", leaving " D:\b.h" for the next pass. Relative paths
-            // have no drive letter and never match.
+            // the first match is "C:\a.c", leaving " D:\b.h" for the next pass. An absolute Unix path
+            // (from '/', without spaces) matches too; relative paths never match.
             Match m = FileRegex.Match(regexstring);
             while (m.Success && m.Value.Trim() != "")
             {

@@ -151,6 +151,8 @@ namespace Compiler
                             DisProcess1.StartInfo.CreateNoWindow = true;
                             DisProcess1.StartInfo.UseShellExecute = false;
 
+                            ProcessInfo.Fit(DisProcess1.StartInfo);
+
                             DisProcess1.Start();
                             DisProcess1.WaitForExit();
                             // The arguments are logged only after hdasm has exited.
@@ -329,6 +331,8 @@ namespace Compiler
                 { ; }
 
                 //output  error 完成，退出码不为零
+                // The streams can close before the process has exited: wait, then read the code.
+                compilerController.WaitForExit();
                 if (compilerController.ExitCode != 0)
                 {
                     LogFile.LogMessage(string.Format("hlink执行失败，返回码{0}", compilerController.ExitCode));
@@ -388,6 +392,8 @@ namespace Compiler
                 }
                 DisProcess.StartInfo.CreateNoWindow = true;
                 DisProcess.StartInfo.UseShellExecute = false;
+
+                ProcessInfo.Fit(DisProcess.StartInfo);
 
                 DisProcess.Start();
                 DisProcess.WaitForExit();
@@ -720,6 +726,8 @@ namespace Compiler
 
             IDBProcess.StartInfo.CreateNoWindow = true;
             IDBProcess.StartInfo.UseShellExecute = false;
+
+            ProcessInfo.Fit(IDBProcess.StartInfo);
 
             IDBProcess.Start();
             IDBProcess.WaitForExit();

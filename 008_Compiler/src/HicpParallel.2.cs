@@ -53,7 +53,7 @@ namespace Compiler
             {
                 // This defaults to isolated mode. It is reset to false only after preprocess.dll
                 // has been found.
-                Configuration.Configuration.preprocessIsolated = true;
+                Configuration.preprocessIsolated = true;
                 TaskLoggingHelper logger = new TaskLoggingHelper(this);
                 hicp_processes = new List<Process>();
                 hicpMessages = new List<MessageController>();
@@ -64,21 +64,21 @@ namespace Compiler
                 {
                     //结果分析：
                     //检查c_items，如果为0则失败
-                    if (Configuration.Configuration.c_items.Count() == 0)
+                    if (Configuration.c_items.Count() == 0)
                     {
                         // Error reports are capped at 50 by the shared ErrorCount, so later errors
                         // in the build go only to LogFile.
-                        if (Configuration.Configuration.ErrorCount < 50)
+                        if (Configuration.ErrorCount < 50)
                         {
-                            Configuration.Configuration.ErrorCount++;
-                            logger.LogError(string.Empty, string.Empty, string.Empty, Configuration.Configuration.targetFile, 1, 1, 0, 0, Message.ATLEASTONEC);
+                            Configuration.ErrorCount++;
+                            logger.LogError(string.Empty, string.Empty, string.Empty, Configuration.targetFile, 1, 1, 0, 0, Message.ATLEASTONEC);
                         }
                         LogFile.LogError("编译失败：HICP 无输入");
                         continueSwitch = 0;
                         Util.EndCompiling();
                         return false;
                     }
-                    Configuration.Configuration.ReadOption("hicc");
+                    Configuration.ReadOption("hicc");
 
                     #region 集成预处理
                     // Any value other than the exact string "True" selects integrated
@@ -86,7 +86,7 @@ namespace Compiler
                     // running hicp as a separate process.
                     if (preprocessIsolated != "True")
                     {
-                        string preprocessPath = (Configuration.Configuration.c_bin_path + @"\preprocess.dll");
+                        string preprocessPath = (Configuration.c_bin_path + @"\preprocess.dll");
                         if (!File.Exists(preprocessPath))
                         {
                             logger.LogMessage(MessageImportance.High, "\r\n" + preprocessPath + Message.DONOTEXIST + ", " + Message.IGNOREPREPROCESSPARAMETER);
@@ -101,22 +101,22 @@ namespace Compiler
                             // then returns success.
                             continueSwitch = 1;
 
-                            Configuration.Configuration.preprocessIsolated = false;
+                            Configuration.preprocessIsolated = false;
                             //获取预处理参数
                     if(global::Configuration.CompileOption.HRType == "ESCC")
                     {
-                        Configuration.Configuration.preParameters = GetESPreprocessParameter();
+                        Configuration.preParameters = GetESPreprocessParameter();
                     }
                     else
                     {
-                        Configuration.Configuration.preParameters = GetPreprocessParameter();
+                        Configuration.preParameters = GetPreprocessParameter();
                     }
 
                             //将相应.I文件从[Output]->[c_items]
                             List<ITaskItem> _items = new List<ITaskItem>();
-                            foreach (ITaskItem item in Configuration.Configuration.c_items)
+                            foreach (ITaskItem item in Configuration.c_items)
                             {
-                                string preprocessFile = Configuration.Configuration.OutputPath + @"\" + Path.GetFileName(Path.ChangeExtension(item.GetMetadata("FullPath"), ".symt"));
+                                string preprocessFile = Configuration.OutputPath + @"\" + Path.GetFileName(Path.ChangeExtension(item.GetMetadata("FullPath"), ".symt"));
                                 FileInfo fi = new FileInfo(preprocessFile);
                                 // A file is queued only when its .symt is missing or older than
                                 // the item's ModifiedTime metadata. DateTime.Parse throws if that
@@ -125,7 +125,7 @@ namespace Compiler
                                 if (!File.Exists(preprocessFile) || (File.Exists(preprocessFile) && fi.LastWriteTime < DateTime.Parse(item.GetMetadata("ModifiedTime"))))
                                     _items.Add(item);
                             }
-                            Configuration.Configuration.hicp_items = _items.ToArray();
+                            Configuration.hicp_items = _items.ToArray();
                             LogFile.LogMessage("hicp分析完成");
                             // This returns before the monitor thread is created, so no thread
                             // needs aborting on this path.
@@ -144,12 +144,12 @@ namespace Compiler
 
                     List<ITaskItem> items = new List<ITaskItem>();
 
-                    foreach (ITaskItem item in Configuration.Configuration.c_items)
+                    foreach (ITaskItem item in Configuration.c_items)
                     {
                         //目录下文件，判断最后修改时间
-                        string hexPath = Configuration.Configuration.OutputPath + @"\" + Configuration.Configuration.ProjectName + ".hex";
+                        string hexPath = Configuration.OutputPath + @"\" + Configuration.ProjectName + ".hex";
                         FileInfo fi = new FileInfo(hexPath);
-                        string symtPath = Configuration.Configuration.OutputPath + @"\" + Path.GetFileName(Path.ChangeExtension(item.GetMetadata("FullPath"), ".symt"));
+                        string symtPath = Configuration.OutputPath + @"\" + Path.GetFileName(Path.ChangeExtension(item.GetMetadata("FullPath"), ".symt"));
 
                         // A file is rebuilt when the .hex or its own .symt is missing, or when the
                         // .hex is older than the item's ModifiedTime. Any source edited after the
@@ -165,12 +165,12 @@ namespace Compiler
                             Process p = new Process();
 
                             //设置进程调用的程序名
-                            p.StartInfo.FileName = Configuration.Configuration.c_bin_path + @"\" + Configuration.Configuration.hicpExeName;
+                            p.StartInfo.FileName = Configuration.c_bin_path + @"\" + Configuration.hicpExeName;
                             if (!File.Exists(p.StartInfo.FileName))//hicp.exe is missing
-                                if (Configuration.Configuration.ErrorCount < 50)
+                                if (Configuration.ErrorCount < 50)
                                 {
-                                    Configuration.Configuration.ErrorCount++;
-                                    logger.LogError(string.Empty, string.Empty, string.Empty, Configuration.Configuration.targetFile, 1, 1, 0, 0, p.StartInfo.FileName + Message.DONOTEXIST);
+                                    Configuration.ErrorCount++;
+                                    logger.LogError(string.Empty, string.Empty, string.Empty, Configuration.targetFile, 1, 1, 0, 0, p.StartInfo.FileName + Message.DONOTEXIST);
                                 }
 
                             p.StartInfo.CreateNoWindow = true;
@@ -187,12 +187,12 @@ namespace Compiler
 
                             p.StartInfo.Arguments
                                 = GetHicpParameter(item);
-                            p.StartInfo.WorkingDirectory = Configuration.Configuration.c_bin_path;
+                            p.StartInfo.WorkingDirectory = Configuration.c_bin_path;
                             if (!File.Exists(p.StartInfo.FileName))//hicp.exe is missing
-                                if (Configuration.Configuration.ErrorCount < 50)
+                                if (Configuration.ErrorCount < 50)
                                 {
-                                    Configuration.Configuration.ErrorCount++;
-                                    logger.LogError(string.Empty, string.Empty, string.Empty, Configuration.Configuration.targetFile, 1, 1, 0, 0, p.StartInfo.FileName + Message.DONOTEXIST);
+                                    Configuration.ErrorCount++;
+                                    logger.LogError(string.Empty, string.Empty, string.Empty, Configuration.targetFile, 1, 1, 0, 0, p.StartInfo.FileName + Message.DONOTEXIST);
                                 }
                             logger.LogMessage(MessageImportance.High, "---hicp---" + p.StartInfo.Arguments + "------");
                             LogFile.LogMessage(string.Format("启动---hicp---{0}", p.StartInfo.Arguments));
@@ -211,7 +211,7 @@ namespace Compiler
 
                     // This is published before waiting, so it lists the files that were started
                     // whether or not they succeed.
-                    Configuration.Configuration.hicp_items = items.ToArray();
+                    Configuration.hicp_items = items.ToArray();
 
                     bool finished = false;
                     //等hicp或其他hicp运行返回出错结果后杀死hicp.exe
@@ -305,12 +305,12 @@ namespace Compiler
         {
             string pre_parameter = "-prep ";        //加入集成预处理标志
             //加上系统头文件路径
-            pre_parameter += "-si" + "\"" + Configuration.Configuration.hicc_sysinclude + "\" ";
+            pre_parameter += "-si" + "\"" + Configuration.hicc_sysinclude + "\" ";
 
             // Include entries are comma-separated. An entry without ':' is treated as relative to
             // the project directory. For example, "inc\" with the project at C:\p\a.proj becomes
             // "C:\p\inc".
-            if (hiccInclude != null && Configuration.Configuration.SearchOptions("HiccInclude") != null)
+            if (hiccInclude != null && Configuration.SearchOptions("HiccInclude") != null)
             {
                 foreach (string s in hiccInclude.Split(new char[] { ',' }))
                 {
@@ -318,7 +318,7 @@ namespace Compiler
                     {
                         string s_ = s;
                         if (!s_.Contains(":"))
-                            s_ = Path.GetDirectoryName(Configuration.Configuration.project_path) + "\\" + s_.Trim();
+                            s_ = Path.GetDirectoryName(Configuration.project_path) + "\\" + s_.Trim();
                         // Trailing backslashes are stripped because a path ending in '\' right
                         // before the closing quote would escape that quote on the command line.
                         // This also means an entry of only backslashes runs down to an empty
@@ -327,7 +327,7 @@ namespace Compiler
                         {
                             s_ = s_.Substring(0, s_.Length - 1);        //去除最后一个'\'
                         }
-                        pre_parameter += "-" + Configuration.Configuration.SearchOptions("HiccInclude").paraname + "\"" + s_.Trim() + "\" ";
+                        pre_parameter += "-" + Configuration.SearchOptions("HiccInclude").paraname + "\"" + s_.Trim() + "\" ";
                     }
                 }
             }
@@ -336,7 +336,7 @@ namespace Compiler
             {
                 string[] macros = macro.Split(new char[] { ',' });
                 foreach (string s in macros)
-                    pre_parameter += "-" + Configuration.Configuration.SearchOptions("PredefinitionMacro").paraname + "\"" + s + "\" ";
+                    pre_parameter += "-" + Configuration.SearchOptions("PredefinitionMacro").paraname + "\"" + s + "\" ";
             }
             return pre_parameter;
         }
@@ -349,9 +349,9 @@ namespace Compiler
         {
             string pre_parameter = " ";
             //加上系统头文件路径
-            pre_parameter += "-isystem" + "\"" + Configuration.Configuration.hicc_sysinclude + "\" ";
+            pre_parameter += "-isystem" + "\"" + Configuration.hicc_sysinclude + "\" ";
 
-            if (hiccInclude != null && Configuration.Configuration.SearchOptions("HiccInclude") != null)
+            if (hiccInclude != null && Configuration.SearchOptions("HiccInclude") != null)
             {
                 foreach (string s in hiccInclude.Split(new char[] { ',' }))
                 {
@@ -359,7 +359,7 @@ namespace Compiler
                     {
                         string s_ = s;
                         if (!s_.Contains(":"))
-                            s_ = Path.GetDirectoryName(Configuration.Configuration.project_path) + "\\" + s_.Trim();
+                            s_ = Path.GetDirectoryName(Configuration.project_path) + "\\" + s_.Trim();
                         while (s_[s_.Length - 1] == '\\')
                         {
                             s_ = s_.Substring(0, s_.Length - 1);        //去除最后一个'\'
@@ -385,18 +385,18 @@ namespace Compiler
         string GetHicpParameter(ITaskItem item)
         {
             string hicp_parameter = "";
-            hicp_parameter = "/p" + Configuration.Configuration.processor + " ";      //处理器
+            hicp_parameter = "/p" + Configuration.processor + " ";      //处理器
             // The processor mapping .ini is passed only if one exists for this processor under
             // c_ext_processor_path.
-            if (File.Exists(Configuration.Configuration.c_ext_processor_path + "\\" + Configuration.Configuration.processor + ".ini"))
+            if (File.Exists(Configuration.c_ext_processor_path + "\\" + Configuration.processor + ".ini"))
             {
-                hicp_parameter += "-ini" + "\"" + Configuration.Configuration.c_ext_processor_path + "\\" + Configuration.Configuration.processor + ".ini" + "\" "; //处理器映射文件
+                hicp_parameter += "-ini" + "\"" + Configuration.c_ext_processor_path + "\\" + Configuration.processor + ".ini" + "\" "; //处理器映射文件
             }
             hicp_parameter += "-sf" + "\"" + item.GetMetadata("FullPath") + "\" ";
 
-            string dfString = Configuration.Configuration.OutputPath + @"\" + Path.ChangeExtension(Path.GetFileName(item.GetMetadata("FullPath")), ".I");
-            if (!Directory.Exists(Configuration.Configuration.OutputPath))
-                Directory.CreateDirectory(Configuration.Configuration.OutputPath);
+            string dfString = Configuration.OutputPath + @"\" + Path.ChangeExtension(Path.GetFileName(item.GetMetadata("FullPath")), ".I");
+            if (!Directory.Exists(Configuration.OutputPath))
+                Directory.CreateDirectory(Configuration.OutputPath);
             // The .I output file is created, or truncated to empty, before hicp starts, so stale
             // preprocessed output never survives a failed run.
             FileStream dfFile = File.Create(dfString);
@@ -404,9 +404,9 @@ namespace Compiler
             hicp_parameter += "-df" + "\"" + dfString + "\" ";                    //.I预处理结果
 
             //加上系统头文件路径
-            hicp_parameter += "-si" + "\"" + Configuration.Configuration.hicc_sysinclude + "\" ";
+            hicp_parameter += "-si" + "\"" + Configuration.hicc_sysinclude + "\" ";
 
-            if (hiccInclude != null && Configuration.Configuration.SearchOptions("HiccInclude") != null)
+            if (hiccInclude != null && Configuration.SearchOptions("HiccInclude") != null)
             {
                 foreach (string s in hiccInclude.Split(new char[] { ',' }))
                 {
@@ -414,23 +414,23 @@ namespace Compiler
                     {
                         string s_ = s;
                         if (!s_.Contains(":"))
-                            s_ = Path.GetDirectoryName(Configuration.Configuration.project_path) + "\\" + s_.Trim();
-                        hicp_parameter += "-" + Configuration.Configuration.SearchOptions("HiccInclude").paraname + "\"" + s_.Trim() + "\" ";
+                            s_ = Path.GetDirectoryName(Configuration.project_path) + "\\" + s_.Trim();
+                        hicp_parameter += "-" + Configuration.SearchOptions("HiccInclude").paraname + "\"" + s_.Trim() + "\" ";
                     }
                 }
             }
 
             // HiccError falls back to its configured default when the task parameter is not set.
             // The error file is named after the source with that option's extension.
-            if (Configuration.Configuration.InputSwitch(hiccError, Configuration.Configuration.SearchOptions("HiccError").defaultval))
-                hicp_parameter += "-" + Configuration.Configuration.SearchOptions("HiccError").paraname + "\""
-                    + Configuration.Configuration.OutputPath + @"\" + Path.ChangeExtension(Path.GetFileName(item.GetMetadata("FullPath")), "." + Configuration.Configuration.SearchOptions("HiccError").ext)
+            if (Configuration.InputSwitch(hiccError, Configuration.SearchOptions("HiccError").defaultval))
+                hicp_parameter += "-" + Configuration.SearchOptions("HiccError").paraname + "\""
+                    + Configuration.OutputPath + @"\" + Path.ChangeExtension(Path.GetFileName(item.GetMetadata("FullPath")), "." + Configuration.SearchOptions("HiccError").ext)
                     + "\" ";     //捕获错误
             if (macro != null)
             {
                 string[] macros = macro.Split(new char[] { ',' });
                 foreach (string s in macros)
-                    hicp_parameter += "-" + Configuration.Configuration.SearchOptions("PredefinitionMacro").paraname + "\"" + s + "\" ";
+                    hicp_parameter += "-" + Configuration.SearchOptions("PredefinitionMacro").paraname + "\"" + s + "\" ";
             }
             return hicp_parameter;
 

@@ -200,6 +200,7 @@ namespace Compiler
                     mProcess.Exited += new EventHandler(ProcessExit);
                 }
 
+                ProcessInfo.Fit(mProcess.StartInfo);
                 mProcess.Start();
                 ThreadPool.QueueUserWorkItem(new WaitCallback(ErrorProc), this);
                 ThreadPool.QueueUserWorkItem(new WaitCallback(OutputProc), this);
@@ -798,9 +799,9 @@ namespace Compiler
             public MessageData(string Type, string FileName, int Line, int Column, string Information, string Code)
             {
                 this.Type = Type;
-                // Doubled backslashes are collapsed and forward slashes converted, so "src//a.c"
-                // and "src\\a.c" both become "src\a.c".
-                this.FileName = FileName.Replace("\\\\", "\\").Replace("/", "\\");
+                // Doubled backslashes are collapsed and slashes converted, so "src//a.c" and
+                // "src\\a.c" both become "src\a.c" ("src/a.c" off Windows).
+                this.FileName = ErrorInfo.NormalizePath(FileName);
                 this.Column = Column;
                 this.Line = Line;
                 this.Information = Information;

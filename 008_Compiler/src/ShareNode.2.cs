@@ -36,6 +36,13 @@ namespace Compiler
         public string ProjectType { set; get; }
         public bool IsMagicoKit { set; get; }
         /// <summary>
+        /// The project file (.hrccproj). With OutputPath and ChipType it gives Configuration what
+        /// the VS host (011) otherwise sets in-process before a build, so that a build run by
+        /// MSBuild alone has its paths, chip and tool chain (see ApplyInputs).
+        /// </summary>
+        public string ProjectFile { set; get; }
+        public string ChipType { set; get; }
+        /// <summary>
         /// Set only after the output folder exists, so an early failure leaves both outputs unset.
         /// </summary>
         [Output]
@@ -110,6 +117,75 @@ namespace Compiler
 
         }
         /// <summary>
+        /// Copies the task inputs into Configuration: the project file, the output folder (relative
+        /// to the project folder; the project folder when empty, as 011's SetBuildInfo does), the
+        /// chip (DebugConfig.ChipName and the compiler's Processor, as 011 sets them) and, when
+        /// no host has set a GCC tool chain, the current one from the registry
+        /// (HKCU\SOFTWARE\IXBEREX\ToolChains: "current" names the subkey whose values path, name,
+        /// version and type 011's SetToolChain uses).
+        /// </summary>
+        private bool ApplyInputs()
+        {
+            if (!string.IsNullOrEmpty(ProjectFile))
+                Configuration.project_path = ProjectFile;
+            string projectDir = Configuration.project_path != null ? Path.GetDirectoryName(Configuration.project_path) : Directory.GetCurrentDirectory();
+            if (OutputPath != null && OutputPath.Trim() != "")
+            {
+                string o = OutputPath.Trim();
+                Configuration.OutputPath = Path.IsPathRooted(o) || o.Contains(":") ? o : Path.Combine(projectDir, o);
+            }
+            else if (Configuration.OutputPath == null)
+            {
+                Configuration.OutputPath = projectDir;
+            }
+            Configuration.OutputPath = Configuration.OutputPath.TrimEnd('\\', '/');
+            if (IsMagicoKit)
+                Configuration.IsMagicoKit = "True";
+
+            global::Configuration.CompileOption compOption = new global::Configuration.CompileOption();
+            if (!string.IsNullOrEmpty(ChipType))
+            {
+                try
+                {
+                    global::Configuration.DebugConfig dc = new global::Configuration.DebugConfig();
+                    if (dc.ChipName != ChipType)
+                        dc.ChipName = ChipType;
+                    compOption.Processor = new global::Configuration.ChipConfig().GetChipInfo(ChipType)[8];
+                }
+                catch (Exception e)
+                {
+                    Log.LogError(string.Empty, string.Empty, string.Empty, Configuration.project_path ?? string.Empty, 0, 0, 0, 0, "ChipType " + ChipType + ": " + e.Message);
+                    return false;
+                }
+            }
+            if (string.IsNullOrEmpty(compOption.GCCBin))
+            {
+                try
+                {
+                    Microsoft.Win32.RegistryKey chains = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\IXBEREX\ToolChains");
+                    Microsoft.Win32.RegistryKey chain = chains == null ? null : chains.OpenSubKey(chains.GetValue("current").ToString());
+                    if (chain != null)
+                    {
+                        string type = (chain.GetValue("type") ?? "").ToString();
+                        compOption.SetGCCPath(Path.Combine(chain.GetValue("path").ToString(), "bin"), (chain.GetValue("name") ?? "arm-none-eabi").ToString(), (chain.GetValue("version") ?? "").ToString());
+                        global::Configuration.CompileOption.HRType = type;
+                        if (type == "GCC")
+                            Configuration.tool_chain_type = Configuration.ToolChainType.TC_GCC;
+                        else if (type == "ES32CC")
+                            Configuration.tool_chain_type = Configuration.ToolChainType.TC_ES32CC;
+                        else
+                            Configuration.tool_chain_type = Configuration.ToolChainType.TC_LLVM;
+                    }
+                }
+                catch (Exception e)
+                {
+                    LogFile.LogException(e);
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
         /// 执行
         /// </summary>
         /// <returns></returns>
@@ -125,6 +201,13 @@ namespace Compiler
                 // before anything is logged.
                 Configuration.ErrorCount = 0;
                 Configuration.WarningCount = 0;
+                // A new build: nothing compiled yet, so GccGenH may skip an unchanged link.
+                Configuration.DoneGenO = false;
+                if (!ApplyInputs())
+                {
+                    Util.EndCompiling();
+                    return false;
+                }
                 LogFile.LogMessage("--------------------------------------------------------------------------------------");
                 Configuration.ReadOption("project");//读取option文件
                 Configuration.compiler_time = DateTime.Now;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.IO;
-using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Threading;
 using Microsoft.Build.Utilities;
