@@ -4,10 +4,11 @@ using System.Windows.Forms;
 using System.IO;
 using System.Reflection;
 
-namespace draleLia.iDebugger
+namespace JLinkServer
 {
     /// <summary>
-    /// Every method reopens and appends per call; no file handle is held between entries.
+    /// Every method reopens and appends per call; no file handle is held between entries. 012
+    /// (iDebugger) uses the same class: this file is compiled into JLinkServer.
     /// </summary>
     public class Logger
     {

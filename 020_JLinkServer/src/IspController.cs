@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
-using JLinkAPI;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml;
@@ -29,9 +28,8 @@ namespace JLinkServer
             }
             public static bool IsOpened()
             {
-                sbyte state = JLINKDYNAMIC.IsOpen();
-                if (state == 0) return false;
-                else return true;
+                // 1 is open; 0 is closed and -1 means the DLL is not loaded.
+                return JLINKDYNAMIC.IsOpen() > 0;
             }
             public static bool OpenSWD()
             {

@@ -10,14 +10,14 @@ namespace JLinkServer
 {
     public class JLINKDYNAMIC
     {
-        public static int JLINKMODULE = 0;
+        public static nint JLINKMODULE = 0;
         private const string SeggerRoot = @"HKEY_CURRENT_USER\Software\SEGGER\J-Link";
         [DllImport("kernel32")]
-        public static extern int LoadLibrary(string funcname);
+        public static extern nint LoadLibrary(string funcname);
         [DllImport("kernel32")]
-        public static extern int GetProcAddress(int handle, string funcname);
+        public static extern nint GetProcAddress(nint handle, string funcname);
         [DllImport("kernel32")]
-        public static extern int FreeLibrary(int handle);
+        public static extern int FreeLibrary(nint handle);
 
         /// <summary>
         /// Loads the module.尝试加载动态链接库，此接口不进行Log，交由调用者去做了。
@@ -1217,11 +1217,10 @@ namespace JLinkServer
         /// Resolves an export and wraps it as a delegate of type t; returns null when the export is
         /// absent, which every wrapper treats as a missing driver function.
         /// </summary>
-        public static System.Delegate GetFunctionAddress(int dllModule, string functionName, Type t)
+        public static System.Delegate GetFunctionAddress(nint dllModule, string functionName, Type t)
         {
-            // The handle and address are held as int, so they only round-trip when the module and
-            // export fit in 32 bits; this ties the class to a 32-bit process.
-            int address = GetProcAddress(dllModule, functionName);
+            // The handle and address are held in the native width (nint).
+            nint address = GetProcAddress(dllModule, functionName);
             if (address == 0)
             {
                 return null;

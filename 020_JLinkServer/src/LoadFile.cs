@@ -65,12 +65,14 @@ namespace JLinkServer
     public void StartLoad() {
       iResult = LoadIap();
       if (!Constants.Succeed(iResult)) {
+        LoadProgress.UpdateState("Error", 0);
         Logger.LogError(Constants.EINTERNAL, iResult);
         return;
       }
 
       iResult = LoadHexFile();
       if (!Constants.Succeed(iResult)) {
+        LoadProgress.UpdateState("Error", 0);
         Logger.LogError(Constants.EINTERNAL, iResult);
         return;
       }

@@ -5,6 +5,7 @@ using System.Text;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
+using LinkServer;
 
 namespace JLinkServer
 {
@@ -79,8 +80,11 @@ namespace JLinkServer
                         {
                             int index = 1;
                             while (payload[index] != ':') index++;
-                            XBuffer = new byte[payload.Count() - 1 - index];
-                            System.Buffer.BlockCopy(payload, index + 1, XBuffer, 0, XBuffer.Count());
+                            // Binary data: 0x7D escapes the next byte, which is sent XORed with 0x20.
+                            List<byte> data = new List<byte>();
+                            for (int j = index + 1; j < payload.Count(); j++)
+                                data.Add(payload[j] == 0x7D && j + 1 < payload.Count() ? (byte)(payload[++j] ^ 0x20) : payload[j]);
+                            XBuffer = data.ToArray();
                             return Encoding.Default.GetString(payload, 0, index);
                         }
                         return Encoding.Default.GetString(payload);
@@ -165,6 +169,15 @@ namespace JLinkServer
                                 break;
                             case 'X':
                                 HandleWriteMemory(special);
+                                break;
+                            case 'M':
+                                HandleWriteMemoryHex(special);
+                                break;
+                            case 'G':
+                                HandleWriteRegisters(special);
+                                break;
+                            case 'k':
+                                HandleKill();
                                 break;
                             case 'Z':
                                 HandleInsertPoint(special);
@@ -506,6 +519,60 @@ namespace JLinkServer
                 }
             }
             HandleSend("E 03");
+        }
+
+        public void HandleWriteMemoryHex(string recieve)
+        {
+            Match m = MRegex.Match(recieve);
+            if (m.Success)
+            {
+                uint address = Convert.ToUInt32(m.Result("${address}"), 16);
+                int length = Convert.ToInt32(m.Result("${length}"), 16);
+                string hex = m.Result("${data}");
+                if (hex.Length == length * 2)
+                {
+                    byte[] data = new byte[length];
+                    for (int i = 0; i < length; i++)
+                        data[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+                    if (length == 0 || Constants.Succeed(JLINKARM.WriteMem(address, (uint)length, data)))
+                    {
+                        HandleSend("OK");
+                        return;
+                    }
+                }
+            }
+            HandleSend("E 03");
+        }
+
+        /// <summary>
+        /// The 'g' layout: R0-R15, XPSR, MSP, PSP, PRIMASK, BASEPRI, FAULTMASK, CONTROL.
+        /// </summary>
+        public void HandleWriteRegisters(string recieve)
+        {
+            string hex = recieve.Substring(1);
+            if (hex.Length == 92 * 2)
+            {
+                uint[] value = new uint[23];
+                for (int i = 0; i < value.Length; i++)
+                    value[i] = BitConverter.ToUInt32(BitConverter.GetBytes(Convert.ToUInt32(hex.Substring(i * 8, 8), 16)).Reverse().ToArray(), 0);
+                int _result = 0;
+                for (int i = 0; i <= (int)JLINKARM.ARM_REG.PRIMASK; i++)
+                    _result |= JLINKARM.WriteReg((JLINKARM.ARM_REG)i, value[i]);
+                // CONTROL is written packed with FAULTMASK, BASEPRI and PRIMASK, as it is read.
+                _result |= JLINKARM.WriteReg(JLINKARM.ARM_REG.CONTROL, (value[22] & 0xff) << 24 | (value[21] & 0xff) << 16 | (value[20] & 0xff) << 8 | (value[19] & 0xff));
+                if (_result == 0)
+                {
+                    HandleSend("OK");
+                    return;
+                }
+                Logger.LogError(unchecked((int)0x80000018), _result);
+            }
+            HandleSend("E 05");
+        }
+
+        public void HandleKill()
+        {
+            HandleSend(Constants.Succeed(JLINKARM.Reset()) ? "OK" : "E 09");
         }
 
         public void HandleStatus()

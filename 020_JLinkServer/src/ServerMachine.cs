@@ -24,6 +24,8 @@ namespace JLinkServer
 
         Regex mRegex = new Regex(@"m(?<address>([0-9a-fA-F]+)),(?<length>[0-9a-fA-F]+)");
 
+        Regex MRegex = new Regex(@"M(?<address>[0-9a-fA-F]+),(?<length>[0-9a-fA-F]+):(?<data>[0-9a-fA-F]*)");
+
         #endregion
 
         #region Breakpoints and Watchpoints
