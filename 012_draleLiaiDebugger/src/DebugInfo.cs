@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Linq;
 
 using WeldeLia;
-using draleLia.iDebugEngine;
 using System.Windows.Forms;
 
 namespace draleLia.iDebugger
@@ -58,7 +57,7 @@ namespace draleLia.iDebugger
         /// <summary>
         /// 代码文件类型
         /// </summary>
-        protected int file_type = Debug_Constant.APPFILE;
+        protected int file_type = Debug_Constant.S_OldCType;
         /// <summary>
         /// 文件版本
         /// </summary>
@@ -82,7 +81,7 @@ namespace draleLia.iDebugger
         /// <summary>
         /// 调试输出的数据格式
         /// </summary>
-        protected VarFormat var_format = VarFormat.Auto;
+        protected VarFormat var_format = VarFormat.natural;
 
         /// <summary>
         /// 构造
@@ -148,7 +147,7 @@ namespace draleLia.iDebugger
                 if (file_line_to_line_number[filename].ContainsKey(line))
                 {
                     line_number = file_line_to_line_number[filename][line];
-                    return Debug_Constant.SD_ERR_OK;
+                    return Debug_Constant.S_OK;
                 }
             }
             line_number = null;
@@ -170,7 +169,7 @@ namespace draleLia.iDebugger
                 if (file_line_to_line_number[filename].ContainsKey(line))
                 {
                     pc = file_line_to_line_number[filename][line].StartAddress;
-                    return Debug_Constant.SD_ERR_OK;
+                    return Debug_Constant.S_OK;
                 }
             }
             pc = 0;
@@ -192,7 +191,7 @@ namespace draleLia.iDebugger
                 if (pc >= key.Item1 && pc <= key.Item2)
                 {
                     line_number = pc_to_line_number[key];
-                    return Debug_Constant.SD_ERR_OK;
+                    return Debug_Constant.S_OK;
                 }
             }
             line_number = null;
@@ -209,7 +208,7 @@ namespace draleLia.iDebugger
         {
             Bucket target_bucket;
             int ret = GetBucketByFunctionName(function, out target_bucket);
-            if (ret != Debug_Constant.SD_ERR_OK)
+            if (ret != Debug_Constant.S_OK)
             {
                 line_number = null;
                 return -1;
@@ -218,7 +217,7 @@ namespace draleLia.iDebugger
             // Returns the lowest-address line of the function's section. It relies on the section
             // being sorted and holding at least one line.
             line_number = target_bucket.Section.LineNumbers[0];
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -229,18 +228,18 @@ namespace draleLia.iDebugger
         /// <returns>状态码</returns>
         public virtual int GetFunctionNameByLineNumber(LineNumber line_number, out string function)
         {
-            if (file_type == Debug_Constant.ASMFILE)
+            if (file_type == Debug_Constant.S_ASMType)
             {
                 // Assembly files have no function names, so the line's start address is shown as 8
                 // hex digits instead.
                 function = Utils.FixHexString(Convert.ToString(line_number.StartAddress, 16), 8);
-                return Debug_Constant.SD_ERR_OK;
+                return Debug_Constant.S_OK;
             }
 
             int ret;
             Section target_section;
             ret = GetSectionByLineNumber(line_number, out target_section);
-            if (ret != Debug_Constant.SD_ERR_OK)
+            if (ret != Debug_Constant.S_OK)
             {
                 function = "";
                 return -1;
@@ -258,11 +257,11 @@ namespace draleLia.iDebugger
                 {
                     function = target_section.Name;
                 }
-                return Debug_Constant.SD_ERR_OK;
+                return Debug_Constant.S_OK;
             }
 
             function = target_section.Bucket.Function;
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -283,7 +282,7 @@ namespace draleLia.iDebugger
                     if (pc >= section.Address && pc < section.Address + section.Size / 2)
                     {
                         target = section;
-                        return Debug_Constant.SD_ERR_OK;
+                        return Debug_Constant.S_OK;
                     }
                 }
             }
@@ -303,7 +302,7 @@ namespace draleLia.iDebugger
             if (line_number_to_section.ContainsKey(line_number))
             {
                 seciton = line_number_to_section[line_number];
-                return Debug_Constant.SD_ERR_OK;
+                return Debug_Constant.S_OK;
             }
             seciton = null;
             return -1;
@@ -320,7 +319,7 @@ namespace draleLia.iDebugger
             if (line_number_to_bucket.ContainsKey(line_number))
             {
                 bucket = line_number_to_bucket[line_number];
-                return Debug_Constant.SD_ERR_OK;
+                return Debug_Constant.S_OK;
             }
             bucket = null;
             return -1;
@@ -337,7 +336,7 @@ namespace draleLia.iDebugger
             if (function_to_bucket.ContainsKey(function))
             {
                 bucket = function_to_bucket[function];
-                return Debug_Constant.SD_ERR_OK;
+                return Debug_Constant.S_OK;
             }
             bucket = null;
             return -1;
@@ -360,36 +359,36 @@ namespace draleLia.iDebugger
 
             //解析表达式获得搜索的Token列表
             ret = ParseExpression(expression, out token_list);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             Symbol target;
             // For C and application files the name is first searched through the enclosing scopes.
             // If that fails, it falls back to the assembler symbols of the current line's file.
             // Other file types use only the assembler lookup.
-            if (file_type == Debug_Constant.APPFILE || file_type == Debug_Constant.CFILE || file_type == Debug_Constant.CFUNCFILE)
+            if (file_type == Debug_Constant.S_OldCType || file_type == Debug_Constant.S_CType || file_type == Debug_Constant.S_CConstPtrType)
             {
                 Bucket bottom_bucket;
                 ret = GetBottomBucketByPC(pc, out bottom_bucket);
-                if (ret != Debug_Constant.SD_ERR_OK)
+                if (ret != Debug_Constant.S_OK)
                 {
                     LineNumber line_number;
                     ret = GetLineNumberByPC(pc, out line_number);
-                    if (ret != Debug_Constant.SD_ERR_OK) { return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                    if (ret != Debug_Constant.S_OK) { return Debug_Constant.S_InvalidSymbol; }
 
                     ret = GetAsmSymbol(token_list[0], line_number.Filename, out target);
-                    if (ret != Debug_Constant.SD_ERR_OK) { return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                    if (ret != Debug_Constant.S_OK) { return Debug_Constant.S_InvalidSymbol; }
                 }
                 else
                 {
                     ret = GetSymbolByNameAndBucket(token_list[0], bottom_bucket, out target);
-                    if (ret != Debug_Constant.SD_ERR_OK)
+                    if (ret != Debug_Constant.S_OK)
                     {
                         LineNumber line_number;
                         ret = GetLineNumberByPC(pc, out line_number);
-                        if (ret != Debug_Constant.SD_ERR_OK) { return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                        if (ret != Debug_Constant.S_OK) { return Debug_Constant.S_InvalidSymbol; }
 
                         ret = GetAsmSymbol(token_list[0], line_number.Filename, out target);
-                        if (ret != Debug_Constant.SD_ERR_OK) { return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                        if (ret != Debug_Constant.S_OK) { return Debug_Constant.S_InvalidSymbol; }
                     }
                 }
             }
@@ -397,17 +396,17 @@ namespace draleLia.iDebugger
             {
                 LineNumber line_number;
                 ret = GetLineNumberByPC(pc, out line_number);
-                if (ret != Debug_Constant.SD_ERR_OK) { return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                if (ret != Debug_Constant.S_OK) { return Debug_Constant.S_InvalidSymbol; }
 
                 ret = GetAsmSymbol(token_list[0], line_number.Filename, out target);
-                if (ret != Debug_Constant.SD_ERR_OK) { return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                if (ret != Debug_Constant.S_OK) { return Debug_Constant.S_InvalidSymbol; }
             }
 
             byte[] byte_value;
             // The root symbol's whole value is read first. Member and element bytes are then cut
             // from it, or fetched through pointers.
             ret = GetSymbolValue(target, out byte_value);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             return SetFinalSymbolValue(expression, token_list, target, byte_value, value);
         }
@@ -428,33 +427,33 @@ namespace draleLia.iDebugger
             List<string> token_list;
             //解析表达式获得搜索的Token列表
             ret = ParseExpression(expression, out token_list);
-            if (ret != Debug_Constant.SD_ERR_OK) { symbol_info = null; return ret; }
+            if (ret != Debug_Constant.S_OK) { symbol_info = null; return ret; }
 
             Symbol target;
-            if (file_type == Debug_Constant.APPFILE || file_type == Debug_Constant.CFILE || file_type == Debug_Constant.CFUNCFILE)
+            if (file_type == Debug_Constant.S_OldCType || file_type == Debug_Constant.S_CType || file_type == Debug_Constant.S_CConstPtrType)
             {
                 Bucket bottom_bucket;
                 ret = GetBottomBucketByPC(pc, out bottom_bucket);
-                if (ret != Debug_Constant.SD_ERR_OK)
+                if (ret != Debug_Constant.S_OK)
                 {
                     LineNumber line_number;
                     ret = GetLineNumberByPC(pc, out line_number);
-                    if (ret != Debug_Constant.SD_ERR_OK) { symbol_info = null; return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                    if (ret != Debug_Constant.S_OK) { symbol_info = null; return Debug_Constant.S_InvalidSymbol; }
 
                     ret = GetAsmSymbol(token_list[0], line_number.Filename, out target);
-                    if (ret != Debug_Constant.SD_ERR_OK) { symbol_info = null; return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                    if (ret != Debug_Constant.S_OK) { symbol_info = null; return Debug_Constant.S_InvalidSymbol; }
                 }
                 else
                 {
                     ret = GetSymbolByNameAndBucket(token_list[0], bottom_bucket, out target);
-                    if (ret != Debug_Constant.SD_ERR_OK)
+                    if (ret != Debug_Constant.S_OK)
                     {
                         LineNumber line_number;
                         ret = GetLineNumberByPC(pc, out line_number);
-                        if (ret != Debug_Constant.SD_ERR_OK) { symbol_info = null; return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                        if (ret != Debug_Constant.S_OK) { symbol_info = null; return Debug_Constant.S_InvalidSymbol; }
 
                         ret = GetAsmSymbol(token_list[0], line_number.Filename, out target);
-                        if (ret != Debug_Constant.SD_ERR_OK) { symbol_info = null; return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                        if (ret != Debug_Constant.S_OK) { symbol_info = null; return Debug_Constant.S_InvalidSymbol; }
                     }
                 }
             }
@@ -462,15 +461,15 @@ namespace draleLia.iDebugger
             {
                 LineNumber line_number;
                 ret = GetLineNumberByPC(pc, out line_number);
-                if (ret != Debug_Constant.SD_ERR_OK) { symbol_info = null; return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                if (ret != Debug_Constant.S_OK) { symbol_info = null; return Debug_Constant.S_InvalidSymbol; }
 
                 ret = GetAsmSymbol(token_list[0], line_number.Filename, out target);
-                if (ret != Debug_Constant.SD_ERR_OK) { symbol_info = null; return Debug_Constant.SD_ERR_MSG_DISMATCH_VAR; }
+                if (ret != Debug_Constant.S_OK) { symbol_info = null; return Debug_Constant.S_InvalidSymbol; }
             }
 
             byte[] byte_value;
             ret = GetSymbolValue(target, out byte_value);
-            if (ret != Debug_Constant.SD_ERR_OK) { symbol_info = null; return ret; }
+            if (ret != Debug_Constant.S_OK) { symbol_info = null; return ret; }
 
             return GetFinalSymbolInfo(expression, token_list, target, byte_value, out symbol_info);
         }
@@ -484,12 +483,12 @@ namespace draleLia.iDebugger
         public virtual int GetLocalSymbols(int pc, out List<SymbolInfo> symbols)
         {
             symbols = new List<SymbolInfo>();
-            if (file_type == Debug_Constant.APPFILE || file_type == Debug_Constant.CFILE || file_type == Debug_Constant.CFUNCFILE)
+            if (file_type == Debug_Constant.S_OldCType || file_type == Debug_Constant.S_CType || file_type == Debug_Constant.S_CConstPtrType)
             {
                 int ret;
                 Bucket bottom_bucket;
                 ret = GetBottomBucketByPC(pc, out bottom_bucket);
-                if (ret != Debug_Constant.SD_ERR_OK) { return Debug_Constant.SD_ERR_OK; }
+                if (ret != Debug_Constant.S_OK) { return Debug_Constant.S_OK; }
 
                 // Walks outward from the innermost scope and stops at the first file or module
                 // bucket. Only function and block locals are collected.
@@ -507,10 +506,10 @@ namespace draleLia.iDebugger
                         ret = GetSymbolValue(symbol, out byte_value);
                         // Symbols that cannot be read or formatted are skipped, so the list still
                         // returns OK with the rest.
-                        if (ret != Debug_Constant.SD_ERR_OK) { continue; }
+                        if (ret != Debug_Constant.S_OK) { continue; }
 
                         ret = GetFinalSymbolInfo(short_name, new List<string> { short_name }, symbol, byte_value, out symbol_info);
-                        if (ret != Debug_Constant.SD_ERR_OK) { continue; }
+                        if (ret != Debug_Constant.S_OK) { continue; }
                         symbol_info.RealType = symbol.Size.ToString();
                         symbols.Add(symbol_info);
                     }
@@ -518,7 +517,7 @@ namespace draleLia.iDebugger
                 }
             }
 
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -530,12 +529,12 @@ namespace draleLia.iDebugger
         public virtual int GetGlobalSymbols(int pc, out List<SymbolInfo> symbols)
         {
             symbols = new List<SymbolInfo>();
-            if (file_type == Debug_Constant.APPFILE || file_type == Debug_Constant.CFILE || file_type == Debug_Constant.CFUNCFILE)
+            if (file_type == Debug_Constant.S_OldCType || file_type == Debug_Constant.S_CType || file_type == Debug_Constant.S_CConstPtrType)
             {
                 int ret;
                 Bucket bottom_bucket;
                 ret = GetBottomBucketByPC(pc, out bottom_bucket);
-                if (ret != Debug_Constant.SD_ERR_OK) { return Debug_Constant.SD_ERR_OK; }
+                if (ret != Debug_Constant.S_OK) { return Debug_Constant.S_OK; }
 
                 while (bottom_bucket != null)
                 {
@@ -555,10 +554,10 @@ namespace draleLia.iDebugger
 
                             byte[] byte_value;
                             ret = GetSymbolValue(symbol, out byte_value);
-                            if (ret != Debug_Constant.SD_ERR_OK) { continue; }
+                            if (ret != Debug_Constant.S_OK) { continue; }
 
                             ret = GetFinalSymbolInfo(short_name, new List<string> { short_name }, symbol, byte_value, out symbol_info);
-                            if (ret != Debug_Constant.SD_ERR_OK) { continue; }
+                            if (ret != Debug_Constant.S_OK) { continue; }
 
                             symbols.Add(symbol_info);
                         }
@@ -568,7 +567,7 @@ namespace draleLia.iDebugger
                 }
             }
 
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -580,12 +579,12 @@ namespace draleLia.iDebugger
         public virtual int GetGlobalStaticSymbols(int pc, out List<SymbolInfo> symbols)
         {
             symbols = new List<SymbolInfo>();
-            if (file_type == Debug_Constant.APPFILE || file_type == Debug_Constant.CFILE || file_type == Debug_Constant.CFUNCFILE)
+            if (file_type == Debug_Constant.S_OldCType || file_type == Debug_Constant.S_CType || file_type == Debug_Constant.S_CConstPtrType)
             {
                 int ret;
                 Bucket bottom_bucket;
                 ret = GetBottomBucketByPC(pc, out bottom_bucket);
-                if (ret != Debug_Constant.SD_ERR_OK) { return Debug_Constant.SD_ERR_OK; }
+                if (ret != Debug_Constant.S_OK) { return Debug_Constant.S_OK; }
 
                 while (bottom_bucket != null)
                 {
@@ -601,10 +600,10 @@ namespace draleLia.iDebugger
 
                             byte[] byte_value;
                             ret = GetSymbolValue(symbol, out byte_value);
-                            if (ret != Debug_Constant.SD_ERR_OK) { continue; }
+                            if (ret != Debug_Constant.S_OK) { continue; }
 
                             ret = GetFinalSymbolInfo(short_name, new List<string> { short_name }, symbol, byte_value, out symbol_info);
-                            if (ret != Debug_Constant.SD_ERR_OK) { continue; }
+                            if (ret != Debug_Constant.S_OK) { continue; }
                             symbols.Add(symbol_info);
                         }
                     }
@@ -613,7 +612,7 @@ namespace draleLia.iDebugger
                 }
             }
 
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -629,14 +628,14 @@ namespace draleLia.iDebugger
             int ret;
 
             ret = GetLineNumberByPC(current_pc, out line_number);
-            if (ret != Debug_Constant.SD_ERR_OK) { start_pc = 0; end_pc = 0;return ret; }
+            if (ret != Debug_Constant.S_OK) { start_pc = 0; end_pc = 0;return ret; }
 
             // The step range is the inclusive address range of the current line. After
             // UpdateLineNumberAddress it covers every instruction up to the next line.
             start_pc = line_number.StartAddress;
             end_pc = line_number.EndAddress;
 
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -652,7 +651,7 @@ namespace draleLia.iDebugger
                 Clear();
                 if (!System.IO.File.Exists(debug_file))
                 {
-                    return Debug_Constant.SD_ERR_DEBUG_NOT_FOUND;
+                    return Debug_Constant.S_FileNotExist;
                 } 
 
                 FileStream debug_stream = new FileStream(debug_file, FileMode.Open);
@@ -665,7 +664,7 @@ namespace draleLia.iDebugger
                 // hold it and is rejected before any parsing.
                 if (buffer_length < sizeof(Int32) * 7)
                 {
-                    return Debug_Constant.SD_ERR_INVAILD_DEBUG;
+                    return Debug_Constant.S_FileFormatError;
                 }
 
                 return ParseDebugBuffer();
@@ -734,9 +733,9 @@ namespace draleLia.iDebugger
             int ret = GetFinalTypeInfo(token_list, root.Complex_type, ref token_index, byte_value, 
                                        out child_type, out child_value, ref final_address, 
                                        ref parent_is_array, ref parent_is_const_ptr);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
             // Values reached through a const pointer are refused before any conversion or write.
-            if (parent_is_const_ptr == true) { return Debug_Constant.SD_ERR_EXPRESSION_CAN_NOT_BE_COMPUTE; }
+            if (parent_is_const_ptr == true) { return Debug_Constant.S_MotifyNotSupport; }
 
             return SetSymbolValueByTypeAndAddress(child_type, child_value, final_address, value);
         }
@@ -760,60 +759,60 @@ namespace draleLia.iDebugger
                 // bits 8 to 11 hold a bit size, for bit fields and arrays.
                 switch (type.Type & 0xF)
                 {
-                    case Debug_Constant.C_ASM_LABEL:
-                    case Debug_Constant.C_CHAR:
-                    case Debug_Constant.C_ENUM:
-                    case Debug_Constant.C_UCHAR:
+                    case Debug_Constant.ST_AsmLabel:
+                    case Debug_Constant.ST_Char:
+                    case Debug_Constant.ST_Enum:
+                    case Debug_Constant.ST_UChar:
                         {
-                            if (!Utils.IsValidHex(value, 1)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidHex(value, 1)) { return Debug_Constant.S_InvalidValue; }
                             byte_value[0] = Convert.ToByte(value, 16);
                             break;
                         }
 
-                    case Debug_Constant.C_INT:
-                    case Debug_Constant.C_UINT:
+                    case Debug_Constant.ST_Int:
+                    case Debug_Constant.ST_UInt:
                         {
-                            if (!Utils.IsValidHex(value, 2)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidHex(value, 2)) { return Debug_Constant.S_InvalidValue; }
                             UInt16 uint16_val = Convert.ToUInt16(value, 16);
                             byte_value = BitConverter.GetBytes(uint16_val);
                             break;
                         }
 
-                    case Debug_Constant.C_POINTER:
+                    case Debug_Constant.ST_Pointer:
                         {
                             if (ptr_width == Debug_Constant.MEMMODEL16BIT)
                             {
-                                if (!Utils.IsValidHex(value, 1)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                                if (!Utils.IsValidHex(value, 1)) { return Debug_Constant.S_InvalidValue; }
                                 byte_value[0] = Convert.ToByte(value, 16);
                             }
                             else
                             {
-                                if (!Utils.IsValidHex(value, 2)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                                if (!Utils.IsValidHex(value, 2)) { return Debug_Constant.S_InvalidValue; }
                                 UInt16 uint16_val = Convert.ToUInt16(value, 16);
                                 byte_value = BitConverter.GetBytes(uint16_val);
                             }
                             break;
                         }
 
-                    case Debug_Constant.C_CONST_POINTER:
+                    case Debug_Constant.ST_Pointer2:
                         {
-                            if (!Utils.IsValidHex(value, 2)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidHex(value, 2)) { return Debug_Constant.S_InvalidValue; }
                             UInt16 uint16_val = Convert.ToUInt16(value, 16);
                             byte_value = BitConverter.GetBytes(uint16_val);
                             break;
                         }
 
-                    case Debug_Constant.C_FLOAT:
+                    case Debug_Constant.ST_Float:
                         {
                             if (file_version == Debug_Constant.OLD_VERSION)
                             {
-                                if (!Utils.IsValidHex(value, 4)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                                if (!Utils.IsValidHex(value, 4)) { return Debug_Constant.S_InvalidValue; }
                                 UInt32 uint32_val = Convert.ToUInt32(value, 16);
                                 byte_value = BitConverter.GetBytes(uint32_val);
                             }
                             else
                             {
-                                if (!Utils.IsValidHex(value, 3)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                                if (!Utils.IsValidHex(value, 3)) { return Debug_Constant.S_InvalidValue; }
                                 UInt32 uint32_val = Convert.ToUInt32(value, 16);
                                 byte[] temp = BitConverter.GetBytes(uint32_val);
                                 // The hex new-version float writes the three low bytes of the
@@ -825,19 +824,19 @@ namespace draleLia.iDebugger
                             break;
                         }
 
-                    case Debug_Constant.C_ULONG:
-                    case Debug_Constant.C_DOUBLE:
-                    case Debug_Constant.C_LONG:
+                    case Debug_Constant.ST_ULong:
+                    case Debug_Constant.ST_Double:
+                    case Debug_Constant.ST_Long:
                         {
-                            if (!Utils.IsValidHex(value, 4)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidHex(value, 4)) { return Debug_Constant.S_InvalidValue; }
                             UInt32 uint32_val = Convert.ToUInt32(value, 16);
                             byte_value = BitConverter.GetBytes(uint32_val);
                             break;
                         }
 
-                    case Debug_Constant.C_SBIT:
+                    case Debug_Constant.ST_SBit:
                         {
-                            if (!Utils.IsValidHex(value, 1)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidHex(value, 1)) { return Debug_Constant.S_InvalidValue; }
                             byte hex_value = Convert.ToByte(value, 16);
                             int bit_size;
                             int bit_position;
@@ -866,7 +865,7 @@ namespace draleLia.iDebugger
                                 mask <<= 1;
                                 mask++;
                             }
-                            if (hex_value > mask) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (hex_value > mask) { return Debug_Constant.S_InvalidValue; }
 
                             mask <<= bit_position;
                             hex_value <<= bit_position;
@@ -878,7 +877,7 @@ namespace draleLia.iDebugger
 
                     default:
                         {
-                            return Debug_Constant.SD_ERR_EXPRESSION_CAN_NOT_BE_COMPUTE; ;
+                            return Debug_Constant.S_MotifyNotSupport; ;
                         }
                 }
             }
@@ -886,12 +885,12 @@ namespace draleLia.iDebugger
             {
                 switch (type.Type & 0xF)
                 {
-                    case Debug_Constant.C_CHAR:
+                    case Debug_Constant.ST_Char:
                         {
-                            if (!Utils.IsValidInteger(value, 4)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidInteger(value, 4)) { return Debug_Constant.S_InvalidValue; }
                             Int16 int16_val = Convert.ToInt16(value);
                             if (int16_val > Debug_Constant.CHAR_MAX ||
-                                int16_val < Debug_Constant.CHAR_MIN) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                                int16_val < Debug_Constant.CHAR_MIN) { return Debug_Constant.S_InvalidValue; }
 
                             // Negative chars are stored as UCHAR_MAX + 1 + v, the two's-complement
                             // byte when UCHAR_MAX is 255.
@@ -901,25 +900,25 @@ namespace draleLia.iDebugger
                             break;
                         }
 
-                    case Debug_Constant.C_UCHAR:
-                    case Debug_Constant.C_ASM_LABEL:
-                    case Debug_Constant.C_ENUM:
+                    case Debug_Constant.ST_UChar:
+                    case Debug_Constant.ST_AsmLabel:
+                    case Debug_Constant.ST_Enum:
                         {
-                            if (!Utils.IsValidUnsigned(value, 3)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidUnsigned(value, 3)) { return Debug_Constant.S_InvalidValue; }
                             UInt16 uint16_val = Convert.ToUInt16(value);
                             if (uint16_val > Debug_Constant.UCHAR_MAX ||
-                                uint16_val < 0) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                                uint16_val < 0) { return Debug_Constant.S_InvalidValue; }
 
                             byte_value[0] = (byte)uint16_val;
                             break;
                         }
 
-                    case Debug_Constant.C_INT:
+                    case Debug_Constant.ST_Int:
                         {
-                            if (!Utils.IsValidInteger(value, 6)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidInteger(value, 6)) { return Debug_Constant.S_InvalidValue; }
                             int int_val = Convert.ToInt32(value);
                             if (int_val > Int16.MaxValue ||
-                               int_val < Debug_Constant.INT_MIN) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                               int_val < Debug_Constant.INT_MIN) { return Debug_Constant.S_InvalidValue; }
 
                             // BitConverter gives little-endian bytes, so the target's byte order
                             // is assumed to match the host.
@@ -927,50 +926,50 @@ namespace draleLia.iDebugger
                             break;
                         }
 
-                    case Debug_Constant.C_UINT:
+                    case Debug_Constant.ST_UInt:
                         {
-                            if (!Utils.IsValidUnsigned(value, 5)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidUnsigned(value, 5)) { return Debug_Constant.S_InvalidValue; }
                             UInt32 uint32_val = Convert.ToUInt32(value);
                             if (uint32_val > Debug_Constant.UINT_MAX ||
-                                uint32_val < 0) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                                uint32_val < 0) { return Debug_Constant.S_InvalidValue; }
 
                             byte_value = BitConverter.GetBytes((UInt16)uint32_val);
                             break;
                         }
 
-                    case Debug_Constant.C_LONG:
+                    case Debug_Constant.ST_Long:
                         {
-                            if (!Utils.IsValidInteger(value, 11)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidInteger(value, 11)) { return Debug_Constant.S_InvalidValue; }
                             Int64 int64_val = Convert.ToInt64(value);
                             if (int64_val > Int32.MaxValue ||
-                                int64_val < Debug_Constant.LONG_MIN) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                                int64_val < Debug_Constant.LONG_MIN) { return Debug_Constant.S_InvalidValue; }
 
                             byte_value = BitConverter.GetBytes((Int32)int64_val);
                             break;
                         }
 
-                    case Debug_Constant.C_ULONG:
+                    case Debug_Constant.ST_ULong:
                         {
-                            if (!Utils.IsValidUnsigned(value, 10)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidUnsigned(value, 10)) { return Debug_Constant.S_InvalidValue; }
                             UInt64 uint64_val = Convert.ToUInt64(value);
                             if (uint64_val > Debug_Constant.ULONG_MAX ||
-                                uint64_val < 0) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                                uint64_val < 0) { return Debug_Constant.S_InvalidValue; }
 
                             byte_value = BitConverter.GetBytes((UInt32)uint64_val);
                             break;
                         }
 
-                    case Debug_Constant.C_FLOAT:
+                    case Debug_Constant.ST_Float:
                         {
                             if (file_version == Debug_Constant.OLD_VERSION)
                             {
-                                if (!Utils.IsValidFloat(value)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                                if (!Utils.IsValidFloat(value)) { return Debug_Constant.S_InvalidValue; }
                                 float float_val = Convert.ToSingle(value);
                                 byte_value = BitConverter.GetBytes(float_val);
                             }
                             else
                             {
-                                if (!Utils.IsValidFloat(value)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                                if (!Utils.IsValidFloat(value)) { return Debug_Constant.S_InvalidValue; }
                                 float float_val = Convert.ToSingle(value);
                                 byte[] temp = BitConverter.GetBytes(float_val);
                                 // The top three bytes of the 4-byte float are stored, which drops
@@ -983,17 +982,17 @@ namespace draleLia.iDebugger
                             break;
                         }
 
-                    case Debug_Constant.C_DOUBLE:
+                    case Debug_Constant.ST_Double:
                         {
-                            if (!Utils.IsValidFloat(value)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidFloat(value)) { return Debug_Constant.S_InvalidValue; }
                             float float_val = Convert.ToSingle(value);
                             byte_value = BitConverter.GetBytes(float_val);
                             break;
                         }
 
-                    case Debug_Constant.C_SBIT:
+                    case Debug_Constant.ST_SBit:
                         {
-                            if (!Utils.IsValidUnsigned(value, 3)) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (!Utils.IsValidUnsigned(value, 3)) { return Debug_Constant.S_InvalidValue; }
                             byte val = Convert.ToByte(value);
                             int bit_size;
                             int bit_position;
@@ -1016,7 +1015,7 @@ namespace draleLia.iDebugger
                                 mask <<= 1;
                                 mask++;
                             }
-                            if (val > mask) { return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR; }
+                            if (val > mask) { return Debug_Constant.S_InvalidValue; }
 
                             mask <<= bit_position;
                             val <<= bit_position;
@@ -1026,15 +1025,15 @@ namespace draleLia.iDebugger
                         }
 
                     // Pointers accept only hex input.
-                    case Debug_Constant.C_POINTER:
-                    case Debug_Constant.C_CONST_POINTER:
+                    case Debug_Constant.ST_Pointer:
+                    case Debug_Constant.ST_Pointer2:
                         {
-                            return Debug_Constant.SD_ERR_MSG_VALUE_FORMAT_ERR;
+                            return Debug_Constant.S_InvalidValue;
                         }
 
                     default:
                         {
-                            return Debug_Constant.SD_ERR_EXPRESSION_CAN_NOT_BE_COMPUTE;
+                            return Debug_Constant.S_MotifyNotSupport;
                         }
                 }
             }
@@ -1074,14 +1073,14 @@ namespace draleLia.iDebugger
         {
             LineNumber line_number;
             int ret = GetLineNumberByPC(pc, out line_number);
-            if (ret != Debug_Constant.SD_ERR_OK) { bottom_bucket = null; return ret; }
+            if (ret != Debug_Constant.S_OK) { bottom_bucket = null; return ret; }
 
             // Uses the bucket that listed this line, not FindBottomBucket. A line that no bucket
             // lists has no scope.
             if (line_number_to_bucket.ContainsKey(line_number))
             {
                 bottom_bucket = line_number_to_bucket[line_number];
-                return Debug_Constant.SD_ERR_OK;
+                return Debug_Constant.S_OK;
             }
             bottom_bucket = null;
             return -1;
@@ -1101,7 +1100,7 @@ namespace draleLia.iDebugger
                 if (GetSymbolShortName(bucket_symbol.Fullname) == short_name)
                 {
                     symbol = bucket_symbol;
-                    return Debug_Constant.SD_ERR_OK;
+                    return Debug_Constant.S_OK;
                 }
             }
 
@@ -1135,7 +1134,7 @@ namespace draleLia.iDebugger
                     if (symbol.Fullname.ToUpper() == symbol_name.ToUpper())
                     {
                         target = symbol;
-                        return Debug_Constant.SD_ERR_OK;
+                        return Debug_Constant.S_OK;
                     }
                 }
             }
@@ -1160,7 +1159,7 @@ namespace draleLia.iDebugger
                         if (short_name.ToUpper() == symbol_name.ToUpper())
                         {
                             target = symbol;
-                            return Debug_Constant.SD_ERR_OK;
+                            return Debug_Constant.S_OK;
                         }
                     }
                 }
@@ -1190,7 +1189,7 @@ namespace draleLia.iDebugger
             TypeSymbol child_type;
             int ret = GetFinalTypeInfo(token_list, root.Complex_type, ref token_index, byte_value, out child_type, 
                                      out child_value, ref final_address,ref parent_is_array, ref parent_is_const_ptr);
-            if (ret != Debug_Constant.SD_ERR_OK) { symbol_info = null; return ret; }
+            if (ret != Debug_Constant.S_OK) { symbol_info = null; return ret; }
 
             symbol_info = new SymbolInfo();
             symbol_info.FullName = expression;
@@ -1199,7 +1198,7 @@ namespace draleLia.iDebugger
             else { symbol_info.Name = token_list[token_list.Count - 1]; }
 
             string address;
-            if ((child_type.Type & 0xF) == Debug_Constant.C_SBIT)
+            if ((child_type.Type & 0xF) == Debug_Constant.ST_SBit)
             {
                 if ((child_type.Type & 0x0FF0) == 0)
                 {
@@ -1229,13 +1228,13 @@ namespace draleLia.iDebugger
 
             // In hex mode the hex text replaces the value. This happens before the error check,
             // but ret is still checked after it.
-            if (var_format == VarFormat.Hex) { symbol_info.Value = symbol_info.HexValue; }
-            if (ret != Debug_Constant.SD_ERR_OK) { symbol_info = null; return ret; }
+            if (var_format == VarFormat.hex) { symbol_info.Value = symbol_info.HexValue; }
+            if (ret != Debug_Constant.S_OK) { symbol_info = null; return ret; }
 
             ret = GenerateSymbolInfoChildren(ref symbol_info, child_type);
-            if (ret != Debug_Constant.SD_ERR_OK) { symbol_info = null; return ret; }
+            if (ret != Debug_Constant.S_OK) { symbol_info = null; return ret; }
 
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -1248,7 +1247,7 @@ namespace draleLia.iDebugger
         {
             // Arrays get Dim children named "0", "1" and so on. Their full names use ".i", which
             // matches the ".i" form ParseTokenList accepts.
-            if ((type.Type & 0xFF0) == (Debug_Constant.T_ARRAY << 4))
+            if ((type.Type & 0xFF0) == Debug_Constant.ST_Array)
             {
                 symbol_info.Children = new SymbolInfo[type.Dim];
                 for (int i = 0; i < type.Dim; i++)
@@ -1263,8 +1262,8 @@ namespace draleLia.iDebugger
             {
                 switch (type.Type)
                 {
-                    case Debug_Constant.C_STRUCT:
-                    case Debug_Constant.C_UNION:
+                    case Debug_Constant.ST_Struct:
+                    case Debug_Constant.ST_Union:
                         {
                             List<SymbolInfo> children = new List<SymbolInfo>();
                             TypeSymbol next = type.Child;
@@ -1286,8 +1285,8 @@ namespace draleLia.iDebugger
                             break;
                         }
 
-                    case Debug_Constant.C_POINTER:
-                    case Debug_Constant.C_CONST_POINTER:
+                    case Debug_Constant.ST_Pointer:
+                    case Debug_Constant.ST_Pointer2:
                         {
                             // In the 16-bit memory model pointers are not expanded. Otherwise one
                             // child "*" is shown for scalar targets, and members or elements for
@@ -1301,12 +1300,12 @@ namespace draleLia.iDebugger
                                 if (type.Child == null || type.Child.Child == null)
                                 {
                                     symbol_info.Children = new SymbolInfo[0];
-                                    return Debug_Constant.SD_ERR_OK;
+                                    return Debug_Constant.S_OK;
                                 }
 
-                                if ((type.Child.Child.Type & 0xFF0) == (Debug_Constant.T_ARRAY << 4))
+                                if ((type.Child.Child.Type & 0xFF0) == Debug_Constant.ST_Array)
                                 {
-                                    if (GenerateSymbolInfoChildren(ref symbol_info, type.Child.Child) != Debug_Constant.SD_ERR_OK)
+                                    if (GenerateSymbolInfoChildren(ref symbol_info, type.Child.Child) != Debug_Constant.S_OK)
                                     {
                                         symbol_info.Children = new SymbolInfo[0];
                                     }
@@ -1315,18 +1314,18 @@ namespace draleLia.iDebugger
 
                                 switch (type.Child.Child.Type)
                                 {
-                                    case Debug_Constant.C_CHAR:
-                                    case Debug_Constant.C_UCHAR:
-                                    case Debug_Constant.C_INT:
-                                    case Debug_Constant.C_UINT:
-                                    case Debug_Constant.C_LONG:
-                                    case Debug_Constant.C_ULONG:
-                                    case Debug_Constant.C_FLOAT:
-                                    case Debug_Constant.C_DOUBLE:
-                                    case Debug_Constant.C_ENUM:
-                                    case Debug_Constant.C_POINTER:
-                                    case Debug_Constant.C_SBIT:
-                                    case Debug_Constant.C_CONST_POINTER:
+                                    case Debug_Constant.ST_Char:
+                                    case Debug_Constant.ST_UChar:
+                                    case Debug_Constant.ST_Int:
+                                    case Debug_Constant.ST_UInt:
+                                    case Debug_Constant.ST_Long:
+                                    case Debug_Constant.ST_ULong:
+                                    case Debug_Constant.ST_Float:
+                                    case Debug_Constant.ST_Double:
+                                    case Debug_Constant.ST_Enum:
+                                    case Debug_Constant.ST_Pointer:
+                                    case Debug_Constant.ST_SBit:
+                                    case Debug_Constant.ST_Pointer2:
                                         {
                                             symbol_info.Children = new SymbolInfo[1];
                                             var temp_symbol_info = new SymbolInfo();
@@ -1336,10 +1335,10 @@ namespace draleLia.iDebugger
                                             break;
                                         }
 
-                                    case Debug_Constant.C_UNION:
-                                    case Debug_Constant.C_STRUCT:
+                                    case Debug_Constant.ST_Union:
+                                    case Debug_Constant.ST_Struct:
                                         {
-                                            if (GenerateSymbolInfoChildren(ref symbol_info, type.Child.Child) != Debug_Constant.SD_ERR_OK)
+                                            if (GenerateSymbolInfoChildren(ref symbol_info, type.Child.Child) != Debug_Constant.S_OK)
                                             {
                                                 symbol_info.Children = new SymbolInfo[0];
                                             }
@@ -1364,7 +1363,7 @@ namespace draleLia.iDebugger
                 }
             }
 
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -1390,7 +1389,7 @@ namespace draleLia.iDebugger
             if (token_index < token_list.Count)
             {
                 string token = token_list[token_index++];
-                if (parent_type.Type == Debug_Constant.C_STRUCT || parent_type.Type == Debug_Constant.C_UNION)
+                if (parent_type.Type == Debug_Constant.ST_Struct || parent_type.Type == Debug_Constant.ST_Union)
                 {
                     TypeSymbol token_type = null;
                     TypeSymbol next = parent_type.Child;
@@ -1415,8 +1414,8 @@ namespace draleLia.iDebugger
                         byte[] next_value;
                         // A nested struct or union that still has tokens after it keeps the whole
                         // parent buffer, and its offset is not added here.
-                        if ((token_type.Child.Type == Debug_Constant.C_STRUCT ||
-                            token_type.Child.Type == Debug_Constant.C_UNION) && token_index < token_list.Count)
+                        if ((token_type.Child.Type == Debug_Constant.ST_Struct ||
+                            token_type.Child.Type == Debug_Constant.ST_Union) && token_index < token_list.Count)
                         {
                             next_value = parent_value;
                         }
@@ -1426,7 +1425,7 @@ namespace draleLia.iDebugger
                             int next_type_size;
 
                             ret = GetComplextTypeSize(token_type.Child, out next_type_size);
-                            if (ret != Debug_Constant.SD_ERR_OK)
+                            if (ret != Debug_Constant.S_OK)
                             {
                                 child_type = null;
                                 child_value = null;
@@ -1447,7 +1446,7 @@ namespace draleLia.iDebugger
                                                 ref is_parent_array, ref is_parent_const_ptr);
                     }
                 }
-                else if ((parent_type.Type & 0xFF0) == (Debug_Constant.T_ARRAY << 4))
+                else if ((parent_type.Type & 0xFF0) == Debug_Constant.ST_Array)
                 {
                     if (!index_regex.IsMatch(token))
                     {
@@ -1468,7 +1467,7 @@ namespace draleLia.iDebugger
 
                     int next_type_size;
                     int ret = GetComplextTypeSize(parent_type.Child, out next_type_size);
-                    if (ret != Debug_Constant.SD_ERR_OK)
+                    if (ret != Debug_Constant.S_OK)
                     {
                         child_type = null;
                         child_value = null;
@@ -1488,7 +1487,7 @@ namespace draleLia.iDebugger
                                             out child_type, out child_value, ref final_address,
                                             ref is_parent_array, ref is_parent_const_ptr);
                 }
-                else if (parent_type.Type == Debug_Constant.C_POINTER || parent_type.Type == Debug_Constant.C_CONST_POINTER)
+                else if (parent_type.Type == Debug_Constant.ST_Pointer || parent_type.Type == Debug_Constant.ST_Pointer2)
                 {
                     // For a pointer type, Child.Child is the pointee type. A pointer without it
                     // cannot be followed.
@@ -1500,8 +1499,8 @@ namespace draleLia.iDebugger
                     }
 
                     if (Debug_Constant.ST_BaseType.Contains(parent_type.Child.Child.Type) ||
-                        parent_type.Child.Child.Type == Debug_Constant.C_POINTER ||
-                        parent_type.Child.Child.Type == Debug_Constant.C_CONST_POINTER)
+                        parent_type.Child.Child.Type == Debug_Constant.ST_Pointer ||
+                        parent_type.Child.Child.Type == Debug_Constant.ST_Pointer2)
                     {
                         // A pointer to a scalar or another pointer is followed only by an explicit
                         // "*" token.
@@ -1512,9 +1511,9 @@ namespace draleLia.iDebugger
                             return -1;
                         }
                     }
-                    else if ((parent_type.Child.Child.Type & 0xFF0) == (Debug_Constant.T_ARRAY << 4) ||
-                             parent_type.Child.Child.Type == Debug_Constant.C_STRUCT ||
-                             parent_type.Child.Child.Type == Debug_Constant.C_UNION)
+                    else if ((parent_type.Child.Child.Type & 0xFF0) == Debug_Constant.ST_Array ||
+                             parent_type.Child.Child.Type == Debug_Constant.ST_Struct ||
+                             parent_type.Child.Child.Type == Debug_Constant.ST_Union)
                     {
                         // For a pointer to an array, struct or union, the token is pushed back. It
                         // is then read as the index or member of the pointee, so "p.x" follows p
@@ -1530,7 +1529,7 @@ namespace draleLia.iDebugger
 
                     int next_type_size;
                     int ret = GetComplextTypeSize(parent_type.Child.Child, out next_type_size);
-                    if (ret != Debug_Constant.SD_ERR_OK)
+                    if (ret != Debug_Constant.S_OK)
                     {
                         child_type = null;
                         child_value = null;
@@ -1541,7 +1540,7 @@ namespace draleLia.iDebugger
                     // two bytes.
                     int ptr_val = BitConverter.ToInt16(parent_value, 0);
                     Dictionary<UInt32, byte[]> next_value_dict;
-                    if (parent_type.Type == Debug_Constant.C_POINTER)
+                    if (parent_type.Type == Debug_Constant.ST_Pointer)
                     {
                         ret = my_debugger_manager.ReadMemory((UInt32)ptr_val, next_type_size, out next_value_dict);
                     }
@@ -1552,7 +1551,7 @@ namespace draleLia.iDebugger
                         ret = my_debugger_manager.GetConstValue((UInt32)ptr_val, next_type_size, out next_value_dict);
                     }
 
-                    if (ret != Debug_Constant.SD_ERR_OK)
+                    if (ret != Debug_Constant.S_OK)
                     {
                         child_type = null;
                         child_value = null;
@@ -1562,7 +1561,7 @@ namespace draleLia.iDebugger
                     byte[] next_value = next_value_dict[(UInt32)ptr_val];
                     final_address = ptr_val;
                     is_parent_array = false;
-                    if (parent_type.Type == Debug_Constant.C_CONST_POINTER) { is_parent_const_ptr = true; }
+                    if (parent_type.Type == Debug_Constant.ST_Pointer2) { is_parent_const_ptr = true; }
                     else { is_parent_const_ptr = false; }
                     return GetFinalTypeInfo(token_list, parent_type.Child.Child, ref token_index, next_value,
                                             out child_type, out child_value, ref final_address,
@@ -1579,7 +1578,7 @@ namespace draleLia.iDebugger
             // No tokens are left, so the current type and bytes are the result.
             child_type = parent_type;
             child_value = parent_value;
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -1600,14 +1599,14 @@ namespace draleLia.iDebugger
             do
             {
                 ret = FetchToken(remaining, out token, out remaining);
-                if (ret != Debug_Constant.SD_ERR_OK) { token_list = null; return -1; }
+                if (ret != Debug_Constant.S_OK) { token_list = null; return -1; }
                 token_list.Add(token);
             } while (remaining != "");
 
             ret = ParseTokenList(ref token_list);
-            if (ret != Debug_Constant.SD_ERR_OK) { token_list = null; return -1; }
+            if (ret != Debug_Constant.S_OK) { token_list = null; return -1; }
 
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -1626,7 +1625,7 @@ namespace draleLia.iDebugger
             if (index == -1) { token = text; remaining = ""; }
             else if (index == 0) { token = text.Substring(0, 1); remaining = text.Substring(1); }
             else { token = text.Substring(0, index); remaining = text.Substring(index); }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -1656,7 +1655,7 @@ namespace draleLia.iDebugger
             }
 
             token_list = local_list;
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -1731,7 +1730,7 @@ namespace draleLia.iDebugger
             int size;
             int ret;
             ret = GetComplextTypeSize(symbol.Complex_type, out size);
-            if (ret != Debug_Constant.SD_ERR_OK) { memory = null; return ret; }
+            if (ret != Debug_Constant.S_OK) { memory = null; return ret; }
 
             // The computed size is cached on the symbol and later shown as RealType in the locals
             // list.
@@ -1752,15 +1751,15 @@ namespace draleLia.iDebugger
 
             // A plain sbit holds a bit address. The byte read is address / 8. For example, bit
             // 0x53 lies in byte 0x0A.
-            if (symbol.Complex_type.Type == Debug_Constant.C_SBIT) { address /= 8; }
+            if (symbol.Complex_type.Type == Debug_Constant.ST_SBit) { address /= 8; }
             Dictionary<UInt32, byte[]> bytes_value;
             ret = my_debugger_manager.ReadMemory((UInt32)address, size, out bytes_value);
-            if ( ret != Debug_Constant.SD_ERR_OK) { memory = null; return ret; }
+            if ( ret != Debug_Constant.S_OK) { memory = null; return ret; }
 
             // The memory dictionary returned by ReadMemory is keyed by the start address that was
             // requested.
             memory = bytes_value[(UInt32)address];
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -1771,11 +1770,11 @@ namespace draleLia.iDebugger
         private string GetTypeName(TypeSymbol type)
         {
             string type_name;
-            if ((type.Type & 0xFF0) == (Debug_Constant.T_ARRAY << 4))
+            if ((type.Type & 0xFF0) == Debug_Constant.ST_Array)
             {
                 type_name = GetTypeName(type.Child) + "[" + type.Dim.ToString() + "]";
             }
-            else if ((type.Type & 0xF) == Debug_Constant.C_SBIT && (type.Type & 0xFF0) != 0)
+            else if ((type.Type & 0xF) == Debug_Constant.ST_SBit && (type.Type & 0xFF0) != 0)
             {
                 type_name = "bit field";
             }
@@ -1783,79 +1782,79 @@ namespace draleLia.iDebugger
             {
                 switch (type.Type)
                 {
-                    case Debug_Constant.C_CHAR:
+                    case Debug_Constant.ST_Char:
                         {
                             type_name = "char";
                             break;
                         }
 
-                    case Debug_Constant.C_SBIT:
+                    case Debug_Constant.ST_SBit:
                         {
                             type_name = "sbit";
                             break;
                         }
 
-                    case Debug_Constant.C_UCHAR:
+                    case Debug_Constant.ST_UChar:
                         {
                             type_name = "unsigned char";
                             break;
                         }
 
-                    case Debug_Constant.C_INT:
+                    case Debug_Constant.ST_Int:
                         {
                             type_name = "int";
                             break;
                         }
 
-                    case Debug_Constant.C_UINT:
+                    case Debug_Constant.ST_UInt:
                         {
                             type_name = "unsigned int";
                             break;
                         }
 
-                    case Debug_Constant.C_FLOAT:
+                    case Debug_Constant.ST_Float:
                         {
                             type_name = "float";
                             break;
                         }
 
-                    case Debug_Constant.C_LONG:
+                    case Debug_Constant.ST_Long:
                         {
                             type_name = "long";
                             break;
                         }
 
-                    case Debug_Constant.C_DOUBLE:
+                    case Debug_Constant.ST_Double:
                         {
                             type_name = "double";
                             break;
                         }
 
-                    case Debug_Constant.C_ULONG:
+                    case Debug_Constant.ST_ULong:
                         {
                             type_name = "unsigned long";
                             break;
                         }
 
-                    case Debug_Constant.C_ENUM:
+                    case Debug_Constant.ST_Enum:
                         {
                             type_name = "enum";
                             break;
                         }
 
-                    case Debug_Constant.C_UNION:
+                    case Debug_Constant.ST_Union:
                         {
                             type_name = "union";
                             break;
                         }
 
-                    case Debug_Constant.C_STRUCT:
+                    case Debug_Constant.ST_Struct:
                         {
                             type_name = "struct";
                             break;
                         }
 
-                    case Debug_Constant.C_POINTER:
+                    case Debug_Constant.ST_Pointer:
                         {
                             if (type.Child != null && type.Child.Child != null)
                             {
@@ -1868,7 +1867,7 @@ namespace draleLia.iDebugger
                             break;
                         }
 
-                    case Debug_Constant.C_CONST_POINTER:
+                    case Debug_Constant.ST_Pointer2:
                         {
                             if (type.Child != null && type.Child.Child != null)
                             {
@@ -1881,7 +1880,7 @@ namespace draleLia.iDebugger
                             break;
                         }
 
-                    case Debug_Constant.C_ASM_LABEL:
+                    case Debug_Constant.ST_AsmLabel:
                         {
                             type_name = "asm label";
                             break;
@@ -1908,14 +1907,14 @@ namespace draleLia.iDebugger
         /// <returns>状态码</returns>
         private int CalculateValueByTypeAndBytes(TypeSymbol type, byte[] bytes, Symbol root, out string value, out string hex_value)
         {
-            if ((type.Type & 0xFF0) == (Debug_Constant.T_ARRAY << 4))
+            if ((type.Type & 0xFF0) == Debug_Constant.ST_Array)
             {
                 value = "{...}";
                 hex_value = "{...}";
             }
             else
             {
-                if ((type.Type & 0xF) == Debug_Constant.C_SBIT && (type.Type & 0xFF0) != 0)
+                if ((type.Type & 0xF) == Debug_Constant.ST_SBit && (type.Type & 0xFF0) != 0)
                 {
                     int bit_position = (type.Type & 0xF0) >> 4;
                     int bit_size = (type.Type & 0xF00) >> 8;
@@ -1932,7 +1931,7 @@ namespace draleLia.iDebugger
                 {
                     switch (type.Type)
                     {
-                        case Debug_Constant.C_CHAR:
+                        case Debug_Constant.ST_Char:
                             {
                                 int val;
                                 // A byte above CHAR_MAX is shown as negative by taking 0x100 from
@@ -1944,44 +1943,44 @@ namespace draleLia.iDebugger
                                 break;
                             }
 
-                        case Debug_Constant.C_UCHAR:
-                        case Debug_Constant.C_ENUM:
-                        case Debug_Constant.C_ASM_LABEL:
+                        case Debug_Constant.ST_UChar:
+                        case Debug_Constant.ST_Enum:
+                        case Debug_Constant.ST_AsmLabel:
                             {
                                 value = Convert.ToString(bytes[0]);
                                 hex_value = Utils.ConvertToHexString(bytes);
                                 break;
                             }
 
-                        case Debug_Constant.C_INT:
+                        case Debug_Constant.ST_Int:
                             {
                                 value = Convert.ToString(BitConverter.ToInt16(bytes, 0));
                                 hex_value = Utils.ConvertToHexString(bytes);
                                 break;
                             }
 
-                        case Debug_Constant.C_UINT:
+                        case Debug_Constant.ST_UInt:
                             {
                                 value = Convert.ToString(BitConverter.ToUInt16(bytes, 0));
                                 hex_value = Utils.ConvertToHexString(bytes);
                                 break;
                             }
 
-                        case Debug_Constant.C_LONG:
+                        case Debug_Constant.ST_Long:
                             {
                                 value = Convert.ToString(BitConverter.ToInt32(bytes, 0));
                                 hex_value = Utils.ConvertToHexString(bytes);
                                 break;
                             }
 
-                        case Debug_Constant.C_ULONG:
+                        case Debug_Constant.ST_ULong:
                             {
                                 value = Convert.ToString(BitConverter.ToUInt32(bytes, 0));
                                 hex_value = Utils.ConvertToHexString(bytes);
                                 break;
                             }
 
-                        case Debug_Constant.C_FLOAT:
+                        case Debug_Constant.ST_Float:
                             {
                                 if (file_version == Debug_Constant.OLD_VERSION)
                                 {
@@ -2019,7 +2018,7 @@ namespace draleLia.iDebugger
                                 break;
                             }
 
-                        case Debug_Constant.C_DOUBLE:
+                        case Debug_Constant.ST_Double:
                             {
                                 // C_DOUBLE is read as a 4-byte single, matching its size of 4 in
                                 // GetComplextTypeSize.
@@ -2036,7 +2035,7 @@ namespace draleLia.iDebugger
                                 break;
                             }
 
-                        case Debug_Constant.C_SBIT:
+                        case Debug_Constant.ST_SBit:
                             {
                                 // A plain sbit takes its bit position from the root symbol's bit
                                 // address modulo 8.
@@ -2046,16 +2045,16 @@ namespace draleLia.iDebugger
                                 break;
                             }
 
-                        case Debug_Constant.C_STRUCT:
-                        case Debug_Constant.C_UNION:
+                        case Debug_Constant.ST_Struct:
+                        case Debug_Constant.ST_Union:
                             {
                                 value = "{...}";
                                 hex_value = "{...}";
                                 break;
                             }
 
-                        case Debug_Constant.C_POINTER:
-                        case Debug_Constant.C_CONST_POINTER:
+                        case Debug_Constant.ST_Pointer:
+                        case Debug_Constant.ST_Pointer2:
                             {
                                 value = Utils.ConvertToHexString(bytes);
                                 hex_value = value;
@@ -2071,7 +2070,7 @@ namespace draleLia.iDebugger
                     }
                 }
             }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2082,16 +2081,16 @@ namespace draleLia.iDebugger
         /// <returns>状态码</returns>
         private int GetComplextTypeSize(TypeSymbol type, out int size)
         {
-            if ((type.Type & 0xFF0) == (Debug_Constant.T_ARRAY << 4))
+            if ((type.Type & 0xFF0) == Debug_Constant.ST_Array)
             {
                 int item_size;
                 int ret;
                 ret = GetComplextTypeSize(type.Child, out item_size);
-                if (ret != Debug_Constant.SD_ERR_OK) { size = 0; return -1; }
+                if (ret != Debug_Constant.S_OK) { size = 0; return -1; }
 
                 size = type.Dim * item_size;
             }
-            else if ((type.Type & 0xF) == Debug_Constant.C_SBIT && (type.Type & 0xFF0) != 0)
+            else if ((type.Type & 0xF) == Debug_Constant.ST_SBit && (type.Type & 0xFF0) != 0)
             {
                 size = 1;
             }
@@ -2099,23 +2098,23 @@ namespace draleLia.iDebugger
             {
                 switch (type.Type)
                 {
-                    case Debug_Constant.C_CHAR:
-                    case Debug_Constant.C_ENUM:
-                    case Debug_Constant.C_SBIT:
-                    case Debug_Constant.C_UCHAR:
+                    case Debug_Constant.ST_Char:
+                    case Debug_Constant.ST_Enum:
+                    case Debug_Constant.ST_SBit:
+                    case Debug_Constant.ST_UChar:
                         {
                             size = 1;
                             break;
                         }
 
-                    case Debug_Constant.C_INT:
-                    case Debug_Constant.C_UINT:
+                    case Debug_Constant.ST_Int:
+                    case Debug_Constant.ST_UInt:
                         {
                             size = 2;
                             break;
                         }
 
-                    case Debug_Constant.C_FLOAT:
+                    case Debug_Constant.ST_Float:
                         {
                             // A float is 4 bytes in old-version files and 3 bytes otherwise. This
                             // must stay in step with the float read and write code.
@@ -2124,24 +2123,24 @@ namespace draleLia.iDebugger
                             break;
                         }
 
-                    case Debug_Constant.C_LONG:
-                    case Debug_Constant.C_DOUBLE:
-                    case Debug_Constant.C_ULONG:
+                    case Debug_Constant.ST_Long:
+                    case Debug_Constant.ST_Double:
+                    case Debug_Constant.ST_ULong:
                         {
                             size = 4;
                             break;
                         }
 
-                    case Debug_Constant.C_POINTER:
-                    case Debug_Constant.C_CONST_POINTER:
+                    case Debug_Constant.ST_Pointer:
+                    case Debug_Constant.ST_Pointer2:
                         {
                             // The pointer size is ptr_width, taken from the PtrLength metadata.
                             size = ptr_width;
                             break;
                         }
 
-                    case Debug_Constant.C_STRUCT:
-                    case Debug_Constant.C_UNION:
+                    case Debug_Constant.ST_Struct:
+                    case Debug_Constant.ST_Union:
                         {
                             // The struct or union size is taken from the file, not summed from its
                             // members.
@@ -2149,7 +2148,7 @@ namespace draleLia.iDebugger
                             break;
                         }
 
-                    case Debug_Constant.C_ASM_LABEL:
+                    case Debug_Constant.ST_AsmLabel:
                         {
                             size = 1;
                             break;
@@ -2164,7 +2163,7 @@ namespace draleLia.iDebugger
                         }
                 }
             }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2175,7 +2174,7 @@ namespace draleLia.iDebugger
         public int SetVarFormat(VarFormat format)
         {
             var_format = format;
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2194,14 +2193,14 @@ namespace draleLia.iDebugger
             //Debug文件头检测
             int magic_num;
             ReadInt(out magic_num);
-            if (magic_num != Debug_Constant.DEBUG_ID) { return Debug_Constant.SD_ERR_INVAILD_DEBUG; }
+            if (magic_num != Debug_Constant.DEBUG_ID) { return Debug_Constant.S_FileFormatError; }
 
             //读取Debug文件内容
             ReadInt(out this.file_type);
             ReadInt(out this.file_version);
             // The version is also published to Utils, so helpers outside this class can follow the
             // same old/new format rules, such as the 3-byte float.
-            draleLia.iDebugEngine.Utils.file_Version = this.file_version;
+            DebugTarget.file_Version = this.file_version;
 
             int start_offset;
             ReadInt(out start_offset);
@@ -2212,7 +2211,7 @@ namespace draleLia.iDebugger
             int current_offset = buffer_index;
             buffer_index = string_table_offset;
             ret = ReadStringTable();
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             buffer_index = current_offset;
             UInt32 main_bucket_ptr;
@@ -2224,23 +2223,23 @@ namespace draleLia.iDebugger
             // sorted by address before their end addresses are worked out. The startup line needs
             // main_bucket, so it comes after ReadBuckets.
             ret = ReadTypeSymbols();
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             ret = ReadSections();
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             UpdateSectionLineNumbers();
 
             UpdateLineNumberAddress();
 
             ret = ReadBuckets();
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             // Sibling, child and parent links may point forward in the file. They are stored as
             // raw pointers during reading and are resolved only here, once every object is in its
             // pointer table.
             ret = UpdatePointerObject();
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             UpdateBucketFunctions();
             UpdateLineNumberForStartup();
@@ -2249,7 +2248,7 @@ namespace draleLia.iDebugger
             // Loaded last, and read only by GetAsmSymbol when a file name is mapped to the name
             // its assembler symbols are filed under.
             LoadAsmRela();
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2260,21 +2259,21 @@ namespace draleLia.iDebugger
         {
             int count;
             int ret = ReadInt(out count);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             for (int index = 0; index < count; index++)
             {
                 int offset;
                 ret = ReadInt(out offset);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 string value;
                 ret = ReadString(out value);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 string_table.Add(offset, value);
             }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2286,7 +2285,7 @@ namespace draleLia.iDebugger
             int ret, count;
 
             ret = ReadInt(out count);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             for (int index = 0; index < count; index++)
             {
@@ -2294,41 +2293,41 @@ namespace draleLia.iDebugger
 
                 uint ptr;
                 ret = ReadPointer(out ptr);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 int name_offset;
                 ret = ReadInt(out name_offset);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
                 type.Name = string_table[name_offset];
 
                 ret = ReadInt(out type.Type);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 ret = ReadInt(out type.Size);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 ret = ReadInt(out type.Dim);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 ret = ReadInt(out type.Offset);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 ret = ReadPointer(out type.PtrSibling);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 ret = ReadPointer(out type.PtrChild);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 byte alias_byte;
                 ret = ReadByte(out alias_byte);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
                 // Only a byte value of exactly 1 marks an alias.
                 type.IsAlias = (alias_byte == 1);
 
                 ptr_to_type_symbol.Add(ptr, type);
                 types.Add(type);
             }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2340,7 +2339,7 @@ namespace draleLia.iDebugger
             int ret, count;
 
             ret = ReadInt(out count);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             for (int index = 0; index < count; index++)
             {
@@ -2348,46 +2347,46 @@ namespace draleLia.iDebugger
 
                 uint ptr;
                 ret = ReadPointer(out ptr);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 int name_offset;
                 ret = ReadInt(out name_offset);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
                 section.Name = string_table[name_offset];
                 // The section named _STARTUP (any case) is remembered so
                 // UpdateLineNumberForStartup can cover it with a synthetic line.
                 if (section.Name.ToUpper() == "_STARTUP" ) { startup_section = section; }
 
                 ret = ReadInt(out section.Address);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 ret = ReadInt(out section.Size);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 ret = ReadPointer(out section.PtrBucket);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 int symbol_count;
                 ret = ReadInt(out symbol_count);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 for (int i = 0; i < symbol_count; i++)
                 {
                     Symbol symbol;
                     ret = ReadSymbol(out symbol);
-                    if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                    if (ret != Debug_Constant.S_OK) { return ret; }
                     section.Symbols.Add(symbol);
                 }
 
                 int line_number_count;
                 ret = ReadInt(out line_number_count);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 for (int i = 0; i < line_number_count; i++)
                 {
                     LineNumber line_number;
                     ret = ReadLineNumber(out line_number);
-                    if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                    if (ret != Debug_Constant.S_OK) { return ret; }
 
                     section.LineNumbers.Add(line_number);
                     // Every line read here is tied to its section for GetSectionByLineNumber. The
@@ -2398,7 +2397,7 @@ namespace draleLia.iDebugger
                 ptr_to_section.Add(ptr, section);
                 sections.Add(section);
             }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2413,32 +2412,32 @@ namespace draleLia.iDebugger
             int ret;
             uint ptr;
             ret = ReadPointer(out ptr);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             int name_offset;
             ret = ReadInt(out name_offset);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
             symbol.Fullname = string_table[name_offset];
 
             ret = ReadInt(out symbol.Value);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             ret = ReadInt(out symbol.Type);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             uint type_ptr;
             ret = ReadPointer(out type_ptr);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
             // A zero type pointer means the symbol has no type and Complex_type stays null.
             // Symbols without a type cannot be sized by GetSymbolValue.
             if (type_ptr != 0) { symbol.Complex_type = ptr_to_type_symbol[type_ptr]; }
 
             ret = ReadPointer(out symbol.PtrBucket);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             ptr_to_symbol.Add(ptr, symbol);
             symbols.Add(symbol);
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2453,17 +2452,17 @@ namespace draleLia.iDebugger
             int ret;
             uint ptr;
             ret = ReadPointer(out ptr);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             ret = ReadInt(out line_number.Line);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             ret = ReadInt(out line_number.StartAddress);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             int file_name_offset;
             ret = ReadInt(out file_name_offset);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
             line_number.Filename = string_table[file_name_offset];
 
             ptr_to_line_number.Add(ptr, line_number);
@@ -2486,7 +2485,7 @@ namespace draleLia.iDebugger
                 temp[line_number.Line] = line_number;
                  file_line_to_line_number[full_name] = temp;
             }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2498,7 +2497,7 @@ namespace draleLia.iDebugger
             int ret, count;
 
             ret = ReadInt(out count);
-            if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+            if (ret != Debug_Constant.S_OK) { return ret; }
 
             for (int index = 0; index < count; index++)
             {
@@ -2506,58 +2505,58 @@ namespace draleLia.iDebugger
 
                 uint ptr;
                 ret = ReadPointer(out ptr);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 ret = ReadInt(out bucket.ID);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 ret = ReadInt(out bucket.Start);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 ret = ReadInt(out bucket.End);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 UInt32 section_ptr;
                 ret = ReadPointer(out section_ptr);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
                 // Sections are already read, so the section pointer can be resolved right away.
                 // Parent and child pointers wait for UpdatePointerObject.
                 if (section_ptr != 0) { bucket.Section = ptr_to_section[section_ptr]; }
 
                 ret = ReadPointer(out bucket.PtrParent);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 int children_count;
                 ret = ReadInt(out children_count);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 for (int i = 0; i < children_count; i++)
                 {
                     UInt32 child_ptr;
                     ret = ReadPointer(out child_ptr);
-                    if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                    if (ret != Debug_Constant.S_OK) { return ret; }
                     bucket.ChildrenPtrs.Add(child_ptr);
                 }
 
                 int symbol_count;
                 ret = ReadInt(out symbol_count);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
 
                 for (int i = 0; i < symbol_count; i++)
                 {
                     UInt32 child_ptr;
                     ret = ReadPointer(out child_ptr);
-                    if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                    if (ret != Debug_Constant.S_OK) { return ret; }
                     bucket.Symbols.Add(ptr_to_symbol[child_ptr]);
                 }
 
                 int name_offset;
                 ret = ReadInt(out name_offset);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
                 bucket.Filename = string_table[name_offset];
 
                 ret = ReadInt(out name_offset);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
                 bucket.Function = string_table[name_offset];
                 // Only buckets with a function name can be found by name. A later bucket with the
                 // same name replaces an earlier one. The name MAIN is matched case-insensitively
@@ -2573,12 +2572,12 @@ namespace draleLia.iDebugger
 
                 int line_count;
                 ret = ReadInt(out line_count);
-                if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                if (ret != Debug_Constant.S_OK) { return ret; }
                 for (int i = 0; i < line_count; i++)
                 {
                     UInt32 line_ptr;
                     ret = ReadPointer(out line_ptr);
-                    if (ret != Debug_Constant.SD_ERR_OK) { return ret; }
+                    if (ret != Debug_Constant.S_OK) { return ret; }
                     // Each line belongs to the last bucket that lists it. This is the bucket used
                     // as the innermost scope for that line.
                     line_number_to_bucket[ptr_to_line_number[line_ptr]] = bucket;
@@ -2588,7 +2587,7 @@ namespace draleLia.iDebugger
                 ptr_to_bucket.Add(ptr, bucket);
                 buckets.Add(bucket);
             }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2654,7 +2653,7 @@ namespace draleLia.iDebugger
                 }
             }
 
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2707,7 +2706,7 @@ namespace draleLia.iDebugger
             {
                 UpdateChildrenFunctions(function_bucket);
             }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2738,11 +2737,11 @@ namespace draleLia.iDebugger
 
             foreach (Bucket child in bucket.Children)
             {
-                if (FindBottomBucket(child, line_number, out bottom_bucket) == 0) { return Debug_Constant.SD_ERR_OK; }
+                if (FindBottomBucket(child, line_number, out bottom_bucket) == 0) { return Debug_Constant.S_OK; }
             }
 
             bottom_bucket = bucket;
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2755,7 +2754,7 @@ namespace draleLia.iDebugger
             {
                 section.LineNumbers.Sort(new Comparison<LineNumber>(SortLineNumberByAddress));
             }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2781,7 +2780,7 @@ namespace draleLia.iDebugger
                 pc_to_line_number[tuple] = line;
                 line_number_to_section[line] = startup_section;
             }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -2790,7 +2789,7 @@ namespace draleLia.iDebugger
         /// <returns>状态码</returns>
         protected virtual int UpdateLineNumberAddress()
         {
-            if (file_type == Debug_Constant.ASMFILE)
+            if (file_type == Debug_Constant.S_ASMType)
             {
                 foreach (Section section in sections)
                 {
@@ -2913,7 +2912,7 @@ namespace draleLia.iDebugger
                     }
                 }
             }
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         public int UpdateAsmSymbol(Symbol symbol)
@@ -2949,7 +2948,7 @@ namespace draleLia.iDebugger
                 }
             }
 
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
         
         protected int RemoveAsmRepeatSymbols()
@@ -3064,7 +3063,7 @@ namespace draleLia.iDebugger
             }
             value = debug_info_buffer[buffer_index];
             buffer_index += sizeof(byte);
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -3081,7 +3080,7 @@ namespace draleLia.iDebugger
             }
             value = BitConverter.ToInt16(debug_info_buffer, buffer_index);
             buffer_index += sizeof(Int16);
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -3098,7 +3097,7 @@ namespace draleLia.iDebugger
             }
             value = BitConverter.ToInt32(debug_info_buffer, buffer_index);
             buffer_index += sizeof(int);
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -3115,7 +3114,7 @@ namespace draleLia.iDebugger
             }
             value = BitConverter.ToUInt32(debug_info_buffer, buffer_index);
             buffer_index += sizeof(UInt32);
-            return Debug_Constant.SD_ERR_OK;
+            return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -3127,7 +3126,7 @@ namespace draleLia.iDebugger
         {
             int length;
             int ret = ReadInt(out length);
-            if (ret != Debug_Constant.SD_ERR_OK) { value = ""; return ret; }
+            if (ret != Debug_Constant.S_OK) { value = ""; return ret; }
 
             // A length of zero or less is taken as an empty string, and no bytes after the length
             // field are consumed.
@@ -3143,12 +3142,12 @@ namespace draleLia.iDebugger
                 // paths in the debug file must be written in that encoding.
                 value = Encoding.GetEncoding(Rpc.CP_GB2312).GetString(debug_info_buffer, buffer_index, (int)length);
                 buffer_index += (int)length;
-                return Debug_Constant.SD_ERR_OK;
+                return Debug_Constant.S_OK;
             }
             else
             {
                 value = "";
-                return Debug_Constant.SD_ERR_OK;
+                return Debug_Constant.S_OK;
             }
         }
     }

@@ -126,7 +126,7 @@ int r, a;
 				sections.Add(section);
 			}
 			
-			return Constants.S_OK;
+			return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ line_number = new LineNumber();
 			
 			ptr_to_line_number.Add(ptr_line_number, line_number);
 			
-			return Constants.S_OK;
+			return Debug_Constant.S_OK;
         }
 
         /// <summary>
@@ -199,7 +199,7 @@ buffer_index = 0;
 			UpdateSectionLineNumbers();
 			UpdateLineNumberAddress();
 			r = ReadBuckets();
-            if (r != Constants.S_OK)
+            if (r != Debug_Constant.S_OK)
 				return r;
 			r = UpdatePointerObject();
 			if (r != 0)
@@ -210,7 +210,7 @@ buffer_index = 0;
             RemoveAsmRepeatSymbols();
             LoadAsmRela();
 
-			return Constants.S_OK;
+			return Debug_Constant.S_OK;
 
         }
 
@@ -256,7 +256,7 @@ buffer_index = 0;
 		        }
 	        }
 
-	        return Constants.S_OK;
+	        return Debug_Constant.S_OK;
         }
         /// <summary>
         /// Depth-first search: the file names must match ignoring case and the line must lie in
@@ -302,10 +302,10 @@ buffer_index = 0;
                     if (section.LineNumbers.Count > 0)
                     {
                         line_number = section.LineNumbers[0];
-                        return Constants.S_OK;
+                        return Debug_Constant.S_OK;
                     }
                     line_number = null;
-                    return Constants.S_FAIL;
+                    return Debug_Constant.S_Fail;
                 }
             }
             if (!function.EndsWith("#"))
@@ -319,15 +319,15 @@ buffer_index = 0;
                         if (section.LineNumbers.Count > 0)
                         {
                             line_number = section.LineNumbers[0];
-                            return Constants.S_OK;
+                            return Debug_Constant.S_OK;
                         }
                         line_number = null;
-                        return Constants.S_FAIL;
+                        return Debug_Constant.S_Fail;
                     }
                 }
             }
             line_number = null;
-            return Constants.S_FAIL;        
+            return Debug_Constant.S_Fail;        
 
         }
 }

@@ -63,7 +63,7 @@ namespace draleLia.iDebugger
             file_type = 0; //硬件调试模式
             if (!File.Exists(debug_file))
             {
-                return Debug_Constant.S_OpenDebugFileFailed;
+                return Debug_Constant.S_FileNotExist;
             }
             FileStream file_stream = new FileStream(debug_file, FileMode.Open, FileAccess.Read);
             byte[] read_buffer = new byte[file_stream.Length];
@@ -72,7 +72,7 @@ namespace draleLia.iDebugger
 
             if (length < 28)
             {
-                return Debug_Constant.S_InvalidDebugFile;
+                return Debug_Constant.S_FileFormatError;
             }
 
             int offset = 0;
@@ -81,7 +81,7 @@ namespace draleLia.iDebugger
             int header = BitConverter.ToInt32(read_buffer, offset);
             if (header != 0x12344321)
             {
-                return Debug_Constant.S_InvalidDebugFile;
+                return Debug_Constant.S_FileFormatError;
             }
             offset += 4;
 
@@ -147,7 +147,7 @@ namespace draleLia.iDebugger
             {
                 int ret = my_device_object.SetChipInfo();
                 if (ret != Debug_Constant.S_OK)
-                    return Debug_Constant.S_Failed;
+                    return Debug_Constant.S_Fail;
             }
 
 
@@ -257,8 +257,8 @@ namespace draleLia.iDebugger
                     }
 
                     if (my_device_object.CurrentResource.CurrentDevice.Type == 1281 ||
-                        my_device_object.CurrentResource.CurrentDevice.Type == Debug_Config.ESSEMIDEVICE_ESLINK2 ||
-                        my_device_object.CurrentResource.CurrentDevice.Type == Debug_Config.ESSEMIDEVICE_ESLINK2PRO)
+                        my_device_object.CurrentResource.CurrentDevice.Type == Debug_Constant.D_ESLink2 ||
+                        my_device_object.CurrentResource.CurrentDevice.Type == Debug_Constant.D_ESLink2Pro)
                     {
                         if (my_device_object.CurrentResource.VerifyAfterDownload)
                         {
@@ -275,7 +275,7 @@ namespace draleLia.iDebugger
                     if (!my_device_object.IsDebugEnable())
                     {
                         Close();
-                        return Debug_Constant.S_NoDebug;
+                        return Debug_Constant.S_DebugDisabled;
                     }
                 }
 
@@ -373,7 +373,7 @@ namespace draleLia.iDebugger
             {
                 Instance.Logger.LogError("my_device_object.IsChipRunning()", false);
                 iFrameInfo = null;
-                return Debug_Constant.E_IllegalOperationWhenRunning;
+                return Debug_Constant.S_RunStateError;
             }
             // Returns a copy of each frame, so callers changing FrameInfo do not affect
             // CurrentResource.StackInfo.
@@ -412,28 +412,28 @@ namespace draleLia.iDebugger
                 {
                     if (!my_device_object.CurrentResource.CanSetBreakpointWhenRunning)
                     {
-                        return Debug_Constant.E_IllegalOperationWhenRunning;
+                        return Debug_Constant.S_RunStateError;
                     }
                 }
 
                 // The pool-full check runs before matching, so with a full pool even an existing
-                // breakpoint returns E_ReachMaxManageableBps.
+                // breakpoint returns S_BreakpointPoolFull.
                 if (my_device_object.IsBreakpointPoolFull())
                 {
-                    return Debug_Constant.E_ReachMaxManageableBps;
+                    return Debug_Constant.S_BreakpointPoolFull;
                 }
                 nRetVal = MatchBreakpoint(iBreakpointInfo, true, out target);
-                if (nRetVal == Debug_Constant.E_Unexist_Address)
+                if (nRetVal == Debug_Constant.S_NoMatchedPC)
                 {
-                    return Debug_Constant.E_Unexist_Address;
+                    return Debug_Constant.S_NoMatchedPC;
 
                 }
                 // Existing breakpoints are not written again; a source breakpoint matched by
                 // address only takes over the new file and line, so the pool entry follows the
                 // latest source location.
-                if (nRetVal == Debug_Constant.S_Existed)
+                if (nRetVal == Debug_Constant.S_BreakpointMatched)
                 {
-                    if (iBreakpointInfo.Type == BreakpointInfo.BreakpointType.SourceFile)
+                    if (iBreakpointInfo.Type == BreakpointInfo.BreakpointType.CodeFileLine)
                     {
                         target.FileName = iBreakpointInfo.FileName;
                         target.LineNo = iBreakpointInfo.LineNo;
@@ -497,7 +497,7 @@ namespace draleLia.iDebugger
             int nRetVal;
             BreakpointInfo target;
 
-            if (my_device_object == null) return Debug_Constant.S_Failed;
+            if (my_device_object == null) return Debug_Constant.S_Fail;
 
             lock (my_device_object.CallbackLockObject)
             {
@@ -506,11 +506,11 @@ namespace draleLia.iDebugger
                 {
                     if (!my_device_object.CurrentResource.CanSetBreakpointWhenRunning)
                     {
-                        return Debug_Constant.E_IllegalOperationWhenRunning;
+                        return Debug_Constant.S_RunStateError;
                     }
                 }
 
-                if (MatchBreakpoint(iBreakpointInfo, false, out target) == Debug_Constant.S_Existed)
+                if (MatchBreakpoint(iBreakpointInfo, false, out target) == Debug_Constant.S_BreakpointMatched)
                 {
                     if (my_device_object.IsChipRunning())
                     {
@@ -561,7 +561,7 @@ namespace draleLia.iDebugger
                     my_device_object.CurrentResource.BreakpointPool.Remove(target);
                     return Debug_Constant.S_OK;
                 }
-                return Debug_Constant.S_NotExisted;
+                return Debug_Constant.S_BreakpointUnmatched;
             }
         }
 
@@ -570,7 +570,7 @@ namespace draleLia.iDebugger
             if (null == my_device_object)
             {
                 target = null;
-                return Debug_Constant.S_Failed;
+                return Debug_Constant.S_Fail;
             }
 
 
@@ -580,7 +580,7 @@ namespace draleLia.iDebugger
             // Source breakpoints are first matched by file (case-insensitive) and line, then
             // resolved to a PC and matched by address. Two lines that map to the same PC therefore
             // share one pool entry.
-            if (source_breakpoint.Type == BreakpointInfo.BreakpointType.SourceFile)
+            if (source_breakpoint.Type == BreakpointInfo.BreakpointType.CodeFileLine)
             {
                 //在文件中查找带创建断点位置是否存在断点                
                 foreach (BreakpointInfo bp in my_device_object.CurrentResource.BreakpointPool)
@@ -590,14 +590,14 @@ namespace draleLia.iDebugger
                         item.LineNo == source_breakpoint.LineNo)
                     {
                         target = item;
-                        return Debug_Constant.S_Existed;
+                        return Debug_Constant.S_BreakpointMatched;
                     }
                 }
                 retValue = my_debug_object.GetPCByFileAndLine(source_breakpoint.FileName, source_breakpoint.LineNo, out address);
                 if (retValue != Debug_Constant.S_OK)
                 {
                     target = null;
-                    return Debug_Constant.E_Unexist_Address;
+                    return Debug_Constant.S_NoMatchedPC;
                 }
             }
             else
@@ -611,11 +611,11 @@ namespace draleLia.iDebugger
                 if (item.Address == address)
                 {
                     target = item;
-                    return Debug_Constant.S_Existed;
+                    return Debug_Constant.S_BreakpointMatched;
                 }
             }
 
-            // When create is false, target is null on S_NotExisted; callers must check the return
+            // When create is false, target is null on S_BreakpointUnmatched; callers must check the return
             // value before using target.
             if (create)
             {
@@ -631,7 +631,7 @@ namespace draleLia.iDebugger
             {
                 target = null;
             }
-            return Debug_Constant.S_NotExisted;
+            return Debug_Constant.S_BreakpointUnmatched;
         }
 
         public int ReadMemory(uint address, int size, out Dictionary<uint, byte[]> buffer)
@@ -640,7 +640,7 @@ namespace draleLia.iDebugger
             if (my_device_object.IsChipRunning())
             {
                 buffer = null;
-                return Debug_Constant.E_IllegalOperationWhenRunning;
+                return Debug_Constant.S_RunStateError;
             }
 
             // 分块读取，每块1024
@@ -704,7 +704,7 @@ namespace draleLia.iDebugger
             // 芯片运行状态检查
             if (my_device_object.IsChipRunning())
             {
-                return Debug_Constant.E_IllegalOperationWhenRunning;
+                return Debug_Constant.S_RunStateError;
             }
 
             // The RAM cache is cleared before each write, fill, run, step or reset so later reads
@@ -716,9 +716,12 @@ namespace draleLia.iDebugger
                 return nRetVal;
             }
 
-            // MemoryCallback is called without a null check; it is set only in the callback
-            // Initialize, from the MemoryCallback metadata.
-            MemoryCallback();
+            // MemoryCallback is set only by the callback Initialize, from the optional
+            // MemoryCallback metadata.
+            if (MemoryCallback != null)
+            {
+                MemoryCallback();
+            }
             return Debug_Constant.S_OK;
         }
 
@@ -727,7 +730,7 @@ namespace draleLia.iDebugger
             // 芯片运行状态检查
             if (my_device_object.IsChipRunning())
             {
-                return Debug_Constant.E_IllegalOperationWhenRunning;
+                return Debug_Constant.S_RunStateError;
             }
 
             my_device_object.ClearRamBuffer();
@@ -747,27 +750,27 @@ namespace draleLia.iDebugger
             if (my_device_object.IsChipRunning())
             {
                 value = null;
-                return Debug_Constant.E_IllegalOperationWhenRunning;
+                return Debug_Constant.S_RunStateError;
             }
 
             switch (address)
             {
-                case Debug_Constant.REG_ACC:
+                case Debug_Constant.D_AReg:
                     value = BitConverter.GetBytes(my_device_object.CurrentResource.AReg);
                     break;
 
-                case Debug_Constant.REG_B:
+                case Debug_Constant.D_BReg:
                     value = BitConverter.GetBytes(my_device_object.CurrentResource.BReg);
                     break;
 
-                case Debug_Constant.REG_PC:
+                case Debug_Constant.D_CurrentPC:
                     value = BitConverter.GetBytes(my_device_object.CurrentResource.CurrentPC);
                     break;
 
-                case Debug_Constant.REG_LASTPC:
+                case Debug_Constant.D_LastPC:
                     value = BitConverter.GetBytes(my_device_object.CurrentResource.LastPC);
                     break;
-                case Debug_Constant.REG_TIMER0:
+                case Debug_Constant.D_StopWatch:
                     value = BitConverter.GetBytes(my_device_object.CurrentResource.StopWatch);
                     break;
 
@@ -782,7 +785,7 @@ namespace draleLia.iDebugger
 
         public int WriteRegister(int address, byte[] value)
         {
-            return Debug_Constant.E_UnsupportOperation;
+            return Debug_Constant.S_NotImplement;
         }
 
         public int GetDisassemblyStream(int address, int size, out DisassemblyInfo[] iDisassemblyInfo)
@@ -792,7 +795,7 @@ namespace draleLia.iDebugger
             {
                 return this.my_disassembly_object.GetDisassemblys(address, size, out   iDisassemblyInfo);
             }
-            return Debug_Constant.S_Failed;
+            return Debug_Constant.S_Fail;
         }
 
         public int GetLineNumberByteAddress(int address, out LineNumber line_number)
@@ -886,7 +889,7 @@ namespace draleLia.iDebugger
             if (my_device_object.IsChipRunning())
             {
                 iSymbolInfo = null;
-                return Debug_Constant.E_IllegalOperationWhenRunning;
+                return Debug_Constant.S_RunStateError;
             }
 
             //由于在T10模式下 defaultPC不正确  计算可能会产生错误 所以隐藏运算不出来的局部变量
@@ -962,7 +965,7 @@ namespace draleLia.iDebugger
             // 芯片运行状态检查
             if (my_device_object.IsChipRunning())
             {
-                return Debug_Constant.E_IllegalOperationWhenRunning;
+                return Debug_Constant.S_RunStateError;
             }
 
             my_device_object.ClearRamBuffer();
@@ -1065,7 +1068,7 @@ namespace draleLia.iDebugger
         public int CommandString(string command, out string result)
         {
             result = null;
-            return Debug_Constant.E_UnsupportOperation;
+            return Debug_Constant.S_NotImplement;
         }
 
         public int Execute()
@@ -1073,7 +1076,7 @@ namespace draleLia.iDebugger
             // 芯片运行状态检查
             if (my_device_object.IsChipRunning())
             {
-                return Debug_Constant.E_IllegalOperationWhenRunning;
+                return Debug_Constant.S_RunStateError;
             }
 
             my_device_object.ClearRamBuffer();
@@ -1090,15 +1093,15 @@ namespace draleLia.iDebugger
         {
             // A pending virtual step is finished instead of stepping: a running one resets the
             // chip, and a long one only refreshes the view. Either way the mode goes back to
-            // NormalPCTime.
-            if (Instance.VirtualStep == VirtualStepType.VirtualStepRunning)
+            // None.
+            if (Instance.VirtualStep == VirtualStepType.Reset)
             {
-                Instance.VirtualStep = VirtualStepType.NormalPCTime;
+                Instance.VirtualStep = VirtualStepType.None;
                 return Reset();
             }
-            else if (Instance.VirtualStep == VirtualStepType.VirtualStepRunnedLongPCTime)
+            else if (Instance.VirtualStep == VirtualStepType.RefreshMemory)
             {
-                Instance.VirtualStep = VirtualStepType.NormalPCTime;
+                Instance.VirtualStep = VirtualStepType.None;
                 my_device_object.VirtualRefresh();
                 return Debug_Constant.S_OK;
             }
@@ -1109,7 +1112,7 @@ namespace draleLia.iDebugger
                 // 芯片运行状态检查
                 if (my_device_object.IsChipRunning())
                 {
-                    return Debug_Constant.E_IllegalOperationWhenRunning;
+                    return Debug_Constant.S_RunStateError;
                 }
 
                 my_device_object.ClearRamBuffer();
@@ -1119,7 +1122,7 @@ namespace draleLia.iDebugger
 
                 switch (type)
                 {
-                    case StepType.StepIn:
+                    case StepType.StatementStepIn:
                         // File type 2 has no C line ranges, so source steps become instruction
                         // steps.
                         if (my_debug_object.FileType == 2)
@@ -1133,7 +1136,7 @@ namespace draleLia.iDebugger
                             return retVal;
                         }
                         // first_pc 0 means the PC is outside the debug info's line ranges. Both
-                        // StepIn and StepOver then call CStepIn(0, 0).
+                        // statement step in and over then call CStepIn(0, 0).
                         if (first_pc == 0) // pc不在iprobe，说明执行LIB
                         {
                             return my_device_object.CStepIn(0, 0);
@@ -1143,7 +1146,7 @@ namespace draleLia.iDebugger
                             return my_device_object.CStepIn(first_pc, last_pc);
                         }
 
-                    case StepType.StepOver:
+                    case StepType.StatementStepOver:
                         if (my_debug_object.FileType == 2)
                         {
                             return my_device_object.AsmStepOver();
@@ -1163,18 +1166,18 @@ namespace draleLia.iDebugger
                             return my_device_object.CStepOver(first_pc, last_pc);
                         }
 
-                    case StepType.AsmStepIn:
+                    case StepType.InstructionStepIn:
                         return my_device_object.AsmStepIn();
 
-                    case StepType.AsmStepOver:
+                    case StepType.InstructionStepOver:
                         return my_device_object.AsmStepOver();
 
-                    case StepType.StepOutFunc:
-                    case StepType.StepOut:
+                    case StepType.InstructionStepOut:
+                    case StepType.StatementStepOut:
                         return my_device_object.StepOut();
 
                     default:
-                        return Debug_Constant.S_Failed;
+                        return Debug_Constant.S_Fail;
                 }
 
             }
@@ -1206,22 +1209,22 @@ namespace draleLia.iDebugger
             BreakpointInfo source_breakpoint = new BreakpointInfo();
             source_breakpoint.FileName = file;
             source_breakpoint.LineNo = line;
-            source_breakpoint.Type = BreakpointInfo.BreakpointType.SourceFile;
+            source_breakpoint.Type = BreakpointInfo.BreakpointType.CodeFileLine;
             BreakpointInfo target;
             // GotoCursor only checks that the line resolves; with create true, a new breakpoint is
             // built but never added to the pool or set on the device.
             int retVal = MatchBreakpoint(source_breakpoint, true, out target);
-            if (retVal == Debug_Constant.S_Existed)
+            if (retVal == Debug_Constant.S_BreakpointMatched)
             {
                 return Debug_Constant.S_OK;
             }
-            else if (retVal == Debug_Constant.S_NotExisted)
+            else if (retVal == Debug_Constant.S_BreakpointUnmatched)
             {
                 return Debug_Constant.S_OK;
             }
             else
             {
-                return Debug_Constant.S_Failed;
+                return Debug_Constant.S_Fail;
             }
         }
 
@@ -1240,11 +1243,14 @@ namespace draleLia.iDebugger
             iDeviceInfo = my_device_object.ResearchDevices();
 
             Instance.Logger.LogDebugMessage(@"iDebuger.GetDeviceInof:搜索设备完成");
-            Instance.Logger.LogDebugMessage(@"设备数量：" + iDeviceInfo.Length);
-
-            foreach (DeviceInfo iDevice in iDeviceInfo)
+            // ResearchDevices gives null when no probe is attached; that is reported below.
+            if (iDeviceInfo != null)
             {
-                Instance.Logger.LogDebugMessage(iDevice.Name);
+                Instance.Logger.LogDebugMessage(@"设备数量：" + iDeviceInfo.Length);
+                foreach (DeviceInfo iDevice in iDeviceInfo)
+                {
+                    Instance.Logger.LogDebugMessage(iDevice.Name);
+                }
             }
 
             // The chip names "simulate" and ES7P85S swap in the simulator controller. It replaces
@@ -1259,8 +1265,6 @@ namespace draleLia.iDebugger
             my_device_object.StoreChipName(metadata);
             Instance.Logger.LogDebugMessage(@"iDebuger.GetDeviceInof:StoreChipName");
 
-            // This null check comes after iDeviceInfo.Length and the foreach, which would already
-            // have thrown on null.
             if (iDeviceInfo == null)
             {
                 Instance.Logger.LogDebugMessage(@"iDebuger.GetDeviceInof:S_NoValidDevice");
@@ -1280,10 +1284,10 @@ namespace draleLia.iDebugger
             int retVal;
             if (DeviceType == QUAVONIXDeviceType.ESSEMIDEVICE_ESLINK2PRO)
             {
-                retVal = my_device_object.OpenDevice(iDeviceInfo, Debug_Config.ESSEMIDEVICE_ESLINK2PRO);
+                retVal = my_device_object.OpenDevice(iDeviceInfo, Debug_Constant.D_ESLink2Pro);
                 if (retVal == Debug_Constant.S_OK)
                 {
-                    Instance.DeviceType = Debug_Config.ESSEMIDEVICE_ESLINK2PRO;
+                    Instance.DeviceType = Debug_Constant.D_ESLink2Pro;
                     return Debug_Constant.S_OK;
                 }
                 else
@@ -1294,10 +1298,10 @@ namespace draleLia.iDebugger
             }
             else if (DeviceType == QUAVONIXDeviceType.ESSEMIDEVICE_ESLINK2)
             {
-                retVal = my_device_object.OpenDevice(iDeviceInfo, Debug_Config.ESSEMIDEVICE_ESLINK2);
+                retVal = my_device_object.OpenDevice(iDeviceInfo, Debug_Constant.D_ESLink2);
                 if (retVal == Debug_Constant.S_OK)
                 {
-                    Instance.DeviceType = Debug_Config.ESSEMIDEVICE_ESLINK2;
+                    Instance.DeviceType = Debug_Constant.D_ESLink2;
                     return Debug_Constant.S_OK;
                 }
                 else
@@ -1321,7 +1325,7 @@ namespace draleLia.iDebugger
                 Instance.Logger.LogError(@"打开设备失败", false);
                 my_device_object.CloseDevice();
 
-                return Debug_Constant.S_Failed;
+                return Debug_Constant.S_Fail;
             }
         }
 

@@ -209,6 +209,27 @@ namespace draleLia.iDebugger
         /// nor ST_StructType.
         /// </summary>
         public const int ST_Array = 48;
+
+        // The debug (IDB) file, as DebugInfo reads it.
+        public const int DEBUG_ID = 0x12344321;         // magic number at offset 0
+        public const int OLD_VERSION = 1;               // file version with 4-byte floats and SPB-relative locals
+        public const int MEMMODEL16BIT = 1;             // PtrLength of the 16-bit memory model: 1-byte pointers
+        public const int BUCKET_TYPE_MODULE = -1;       // Bucket.ID of the program-wide scope (global symbols)
+        public const int BUCKET_TYPE_FILE = -2;         // Bucket.ID of a file scope (static globals)
+        /// <summary>
+        /// Disassembly.RETIA when the instruction template names no RETIA: constants then cannot
+        /// be checked against the RETIA opcode that stores them in ROM.
+        /// </summary>
+        public const int ARCH_INCORRECT_RETIA = -1;
+
+        // Value ranges of the target's C types (char 8, int 16, long 32 bits).
+        public const int CHAR_MIN = -128;
+        public const int CHAR_MAX = 127;
+        public const int UCHAR_MAX = 255;
+        public const int INT_MIN = -32768;
+        public const int UINT_MAX = 65535;
+        public const int LONG_MIN = int.MinValue;
+        public const uint ULONG_MAX = uint.MaxValue;
         #endregion
         #region Method ReturnKey
         //存放IChip基类方法返回值中用到的key

@@ -30,6 +30,7 @@ namespace draleLia.iDebugger
         public Comm.CallBack ChipRunStopCallback;
 
         private Thread stopped_thread;
+        private readonly object stop_handler_order = new object();
         public object CallbackLockObject = new object();
 		public virtual DeviceResource CurrentResource
         {
@@ -354,7 +355,7 @@ namespace draleLia.iDebugger
             {
                 WeldeLia.BreakpointInfo self_breakpoint = new WeldeLia.BreakpointInfo();
                 self_breakpoint.Address = current_resource.CurrentPC;
-                self_breakpoint.Type = WeldeLia.BreakpointInfo.BreakpointType.BPT_NO_LINENO;
+                self_breakpoint.Type = WeldeLia.BreakpointInfo.BreakpointType.CodeAddress;
                 WeldeLia.BreakpointInfo match_breakpoint;
                 if (my_debugger_manager.MatchBreakpoint(self_breakpoint, false, out match_breakpoint) != 65792)
                 {
@@ -633,7 +634,7 @@ namespace draleLia.iDebugger
                 {
                     WeldeLia.BreakpointInfo self_breakpoint = new WeldeLia.BreakpointInfo();
                     self_breakpoint.Address = current_resource.CurrentPC;
-                    self_breakpoint.Type = WeldeLia.BreakpointInfo.BreakpointType.BPT_NO_LINENO;
+                    self_breakpoint.Type = WeldeLia.BreakpointInfo.BreakpointType.CodeAddress;
                     WeldeLia.BreakpointInfo match_breakpoint;
                     if (my_debugger_manager.MatchBreakpoint(self_breakpoint, false, out match_breakpoint) != 65792)
                     {
@@ -1995,7 +1996,7 @@ namespace draleLia.iDebugger
             {
                 WeldeLia.BreakpointInfo self_breakpoint = new WeldeLia.BreakpointInfo();
                 self_breakpoint.Address = current_resource.CurrentPC;
-                self_breakpoint.Type = WeldeLia.BreakpointInfo.BreakpointType.BPT_NO_LINENO;
+                self_breakpoint.Type = WeldeLia.BreakpointInfo.BreakpointType.CodeAddress;
                 WeldeLia.BreakpointInfo match_breakpoint;
                 if (my_debugger_manager.MatchBreakpoint(self_breakpoint, false, out match_breakpoint) != 65792)
                 {
@@ -2040,22 +2041,8 @@ namespace draleLia.iDebugger
         {
             Dictionary<string, Comm.ParaVal> request = new Dictionary<string, Comm.ParaVal>();
             request.Add("功能码", Comm.ParaVal.GetParaVal("汇编步越"));
-            Dictionary<string, Comm.ParaVal> response = new Dictionary<string, Comm.ParaVal>();
-            if (comm_objects[current_resource.CurrentDevice.Type].SynSend(ref request, ref response, Timeout.Infinite, Timeout.Infinite) != (uint)ComErr.X_NO_ERROR)
-            {
-                return -1;
-            }
-
-            if (response["设备状态"].ToInt() != 0xf4)
-            {
-                return Debug_Constant.ConvertDeviceErrorToDebuggerError(response["设备状态"].ToInt());
-            }
-
             // No thread is started here, so the stop for this step arrives through ChipRunStopped.
-            current_resource.CurrentRunState = DeviceResource.RunState.RS_AsmStepOver;
-            current_resource.AlreadyStopped = false;
-
-            return 0;
+            return SendRunCommand(request, DeviceResource.RunState.RS_AsmStepOver, true, null);
         }
 
         public virtual int CStepIn(int pc_begin, int pc_end)
@@ -2064,22 +2051,7 @@ namespace draleLia.iDebugger
             request.Add("功能码", Comm.ParaVal.GetParaVal("C单步"));
             request.Add("PC区间首地址", Comm.ParaVal.GetParaVal(pc_begin));
             request.Add("PC区间末地址", Comm.ParaVal.GetParaVal(pc_end));
-            Dictionary<string, Comm.ParaVal> response = new Dictionary<string, Comm.ParaVal>();
-            if (comm_objects[current_resource.CurrentDevice.Type].SynSend(ref request, ref response, Timeout.Infinite, Timeout.Infinite) != (uint)ComErr.X_NO_ERROR)
-            {
-                return -1;
-            }
-
-            if (response["设备状态"].ToInt() != 0xf4)
-            {
-                return Debug_Constant.ConvertDeviceErrorToDebuggerError(response["设备状态"].ToInt());
-            }
-
-            current_resource.CurrentRunState = DeviceResource.RunState.RS_CStepIn;
-            current_resource.StepRange = new Tuple<int, int>(pc_begin, pc_end);
-            current_resource.AlreadyStopped = false;
-
-            return 0;
+            return SendRunCommand(request, DeviceResource.RunState.RS_CStepIn, true, new Tuple<int, int>(pc_begin, pc_end));
         }
 
         public virtual int CStepOver(int pc_begin, int pc_end)
@@ -2088,83 +2060,68 @@ namespace draleLia.iDebugger
             request.Add("功能码", Comm.ParaVal.GetParaVal("C步越"));
             request.Add("PC区间首地址", Comm.ParaVal.GetParaVal(pc_begin));
             request.Add("PC区间末地址", Comm.ParaVal.GetParaVal(pc_end));
-            Dictionary<string, Comm.ParaVal> response = new Dictionary<string, Comm.ParaVal>();
-            if (comm_objects[current_resource.CurrentDevice.Type].SynSend(ref request, ref response, Timeout.Infinite, Timeout.Infinite) != (uint)ComErr.X_NO_ERROR)
-            {
-                return -1;
-            }
-
-            if (response["设备状态"].ToInt() != 0xf4)
-            {
-                return Debug_Constant.ConvertDeviceErrorToDebuggerError(response["设备状态"].ToInt());
-            }
-
             // During special running the state keeps its earlier value, so the stop handler still
             // knows which step the user asked for.
-            if (!current_resource.SpecialRunning)
-            {
-                current_resource.CurrentRunState = DeviceResource.RunState.RS_CStepOver;
-            }            
-            current_resource.StepRange = new Tuple<int, int>(pc_begin, pc_end);
-            current_resource.AlreadyStopped = false;
-
-
-            return 0;
+            return SendRunCommand(request, DeviceResource.RunState.RS_CStepOver, !current_resource.SpecialRunning,
+                new Tuple<int, int>(pc_begin, pc_end));
         }
 
         public virtual int StepOut()
         {
             Dictionary<string, Comm.ParaVal> request = new Dictionary<string, Comm.ParaVal>();
             request.Add("功能码", Comm.ParaVal.GetParaVal("步出"));
-            Dictionary<string, Comm.ParaVal> response = new Dictionary<string, Comm.ParaVal>();
-            if (comm_objects[current_resource.CurrentDevice.Type].SynSend(ref request, ref response, Timeout.Infinite, Timeout.Infinite) != (uint)ComErr.X_NO_ERROR)
-            {
-                return -1;
-            }
-
-            if (response["设备状态"].ToInt() != 0xf4)
-            {
-                return Debug_Constant.ConvertDeviceErrorToDebuggerError(response["设备状态"].ToInt());
-            }
-
             // The state is kept during special running for the same reason as in CStepOver.
-            if (!current_resource.SpecialRunning)
-            {
-                current_resource.CurrentRunState = DeviceResource.RunState.RS_StepOut;
-            }
-            current_resource.AlreadyStopped = false;
-
-            return 0;
+            return SendRunCommand(request, DeviceResource.RunState.RS_StepOut, !current_resource.SpecialRunning, null);
         }
 
         public virtual int Run(bool change_state = true)
         {
             Dictionary<string, Comm.ParaVal> request = new Dictionary<string, Comm.ParaVal>();
             request.Add("功能码", Comm.ParaVal.GetParaVal("全速运行"));
+            // The state is kept during special running so that the handler can still recognise
+            // the stop.
+            return SendRunCommand(request, DeviceResource.RunState.RS_Run, change_state && !current_resource.SpecialRunning, null);
+        }
+
+        /// <summary>
+        /// Sends a command that sets the chip running: the run state (when change_state), the step
+        /// range (when given) and AlreadyStopped are set before it goes out, because the probe can
+        /// report the stop before its reply has been read. They are put back when it fails.
+        /// </summary>
+        private int SendRunCommand(Dictionary<string, Comm.ParaVal> request, DeviceResource.RunState state,
+            bool change_state, Tuple<int, int> step_range)
+        {
+            DeviceResource.RunState old_state = current_resource.CurrentRunState;
+            Tuple<int, int> old_range = current_resource.StepRange;
+            bool old_stopped = current_resource.AlreadyStopped;
+            if (change_state)
+            {
+                current_resource.CurrentRunState = state;
+            }
+            if (step_range != null)
+            {
+                current_resource.StepRange = step_range;
+            }
+            current_resource.AlreadyStopped = false;
+
+            int ret = 0;
             Dictionary<string, Comm.ParaVal> response = new Dictionary<string, Comm.ParaVal>();
             if (comm_objects[current_resource.CurrentDevice.Type].SynSend(ref request, ref response, Timeout.Infinite, Timeout.Infinite) != (uint)ComErr.X_NO_ERROR)
             {
-                return -1;
+                ret = -1;
             }
-
-            if (response["设备状态"].ToInt() != 0xf4)
+            else if (response["设备状态"].ToInt() != 0xf4)
             {
-                return Debug_Constant.ConvertDeviceErrorToDebuggerError(response["设备状态"].ToInt());
+                ret = Debug_Constant.ConvertDeviceErrorToDebuggerError(response["设备状态"].ToInt());
             }
 
-            if (change_state)
+            if (ret != 0)
             {
-                // The state is kept during special running so that the handler can still recognise
-                // the stop.
-                if (!current_resource.SpecialRunning)
-                {
-                    current_resource.CurrentRunState = DeviceResource.RunState.RS_Run;
-                }
+                current_resource.CurrentRunState = old_state;
+                current_resource.StepRange = old_range;
+                current_resource.AlreadyStopped = old_stopped;
             }
-            
-            current_resource.AlreadyStopped = false;
-
-            return 0;
+            return ret;
         }
 
         public virtual int Stop()
@@ -2240,15 +2197,18 @@ namespace draleLia.iDebugger
 
         public virtual uint ChipRunStopped(ref Dictionary<string, Comm.ParaVal> user_paras)
         {
-            // Only one stop handler runs at a time. A notification that arrives while a handler
-            // thread is still alive is dropped.
-            if (stopped_thread == null || !stopped_thread.IsAlive)
+            // Each report is handled on its own thread, one after another: a stop reported while
+            // the last one is still being handled waits for it rather than being lost. A repeated
+            // report of a stop already handled ends at AlreadyStopped.
+            stopped_thread = new Thread(data =>
             {
-                stopped_thread = new Thread(OnChipRunStoppedProcess);
-                stopped_thread.Name = "Chip run stopped thread";
-                stopped_thread.Start(user_paras);
-            }           
-            
+                lock (stop_handler_order)
+                {
+                    OnChipRunStoppedProcess(data);
+                }
+            });
+            stopped_thread.Name = "Chip run stopped thread";
+            stopped_thread.Start(user_paras);
             return 0;
         }
 

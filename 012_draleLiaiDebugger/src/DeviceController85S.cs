@@ -9,6 +9,7 @@ using System.IO;
 
 using WeldeLia;
 using CommunicationDLL;
+using JLinkServer;
 
 namespace draleLia.iDebugger
 {
@@ -19,7 +20,6 @@ namespace draleLia.iDebugger
         private UInt32 PC;
         private UInt32 LastPC;
         private UInt32 AReg;
-        public DeviceDLL.CallBack ChipRunStopCallback;
         private Thread stopped_thread;
         private DeviceResource current_resource = null;
         private DeviceManager my_device_manager = null;
@@ -28,7 +28,6 @@ namespace draleLia.iDebugger
         private ICommDevice comm_device = null;
         private OnProgressCallback progress_callback = null;
         private DeviceDLL.CallBackDelegate callback = null;
-        public object CallbackLockObject = new object();
 
         private delegate void CallBackDelegate();
         #endregion 变量
@@ -202,7 +201,7 @@ namespace draleLia.iDebugger
             // The short delay lets the caller return before a refresh stop is reported.
             Thread.Sleep(50);
             int[] para = new int[2];
-            EngineCallbackWhenStop((int)DebuggerInterface.DebugMessageType.DM_Stop, para);
+            EngineCallbackWhenStop(Debug_Constant.RunStoppedCall, para);
         }
 
         /// <summary>
@@ -228,7 +227,7 @@ namespace draleLia.iDebugger
             if (ret != 0)
             {
                 para = new int[2] { -1, ret };
-                EngineCallbackWhenStop((int)DebuggerInterface.DebugMessageType.DM_CanNotStop, para);
+                EngineCallbackWhenStop(Debug_Constant.ResetCompleteCall, para);
                 current_resource.CurrentRunState = DeviceResource.RunState.RS_Null;
             }
             else
@@ -236,8 +235,8 @@ namespace draleLia.iDebugger
                 ret = RefreshCurrentInfo();    //刷新出当前停止处的信息
                 if (ret != 0)
                 {
-                    para = new int[2] { 0, (int)Undefines.RefreshCurrentInfoError };
-                    EngineCallbackWhenStop((int)DebuggerInterface.DebugMessageType.DM_Stop, para);
+                    para = new int[2] { 0, Debug_Constant.S_GetStackError };
+                    EngineCallbackWhenStop(Debug_Constant.RunStoppedCall, para);
                     current_resource.CurrentRunState = DeviceResource.RunState.RS_Null;
                 }
                 else
@@ -250,9 +249,9 @@ namespace draleLia.iDebugger
                         BreakpointInfo temp_info, real_info;
                         temp_info = new BreakpointInfo();
                         temp_info.Address = current_resource.CurrentPC;
-                        temp_info.Type = BreakpointInfo.BreakpointType.Software;
+                        temp_info.Type = BreakpointInfo.BreakpointType.CodeAddress;
                         if (my_debugger_manager.MatchBreakpoint(temp_info, false, out real_info)
-                            != (int)DebuggerInterface.DebugMessageType.DM_UnknowBreakpoint)
+                            != Debug_Constant.S_BreakpointMatched)
                         {
                             // While SpecialRunning is set, IsChipRunning reports false. Run,
                             // StepOut and CStepOver also leave CurrentRunState unchanged.
@@ -403,7 +402,7 @@ namespace draleLia.iDebugger
                                     return;
                                 }
                             }
-                            // Returns without raising DM_Stop. The later native stop callback
+                            // Returns without raising RunStoppedCall. The later native stop callback
                             // completes the recovery in OnChipRunStoppedProcess.
                             return;
                         }
@@ -427,7 +426,7 @@ namespace draleLia.iDebugger
                     }
 
                     para = new int[2] { 0, 0 };
-                    EngineCallbackWhenStop((int)DebuggerInterface.DebugMessageType.DM_Stop, para);
+                    EngineCallbackWhenStop(Debug_Constant.RunStoppedCall, para);
                     current_resource.CurrentRunState = DeviceResource.RunState.RS_Null;
                 }
             }
@@ -443,7 +442,7 @@ namespace draleLia.iDebugger
             if (ret != 0)
             {
                 para = new int[2] { -1, (int)ret };
-                EngineCallbackWhenStop((int)DebuggerInterface.DebugMessageType.DM_CanNotStop, para);
+                EngineCallbackWhenStop(Debug_Constant.ResetCompleteCall, para);
                 current_resource.CurrentRunState = DeviceResource.RunState.RS_Null;
             }
             else
@@ -457,8 +456,8 @@ namespace draleLia.iDebugger
                     ret = SetConditionBreakpoint(bytes);
                     if (ret != 0)
                     {
-                        para = new int[2] { 0, (int)Undefines.SetCondtionBreakpointError };
-                        EngineCallbackWhenStop((int)DebuggerInterface.DebugMessageType.DM_CanNotStop, para);
+                        para = new int[2] { 0, Debug_Constant.S_SetBreakpointError };
+                        EngineCallbackWhenStop(Debug_Constant.ResetCompleteCall, para);
                         current_resource.CurrentRunState = DeviceResource.RunState.RS_Null;
                         return;
                     }
@@ -470,8 +469,8 @@ namespace draleLia.iDebugger
                     ret = SetBreakpoint(breakpoint);
                     if (ret != 0)
                     {
-                        para = new int[2] { 0, (int)Undefines.SetCondtionBreakpointError };
-                        EngineCallbackWhenStop((int)DebuggerInterface.DebugMessageType.DM_CanNotStop, para);
+                        para = new int[2] { 0, Debug_Constant.S_SetBreakpointError };
+                        EngineCallbackWhenStop(Debug_Constant.ResetCompleteCall, para);
                         current_resource.CurrentRunState = DeviceResource.RunState.RS_Null;
                         return;
                     }
@@ -480,15 +479,15 @@ namespace draleLia.iDebugger
                 ret = RefreshCurrentInfo();
                 if (ret != 0)
                 {
-                    para = new int[2] { 0, (int)Undefines.RefreshCurrentInfoError };
-                    EngineCallbackWhenStop((int)DebuggerInterface.DebugMessageType.DM_CanNotStop, para);
+                    para = new int[2] { 0, Debug_Constant.S_GetStackError };
+                    EngineCallbackWhenStop(Debug_Constant.ResetCompleteCall, para);
                     current_resource.CurrentRunState = DeviceResource.RunState.RS_Null;
                 }
                 else
                 {
                     para = new int[2] { 0, 0 };
-                    // Reset completion is reported as DM_CanNotStop with code 0, not as DM_Stop.
-                    EngineCallbackWhenStop((int)DebuggerInterface.DebugMessageType.DM_CanNotStop, para);
+                    // Reset completion is reported as ResetCompleteCall with code 0, not as RunStoppedCall.
+                    EngineCallbackWhenStop(Debug_Constant.ResetCompleteCall, para);
                     current_resource.CurrentRunState = DeviceResource.RunState.RS_Null;
                 }
             }
@@ -524,9 +523,9 @@ namespace draleLia.iDebugger
                     BreakpointInfo temp_info, real_info;
                     temp_info = new BreakpointInfo();
                     temp_info.Address = current_resource.CurrentPC;
-                    temp_info.Type = BreakpointInfo.BreakpointType.Software;
+                    temp_info.Type = BreakpointInfo.BreakpointType.CodeAddress;
                     if (my_debugger_manager.MatchBreakpoint(temp_info, false, out real_info)
-                        != (int)DebuggerInterface.DebugMessageType.DM_UnknowBreakpoint)
+                        != Debug_Constant.S_BreakpointMatched)
                     {
                         current_resource.SpecialRunning = true;
 
@@ -722,7 +721,7 @@ namespace draleLia.iDebugger
                     GetSPBMessage();
                 }
                 GetStackInfo();
-                EngineCallbackWhenStop((int)DebuggerInterface.DebugMessageType.DM_Stop, new int[]{0,0});
+                EngineCallbackWhenStop(Debug_Constant.RunStoppedCall, new int[]{0,0});
             }
         }
         
@@ -730,7 +729,7 @@ namespace draleLia.iDebugger
         {
             current_resource.SpecialRunning = false;
             current_resource.CurrentRunState = DeviceResource.RunState.RS_Null;
-            EngineCallbackWhenStop((int)DebuggerInterface.DebugMessageType.DM_Stop, new int[]{0,0});
+            EngineCallbackWhenStop(Debug_Constant.RunStoppedCall, new int[]{0,0});
         }
 
         /// <summary>
@@ -1096,9 +1095,9 @@ namespace draleLia.iDebugger
 				BreakpointInfo temp_info, real_info;
 				temp_info = new BreakpointInfo();
 				temp_info.Address = current_resource.CurrentPC;
-				temp_info.Type = BreakpointInfo.BreakpointType.Software;
+				temp_info.Type = BreakpointInfo.BreakpointType.CodeAddress;
 				if (my_debugger_manager.MatchBreakpoint(temp_info, false, out real_info)
-					!=  (int)DebuggerInterface.DebugMessageType.DM_UnknowBreakpoint)
+					!=  Debug_Constant.S_BreakpointMatched)
 				{
 					// Keeps single-stepping until the PC leaves an unmapped spot that matches a
 					// breakpoint. There is no limit on the recursion.
@@ -1297,10 +1296,10 @@ namespace draleLia.iDebugger
                 // StackBuffer and localSymbols therefore change only while that lock is held. Any
                 // exception is shown in a message box rather than thrown back into the native stop
                 // callback.
-                draleLia.iDebugEngine.Utils.StackBuffer = GetSPBBuffer();
+                DebugTarget.StackBuffer = GetSPBBuffer();
                 List<SymbolInfo> symbolInfo = new List<SymbolInfo>();
                 my_debugger_manager.GetLocalSymbols(out symbolInfo);
-                draleLia.iDebugEngine.Utils.localSymbols = symbolInfo;
+                DebugTarget.localSymbols = symbolInfo;
             }
             catch (System.Exception ex)
             {
@@ -1318,8 +1317,8 @@ namespace draleLia.iDebugger
             if (error == 0)
             {
                 int sp3_value = Convert.ToInt32(info.Value);
-                draleLia.iDebugEngine.Utils.SPB = "0x" + Convert.ToString(sp_value, 16).PadLeft(2, '0').ToUpper();
-                draleLia.iDebugEngine.Utils.SPB3 = "0x" + Convert.ToString(sp3_value, 16).PadLeft(2, '0').ToUpper();
+                DebugTarget.SPB = "0x" + Convert.ToString(sp_value, 16).PadLeft(2, '0').ToUpper();
+                DebugTarget.SPB3 = "0x" + Convert.ToString(sp3_value, 16).PadLeft(2, '0').ToUpper();
                 // Inclusive span from SP3 up to SPB. For example, SP3 = 0x4A and SPB = 0x4A still
                 // gives one byte.
                 int length = sp_value - sp3_value + 1;

@@ -6,8 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 
 using CommunicationDLL;
-using HttpProxy;
-using IDE.Debug;
 
 namespace draleLia.iDebugger
 {

@@ -6,6 +6,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Reflection;
+using JLinkServer;
 
 namespace draleLia.iDebugger
 {

@@ -11,9 +11,9 @@ namespace draleLia.iDebugger
 	{
 		internal static string GetAssemblyPath()
 		{
-			string text = Assembly.GetExecutingAssembly().CodeBase;
-			// The first 8 characters of the CodeBase URI are removed to leave a local path.
-			text = text.Substring(8);
+			// The CodeBase URI ("file:///C:/..." on Windows, "file:///opt/..." elsewhere) as a local
+			// path: the assembly's own folder even when a test runner shadow-copies it.
+			string text = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
 			return Path.GetDirectoryName(text);
 		}
 
