@@ -173,7 +173,14 @@ namespace draleLia.iDebugEngine
 
 			// Set before the kill, so the flag is in place before the process exits.
 			iEngineCallback.HasTerminated = false;			
-			iTargetProcess.Kill();
+			try
+			{
+				iTargetProcess.Kill();
+			}
+			catch (InvalidOperationException)
+			{
+				// The target has already exited.
+			}
 
 			return 0;
 		}
@@ -549,11 +556,11 @@ namespace draleLia.iDebugEngine
 				{
 					if(Step == enum_STEPUNIT.STEP_LINE || Step == enum_STEPUNIT.STEP_STATEMENT)
 					{
-						step = StepType.STEPINTO;
+						step = StepType.StatementStepIn;
 					}
 					else if(Step == enum_STEPUNIT.STEP_INSTRUCTION)
 					{
-						step = StepType.STEPINTO_INSTRUCTION;
+						step = StepType.InstructionStepIn;
 					}
 				}
 
@@ -561,11 +568,11 @@ namespace draleLia.iDebugEngine
 				{
 					if(Step == enum_STEPUNIT.STEP_LINE || Step == enum_STEPUNIT.STEP_STATEMENT)
 					{
-						step = StepType.STEPOVER;
+						step = StepType.StatementStepOver;
 					}
 					else if(Step == enum_STEPUNIT.STEP_INSTRUCTION)
 					{
-						step = StepType.STEPOVER_INSTRUCTION;
+						step = StepType.InstructionStepOver;
 					}
 				}
 
@@ -573,11 +580,11 @@ namespace draleLia.iDebugEngine
 				{
 					if(Step == enum_STEPUNIT.STEP_LINE || Step == enum_STEPUNIT.STEP_STATEMENT)
 					{
-						step = StepType.STEPOUT;
+						step = StepType.StatementStepOut;
 					}
 					else if(Step == enum_STEPUNIT.STEP_INSTRUCTION)
 					{
-						step = StepType.STEPOUT_INSTRUCTION;
+						step = StepType.InstructionStepOut;
 					}
 				}
 
@@ -624,6 +631,8 @@ namespace draleLia.iDebugEngine
 			Utils.Instance.Logger.LogDebugTrace("IDebugProgram2.Terminate@draleLia.iDebugEngine.Engine");
 
 			DebugProcess.Terminate();
+			// Tells the debugger the program has ended, so it leaves the "stopping" state.
+			DebugProgramDestroyEvent.Send(this, 0);
 			
 			return 0;
 		}

@@ -6,8 +6,6 @@ using Microsoft.VisualStudio.Shell.Interop;
 
 namespace draleLia.iDebugEngine
 {
-    public delegate void OnDebugCallback(int iMsgID, int[] iParam);
-
     /// <summary>
     /// Turns device debugger notifications into debug events for the environment and sends events
     /// to its callback.

@@ -95,7 +95,7 @@ namespace draleLia.iDebugEngine
                     }
                     else
                     {
-                        Utils.Instance.Sentinel = new Sentinel(iFrameInfos.Reverse().ToArray());
+                        Utils.Instance.Sentinel = new Sentinel(Enumerable.Reverse(iFrameInfos).ToArray());
                     }
 
                     // An empty stack falls through to S_FALSE with a null ppEnum.

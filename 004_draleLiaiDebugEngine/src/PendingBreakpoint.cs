@@ -113,7 +113,7 @@ namespace draleLia.iDebugEngine
                             // TEXT_POSITION lines are zero-based and BreakpointInfo gets a
                             // one-based line, e.g. dwLine 9 becomes 10. Only the start of the
                             // range is used.
-                            iBreakpointInfo = new WeldeLia.BreakpointInfo(WeldeLia.BreakpointInfo.BreakpointType.Code, 0, bp_file_name, (int)begPos[0].dwLine + 1, null);
+                            iBreakpointInfo = new WeldeLia.BreakpointInfo(WeldeLia.BreakpointInfo.BreakpointType.CodeFileLine, 0, bp_file_name, (int)begPos[0].dwLine + 1, null);
                         }
                     }
                 }
@@ -134,7 +134,7 @@ namespace draleLia.iDebugEngine
                             // The address is parsed as hex, so "1F00" and "0x1F00" both give 7936.
                             // Non-hex text throws and is caught below.
                             Int32 addr = Convert.ToInt32(info[0].bstrAddress, 16);
-                            iBreakpointInfo = new WeldeLia.BreakpointInfo(WeldeLia.BreakpointInfo.BreakpointType.Address, addr, "", 0, "");
+                            iBreakpointInfo = new WeldeLia.BreakpointInfo(WeldeLia.BreakpointInfo.BreakpointType.CodeAddress, addr, "", 0, "");
                         }
                     }
                 }
@@ -148,7 +148,7 @@ namespace draleLia.iDebugEngine
                     if (null != addrString)
                     {
                         Int32 addr = Convert.ToInt32(addrString, 16);
-                        iBreakpointInfo = new WeldeLia.BreakpointInfo(WeldeLia.BreakpointInfo.BreakpointType.Address, addr, "", 0, "");
+                        iBreakpointInfo = new WeldeLia.BreakpointInfo(WeldeLia.BreakpointInfo.BreakpointType.CodeAddress, addr, "", 0, "");
                     }
                 }
 
@@ -251,7 +251,11 @@ namespace draleLia.iDebugEngine
         {
             // 通过BreakpointManager的方法来删除已经绑定的断点或者绑定失败的断点，这样达到真正的断点删除的效果
             if (null != this.iBondBreakpoint)
+            {
+                // Removes it from the device too, when it is set there.
+                iBondBreakpoint.Delete();
                 iEngine.BreakpointManager.pop_back(iBondBreakpoint);
+            }
 
             // A breakpoint that failed to set has only the error record, so the two records are
             // checked and removed separately.

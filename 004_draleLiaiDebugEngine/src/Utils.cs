@@ -6,7 +6,6 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Debugger.Interop;
 using WeldeLia;
-using draleLia.iDebugEngine.Properties;
 using System.Windows.Forms;
 
 #region draleLia
@@ -72,9 +71,9 @@ namespace draleLia.iDebugEngine
                 // Requires IDebugProcess to be set first. The value is forwarded to the
                 // DebugTarget of whichever assembly the current process comes from.
                 if (iDebugProcess.GetType() == typeof(iDebugger.DebugProcessControl))
-                    ((DebugTarget)iDebugger.DebugProcessControl.Instance).VirtualStep = value;
+                    ((DebugTarget)iDebugger.DebugProcessControl.Instance).VirtualStep = (WeldeLia.VirtualStepType)value;
                 else
-                    ((DebugTarget)iDebugger32.DebugProcessControl.Instance).VirtualStep = value;
+                    ((DebugTarget)iDebugger32.DebugProcessControl.Instance).VirtualStep = (WeldeLia.VirtualStepType)value;
                 
                 virtual_step = value;
             }

@@ -61,9 +61,9 @@ namespace draleLia.iDebugEngine
             this.iEngine = iEngine;
         }
 
-        public int GetBreakpointType(enum_BP_TYPE[] pBPType)
+        public int GetBreakpointType(Microsoft.VisualStudio.Debugger.Interop.enum_BP_TYPE[] pBPType)
         {
-            pBPType[0] = iPendingBreakpoint.BreakpointInfo.VsType();
+            pBPType[0] = (Microsoft.VisualStudio.Debugger.Interop.enum_BP_TYPE)iPendingBreakpoint.BreakpointInfo.VsType();
             return VSConstants.S_OK;
         }
 
@@ -78,7 +78,7 @@ namespace draleLia.iDebugEngine
 
                     switch (iPendingBreakpoint.BreakpointInfo.Type)
                     {
-                        case BreakpointInfo.BreakpointType.Line:
+                        case BreakpointInfo.BreakpointType.CodeFileLine:
 
                             LineInfo line = new LineInfo(-1,
                                             iPendingBreakpoint.BreakpointInfo.FileName,
@@ -92,7 +92,7 @@ namespace draleLia.iDebugEngine
                                 doc_position, typeof(IDebugDocumentPosition2));
                  
                             break;
-                        case BreakpointInfo.BreakpointType.Instruction:
+                        case BreakpointInfo.BreakpointType.CodeAddress:
                             CodeContext code_context = new CodeContext(iPendingBreakpoint.BreakpointInfo.Address, iEngine);
 
                             location.unionmember1 = Marshal.GetComInterfaceForObject(
@@ -147,12 +147,12 @@ namespace draleLia.iDebugEngine
             this.iEngine = iEngine;
         }
 
-        public int GetBreakpointType(enum_BP_TYPE[] pBPType)
+        public int GetBreakpointType(Microsoft.VisualStudio.Debugger.Interop.enum_BP_TYPE[] pBPType)
         {
             // A null output array returns S_FALSE instead of failing.
             if (pBPType != null)
             {
-                pBPType[0] = iPendingBreakpoint.BreakpointInfo.VsType();
+                pBPType[0] = (Microsoft.VisualStudio.Debugger.Interop.enum_BP_TYPE)iPendingBreakpoint.BreakpointInfo.VsType();
                 return VSConstants.S_OK;
             }
 
@@ -170,7 +170,7 @@ namespace draleLia.iDebugEngine
 
                     switch (iPendingBreakpoint.BreakpointInfo.Type)
                     {
-                        case BreakpointInfo.BreakpointType.Line:
+                        case BreakpointInfo.BreakpointType.CodeFileLine:
 
                             LineInfo line = new LineInfo(-1,
                                             iPendingBreakpoint.BreakpointInfo.FileName,
@@ -181,7 +181,7 @@ namespace draleLia.iDebugEngine
                                 doc_position, typeof(IDebugDocumentPosition2));
 
                             break;
-                        case BreakpointInfo.BreakpointType.Instruction:
+                        case BreakpointInfo.BreakpointType.CodeAddress:
                             CodeContext code_context = new CodeContext(iPendingBreakpoint.BreakpointInfo.Address, iEngine);
 
                             location.unionmember1 = Marshal.GetComInterfaceForObject(

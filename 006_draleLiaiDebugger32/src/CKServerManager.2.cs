@@ -87,7 +87,7 @@ namespace draleLia.iDebugger32
             metadata.GetMetadata("RomStart", out val);
             if (val != null)
             {
-                mem_info.rom_start = (UInt32)((int)val);
+                mem_info.rom_start = Convert.ToUInt32(val);
             }
             else
             {

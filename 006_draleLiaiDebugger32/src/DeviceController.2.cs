@@ -163,6 +163,7 @@ namespace draleLia.iDebugger32
         IntervalStatus interval_status = new IntervalStatus();
 
         AutoResetEvent mem_call_back_event = new AutoResetEvent(false);
+        Thread mem_call_back_thread = null;
 
         #endregion
         #region GDB Log相关变量
@@ -555,6 +556,7 @@ namespace draleLia.iDebugger32
         /// <summary>
         /// Background waiter for the memory callback. After a write signals it, the callback fires
         /// only once more than 2,000,000 ticks (200 ms) have passed since the last command reply.
+        /// DebugInitialize starts it on a thread; Terminate ends it.
         /// </summary>
         private void mem_call_back_process()
         {
@@ -563,7 +565,7 @@ namespace draleLia.iDebugger32
                 try
                 {
                     this.mem_call_back_event.WaitOne(Timeout.Infinite, true);
-                    while (true)
+                    while (this.mem_call_back_flag)
                     {
                         long interval = this.interval_status.GetInterval();
                         // The tick unit is 100 ns, so 2,000,000 ticks equal 200 ms. While locked
@@ -578,6 +580,8 @@ namespace draleLia.iDebugger32
                         }
                         else if (interval == -1)
                             Thread.Sleep(200);
+                        else
+                            Thread.Sleep(20);
                     }
                 }
                 catch(Exception e)
@@ -936,6 +940,15 @@ namespace draleLia.iDebugger32
                 return 24590;
             }
 
+            if (mem_call_back_thread == null)
+            {
+                mem_call_back_flag = true;
+                mem_call_back_thread = new Thread(mem_call_back_process);
+                mem_call_back_thread.Name = "Memory callback";
+                mem_call_back_thread.IsBackground = true;
+                mem_call_back_thread.Start();
+            }
+
             CmdPara cmd_pra = new CmdPara();
             Command cmd = null;
 
@@ -1240,7 +1253,7 @@ namespace draleLia.iDebugger32
                         {
                             bool Unexpected_Jump_flag = false;
                             Logger.StatusMessage("AsynGDB:" + str);
-                            List<MIOOBRecord> records = asyn_output.GetMIOOBRecords();
+                            var records = asyn_output.GetMIOOBRecords();
                             foreach (MIOOBRecord item in records)
                             {
                                 if (item.GetType().Name == "MILogStreamOutput")
@@ -1328,7 +1341,7 @@ namespace draleLia.iDebugger32
                     if (stop == null)
                         return false;
                 }
-                bp = new BreakpointInfo(BreakpointInfo.BreakpointType.BT_LINE, stop.StartAddress,
+                bp = new BreakpointInfo(BreakpointInfo.BreakpointType.CodeFileLine, stop.StartAddress,
                     stop.FileName, stop.LineNo, "");
 
                 if (this.SetBreakpoint(bp) == iConstants.S_FALSE)
@@ -1341,7 +1354,7 @@ namespace draleLia.iDebugger32
                 LineInfo stop = this.GetLineInfo("__user_code");
                 if (stop == null)
                     return false;
-                bp = new BreakpointInfo(BreakpointInfo.BreakpointType.BT_LINE, stop.StartAddress,
+                bp = new BreakpointInfo(BreakpointInfo.BreakpointType.CodeFileLine, stop.StartAddress,
                     stop.FileName, stop.LineNo, "");
 
                 if (this.SetBreakpoint(bp) == iConstants.S_FALSE)
@@ -1524,36 +1537,36 @@ namespace draleLia.iDebugger32
         {
             // A pending virtual step replaces the real step: VST_reset runs Reset, and VST_refresh
             // only re-fires the stop callback 50 ms later on a new thread.
-            if (DebugProcessControl.Instance.VirtualStep == VirtualStepType.VST_reset)
+            if (DebugProcessControl.Instance.VirtualStep == VirtualStepType.Reset)
             {
                 return Reset();
             }
-            else if (DebugProcessControl.Instance.VirtualStep == VirtualStepType.VST_refresh)
+            else if (DebugProcessControl.Instance.VirtualStep == VirtualStepType.RefreshMemory)
             {
-                DebugProcessControl.Instance.VirtualStep = VirtualStepType.VST_none;
+                DebugProcessControl.Instance.VirtualStep = VirtualStepType.None;
                 VirtualRefresh();
                 return 0;
             }
             Command cmd = null;
             switch (type)
             {
-                case StepType.ST_stepin:
+                case StepType.StatementStepIn:
                     LineInfo li = this.dev_status.GetLineStatus();
                     cmd = CmdGen.Create(CmdKind.CK_exec_step);
                     break;
-                case StepType.ST_stepover:
+                case StepType.StatementStepOver:
                     cmd = CmdGen.Create(CmdKind.CK_exec_next);
                     break;
-                case StepType.ST_stepout:
+                case StepType.StatementStepOut:
                     cmd = CmdGen.Create(CmdKind.CK_exec_finish);
                     break;
-                case StepType.ST_stepi:
+                case StepType.InstructionStepIn:
                     cmd = CmdGen.Create(CmdKind.CK_exec_step_instruction);
                     break;
-                case StepType.ST_nexti:
+                case StepType.InstructionStepOver:
                     cmd = CmdGen.Create(CmdKind.CK_exec_next_instruction);
                     break;
-                case StepType.ST_out:
+                case StepType.InstructionStepOut:
                     cmd = CmdGen.Create(CmdKind.CK_exec_finish);
                     break;
                 default:
@@ -1635,9 +1648,9 @@ namespace draleLia.iDebugger32
                 Command cmd = null;
                 CmdPara cmd_pra = new CmdPara();
 
-                if (DebugProcessControl.Instance.VirtualStep == VirtualStepType.VST_reset)
+                if (DebugProcessControl.Instance.VirtualStep == VirtualStepType.Reset)
                 {
-                    DebugProcessControl.Instance.VirtualStep = VirtualStepType.VST_none;
+                    DebugProcessControl.Instance.VirtualStep = VirtualStepType.None;
 
                     if (debug_tool == DebugToolType.JLink || debug_tool == DebugToolType.JLinkSDK
                         || debug_tool == DebugToolType.OpenOCD || debug_tool == DebugToolType.CKLink)
@@ -1969,21 +1982,21 @@ namespace draleLia.iDebugger32
         }
 
         /// <summary>
-        /// Shutdown order: stop socket forking, detach (except on JLink, JLinkSDK and CKLink),
+        /// Shutdown order: detach (except on JLink, JLinkSDK and CKLink), stop socket forking,
         /// close the socket agent, end the reader loop, kill GDB, and release the server, symbols
         /// and mutex.
         /// </summary>
         public int Terminate()
         {
-            socket_agent.CloseForkFlag();
-            Thread.Sleep(1000);
-
-            // Detach failures are ignored, so shutdown continues.
+            // Detach failures are ignored, so shutdown continues. The detach goes first, while
+            // the relay still forwards both ways, and its reply is awaited for 5 s at most: with
+            // the relay closed first, the target's reply could be lost and GDB, and this wait,
+            // hung for good.
             if (debug_tool != DebugToolType.JLinkSDK && debug_tool != DebugToolType.JLink && debug_tool != DebugToolType.CKLink)
             {
                 try
                 {
-                    if (this.SynSend(CmdGen.Create(CmdKind.CK_detach)) != 0)
+                    if (this.SynSend(CmdGen.Create(CmdKind.CK_detach), 5000) != 0)
                     {
                     }
                 }
@@ -1991,6 +2004,9 @@ namespace draleLia.iDebugger32
                 {
                 }
             }
+
+            socket_agent.CloseForkFlag();
+            Thread.Sleep(1000);
 
             if (debug_tool != DebugToolType.HRLink)
             {
@@ -2021,6 +2037,9 @@ namespace draleLia.iDebugger32
             }
 
             this.dev_status.SetChipStatus(ChipStatus.CS_Terminated);
+            mem_call_back_flag = false;
+            mem_call_back_event.Set();
+            mem_call_back_thread = null;
             Close();
 
             return 0;
@@ -2092,11 +2111,11 @@ namespace draleLia.iDebugger32
             {
                 switch (breakpoint_info.Type)
                 {
-                    case BreakpointInfo.BreakpointType.BT_FUNCTION:
+                    case BreakpointInfo.BreakpointType.CodeAddress:
                         {
                             return -1;
                         }
-                    case BreakpointInfo.BreakpointType.BT_LINE:
+                    case BreakpointInfo.BreakpointType.CodeFileLine:
                         {
                             //获取对应地址
                             Line line = this.line_manager.GetLineInfo(breakpoint_info.FileName, breakpoint_info.LineNo);
@@ -2135,15 +2154,15 @@ namespace draleLia.iDebugger32
             Logger.Log("breakpoint_info.Type:" + breakpoint_info.Type);
             switch (breakpoint_info.Type)
             {
-                case BreakpointInfo.BreakpointType.BT_FUNCTION:
+                case BreakpointInfo.BreakpointType.CodeAddress:
                     {
                         return this.line_manager.SetBreakpoint(breakpoint_info.Address, "");
                     }
-                case BreakpointInfo.BreakpointType.BT_LINE:
+                case BreakpointInfo.BreakpointType.CodeFileLine:
                     {
                         return this.line_manager.SetBreakpoint(breakpoint_info.FileName, breakpoint_info.LineNo);
                     }
-                case BreakpointInfo.BreakpointType.BT_USER:
+                case BreakpointInfo.BreakpointType.Condition:
                     {
                         return 0;
                     }
@@ -2159,15 +2178,15 @@ namespace draleLia.iDebugger32
         {
             switch (breakpoint_info.Type)
             {
-                case BreakpointInfo.BreakpointType.BT_LINE:
+                case BreakpointInfo.BreakpointType.CodeFileLine:
                     {
                         return this.line_manager.RemoveBreakpoint(breakpoint_info.FileName, breakpoint_info.LineNo);
                     }
-                case BreakpointInfo.BreakpointType.BT_FUNCTION:
+                case BreakpointInfo.BreakpointType.CodeAddress:
                     {
                         return this.line_manager.RemoveBreakpoint(breakpoint_info.Address);
                     }
-                case BreakpointInfo.BreakpointType.BT_USER:
+                case BreakpointInfo.BreakpointType.Condition:
                     {
                         return 0;
                     }

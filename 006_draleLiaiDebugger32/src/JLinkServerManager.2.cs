@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading;
 using draleLia.iDebugger32.MICmd;
 using draleLia.iDebugger32.MI;
+using JLinkServer;
 namespace draleLia.iDebugger32
 {
     class JLinkServerManager : IServer

@@ -51,12 +51,14 @@ namespace draleLia.iDebugger32
 
         public DialogResult ShowDialog()
         {
-            // Reset first so that a Set left from an earlier run cannot release this wait. This
-            // blocks the calling thread.
-            autoResetEvent.Reset();
+            // Blocks the calling thread until a terminal state. No Reset here: the worker starts
+            // first and may already have reported it, and its Set must not be lost (each run has
+            // its own ProgressBar). Like ProgressForm: OK for done, Cancel, No for an error.
             autoResetEvent.WaitOne();
 
-            return DialogResult.OK;
+            if (State == "done" || State == "Complete")
+                return DialogResult.OK;
+            return State == "Cancel" ? DialogResult.Cancel : DialogResult.No;
         }
     }
 }

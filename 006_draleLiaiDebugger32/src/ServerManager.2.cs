@@ -6,8 +6,6 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using JLinkServer;
-using WelvoniaApi;
-using WelvoniaApi.ProgressForm;
 using Microsoft.Win32;
 using System.Net.NetworkInformation;
 using System.Collections.Generic;
@@ -43,6 +41,8 @@ namespace draleLia.iDebugger32
 
         private bool flag = true;
         private bool is_continue_read = true;
+        // Set with is_continue_read, so the reader waits for it instead of spinning while paused.
+        private AutoResetEvent read_resume = new AutoResetEvent(false);
 
         /// <summary>
         /// Holds the last status id; it is written but never compared.
@@ -269,6 +269,7 @@ namespace draleLia.iDebugger32
 
             //Check reply
             is_continue_read = true;
+            read_resume.Set();
             syn_cmd_event.Reset();
             if (syn_cmd_event.WaitOne(5000, false))
             {
@@ -351,6 +352,7 @@ namespace draleLia.iDebugger32
              
                 //Check reply
                 is_continue_read = true;
+                read_resume.Set();
                 syn_cmd_event.Reset();
                 // On timeout the next poll simply resends. A late reply can then satisfy the
                 // following wait.
@@ -417,8 +419,7 @@ namespace draleLia.iDebugger32
             // query status
             Thread t_stat = new Thread(new ThreadStart(QueryStatus));
             t_stat.Start();
-            // The headless bar always returns OK, so with a callback this path returns true even
-            // after an error state.
+            // The headless bar returns OK only for "done", like the form.
             if (progress_frm.ShowDialog() == DialogResult.OK)
             {
                 // forcely terminate query status thread
@@ -443,6 +444,8 @@ namespace draleLia.iDebugger32
             WriteLine("($send end)");
 
             is_continue_read = true;
+
+            read_resume.Set();
             syn_cmd_event.Reset();
             // Waits with no timeout; if the server never sends a complete reply, the caller hangs.
             if (syn_cmd_event.WaitOne(-1, false))
@@ -475,7 +478,8 @@ namespace draleLia.iDebugger32
         /// <summary>
         /// Reader thread. A line starting "($receive)" resets the buffer, and lines up to
         /// "($receive end)" are kept. After a complete reply, reading pauses until the next request
-        /// re-enables it, and the loop spins while paused.
+        /// re-enables it; while paused the loop waits on read_resume. It ends when the server's
+        /// output closes.
         /// </summary>
         private void OnReceived()
         {
@@ -484,9 +488,15 @@ namespace draleLia.iDebugger32
             while (flag)
             {
                 string receive_line = "";
-                if (is_continue_read)
+                if (!is_continue_read)
                 {
-                    receive_line = ReadLine();
+                    read_resume.WaitOne(200);
+                    continue;
+                }
+                receive_line = ReadLine();
+                if (receive_line == null)
+                {
+                    break;
                 }
                 if (receive_line != null && receive_line != "")
                 {
@@ -648,6 +658,7 @@ namespace draleLia.iDebugger32
 
             syn_cmd_event.Reset();
             is_continue_read = true;
+            read_resume.Set();
             // With an infinite wait, the timeout error at the end is only reached when a
             // three-line reply has a result that is neither "done" nor an error.
             if (syn_cmd_event.WaitOne(-1, false))
@@ -682,6 +693,7 @@ namespace draleLia.iDebugger32
             WriteLine("($send end)");
             syn_cmd_event.Reset();
             is_continue_read = true;
+            read_resume.Set();
             if (syn_cmd_event.WaitOne(-1, false))
             {
                 // Every "key = value" line, including the header, is copied into metadata. An

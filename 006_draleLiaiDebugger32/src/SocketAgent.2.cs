@@ -329,10 +329,14 @@ namespace draleLia.iDebugger32
 
 				lock (gdb_signal)
 				{
-					// Busy-waits without sleeping while holding gdb_signal, until gdb_fork has
-					// accepted a front-end connection.
+					// Waits, holding gdb_signal, until gdb_fork has accepted a front-end
+					// connection; the data is dropped once forwarding is closed.
 					while (gdb_comm == null || !gdb_comm.Connected)
-					{ }
+					{
+						if (!flag)
+							throw new System.Exception();
+						Thread.Sleep(10);
+					}
 					int send_num = 0;
 					string msg = decode(buf);
 					// Stop replies go through the acknowledged, retrying path. All other data is
@@ -479,9 +483,12 @@ namespace draleLia.iDebugger32
 					}
 					int r = 0;
 					r = gdb_comm.Receive(buf);
-					// A zero-length Receive normally means the peer closed. The loop just retries,
-					// and any later exception ends the thread.
-					if (r == 0) continue; //empty packet.
+					// A zero-length Receive means the front end closed: wait for the next one.
+					if (r == 0)
+					{
+						gdb_comm.Close();
+						continue;
+					}
 					byte[] recv = new byte[r];
 					System.Array.Copy(buf, recv, r);
 					gdb_server_send(recv);
@@ -507,7 +514,8 @@ namespace draleLia.iDebugger32
 
 					int r = 0;
 					r = gdb_server_comm.Receive(buf);
-					if (r == 0) continue; //empty packet.
+					// A zero-length Receive means the server closed.
+					if (r == 0) break;
 					byte[] recv = new byte[r];
 					System.Array.Copy(buf, recv, r);
 					gdb_send(recv);

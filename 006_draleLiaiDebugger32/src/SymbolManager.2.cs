@@ -105,7 +105,7 @@ namespace draleLia.iDebugger32
         //判断是否是STL类型
         private bool stl = false;
         private VariableManager auto_variable_manager = null;
-        private WeldeLia.VarFormat var_format = WeldeLia.VarFormat.NATURAL;
+        private WeldeLia.VarFormat var_format = WeldeLia.VarFormat.natural;
 
         internal SymbolManager(DeviceController device)
         {
@@ -138,7 +138,10 @@ namespace draleLia.iDebugger32
             remove_path_name.Add("private");
 
             string cs_name = null;
-            cs_name = Application.StartupPath + "\\Extensions\\Application\\stl-views.gdb";
+            cs_name = System.IO.Path.Combine(Application.StartupPath, "Extensions", "Application", "stl-views.gdb");
+            // A host started from elsewhere (a test runner) finds it beside this library instead.
+            if (!System.IO.File.Exists(cs_name))
+                cs_name = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(new Uri(typeof(SymbolManager).Assembly.CodeBase).LocalPath), "Extensions", "Application", "stl-views.gdb");
 
             Command my_cmd = null;
             CmdPara para = new CmdPara();
@@ -2131,16 +2134,16 @@ namespace draleLia.iDebugger32
             string fm = "natural";
             switch (format)
             {
-                case VarFormat.BINARY:
+                case VarFormat.binary:
                     fm = "binary";
                     break;
-                case VarFormat.DECIMAL:
+                case VarFormat.dec:
                     fm = "decimal";
                     break;
-                case VarFormat.HEXADECIMAL:
+                case VarFormat.hex:
                     fm = "hexadecimal";
                     break;
-                case VarFormat.OCTAL:
+                case VarFormat.octal:
                     fm = "octal";
                     break;
 

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace draleLia.iDebugger32
 {
-    using MI = draleLia.iDebugger32.MI;
-    using MICmd = draleLia.iDebugger32.MICmd;
 
 	using WeldeLia;
     /// <summary>

@@ -146,7 +146,7 @@ namespace IXBEREX.HSManager
 
 				// While the debugger runs, these start and stepping commands are forced on rather
 				// than left to the default status.
-				if (Utils.Instance.DebugState == VsDebugState.iDebug_Running)
+				if (Utils.Instance.DebugState == VsDebugState.Run)
 				{
 					if (nCmdId == (uint)VSConstants.VSStd97CmdID.Start ||
 						nCmdId == RunningDebugCommand ||

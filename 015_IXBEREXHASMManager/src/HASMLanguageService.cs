@@ -180,7 +180,7 @@ namespace IXBEREX.HASMManager
              * Foreach processor ,They have same InstructionSet 
              * So to initial keywords with first ,just fine.
              */
-            Configuration.InitialKeywords((processor.Values).ToArray<string>()[0]);
+            Configuration.InitialKeywords(processor.Values.FirstOrDefault() ?? "");
         }
 
         private LanguagePreferences m_preferences;
@@ -397,7 +397,7 @@ namespace IXBEREX.HASMManager
                 }
                 else
                 {
-                    insSetPath = HASMLanguageService.ToolsBin() + ".\\instSet_7p79.ins";
+                    insSetPath = HASMLanguageService.ToolsBin() + "\\instSet_7p79.ins";
                 }
 
                 if (System.IO.File.Exists(insSetPath))

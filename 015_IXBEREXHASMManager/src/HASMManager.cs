@@ -12,7 +12,6 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.TextManager.Interop;
-using DispatchWrapper = Microsoft.VisualStudio.Shell.DispatchWrapper;
 using System.Collections.Generic;
 using System.Reflection;
 

@@ -159,10 +159,10 @@ namespace IXBEREX.HASMManager
             try 
             {
                 String filepath = this.Source.GetFilePath();
-                // Reloading happens only when a processed file is returned and the tools flag is
-                // set; the flag is cleared afterwards so the keywords load once per change.
+                // Reloading happens only when a processed file is returned and the tools or the
+                // processor flag is set; both are cleared afterwards so the keywords load once per change.
                 String tempfile = HASMLanguageService.Processor(filepath);
-                if (tempfile != null && HASMLanguageService.toolsbin_modifiled)
+                if (tempfile != null && (HASMLanguageService.toolsbin_modifiled || HASMLanguageService.processor_modified))
                 {
                     Configuration.InitialKeywords(tempfile);
                     HASMManager.HASMLanguageService.toolsbin_modifiled = false;
@@ -197,7 +197,7 @@ namespace IXBEREX.HASMManager
                 // step into, over, out. 
                 switch (draleLia.iDebugEngine.Utils.Instance.DebugState)
                 {
-                    case VsDebugState.DS_BreakMode:
+                    case VsDebugState.Break:
                         if (nCmdId == 295 || nCmdId == 179 || nCmdId == 296 || nCmdId == 248 || nCmdId == 249)
                         {
                             return (int)EnvDTE.vsCommandStatus.vsCommandStatusSupported | (int)EnvDTE.vsCommandStatus.vsCommandStatusEnabled;

@@ -3,8 +3,11 @@
  * The IDE's parts (010, 012, 013, 015, 018) read their .ini settings through
  * [DllImport("kernel32")] GetPrivateProfileString; Mono loads this library as libkernel32.so
  * from beside the assemblies. Windows paths (backslashes) are read as Linux paths. Section and
- * key names compare case-insensitively, as in Windows; the value is copied as it stands after '='
- * with surrounding blanks removed, and cut to fit the caller's buffer.
+ * key names compare case-insensitively, as in Windows, and blanks around the asked-for key are
+ * ignored as Windows ignores them; the value is copied as it stands after '=' with surrounding
+ * blanks removed, and cut to fit the caller's buffer.
+ * 013 also imports AllocConsole/FreeConsole (a console window for its log when its .ini asks for
+ * one); a Mono process already writes to its terminal, so there is no window to open or close.
  */
 #include <stdio.h>
 #include <string.h>
@@ -33,7 +36,7 @@ static int copy_out(const char *value, char *ret, int size)
 int GetPrivateProfileString(const char *section, const char *key, const char *def,
                             char *ret, int size, const char *file)
 {
-    char path[4096], line[4096], *p;
+    char path[4096], line[4096], keybuf[1024], *p;
     int in_section = 0;
     FILE *f;
 
@@ -42,6 +45,8 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
         if (*p == '\\') *p = '/';
     f = fopen(path, "r");
     if (f && section && key) {
+        snprintf(keybuf, sizeof keybuf, "%s", key);
+        key = trim(keybuf);
         while (fgets(line, sizeof line, f)) {
             char *s = trim(line), *eq;
             if (*s == '[') {
@@ -60,3 +65,6 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     if (f) fclose(f);
     return copy_out(def ? def : "", ret, size);
 }
+
+int AllocConsole(void) { return 1; }
+int FreeConsole(void) { return 1; }

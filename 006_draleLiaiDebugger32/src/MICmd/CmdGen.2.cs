@@ -8,6 +8,14 @@ namespace draleLia.iDebugger32.MICmd
     public class CmdGen
     {
         /// <summary>
+        /// For commands that take no parameters; they get an empty parameter set.
+        /// </summary>
+        public static Command Create(CmdKind ck)
+        {
+            return Create(ck, new CmdPara());
+        }
+
+        /// <summary>
         /// The parameter object is passed on by reference and read only when Generate runs, so
         /// later changes to it take effect.
         /// </summary>

@@ -34,10 +34,11 @@ namespace draleLia.iDebugger32.MICmd
             obj = cmd_para.GetVal(CmdPara.K_VarName);
             if (obj != null)
             {
-                // Names starting with "(" are quoted so that cast expressions reach the server as
-                // a single argument.
-                if(((string)obj).StartsWith("("))
-                    strCmd += "\"" + (string)obj + "\" ";
+                // Names starting with "(", and expressions with spaces, are quoted so that they
+                // reach GDB as a single argument.
+                string expr = (string)obj;
+                if (expr.StartsWith("(") || expr.IndexOf(' ') != -1)
+                    strCmd += "\"" + expr.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" ";
                 else
                     strCmd += ((string)obj) + " ";
             }
