@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using CommunicationDLL.Comm;
+using static CommunicationDLL.Comm;
 
 
 namespace LinkServer

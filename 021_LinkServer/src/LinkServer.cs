@@ -11,9 +11,9 @@ namespace LinkServer
 	{
 		/// <summary>
 		/// Reads script lines in a loop. Lines come from the console, or from the file
-		/// "CommandLine" beside the executable. The loop ends only on an exception or on a status
-		/// block reporting done or error. When the file is exhausted, strLine stays null and the
-		/// loop keeps spinning.
+		/// "CommandLine" beside the executable. The loop ends on a status block reporting done or
+		/// error, or when reading a line throws; a command that throws is logged and reading goes
+		/// on. When the file is exhausted, strLine stays null and the loop keeps spinning.
 		/// </summary>
 		public static void ReadLines(Proxy proxy)
 		{
@@ -56,57 +56,65 @@ namespace LinkServer
 						}
 						if((command&iConstants.Cmd.C_End)!=0)
 						{
-							if((command & iConstants.Cmd.QueryDevice)!=0)
+							try
 							{
-								proxy.QueryDevice();
-							}
-							if((command & iConstants.Cmd.Startup)!=0)
-							{
-								proxy.ValidateStartup();
-							}
-							if((command & iConstants.Cmd.Status)!=0)
-							{
-								lock(proxy.StatusLines)
+								if((command & iConstants.Cmd.QueryDevice)!=0)
 								{
-									if(proxy.StatusLines.Count()>0)
+									proxy.QueryDevice();
+								}
+								if((command & iConstants.Cmd.Startup)!=0)
+								{
+									proxy.ValidateStartup();
+								}
+								if((command & iConstants.Cmd.Status)!=0)
+								{
+									lock(proxy.StatusLines)
 									{
-										string[] statusLines=proxy.StatusLines;
-										if(statusLines!=null)
+										if(proxy.StatusLines.Count()>0)
 										{
-											foreach (string status in statusLines) {
-												Console.WriteLine(status);
-											}
-											// A status block is expected as exactly header, result
-											// and end marker. "done" or any text containing
-											// "error" stops reading. Fewer than three lines will
-											// throw and be logged.
-											if(statusLines[0]=="($receive)status"
-											   &&statusLines[2]=="($receive end)")
+											string[] statusLines=proxy.StatusLines;
+											if(statusLines!=null)
 											{
-												if(statusLines[1]=="done"||statusLines[1].Contains("error"))
+												foreach (string status in statusLines) {
+													Console.WriteLine(status);
+												}
+												// A status block is expected as exactly header, result
+												// and end marker. "done" or any text containing
+												// "error" stops reading. Fewer than three lines will
+												// throw and be logged.
+												if(statusLines[0]=="($receive)status"
+												   &&statusLines[2]=="($receive end)")
 												{
-													break;
+													if(statusLines[1]=="done"||statusLines[1].Contains("error"))
+													{
+														break;
+													}
 												}
 											}
 										}
 									}
 								}
+								if((command & iConstants.Cmd.SetStatus)!=0)
+								{
+									proxy.SetStatus();
+								}
+								if((command & iConstants.Cmd.GetStatus)!=0)
+								{
+									proxy.GetStatus();
+								}
+								if((command & iConstants.Cmd.Quit)!=0)
+								{
+								}
+								if((command & iConstants.Cmd.CommTest)!=0)
+								{
+									CommT ct=new CommT(proxy);
+									ct.ShowDialog();
+								}
 							}
-							if((command & iConstants.Cmd.SetStatus)!=0)
+							// A command that throws is logged; reading goes on with the next command.
+							catch(Exception error)
 							{
-								proxy.SetStatus();
-							}
-							if((command & iConstants.Cmd.GetStatus)!=0)
-							{
-								proxy.GetStatus();
-							}
-							if((command & iConstants.Cmd.Quit)!=0)
-							{
-							}
-							if((command & iConstants.Cmd.CommTest)!=0)
-							{
-								CommT ct=new CommT(proxy);
-								ct.ShowDialog();
+								Log.Ins.LogException(error);
 							}
 							// Resets the state so that the next "($send) name" line can begin a
 							// new command.
