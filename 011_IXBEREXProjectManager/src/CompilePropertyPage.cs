@@ -400,7 +400,7 @@ namespace IXBEREX.ProjectManager
             IntPtr p = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(IntPtr)));
             try {
                 Marshal.WriteIntPtr(p, unkPtr);
-                Grid.SetSelectedObjects(1, (int)p);
+                Grid.SetSelectedObjects(1, new IntPtr[] { unkPtr });
                 Grid.Refresh();
             } finally {
                 if (p != IntPtr.Zero) {
@@ -485,7 +485,7 @@ namespace IXBEREX.ProjectManager
             ThePanel.Location = new System.Drawing.Point(r.left, r.top);
             ThePanel.Size = new System.Drawing.Size(r.right - r.left, r.bottom - r.top);
             if (Grid != null) {
-                Control c = Control.FromHandle(new IntPtr(Grid.Handle));
+                Control c = Control.FromHandle(Grid.Handle);
                 // The grid is inset 3 px on each side and its width is capped at MaxSize.Width. A
                 // 1000 px panel gives 900 px; a 500 px panel gives 494 px.
                 c.Size = new Size(Math.Min(ThePanel.Width - 6, MaxSize.Width), ThePanel.Height - 6);

@@ -62,7 +62,7 @@ namespace IXBEREX.ProjectManager
                 {
                     // Run mode. The shared debug state is set first, then each tool window is
                     // enabled, refreshed or hidden to suit the project type.
-                    draleLia.iDebugEngine.Utils.Instance.DebugState = VsDebugState.RUN;
+                    draleLia.iDebugEngine.Utils.Instance.DebugState = VsDebugState.Run;
                     //FindToolWindow参数初始化是否创建，默认为false，即获得空指针
 
                     SFRWindow sfr_window = this.package.FindToolWindow(typeof(SFRWindow), 0, true) as SFRWindow;
@@ -261,7 +261,7 @@ namespace IXBEREX.ProjectManager
                     IVsWindowFrame stack_frame = (IVsWindowFrame)stackinfo_window.Frame;
                     // The call stack window is used only for EVMERIA projects when file_Version
                     // equals 1. In every other case it is hidden.
-                    if (node.GetProjectProperty(ConstantDefinecs.ProjectType) == ConstantDefinecs.ProjectTypeEVMERIA && draleLia.iDebugEngine.Utils.file_Version == 1)
+                    if (node.GetProjectProperty(ConstantDefinecs.ProjectType) == ConstantDefinecs.ProjectTypeEVMERIA && WeldeLia.DebugTarget.file_Version == 1)
                     {
                         if (stack_frame.IsVisible() == VSConstants.S_OK)
                         {
@@ -282,7 +282,7 @@ namespace IXBEREX.ProjectManager
                 {
                     // Break mode. The register windows are made read-only, and for HR32Bit and CPP
                     // projects the memory window starts its periodic refresh.
-                    draleLia.iDebugEngine.Utils.Instance.DebugState = VsDebugState.BREAK;
+                    draleLia.iDebugEngine.Utils.Instance.DebugState = VsDebugState.Break;
                     //show except interrupt sfr
                     SFRWindow sfr_window = this.package.FindToolWindow(typeof(SFRWindow), 0, true) as SFRWindow;
                     // The frame is read before the null check, so a missing window throws here
@@ -402,7 +402,7 @@ namespace IXBEREX.ProjectManager
                 {
                     // Design mode, when debugging has stopped. Visible windows are reset and
                     // memory refresh is stopped. Nothing is hidden in this mode.
-                    draleLia.iDebugEngine.Utils.Instance.DebugState = VsDebugState.DESIGN;
+                    draleLia.iDebugEngine.Utils.Instance.DebugState = VsDebugState.Design;
 
                     //reset int sfr default value
                     if (node.GetProjectProperty(ConstantDefinecs.ProjectType) == ConstantDefinecs.ProjectTypeHR32Bit ||

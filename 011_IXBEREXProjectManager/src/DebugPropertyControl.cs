@@ -128,9 +128,9 @@ namespace IXBEREX.ProjectManager
 
             UserInterface.ConditionBreakpointForm breakpoint = new UserInterface.ConditionBreakpointForm();
             UserInterface.DebugInterruptState state = breakpoint.GetInterrputState();
-            // Only the None state lets the user choose. ConfigWord locks skipping on, and any
+            // Only the None state lets the user choose. SkipInterrupt locks skipping on, and any
             // other state locks it off.
-            if (state == UserInterface.DebugInterruptState.DebugInterruptStateNone)
+            if (state == UserInterface.DebugInterruptState.None)
             {
                 this.skip_interrupt_cb.Enabled = true;
                 // DebugInterrupt stores the inverse of the box: "true" or missing means interrupts
@@ -145,7 +145,7 @@ namespace IXBEREX.ProjectManager
                     skip_interrupt_cb.Checked = true;
                 }
             }
-            else if (state == UserInterface.DebugInterruptState.DebugInterruptStateConfigWord)
+            else if (state == UserInterface.DebugInterruptState.SkipInterrupt)
             {
                 this.skip_interrupt_cb.Enabled = false;
                 skip_interrupt_cb.Checked = true;

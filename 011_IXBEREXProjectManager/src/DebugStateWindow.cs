@@ -8,7 +8,6 @@ using iDebugger;
 using Configuration;
 using UserInterface;
 using draleLia.iDebugEngine;
-using Debugger = iDebugger32.Debugger;
 
 namespace IXBEREX.ProjectManager
 {

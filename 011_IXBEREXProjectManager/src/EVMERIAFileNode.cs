@@ -274,8 +274,8 @@ namespace IXBEREX.ProjectManager
                             // cannot be read, the commands stay enabled.
                             try
                             {
-                                if (Utils.Instance.DebugState == VsDebugState.Running
-                                   || Utils.Instance.DebugState == VsDebugState.Step)
+                                if (Utils.Instance.DebugState == VsDebugState.Run
+                                   || Utils.Instance.DebugState == VsDebugState.Break)
                                 {
                                     result |= QueryStatusResult.SUPPORTED | QueryStatusResult.INVISIBLE;
                                 }

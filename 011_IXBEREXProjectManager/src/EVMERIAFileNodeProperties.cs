@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using Microsoft.VisualStudio.Project;
+using LocDisplayNameAttribute = Microsoft.VisualStudio.Project.LocDisplayNameAttribute;
 using Microsoft.VisualStudio.Shell.Interop;
 using System.Runtime.InteropServices;
 using System.Globalization;

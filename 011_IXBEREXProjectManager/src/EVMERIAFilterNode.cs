@@ -160,7 +160,7 @@ namespace IXBEREX.ProjectManager
             {
                 // Only the 2K-set NEWFOLDER command is shown; every other command in that group
                 // falls through to the base class.
-                if( cmd == (int)VsConstants.VSStd2KCmdID.NEWFOLDER )
+                if( cmd == (int)VsCommands2K.NEWFOLDER )
                 {
                     result |= QueryStatusResult.SUPPORTED | QueryStatusResult.ENABLED;
                     return VSConstants.S_OK;
@@ -170,7 +170,7 @@ namespace IXBEREX.ProjectManager
             {
                 // Commands from any group other than the two standard ones are declared
                 // unsupported here and never reach the base class.
-                return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+                return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
             }
 
             return base.QueryStatusOnNode(cmdGroup, cmd, pCmdText, ref result);

@@ -6,7 +6,7 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Package;
 using System;
 using IXBEREX.EvnoDex;
-using IXBEREX.Configuration;
+using Configuration;
 using System.Windows.Forms;
 using draleLia.iDebugEngine;
 
@@ -148,10 +148,10 @@ namespace IXBEREX.ProjectManager
 					{
 						try
 						{
-							// While a remote debug session is connected or connecting,
+							// While debugging runs or is stopped at a break,
 							// startup-project and properties commands are hidden.
-							if (Utils.Instance.DebugState == VsDebugState.RemoteConnected ||
-								Utils.Instance.DebugState == VsDebugState.TryingToConnect)
+							if (Utils.Instance.DebugState == VsDebugState.Run ||
+								Utils.Instance.DebugState == VsDebugState.Break)
 							{
 								result |= QueryStatusResult.SUPPORTED | QueryStatusResult.INVISIBLE;
 								return VSConstants.S_OK;

@@ -9,6 +9,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Project;
+using LocDisplayNameAttribute = Microsoft.VisualStudio.Project.LocDisplayNameAttribute;
 
 namespace IXBEREX.ProjectManager
 {

@@ -10,6 +10,7 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Project;
 using Microsoft.VisualStudio.Shell.Interop;
 using draleLia.iDebugEngine;
+using Utils = draleLia.iDebugEngine.Utils;
 
 
 namespace IXBEREX.ProjectManager
@@ -204,7 +205,7 @@ namespace IXBEREX.ProjectManager
             }
 
             // 显示更新提示
-            update_progress = new draleLia.iDebugger.ProgressForm("更新时序", false);
+            update_progress = new draleLia.iDebugger.ProgressForm("更新时序", false, null);
             if (update_progress.ShowDialog() == DialogResult.OK)
             {
                 metadata.SetMetadata("PreUpdated", true);

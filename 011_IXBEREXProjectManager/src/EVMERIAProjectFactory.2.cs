@@ -9,6 +9,7 @@ using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Project;
 using Configuration;
 using System.Linq;
+using IServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 
 namespace IXBEREX.ProjectManager
 {
@@ -68,11 +69,11 @@ namespace IXBEREX.ProjectManager
             {
                 // Both HR32Bit and CPP projects are parsed as GCC; every other type uses the HiCC
                 // parser.
-                EVMERIALanguageService.InitializeParser(ParserBase.ParserType.GCC);
+                EVMERIALanguageService.InitializeParser(ParserBase.ParserType.Parser32);
             }
             else
             {
-                EVMERIALanguageService.InitializeParser(ParserBase.ParserType.HiCC);
+                EVMERIALanguageService.InitializeParser(ParserBase.ParserType.Parser);
             }
 
             // Toolchains are checked and set before the chip is resolved, so the toolchain does

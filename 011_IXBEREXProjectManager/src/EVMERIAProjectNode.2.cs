@@ -34,10 +34,10 @@ namespace IXBEREX.ProjectManager
 
         private static ImageList imageList;
         public List<string> source_list;
-        public List<string> user_include;
-        public List<string> macro_list;
+        public List<string> user_include = new List<string>();
+        public List<string> macro_list = new List<string>();
         private List<uint> added_map;
-        public List<string> sys_include;
+        public List<string> sys_include = new List<string>();
         public List<string> CodeFileList;
 
         private List<uint> cuted_map = new List<uint>();
@@ -317,8 +317,8 @@ namespace IXBEREX.ProjectManager
 
 
         /// <summary>
-        /// The user_include, macro_list and sys_include lists are not created in the constructor.
-        /// They must be assigned before Close runs, or Clear throws.
+        /// The user_include, macro_list and sys_include lists start empty and are replaced by
+        /// InitConfig, SetMacro and SetToolChain; Close empties them and tells the language service.
         /// </summary>
         public override int Close()
         {
@@ -640,7 +640,7 @@ namespace IXBEREX.ProjectManager
                                     return VSConstants.S_OK;
                                 }
 
-                                if (Utils.Instance.DebugState == VsDebugState.DbgLDproject || Utils.Instance.DebugState == VsDebugState.DbgPrgRun)
+                                if (Utils.Instance.DebugState == VsDebugState.Break || Utils.Instance.DebugState == VsDebugState.Run)
                                 {
                                     result |= QueryStatusResult.SUPPORTED | QueryStatusResult.INVISIBLE;
                                     return VSConstants.S_OK;
@@ -660,7 +660,7 @@ namespace IXBEREX.ProjectManager
                             EnvDTE.DTE test = GetService(typeof(EnvDTE.DTE)) as EnvDTE.DTE;
                             try
                             {
-                                if (Utils.Instance.DebugState == VsDebugState.DbgLDproject || Utils.Instance.DebugState == VsDebugState.DbgPrgRun)
+                                if (Utils.Instance.DebugState == VsDebugState.Break || Utils.Instance.DebugState == VsDebugState.Run)
                                 {
                                     result |= QueryStatusResult.SUPPORTED | QueryStatusResult.INVISIBLE;
                                     return VSConstants.S_OK;
@@ -686,8 +686,8 @@ namespace IXBEREX.ProjectManager
             {
                 switch ((VSConstants.VSStd2KCmdID)cmd)
                 {
-                    case VSConstants.VSStd2KCmdID.CREATEFILTER:
-                    case VSConstants.VSStd2KCmdID.ADDNEWFILTER:
+                    case (VSConstants.VSStd2KCmdID)VsCommands2K.CREATEFILTER:
+                    case (VSConstants.VSStd2KCmdID)VsCommands2K.ADDNEWFILTER:
                         {
                             EnvDTE.DTE test = GetService(typeof(EnvDTE.DTE)) as EnvDTE.DTE;
                             try
@@ -698,7 +698,7 @@ namespace IXBEREX.ProjectManager
                                     return VSConstants.S_OK;
                                 }
 
-                                if (Utils.Instance.DebugState == VsDebugState.DbgLDproject || Utils.Instance.DebugState == VsDebugState.DbgPrgRun)
+                                if (Utils.Instance.DebugState == VsDebugState.Break || Utils.Instance.DebugState == VsDebugState.Run)
                                 {
                                     result |= QueryStatusResult.SUPPORTED | QueryStatusResult.INVISIBLE;
                                     return VSConstants.S_OK;
@@ -739,7 +739,7 @@ namespace IXBEREX.ProjectManager
                     }
                     else
                     {
-                        foreach (KeyValuePair<string, IXBEREX.UserInterface.ToolChain> item in package.toolchains_mgr.ToolChains)
+                        foreach (KeyValuePair<string, UserInterface.ToolChain> item in package.toolchains_mgr.ToolChains)
                         {
                             if (item.Value.Support.ToUpper().Contains(projecttype.ToUpper()))
                             {
@@ -1181,10 +1181,10 @@ namespace IXBEREX.ProjectManager
                 ProjectElement element = null;
                 // The filter can exist in the MSBuild file without a node yet, for example while
                 // loading. It is reused here so no duplicate Filter item is written. The match
-                // ignores case and any trailing backslash.
+                // ignores case and any trailing separator (a backslash on Windows).
                 foreach (Microsoft.Build.Evaluation.ProjectItem item in BuildProject.GetItems("Filter"))
                 {
-                    if (String.Compare(item.EvaluatedInclude.TrimEnd('\\'), path.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) == 0)
+                    if (String.Compare(item.EvaluatedInclude.TrimEnd(Path.DirectorySeparatorChar), path.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase) == 0)
                     {
                         // filter exists, just doesn't have node
                         element = new ProjectElement(this, item, false);
@@ -1202,9 +1202,9 @@ namespace IXBEREX.ProjectManager
             return filter;
         }
         /// <summary>
-        /// Each part is added as a prefix ending in a backslash, so "a\b" checks "a\" and then
-        /// "a\b\". Empty parts from doubled or trailing separators are skipped. An empty path
-        /// returns the project node itself.
+        /// Each part is added as a prefix ending in the path separator (a backslash on Windows), so
+        /// "a\b" checks "a\" and then "a\b\". Empty parts from doubled or trailing separators are
+        /// skipped. An empty path returns the project node itself.
         /// </summary>
         public override HierarchyNode CreateFilterNodes(string path)
         {
@@ -1221,7 +1221,7 @@ namespace IXBEREX.ProjectManager
                 // the trailing slash.
                 if (0 < parts[i].Length)
                 {
-                    path += parts[i] + @"\";
+                    path += parts[i] + Path.DirectorySeparatorChar;
                     curParent = VerifySubFilterExists(path, curParent);
                 }
             }

@@ -7,7 +7,7 @@ using Microsoft.VisualStudio.Project;
 using Microsoft.VisualStudio.Designer.Interfaces;
 using Microsoft.VisualStudio.Shell;
 using EnvDTE;
-using IXBEREX.Configuration;
+using Configuration;
 using System.Text.RegularExpressions;
 
 namespace IXBEREX.ProjectManager

@@ -8,11 +8,10 @@ using System.Collections.Generic;
 using draleLia.iDebugEngine;
 using System.Text;
 using Microsoft.Win32;
-using draleLia.iDebugEngine.Interop.SE;
 
 namespace IXBEREX.ProjectManager
 {
-    public class IntSFR : UserControl
+    public partial class IntSFR : UserControl
     {
         public Dictionary<string, List<Configuration.Peripheral>> Groups;
         public List<Configuration.Peripheral> Peripherals;

@@ -49,6 +49,8 @@ namespace IXBEREX.ProjectManager
     [ProvideObject(typeof(GeneralPropertyDesigner))]
     [ProvideObject(typeof(LDConfigDesigner))]
     [ProvideObject(typeof(DebugPropertyDesigner))]
+    // The debug engine (004) that DebugLaunch asks the debugger for: AD7Metrics and its classes.
+    [draleLia.iDebugEngine.ProvideDebugEngine]
     [ProvideOptionPage(typeof(OptionPage), "智能编辑选项", "通用", 101, 106, true)]
     [ProvideToolWindow(typeof(MemoryWindow), Orientation = ToolWindowOrientation.Right,
         Window = EnvDTE.Constants.vsWindowKindSolutionExplorer, Height = 350, Width = 250, PositionX = 200, PositionY = 200)] //// 内存窗口
@@ -72,7 +74,7 @@ namespace IXBEREX.ProjectManager
         public ToolChainsManager toolchains_mgr;
         private System.Threading.Thread refresh_thread;
         public EVMERIAProjectFactory factory = null;
-        private draleLia.iDebugger.DeviceStatus device_status = null;
+        private DeviceStatus device_status = null;
         private DateTime virtual_step_delay;
         [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
         private static extern bool SetForegroundWindow(IntPtr hWnd);
@@ -258,6 +260,9 @@ namespace IXBEREX.ProjectManager
             }
 
             debug_handler = new DebugHandler(this, this);
+            refresh_thread = new System.Threading.Thread(debug_handler.RefreshState);
+            refresh_thread.IsBackground = true;
+            refresh_thread.Start();
             IVsDebugger vs_debugger = GetService(typeof(IVsDebugger)) as IVsDebugger;
             if (vs_debugger != null)
             {
@@ -894,7 +899,7 @@ namespace IXBEREX.ProjectManager
                 }
                 if (draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.Break)
                 {
-                    if (DebuggingProjectNode.GetProjectProperty("ProjectType") == "EVMERIA" && draleLia.iDebugEngine.Utils.file_Version == 1)
+                    if (DebuggingProjectNode.GetProjectProperty("ProjectType") == "EVMERIA" && WeldeLia.DebugTarget.file_Version == 1)
                     {
                         my_command.Visible = true;
                         my_command.Enabled = true;
@@ -990,7 +995,7 @@ namespace IXBEREX.ProjectManager
                     return;
                 }
                 DTE dte = GetService(typeof(EnvDTE.DTE)) as EnvDTE.DTE;
-                if (draleLia.iDebugEngine.Utils.Instance.DebugState != VsDebugState.NoDebug)
+                if (draleLia.iDebugEngine.Utils.Instance.DebugState != VsDebugState.Design)
                 {
                     my_command.Visible = false;
                     my_command.Enabled = false;
@@ -1009,7 +1014,7 @@ namespace IXBEREX.ProjectManager
             if (null != my_command)
             {
                 DTE dte = GetService(typeof(EnvDTE.DTE)) as EnvDTE.DTE;
-                if (draleLia.iDebugEngine.Utils.Instance.DebugState != VsDebugState.NoDebug && (debug_config.DeviceType == 0x200 || debug_config.DeviceType == 0x501 || debug_config.DeviceType == 0x603 || debug_config.DeviceType == 0x604))
+                if (draleLia.iDebugEngine.Utils.Instance.DebugState != VsDebugState.Design && (debug_config.DeviceType == 0x200 || debug_config.DeviceType == 0x501 || debug_config.DeviceType == 0x603 || debug_config.DeviceType == 0x604))
                 {
                     my_command.Visible = true;
                     my_command.Enabled = true;
@@ -1504,7 +1509,7 @@ namespace IXBEREX.ProjectManager
                     my_command.Enabled = false;
                     return;
                 }
-                if (draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.Break || draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.NoDebug)
+                if (draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.Break || draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.Design)
                 {
                     my_command.Visible = true;
                     my_command.Enabled = true;
@@ -1520,7 +1525,7 @@ namespace IXBEREX.ProjectManager
 
         public void RefreshMemory()
         {
-            draleLia.iDebugEngine.Utils.Instance.VirtualStep = draleLia.iDebugEngine.VirtualStepType.Memory;
+            draleLia.iDebugEngine.Utils.Instance.VirtualStep = draleLia.iDebugEngine.VirtualStepType.RefreshMemory;
             DTE dte = GetService(typeof(SDTE)) as DTE;
             object customIn = "";
             object customOut = null;
@@ -1531,19 +1536,17 @@ namespace IXBEREX.ProjectManager
         {
             if (write_memory_flag == 0)
             {
+                // A window that was never opened is not created here (null): it has nothing to refresh.
                 SFRWindow sfr_window = (SFRWindow)FindToolWindow(typeof(SFRWindow), 0, false);
-                IVsWindowFrame frame = (IVsWindowFrame)sfr_window.Frame;
-                if (frame.IsVisible() == 0)
+                if (sfr_window != null && ((IVsWindowFrame)sfr_window.Frame).IsVisible() == 0)
                     sfr_window.Refresh();
 
                 DebugStateWindow state_window = (DebugStateWindow)FindToolWindow(typeof(DebugStateWindow), 0, false);
-                IVsWindowFrame frame2 = (IVsWindowFrame)state_window.Frame;
-                if (frame2.IsVisible() == 0)
+                if (state_window != null && ((IVsWindowFrame)state_window.Frame).IsVisible() == 0)
                     state_window.Refresh();
 
                 IntSFRWindow intsfr_window = (IntSFRWindow)FindToolWindow(typeof(IntSFRWindow), 0, false);
-                IVsWindowFrame frame3 = (IVsWindowFrame)intsfr_window.Frame;
-                if (frame3.IsVisible() == 0)
+                if (intsfr_window != null && ((IVsWindowFrame)intsfr_window.Frame).IsVisible() == 0)
                     intsfr_window.Refresh();
 
                 MemoryWindow window = (MemoryWindow)FindToolWindow(typeof(MemoryWindow), 0, true);
@@ -1591,7 +1594,7 @@ namespace IXBEREX.ProjectManager
 
         public void ShowVoltage(object sender, EventArgs e)
         {
-            device_status = new draleLia.iDebugger.DeviceStatus();
+            device_status = new DeviceStatus();
             WeldeLia.DeviceInfo info;
             if (device_status.OpenDevice(out info, chip_config.DeviceIDDict["HR10M"]) != WeldeLia.iConstants.S_OK)
             {
@@ -1759,11 +1762,11 @@ namespace IXBEREX.ProjectManager
             if (tool_chain.Support.Contains("HR32Bit") || tool_chain.Support.Contains("CPP"))
             {
                 if (tool_chain.Type == "GCC")
-                    Compiler.Configuration.tool_chain_type = Compiler.Configuration.ToolChainType.GCC;
+                    Compiler.Configuration.tool_chain_type = Compiler.Configuration.ToolChainType.TC_GCC;
                 else if (tool_chain.Type == "ES32CC")
-                    Compiler.Configuration.tool_chain_type = Compiler.Configuration.ToolChainType.ES32CC;
+                    Compiler.Configuration.tool_chain_type = Compiler.Configuration.ToolChainType.TC_ES32CC;
                 else
-                    Compiler.Configuration.tool_chain_type = Compiler.Configuration.ToolChainType.HTools;
+                    Compiler.Configuration.tool_chain_type = Compiler.Configuration.ToolChainType.TC_LLVM;
 
                 project_node.sys_include = new List<string>();
                 project_node.sys_include.AddRange(compiler.GCCSysIncludes);
@@ -1816,7 +1819,7 @@ namespace IXBEREX.ProjectManager
                     my_command.Enabled = false;
                     return;
                 }
-                if (draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.NoDebug)
+                if (draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.Design)
                 {
                     my_command.Visible = true;
                     my_command.Enabled = true;

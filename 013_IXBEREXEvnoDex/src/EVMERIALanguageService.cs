@@ -252,7 +252,7 @@ namespace IXBEREX.EvnoDex
 				public static void SetCodeFormat(bool flag)
 				{
 					EVMERIASource.SetCodeFormat(flag);
-					EVMERIASource.SetCodeFormat(flag);
+					EVMERIAViewFilter.SetCodeFormat(flag);
 				}
 				public static void SetDisplayMembers(bool flag)
 				{
@@ -481,7 +481,7 @@ namespace IXBEREX.EvnoDex
 							}
 
 		          // Parse current open source at required time.
-		          if(draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.NONE || (null != currentProject && true == ParsedProject.ContainsKey(currentProject) && false == ParsedProject[currentProject]))
+		          if(draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.Design || (null != currentProject && true == ParsedProject.ContainsKey(currentProject) && false == ParsedProject[currentProject]))
 		          {
 									if(Configuration.OutputRuntime)
 									{
@@ -874,7 +874,7 @@ namespace IXBEREX.EvnoDex
 
 						// Member lists are offered only outside debugging and not inside comments
 						// or strings. Global and local declarations are merged and sorted.
-						if(draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.NONE && req.Reason == ParseReason.DisplayMemberList && req.TokenInfo.Type != TokenType.Comment && req.TokenInfo.Type != TokenType.String)	
+						if(draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.Design && req.Reason == ParseReason.DisplayMemberList && req.TokenInfo.Type != TokenType.Comment && req.TokenInfo.Type != TokenType.String)	
 						{
 							List<HDeclaration> gls = m_parser.GlobalDeclarations(req.FileName);
 							List<HDeclaration> lls = m_parser.LocalDeclarations(req.FileName);
@@ -887,7 +887,7 @@ namespace IXBEREX.EvnoDex
 		        		sec.Sort();
 		        		ret.SetDeclarations(sec);//from m_parser.hdeclarations
 						}
-						else if(req.Reason == ParseReason.MemberSelect && req.TokenInfo.Type != TokenType.Comment && req.TokenInfo.Type != TokenType.String && draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.NONE)
+						else if(req.Reason == ParseReason.MemberSelect && req.TokenInfo.Type != TokenType.Comment && req.TokenInfo.Type != TokenType.String && draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.Design)
 						{
 						IVsTextManager textManager = this.GetService(typeof(SVsTextManager)) as IVsTextManager;
 		    		IVsTextView textView;
@@ -1422,7 +1422,7 @@ namespace IXBEREX.EvnoDex
      		// Returning 1 (S_FALSE) rejects the location; 0 (S_OK) accepts it.
      		if(isCommentLine || isSpaceLine)
      		return 1;
-    	if(draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.RUNNING)
+    	if(draleLia.iDebugEngine.Utils.Instance.DebugState == VsDebugState.Run)
     	{
 				// While running, these two device types reject every breakpoint.
 				if(this.debug_config.DeviceType == 1537 || this.debug_config.DeviceType == 1538)

@@ -31,7 +31,7 @@ namespace IXBEREX.EvnoDex
             service = site;
         }
 
-        private Configuration.DebugConfig debug_config = new Configuration.DebugConfig();
+        private global::Configuration.DebugConfig debug_config = new global::Configuration.DebugConfig();
         public EVMERIAViewFilter(CodeWindowManager mgr, IVsTextView view)
             : base(mgr, view)
         {
@@ -386,7 +386,7 @@ namespace IXBEREX.EvnoDex
                     // session exists, while the Goto and next-statement commands are hidden in
                     // every state.
                     if (nCmdId == (uint)VSConstants.VSStd97CmdID.RunToCursor
-                        && Utils.Instance.DebugState == VsDebugState.Uninitialized
+                        && Utils.Instance.DebugState == VsDebugState.Design
                         || nCmdId == (uint)VSConstants.VSStd97CmdID.GotoDefn
                         || nCmdId == (uint)VSConstants.VSStd97CmdID.GotoDecl
                         || nCmdId == (uint)VSConstants.VSStd97CmdID.GotoRef
@@ -431,7 +431,7 @@ namespace IXBEREX.EvnoDex
                     // COMMENT_BLOCK and UNCOMMENT_BLOCK are hidden while any debug session exists,
                     // so the source cannot be re-commented during debugging.
                     if (nCmdId == 1930u
-                        || (Utils.Instance.DebugState != VsDebugState.Uninitialized && (nCmdId == (uint)VSConstants.VSStd2KCmdID.COMMENT_BLOCK || nCmdId == (uint)VSConstants.VSStd2KCmdID.UNCOMMENT_BLOCK)))
+                        || (Utils.Instance.DebugState != VsDebugState.Design && (nCmdId == (uint)VSConstants.VSStd2KCmdID.COMMENT_BLOCK || nCmdId == (uint)VSConstants.VSStd2KCmdID.UNCOMMENT_BLOCK)))
                         return (int)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_INVISIBLE);
                 }
                 if (guidCmdGroup == GuidList.guidEvnoDexCmdSet)

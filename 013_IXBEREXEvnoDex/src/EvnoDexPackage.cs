@@ -451,7 +451,7 @@ namespace IXBEREX.EvnoDex
                                 MessageBox.Show("文件不属于当前解决方案且当前目录无法搜索到头文件");
                                 return;               
                             }
-                            if (hrcclanguage.UserPath().Count > 0)
+                            if (hrcclanguage.UserPath().ContainsKey(PrjsName))
                             {
                                 foreach (string s in hrcclanguage.UserPath()[PrjsName])
                                 {
@@ -511,7 +511,7 @@ namespace IXBEREX.EvnoDex
                             MessageBox.Show("文件不属于当前解决方案且当前目录无法搜索到头文件");
                             return;               
                         }
-                        if (hrcclanguage.SearchDirectories().Count > 0)
+                        if (hrcclanguage.SearchDirectories().ContainsKey(PrjsName))
                         {
                             foreach (string s in hrcclanguage.SearchDirectories()[PrjsName])
                             {

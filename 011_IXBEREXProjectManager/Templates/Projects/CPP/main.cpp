@@ -1,0 +1,7 @@
+// $projectname$
+int main()
+{
+    for (;;)
+    {
+    }
+}

@@ -1,0 +1,5 @@
+// $projectname$
+int $projectname$_version()
+{
+    return 1;
+}

@@ -1,0 +1,7 @@
+/* $projectname$ */
+void main(void)
+{
+    while (1)
+    {
+    }
+}

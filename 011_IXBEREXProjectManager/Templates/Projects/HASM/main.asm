@@ -1,0 +1,4 @@
+; $projectname$
+        ORG     0000H
+START:  JMP     START
+        END
