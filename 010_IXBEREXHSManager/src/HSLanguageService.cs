@@ -17,6 +17,7 @@ namespace IXBEREX.HSManager
 	/// 
 	/// An instance of this object will be created for each language that is registered within Visual Studio.
 	/// </summary>
+	[System.Runtime.InteropServices.Guid("5a6072c6-a54f-4e38-8b8b-f066c18a1366")]
 	public class HSLanguageService : LanguageService
 	{
 		/// <summary>

@@ -14,6 +14,7 @@ namespace IXBEREX.EvnoDex
 		using System.Runtime.InteropServices.ComTypes;
 		using draleLia.iDebugEngine;
 
+    [System.Runtime.InteropServices.Guid("2bb7550a-0c0f-45ff-8798-0ac50764e560")]
     public class EVMERIALanguageService : LanguageService 
     {
     	private LanguagePreferences m_preferences;

@@ -19,6 +19,7 @@ namespace IXBEREX.HASMManager
     /// Language service for HASM sources. Processor and tools-bin settings are static, so they are
     /// shared by every buffer and view.
     /// </summary>
+    [Guid("bb62511c-ee4a-436c-9d35-450950922fc8")]
     public class HASMLanguageService : Microsoft.VisualStudio.Package.LanguageService
     {
         ///<summary>

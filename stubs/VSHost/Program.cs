@@ -1,0 +1,478 @@
+// The start program: Visual Studio's part in starting the IDE. It makes the host's pkgdef from
+// the packages' registration attributes, creates and sites the packages (011 ProjectManager,
+// 013 EvnoDex, 010 HSManager, 015 HASMManager) as Visual Studio does, then takes the IDE's
+// commands on stdin, one a line, and prints what the IDE does:
+//   open <file>            open a .hrccproj through its registered project factory, or a file in the editor
+//   build | clean          build or clean the startup project (the Build pane is printed)
+//   debug                  build, then start debugging the startup project (F5)
+//   break <file>:<line>    set a breakpoint (bound when the program has loaded)
+//   continue | pause | step [into|over|out] | where | stop
+//   mem <addr> <len>       read device memory (as the memory window does)
+//   regs                   read the device registers
+//   colors <file>          the colours of each token of a file, from its language service
+//   complete <file> <line> <col>   the completion list at a place (line and column from 1)
+//   window <name>          open a registered tool window
+//   command <name> | dialog <name>  run a package command, by its command-table name (cmdidX or X) or number
+//   idle <ms>              give the packages idle time
+//   quit
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Design;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Package;
+using Microsoft.VisualStudio.Project;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.TextManager.Interop;
+using IOleCommandTarget = Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget;
+
+namespace VSHost
+{
+    static class Program
+    {
+        /// <summary>The packages Visual Studio loads for the IDE.</summary>
+        static readonly Type[] PackageTypes =
+        {
+            typeof(IXBEREX.ProjectManager.ProjectManagerPackage),
+            typeof(IXBEREX.EvnoDex.EvnoDexPackage),
+            typeof(IXBEREX.HSManager.HSManagerPackage),
+            typeof(IXBEREX.HASMManager.HASMManagerPackage),
+        };
+
+        static Shell shell;
+        static readonly List<Package> packages = new List<Package>();
+        static readonly Dictionary<string, KeyValuePair<Guid, int>> commandTable = new Dictionary<string, KeyValuePair<Guid, int>>(StringComparer.OrdinalIgnoreCase);
+        const int WaitMs = 60000;
+
+        [STAThread]
+        static int Main(string[] args)
+        {
+            // The host's main thread is the shell's UI thread.
+            typeof(ThreadHelper).GetField("uiThreadDispatcher", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, System.Windows.Threading.Dispatcher.CurrentDispatcher);
+            Application.EnableVisualStyles();
+            shell = new Shell();
+            var proffered = new Dictionary<Guid, Microsoft.VisualStudio.OLE.Interop.IServiceProvider>();
+            var proffer = new Com(typeof(IProfferService));
+            // ProfferService(rguidService, psp, out pdwCookie): a package's promoted service, reached through the package.
+            proffer.On["ProfferService"] = a =>
+            {
+                Guid g = (Guid)a[0];
+                var sp = (Microsoft.VisualStudio.OLE.Interop.IServiceProvider)a[1];
+                if (Com.Trace) Console.Error.WriteLine("[vshost] proffered " + g);
+                shell.Add(g, () => ((System.IServiceProvider)sp).GetService(ServiceType(g)));
+                proffered[g] = sp;
+                a[2] = (uint)proffered.Count;
+                return VSConstants.S_OK;
+            };
+            proffer.On["RevokeService"] = a => VSConstants.S_OK;
+            shell.Add(typeof(SProfferService), proffer.Proxy);
+
+            foreach (Type t in PackageTypes)
+                LoadPackage(t);
+            ReadCommandTables();
+            Shell.Say("[host] ready");
+
+            var watcher = new Timer { Interval = 200 };
+            watcher.Tick += (s, e) => ReportDialogs();
+            watcher.Start();
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (line == "quit") break;
+                try
+                {
+                    Run(line);
+                    Shell.Say("[done] " + line);
+                }
+                catch (Exception e)
+                {
+                    Exception inner = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+                    Shell.Say("[error] " + line + ": " + inner.GetType().Name + ": " + inner.Message);
+                    if (Com.Trace) Console.Error.WriteLine(inner);
+                }
+                Application.DoEvents();
+            }
+            if (shell.Debugger.Engine != null)
+                shell.Debugger.Stop();
+            // A device a failed launch left open (the engine never came to end it).
+            var device = draleLia.iDebugEngine.Utils.Instance.IDebugProcess as WeldeLia.IDeviceProcess;
+            if (device != null)
+                device.Close();
+            foreach (ProjectNode p in shell.Projects)
+                if (!p.IsClosed) p.Close();
+            Shell.Say("[host] end");
+            Environment.Exit(0);
+            return 0;
+        }
+
+        static Type ServiceType(Guid g)
+        {
+            foreach (Type pt in PackageTypes)
+                foreach (Type t in pt.Assembly.GetTypes())
+                    if (t.GUID == g && t.IsClass) return t;
+            return null;
+        }
+
+        /// <summary>
+        /// As Visual Studio loads a package: its registration goes into the pkgdef, then the package
+        /// is created and sited (IVsPackage.SetSite, which runs its Initialize).
+        /// </summary>
+        static void LoadPackage(Type type)
+        {
+            shell.Registry.RegisterPackage(type);
+            Package package;
+            try { package = (Package)Activator.CreateInstance(type); }
+            catch (TargetInvocationException e)
+            {
+                Shell.Say("[package] " + type.Name + " not created: " + e.InnerException.Message);
+                return;
+            }
+            int hr = ((IVsPackage)package).SetSite(shell);
+            packages.Add(package);
+            Shell.Say("[package] " + type.Name + " {" + type.GUID + "} sited" + (hr == VSConstants.S_OK ? "" : " (0x" + hr.ToString("X8") + ")"));
+            // The file extensions of its language services (ProvideLanguageExtension → Languages\File Extensions).
+            foreach (ProvideLanguageExtensionAttribute ext in type.GetCustomAttributes(typeof(ProvideLanguageExtensionAttribute), true))
+            {
+                Type service = ServiceType(ext.LanguageService);
+                if (service != null)
+                    shell.Editor.Languages[ext.Extension.ToLowerInvariant()] = () => (LanguageService)shell.Get(service);
+            }
+        }
+
+        /// <summary>The command tables (.vsct) shipped beside the host: command names to (group, id).</summary>
+        static void ReadCommandTables()
+        {
+            string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CommandTables");
+            if (!Directory.Exists(dir)) return;
+            foreach (string file in Directory.GetFiles(dir, "*.vsct"))
+            {
+                XDocument doc = XDocument.Load(file);
+                foreach (XElement g in doc.Descendants().Where(e => e.Name.LocalName == "GuidSymbol"))
+                {
+                    Guid group;
+                    if (!Guid.TryParse((string)g.Attribute("value"), out group)) continue;
+                    foreach (XElement id in g.Elements().Where(e => e.Name.LocalName == "IDSymbol"))
+                    {
+                        string name = (string)id.Attribute("name"), v = (string)id.Attribute("value");
+                        int n = v.StartsWith("0x") ? int.Parse(v.Substring(2), NumberStyles.HexNumber) : int.Parse(v);
+                        commandTable[name] = new KeyValuePair<Guid, int>(group, n);
+                        if (name.StartsWith("cmdid")) commandTable[name.Substring(5)] = commandTable[name];
+                    }
+                }
+            }
+        }
+
+        static void Run(string line)
+        {
+            string[] w = line.Split(new[] { ' ' }, 2);
+            string rest = w.Length > 1 ? w[1].Trim() : "";
+            switch (w[0])
+            {
+                case "open": Open(rest); break;
+                case "build": Say("[build] " + (shell.Build(Startup(), "Build") ? "succeeded" : "failed")); break;
+                case "clean": Say("[clean] " + (shell.Build(Startup(), "Clean") ? "succeeded" : "failed")); break;
+                case "debug": Debug(); break;
+                case "break": Break(rest); break;
+                case "continue": Stopped(shell.Debugger.Continue, "Breakpoint", "Break", "StepComplete"); break;
+                case "pause": Stopped(shell.Debugger.Break, "Break", "StepComplete"); break;
+                case "step":
+                    Step(rest); break;
+                case "where": Say("[where] " + shell.Debugger.Where()); break;
+                case "stop": shell.Debugger.Stop(); break;
+                case "mem": Memory(rest); break;
+                case "regs": Registers(); break;
+                case "colors": Colors(rest); break;
+                case "complete": Complete(rest); break;
+                case "window": Window(rest); break;
+                case "command":
+                case "dialog": Command(rest); break;
+                case "idle": Idle(rest.Length == 0 ? 1000 : int.Parse(rest)); break;
+                default: throw new ArgumentException("unknown command");
+            }
+        }
+
+        static void Say(string s) { Shell.Say(s); }
+
+        static ProjectNode Startup()
+        {
+            ProjectNode p = shell.StartupProject;
+            if (p == null) throw new InvalidOperationException("no project is open");
+            return p;
+        }
+
+        static void Idle(int ms)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
+            do
+            {
+                shell.Idle();
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            } while (DateTime.UtcNow < end);
+        }
+
+        // ---- projects and documents ----
+
+        /// <summary>
+        /// Opens a project through the factory registered for its extension (Projects\{guid}
+        /// DefaultProjectExtension in the pkgdef), or any other file in the editor.
+        /// </summary>
+        static void Open(string file)
+        {
+            file = Path.GetFullPath(file);
+            string ext = Path.GetExtension(file).TrimStart('.');
+            foreach (KeyValuePair<Guid, IVsProjectFactory> f in shell.ProjectFactories)
+            {
+                string key = @"Projects\" + f.Key.ToString("B").ToUpperInvariant();
+                if (!shell.Registry.Has(key) || !string.Equals(shell.Registry[key]["DefaultProjectExtension"] as string, ext, StringComparison.OrdinalIgnoreCase))
+                    continue;
+                IntPtr unk;
+                int canceled;
+                Guid iid = VSConstants.IID_IUnknown;
+                ErrorHandler.ThrowOnFailure(f.Value.CreateProject(file, Path.GetDirectoryName(file), null, (uint)__VSCREATEPROJFLAGS.CPF_OPENFILE, ref iid, out unk, out canceled));
+                if (unk == IntPtr.Zero) throw new InvalidOperationException("the project factory made no project");
+                var node = (ProjectNode)System.Runtime.InteropServices.Marshal.GetObjectForIUnknown(unk);
+                shell.Projects.Add(node);
+                Say("[project] " + node.Caption + " (" + node.GetProjectProperty("ProjectType") + ") loaded");
+                Tree(node, "  ");
+                return;
+            }
+            shell.Editor.Open(file);
+        }
+
+        static void Tree(HierarchyNode node, string indent)
+        {
+            for (HierarchyNode n = node.FirstChild; n != null; n = n.NextSibling)
+            {
+                Say("[tree]" + indent + n.Caption);
+                Tree(n, indent + "  ");
+            }
+        }
+
+        // ---- debugging ----
+
+        /// <summary>F5: build the startup project, then its configuration's DebugLaunch, and wait until the program stops.</summary>
+        static void Debug()
+        {
+            ProjectNode p = Startup();
+            if (!shell.Build(p, "Build")) { Say("[debug] build failed"); return; }
+            int from = shell.Debugger.EventCount;
+            var config = ((IXBEREX.ProjectManager.EVMERIAProjectNode)p).GetProjectConfig();
+            int hr = config.DebugLaunch(0);
+            if (shell.Debugger.Engine == null) { Say("[debug] not started (0x" + hr.ToString("X8") + ")"); return; }
+            // The debugger lets the program go after its entry point: the device resets and stops.
+            string e = WaitPumping(from, "Breakpoint", "Break", "StepComplete");
+            Say("[debug] " + (e == null ? "running" : "stopped: " + shell.Debugger.Where()));
+            if (e != null) shell.Debugger.BindAll();
+        }
+
+        static void Break(string at)
+        {
+            int colon = at.LastIndexOf(':');
+            string file = Path.GetFullPath(at.Substring(0, colon));
+            shell.Debugger.AddBreakpoint(file, int.Parse(at.Substring(colon + 1)));
+        }
+
+        static void Step(string kind)
+        {
+            var k = kind == "into" ? Microsoft.VisualStudio.Debugger.Interop.enum_STEPKIND.STEP_INTO
+                : kind == "out" ? Microsoft.VisualStudio.Debugger.Interop.enum_STEPKIND.STEP_OUT
+                : Microsoft.VisualStudio.Debugger.Interop.enum_STEPKIND.STEP_OVER;
+            Stopped(() => shell.Debugger.Step(k), "StepComplete", "Breakpoint", "Break");
+        }
+
+        static void Stopped(Func<int> go, params string[] events)
+        {
+            if (shell.Debugger.Engine == null) throw new InvalidOperationException("not debugging");
+            int from = shell.Debugger.EventCount;
+            int hr = go();
+            if (hr != VSConstants.S_OK) { Say("[debugger] 0x" + hr.ToString("X8")); return; }
+            string e = WaitPumping(from, events);
+            Say(e == null ? "[stopped] no (still running)" : "[stopped] " + shell.Debugger.Where());
+        }
+
+        static string WaitPumping(int from, params string[] events)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(WaitMs);
+            while (DateTime.UtcNow < end)
+            {
+                string e = shell.Debugger.WaitFor(from, 100, events);
+                if (e != null) return e;
+                Application.DoEvents();
+            }
+            return null;
+        }
+
+        static void Memory(string args)
+        {
+            if (shell.Debugger.Engine == null) throw new InvalidOperationException("not debugging");
+            string[] a = args.Split(' ');
+            uint address = Convert.ToUInt32(a[0], a[0].StartsWith("0x") ? 16 : 10);
+            int length = int.Parse(a[1]);
+            Dictionary<uint, byte[]> buffer;
+            int rc = draleLia.iDebugEngine.Utils.Instance.ReadMemory(address, length, out buffer);
+            if (buffer == null) { Say("[mem] failed " + rc); return; }
+            foreach (KeyValuePair<uint, byte[]> b in buffer.OrderBy(x => x.Key))
+                Say("[mem] 0x" + b.Key.ToString("X8") + ": " + BitConverter.ToString(b.Value).Replace("-", " "));
+        }
+
+        static void Registers()
+        {
+            if (shell.Debugger.Engine == null) throw new InvalidOperationException("not debugging");
+            for (int r = 0; r < 16; r++)
+            {
+                byte[] value;
+                int rc = draleLia.iDebugEngine.Utils.Instance.ReadRegisters(r, out value);
+                if (value == null) { if (r == 0) Say("[regs] failed " + rc); break; }
+                Say("[regs] " + r + ": " + BitConverter.ToString(value).Replace("-", ""));
+            }
+        }
+
+        // ---- language services ----
+
+        static Doc OpenDoc(string file)
+        {
+            Doc d = shell.Editor.Open(Path.GetFullPath(file));
+            if (d.Language == null) throw new InvalidOperationException("no language service for " + Path.GetExtension(file));
+            return d;
+        }
+
+        /// <summary>The colours the editor's colorizer gives each token, line by line.</summary>
+        static void Colors(string file)
+        {
+            Doc d = OpenDoc(file);
+            int state = 0;
+            for (int i = 0; i < d.Lines.Count; i++)
+            {
+                d.Scanner.SetSource(d.Lines[i], 0);
+                var tokens = new List<string>();
+                var t = new TokenInfo();
+                while (d.Scanner.ScanTokenAndProvideInfoAboutIt(t, ref state))
+                {
+                    if (t.Type != TokenType.WhiteSpace)
+                        tokens.Add(d.Lines[i].Substring(t.StartIndex, Math.Max(0, Math.Min(t.EndIndex, d.Lines[i].Length - 1) - t.StartIndex + 1)) + "=" + t.Color);
+                    t = new TokenInfo();
+                }
+                if (tokens.Count > 0) Say("[colors] " + (i + 1) + ": " + string.Join(" ", tokens));
+            }
+        }
+
+        /// <summary>Complete Word at a place, as the editor asks the language service for it.</summary>
+        static void Complete(string args)
+        {
+            string[] a = args.Split(' ');
+            Doc d = OpenDoc(a[0]);
+            int line = int.Parse(a[1]) - 1, col = int.Parse(a[2]) - 1;
+            d.CaretLine = line;
+            d.CaretCol = col;
+            TokenInfo info = d.Source.GetTokenInfo(line, col);
+            var req = new ParseRequest(line, col, info, d.Source.GetText(), d.Path, ParseReason.CompleteWord, d.View, null, true);
+            AuthoringScope scope = d.Language.ParseSource(req);
+            Declarations decls = scope == null ? null : scope.GetDeclarations(d.View, line, col, info, ParseReason.CompleteWord);
+            if (decls == null) { Say("[complete] none"); return; }
+            var names = new List<string>();
+            for (int i = 0; i < decls.GetCount(); i++) names.Add(decls.GetDisplayText(i));
+            Say("[complete] " + names.Count + ": " + string.Join(" ", names));
+        }
+
+        // ---- tool windows, commands and dialogs ----
+
+        /// <summary>Opens a registered tool window as the shell does: IVsPackage.CreateTool for its slot, then the frame is shown.</summary>
+        static void Window(string name)
+        {
+            foreach (Package package in packages)
+                foreach (ProvideToolWindowAttribute tw in package.GetType().GetCustomAttributes(typeof(ProvideToolWindowAttribute), true))
+                {
+                    if (!string.Equals(tw.ToolType.Name, name, StringComparison.OrdinalIgnoreCase)) continue;
+                    Guid slot = tw.ToolType.GUID;
+                    int hr = ((IVsPackage)package).CreateTool(ref slot);
+                    if (hr != VSConstants.S_OK) throw new InvalidOperationException("IVsPackage.CreateTool: 0x" + hr.ToString("X8"));
+                    Frame f = shell.Frames.LastOrDefault(x => x.Slot == slot);
+                    if (f == null) throw new InvalidOperationException("no frame made for " + name);
+                    f.Com.As<IVsWindowFrame>().Show();
+                    Application.DoEvents();
+                    Describe("[window] ", f.Form);
+                    return;
+                }
+            throw new ArgumentException("no tool window " + name);
+        }
+
+        /// <summary>Runs a package command as the shell routes it: IOleCommandTarget.Exec on the package that owns its group.</summary>
+        static void Command(string name)
+        {
+            KeyValuePair<Guid, int> cmd;
+            int n;
+            if (!commandTable.TryGetValue(name, out cmd))
+            {
+                if (!int.TryParse(name, out n)) throw new ArgumentException("no command " + name);
+                cmd = new KeyValuePair<Guid, int>(typeof(IXBEREX.ProjectManager.ProjectManagerPackage).Assembly.GetType("IXBEREX.ProjectManager.GuidList")
+                    .GetField("guidProjectManagerCmdSet").GetValue(null) is Guid g ? g : Guid.Empty, n);
+            }
+            foreach (Package package in packages)
+            {
+                var mcs = ((System.IServiceProvider)package).GetService(typeof(IMenuCommandService)) as OleMenuCommandService;
+                if (mcs == null || mcs.FindCommand(new CommandID(cmd.Key, cmd.Value)) == null) continue;
+                Guid group = cmd.Key;
+                // As a menu does: the command's state first (BeforeQueryStatus), and only an enabled command runs.
+                var status = new[] { new Microsoft.VisualStudio.OLE.Interop.OLECMD { cmdID = (uint)cmd.Value } };
+                ((IOleCommandTarget)package).QueryStatus(ref group, 1, status, IntPtr.Zero);
+                if ((status[0].cmdf & (uint)Microsoft.VisualStudio.OLE.Interop.OLECMDF.OLECMDF_ENABLED) == 0)
+                {
+                    Say("[command] " + name + " disabled");
+                    return;
+                }
+                int hr = ((IOleCommandTarget)package).Exec(ref group, (uint)cmd.Value, 0, IntPtr.Zero, IntPtr.Zero);
+                Application.DoEvents();
+                Say("[command] " + name + (hr == VSConstants.S_OK ? " run" : " 0x" + hr.ToString("X8")));
+                return;
+            }
+            throw new ArgumentException("no package handles " + name);
+        }
+
+        static readonly HashSet<Form> reported = new HashSet<Form>();
+
+        /// <summary>
+        /// A modal dialog or message box a command opens: printed (title and texts), then closed
+        /// with Cancel, so the next command can run.
+        /// </summary>
+        static void ReportDialogs()
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (!f.Modal || reported.Contains(f)) continue;
+                reported.Add(f);
+                Describe("[dialog] ", f);
+                f.DialogResult = DialogResult.Cancel;
+                f.Close();
+            }
+        }
+
+        static void Describe(string prefix, Control c)
+        {
+            var texts = new List<string>();
+            Collect(c, texts);
+            Say(prefix + c.Text + (texts.Count > 0 ? " | " + string.Join(" | ", texts.Take(30)) : ""));
+        }
+
+        static void Collect(Control c, List<string> texts)
+        {
+            foreach (Control child in c.Controls)
+            {
+                string t = child.Text;
+                if (!string.IsNullOrWhiteSpace(t) && !(child is TextBoxBase)) texts.Add(child.GetType().Name + ":" + t.Replace("\n", " ").Replace("\r", ""));
+                else if (string.IsNullOrWhiteSpace(t) && child.Controls.Count == 0) texts.Add(child.GetType().Name);
+                Collect(child, texts);
+            }
+        }
+    }
+}

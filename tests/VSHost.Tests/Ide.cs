@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace VSHost.Tests
+{
+    /// <summary>
+    /// The IDE as a user starts it here: VSHost.exe from this folder (the IDE folder, with the
+    /// packages, Configure\ and EVMERIA.targets beside it), under a HOME of its own whose registry
+    /// (Mono's store) names the targets and an installed tool chain: Debian's arm-none-eabi tools
+    /// and gdb-multiarch, under the names the IDE gives them (arm-none-eabi-*.exe). The tool chain
+    /// maps the IDE's Windows paths in its arguments, as MONO_IOMAP does for the managed parts.
+    /// </summary>
+    public sealed class Ide : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "vshost-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        public static readonly string Here = Path.GetDirectoryName(new Uri(typeof(Ide).Assembly.CodeBase).LocalPath);
+        string Home { get { return Path.Combine(Root, "home"); } }
+        string ToolChain { get { return Path.Combine(Root, "toolchain"); } }
+
+        public Ide()
+        {
+            Directory.CreateDirectory(Path.Combine(ToolChain, "bin"));
+            Directory.CreateDirectory(Path.Combine(ToolChain, "clang"));
+            foreach (string t in new[] { "gcc", "g++", "objcopy", "objdump", "size", "ar", "strip" })
+                Script(Path.Combine(ToolChain, "bin", "arm-none-eabi-" + t + ".exe"), "/usr/bin/arm-none-eabi-" + t);
+            Script(Path.Combine(ToolChain, "bin", "arm-none-eabi-gdb.exe"), "gdb-multiarch");
+            Script(Path.Combine(ToolChain, "clang", "llvm-size.exe"), "/usr/bin/arm-none-eabi-size");
+            Registry(@"Software\IXBEREX\HRIDE4.0\1.0_Config\MSBuild\SafeImports", "EVMERIA", Path.Combine(Here, "EVMERIA.targets"));
+            Registry(@"Software\IXBEREX\ToolChains", "current", "arm-none-eabi");
+            Registry(@"Software\IXBEREX\ToolChains\arm-none-eabi", "path", ToolChain, "type", "GCC", "version", "12.2.1", "support", "HR32Bit;CPP;ES32Lib;CPPLib");
+            // The HR 8-bit tool chain: the maker's tools, here the stand-ins of stubs/HRTools.
+            string hr8 = Path.Combine(Root, "hr8"), stubs = FindUp(Path.Combine("stubs", "HRTools"));
+            Directory.CreateDirectory(hr8);
+            foreach (string d in new[] { "tools", "toolsasm" })
+                Process.Start("ln", "-s \"" + Path.Combine(stubs, d) + "\" \"" + Path.Combine(hr8, d) + "\"").WaitForExit();
+            Registry(@"Software\IXBEREX\ToolChains\hr8", "path", hr8, "type", "HR", "version", "1.0", "support", "EVMERIA;EVMERIALib;HASM");
+        }
+
+        static string FindUp(string relative)
+        {
+            for (DirectoryInfo d = new DirectoryInfo(Here); d != null; d = d.Parent)
+                if (Directory.Exists(Path.Combine(d.FullName, relative)))
+                    return Path.Combine(d.FullName, relative);
+            throw new DirectoryNotFoundException(relative);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Root, true); } catch (Exception) { }
+        }
+
+        /// <summary>A tool chain program: the Debian tool, with backslashes in its arguments made '/'.</summary>
+        static void Script(string path, string tool)
+        {
+            File.WriteAllText(path, "#!/bin/bash\nargs=(); for a in \"$@\"; do args+=(\"${a//\\\\//}\"); done\nexec " + tool + " \"${args[@]}\"\n");
+            Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+        }
+
+        /// <summary>Writes a key of Mono's registry store (HOME/.mono/registry) with string values (name, value, ...).</summary>
+        void Registry(string key, params string[] values)
+        {
+            string dir = Path.Combine(new[] { Home, ".mono", "registry", "CurrentUser" }.Concat(key.ToLowerInvariant().Split('\\')).ToArray());
+            Directory.CreateDirectory(dir);
+            var sb = new StringBuilder("<values>\n");
+            for (int i = 0; i + 1 < values.Length; i += 2)
+                sb.AppendFormat("<value name=\"{0}\"\ntype=\"string\">{1}</value>\n", values[i], System.Security.SecurityElement.Escape(values[i + 1]));
+            File.WriteAllText(Path.Combine(dir, "values.xml"), sb.Append("</values>\n").ToString());
+        }
+
+        /// <summary>A folder under Root with the given files (relative name, text, ...).</summary>
+        public string Folder(string name, params string[] files)
+        {
+            string dir = Path.Combine(Root, name);
+            for (int i = 0; i + 1 < files.Length; i += 2)
+            {
+                string f = Path.Combine(dir, files[i]);
+                Directory.CreateDirectory(Path.GetDirectoryName(f));
+                File.WriteAllText(f, files[i + 1]);
+            }
+            return dir;
+        }
+
+        /// <summary>
+        /// Starts the IDE, gives it the commands (then quit) on stdin, and returns what it printed.
+        /// </summary>
+        public string Run(params string[] commands)
+        {
+            var psi = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(Here, "VSHost.exe") + "\"")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root,
+            };
+            psi.EnvironmentVariables["HOME"] = Home;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var output = new StringBuilder();
+            using (var p = new Process { StartInfo = psi })
+            {
+                p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+                p.ErrorDataReceived += (s, e) => { if (e.Data != null && !e.Data.StartsWith("Can't find custom attr")) lock (output) output.AppendLine("[stderr] " + e.Data); };
+                p.Start();
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
+                foreach (string c in commands) p.StandardInput.WriteLine(c);
+                p.StandardInput.WriteLine("quit");
+                p.StandardInput.Close();
+                if (!p.WaitForExit(150000))
+                {
+                    p.Kill();
+                    lock (output) throw new TimeoutException("the IDE did not end:\n" + output);
+                }
+                p.WaitForExit();
+            }
+            lock (output) return output.ToString();
+        }
+    }
+
+    [CollectionDefinition("Ide")]
+    public class IdeCollection : ICollectionFixture<Ide> { }
+}
