@@ -525,8 +525,9 @@ namespace draleLia.iDebugger
             }
 
             para = new int[] { 0, 0 };
-            EngineCallbackWhenStop(536870913, para);
+            // Stopped before the engine hears of it, so what it reads on the callback is served.
             current_resource.CurrentRunState = DeviceResource.RunState.RS_Null;
+            EngineCallbackWhenStop(536870913, para);
         }
 
         public virtual void OnAsyncResetProcess()
@@ -581,8 +582,9 @@ namespace draleLia.iDebugger
             }
 
             para = new int[] { 0, 0 };
-            EngineCallbackWhenStop(536870912, para);
+            // Stopped before the engine hears of it, so what it reads on the callback is served.
             current_resource.CurrentRunState = DeviceResource.RunState.RS_Null;
+            EngineCallbackWhenStop(536870912, para);
         }
 
         public virtual void OnChipRunStoppedProcess(object data)
