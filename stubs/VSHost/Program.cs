@@ -10,9 +10,11 @@
 //   mem <addr> <len>       read device memory (as the memory window does)
 //   regs                   read the device registers
 //   colors <file>          the colours of each token of a file, from its language service
-//   complete <file> <line> <col>   the completion list at a place (line and column from 1)
+//   complete <file> <line> <col>   the completion list at a place (line and column from 1), as typing
+//                          there asks for it (the member list after '.' or '->')
 //   window <name>          open a registered tool window
-//   command <name> | dialog <name>  run a package command, by its command-table name (cmdidX or X) or number
+//   command <name> | dialog <name>  run a package command, by its command-table name (cmdidX or X) or number;
+//                          the dialogs and message boxes it opens and the programs it starts are printed
 //   idle <ms>              give the packages idle time
 //   quit
 using System;
@@ -110,6 +112,7 @@ namespace VSHost
                 device.Close();
             foreach (ProjectNode p in shell.Projects)
                 if (!p.IsClosed) p.Close();
+            EndPrograms();
             Shell.Say("[host] end");
             Environment.Exit(0);
             return 0;
@@ -367,7 +370,7 @@ namespace VSHost
             }
         }
 
-        /// <summary>Complete Word at a place, as the editor asks the language service for it.</summary>
+        /// <summary>The completion list at a place, as the editor asks the language service for it.</summary>
         static void Complete(string args)
         {
             string[] a = args.Split(' ');
@@ -376,9 +379,14 @@ namespace VSHost
             d.CaretLine = line;
             d.CaretCol = col;
             TokenInfo info = d.Source.GetTokenInfo(line, col);
-            var req = new ParseRequest(line, col, info, d.Source.GetText(), d.Path, ParseReason.CompleteWord, d.View, null, true);
+            // The editor's background parse of the opened file comes first; then the view filter's
+            // request: a member list after a token that triggers one ('.', '->'), else the list of
+            // names (as typing starts it).
+            d.Language.ParseSource(new ParseRequest(line, col, info, d.Source.GetText(), d.Path, ParseReason.Check, d.View, null, true));
+            ParseReason reason = (info.Trigger & TokenTriggers.MemberSelect) != 0 ? ParseReason.MemberSelect : ParseReason.DisplayMemberList;
+            var req = new ParseRequest(line, col, info, d.Source.GetText(), d.Path, reason, d.View, null, true);
             AuthoringScope scope = d.Language.ParseSource(req);
-            Declarations decls = scope == null ? null : scope.GetDeclarations(d.View, line, col, info, ParseReason.CompleteWord);
+            Declarations decls = scope == null ? null : scope.GetDeclarations(d.View, line, col, info, reason);
             if (decls == null) { Say("[complete] none"); return; }
             var names = new List<string>();
             for (int i = 0; i < decls.GetCount(); i++) names.Add(decls.GetDisplayText(i));
@@ -434,9 +442,58 @@ namespace VSHost
                 int hr = ((IOleCommandTarget)package).Exec(ref group, (uint)cmd.Value, 0, IntPtr.Zero, IntPtr.Zero);
                 Application.DoEvents();
                 Say("[command] " + name + (hr == VSConstants.S_OK ? " run" : " 0x" + hr.ToString("X8")));
+                ReportPrograms();
                 return;
             }
             throw new ArgumentException("no package handles " + name);
+        }
+
+        /// <summary>The programs a command started (the host's child processes), which end with the host.</summary>
+        static readonly Dictionary<int, string> programs = new Dictionary<int, string>();
+
+        /// <summary>
+        /// Prints each program a command started (a child process of the host), with its command
+        /// line once it runs its own image (up to 3 s after it was started).
+        /// </summary>
+        static void ReportPrograms()
+        {
+            int self = System.Diagnostics.Process.GetCurrentProcess().Id;
+            string own = CommandLine(self);
+            DateTime end = DateTime.UtcNow.AddSeconds(3);
+            bool starting;
+            do
+            {
+                starting = false;
+                foreach (string dir in Directory.GetDirectories("/proc"))
+                {
+                    int pid;
+                    if (!int.TryParse(Path.GetFileName(dir), out pid) || programs.ContainsKey(pid)) continue;
+                    try
+                    {
+                        string stat = File.ReadAllText(Path.Combine(dir, "stat"));
+                        if (int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]) != self) continue;
+                        string cmd = CommandLine(pid);
+                        if (cmd.Length == 0 || cmd == own) { starting = true; continue; }   // not yet running its own image
+                        programs[pid] = cmd;
+                        Say("[program] " + cmd);
+                    }
+                    catch (IOException) { }
+                }
+                if (starting) System.Threading.Thread.Sleep(20);
+            } while (starting && DateTime.UtcNow < end);
+        }
+
+        static string CommandLine(int pid)
+        {
+            try { return File.ReadAllText("/proc/" + pid + "/cmdline").TrimEnd('\0').Replace('\0', ' '); }
+            catch (IOException) { return ""; }
+        }
+
+        static void EndPrograms()
+        {
+            foreach (int pid in programs.Keys)
+                try { System.Diagnostics.Process.GetProcessById(pid).Kill(); }
+                catch (Exception) { }
         }
 
         static readonly HashSet<Form> reported = new HashSet<Form>();
@@ -451,7 +508,9 @@ namespace VSHost
             {
                 if (!f.Modal || reported.Contains(f)) continue;
                 reported.Add(f);
-                Describe("[dialog] ", f);
+                // A message box draws its text: print it from the box.
+                FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                Describe("[dialog] " + (text == null ? "" : text.GetValue(f) + " "), f);
                 f.DialogResult = DialogResult.Cancel;
                 f.Close();
             }

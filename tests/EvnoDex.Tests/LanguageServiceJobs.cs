@@ -9,6 +9,7 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
+using VSHost;
 using Xunit;
 
 namespace EvnoDex.Tests
@@ -380,7 +381,7 @@ namespace EvnoDex.Tests
         {
             if (InChild.Ran(this)) return;
             OpenAndParse();
-            var filter = ls.CreateViewFilter(new CodeWindowManager(ls, new Com().As<IVsCodeWindow>(), doc.Source), doc.View);
+            var filter = ls.CreateViewFilter(new CodeWindowManager(ls, new Com(typeof(IVsCodeWindow)).As<IVsCodeWindow>(), doc.Source), doc.View);
             Guid cmds = typeof(VSConstants.VSStd2KCmdID).GUID;
             doc.Lines.Insert(15, "");   // Enter at the end of main's "{" line
             doc.CaretLine = 15; doc.CaretCol = 0;
@@ -415,7 +416,7 @@ namespace EvnoDex.Tests
         {
             if (InChild.Ran(this)) return;
             OpenAndParse();
-            var filter = (Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget)ls.CreateViewFilter(new CodeWindowManager(ls, new Com().As<IVsCodeWindow>(), doc.Source), doc.View);
+            var filter = (Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget)ls.CreateViewFilter(new CodeWindowManager(ls, new Com(typeof(IVsCodeWindow)).As<IVsCodeWindow>(), doc.Source), doc.View);
             Guid set = new Guid("482c9fe7-9332-46c5-a9c3-6425c25d78ad");   // guidEvnoDexCmdSet in the .vsct
             Func<uint, bool> enabled = id =>
             {

@@ -36,9 +36,21 @@ namespace VSHost.Tests
             // The HR 8-bit tool chain: the maker's tools, here the stand-ins of stubs/HRTools.
             string hr8 = Path.Combine(Root, "hr8"), stubs = FindUp(Path.Combine("stubs", "HRTools"));
             Directory.CreateDirectory(hr8);
-            foreach (string d in new[] { "tools", "toolsasm" })
-                Process.Start("ln", "-s \"" + Path.Combine(stubs, d) + "\" \"" + Path.Combine(hr8, d) + "\"").WaitForExit();
+            Process.Start("ln", "-s \"" + Path.Combine(stubs, "toolsasm") + "\" \"" + Path.Combine(hr8, "toolsasm") + "\"").WaitForExit();
+            Process.Start("ln", "-s \"" + Path.Combine(stubs, "hrtool.sh") + "\" \"" + Path.Combine(hr8, "hrtool.sh") + "\"").WaitForExit();
+            string bin = Path.Combine(hr8, "tools", "bin");
+            Directory.CreateDirectory(bin);
+            foreach (string f in Directory.GetFiles(Path.Combine(stubs, "tools", "bin")))
+                Process.Start("ln", "-s \"" + f + "\" \"" + Path.Combine(bin, Path.GetFileName(f)) + "\"").WaitForExit();
+            // The assembler's processor list and an instruction set, which 015 reads its keywords from.
+            File.WriteAllText(Path.Combine(bin, "processor.ini"), "[MCU8A]\r\nInstructionSet=\\mcu8a.ins\r\n");
+            File.WriteAllText(Path.Combine(bin, "mcu8a.ins"), "[Set]\r\nInstructionCount=3\r\n[1]\r\nMn=MOVLW\r\n[2]\r\nMn=GOTO\r\n[3]\r\nMn=GOSUB\r\n");
             Registry(@"Software\IXBEREX\ToolChains\hr8", "path", hr8, "type", "HR", "version", "1.0", "support", "EVMERIA;EVMERIALib;HASM");
+            // The programmer tool (ESBurner), here the stand-in of stubs/Burner, with no programmer connected.
+            string burner = Path.Combine(Root, "burner");
+            Directory.CreateDirectory(burner);
+            File.Copy(Path.Combine(Here, "Burner.exe"), Path.Combine(burner, "Burner.exe"));
+            Registry(@"Software\IXBEREX\ESBurner", "InstallPath", burner);
         }
 
         static string FindUp(string relative)

@@ -105,6 +105,8 @@ namespace VSHost.Tests
 
             string output = ide.Run("open " + project, "break " + main + ":6", "debug", "continue", "step", "mem 0x20000000 4", "regs", "stop");
 
+            // Before the launch, 005 asks the programmer tool (ESBurner) for its programmers: none here.
+            Assert.True(Lines(output, "-d").Length == 1, output);
             Assert.True(output.Contains("[event] EntryPoint"), output);
             Assert.True(output.Contains("[breakpoint] main.c:6 bound"), output);
             string[] stops = Lines(output, "[stopped]");
@@ -126,6 +128,19 @@ namespace VSHost.Tests
             Assert.True(output.Contains("[window] 查找符号结果 shown"), output);
         }
 
+        /// <summary>The other tool windows of 011 and 013 that run without WPF (011's MemoryWindow hosts a WPF control).</summary>
+        [Fact]
+        public void ToolWindows_TheOthersOpenInTheirFrames()
+        {
+            string output = ide.Run("window SFRWindow", "window IntSFRWindow", "window StackInfoWindow", "window DebugStateWindow",
+                "window UserCommandWindow", "window EEPROMWindow", "window OpenHeaderWindow");
+
+            foreach (string w in new[] { "特殊功能寄存器 | TreeListView", "外设寄存器 | TabControl", "堆栈 | ListView", "调试状态 | Button",
+                "用户命令 | TextBox", "EEPROM | HScrollBar", "打开头文件结果 | TreeView" })
+                Assert.True(output.Contains("[window] " + w), w + "\n" + output);
+            Assert.DoesNotContain("[error]", output);
+        }
+
         [Fact]
         public void Dialog_ToolChainsListsTheInstalledToolChain()
         {
@@ -137,6 +152,62 @@ namespace VSHost.Tests
             string dialog = Lines(output, "[dialog] ").SingleOrDefault();
             Assert.True(dialog != null && dialog.Contains("ComboBox:arm-none-eabi"), output);
             Assert.Contains("[command] ToolChains run", output);
+        }
+
+        [Fact]
+        public void Dialogs_ChipConfigAndChipSelectOfTheStartupProject_AndTheFileDialogs()
+        {
+            // Without a project, the chip commands are off.
+            Assert.Contains("[command] Config disabled", ide.Run("dialog Config"));
+
+            string output = ide.Run("open " + NewProject("dialogs"), "dialog Config", "dialog ChipSelect", "dialog Help", "dialog ImportChip", "dialog MagicoKit");
+
+            string[] dialogs = Lines(output, "[dialog] ");
+            Assert.True(dialogs.Length == 5, output);
+            Assert.Contains("[dialog] MCU32A | Label:Crystal Oscillator (MHz)", dialogs[0]);
+            Assert.Contains("ListBox:MCU32A", dialogs[1]);
+            Assert.Contains("Label:ROM: 32768 RAM: 8192", dialogs[1]);
+            Assert.Contains("ComboBox:pdf files (*.pdf)", dialogs[2]);
+            Assert.Contains("[dialog] 导入芯片包 |", dialogs[3]);
+            // The picture-to-text tool is not installed beside the IDE.
+            Assert.StartsWith("[dialog] 缺少图片文字转换工具", dialogs[4]);
+        }
+
+        /// <summary>
+        /// The programs 011 starts from its Tools menu: the project converter (018) beside the IDE,
+        /// and the programmer tool (stubs/Burner, installed as ESBurner) for each programmer.
+        /// </summary>
+        [Fact]
+        public void ExternalPrograms_StartedAsTheIdeStartsThem()
+        {
+            string output = ide.Run("command ProjectTranslate", "command BurnerHR10M", "command BurnerESLink");
+
+            string[] programs = Lines(output, "[program] ");
+            Assert.True(programs.Length == 3, output);
+            Assert.EndsWith(" " + Ide.Here + "\\IDE项目文件转换工具.exe", programs[0]);
+            Assert.EndsWith(Path.Combine(ide.Root, "burner", "Burner.exe") + " HR10M", programs[1]);
+            Assert.EndsWith(Path.Combine(ide.Root, "burner", "Burner.exe") + " ESLink2", programs[2]);
+        }
+
+        /// <summary>
+        /// Complete Word in a .S file of an HR32Bit project (010) and an .asm file of a HASM project
+        /// (015): each service's keywords, for the processor 011 gives the file's language service.
+        /// </summary>
+        [Fact]
+        public void Complete_SAndAsmFiles_KeywordsOfTheirLanguageServices()
+        {
+            string project = NewProject("complete-s");
+            string s = ide.Run("open " + project, "complete " + Path.Combine(Path.GetDirectoryName(project), "mcu_startup.S") + " 11 8");
+            string dir = ide.Folder("complete-asm", "blink.asm", "; blink\n    ORG 0000H\n    GO\n    END\n",
+                "Blink.hrccproj", Project.Replace("HR32Bit", "HASM").Replace("MCU32A", "MCU8A").Replace("main.c", "blink.asm")
+                    .Replace("    <Compile Include=\"mcu_startup.S\"><Filter>Source Files</Filter></Compile>\n", ""));
+            string asm = ide.Run("open " + Path.Combine(dir, "Blink.hrccproj"), "complete " + Path.Combine(dir, "blink.asm") + " 3 7");
+
+            Assert.Contains(" .align ", Lines(s, "[complete] ").Single());
+            // MCU8A's instruction set (the tool chain's processor.ini), with the assembler's directives.
+            string list = Lines(asm, "[complete] ").Single();
+            foreach (string k in new[] { " GOTO ", " GOSUB ", " MOVLW ", " ORG " })
+                Assert.Contains(k, list);
         }
 
         /// <summary>Opens a file in the editor and gives the colours its language service (found by extension) gives it.</summary>

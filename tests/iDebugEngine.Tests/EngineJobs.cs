@@ -7,7 +7,7 @@ using draleLia.iDebugEngine;
 using WeldeLia;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// No parallel tests: the linked tests/iDebugger32.Tests/Target.cs says so for the assembly.
 
 namespace iDebugEngine.Tests
 {
@@ -163,7 +163,7 @@ namespace iDebugEngine.Tests
 
                 // The editor's position maps back to the same code.
                 IEnumDebugCodeContexts2 codes;
-                Assert.Equal(VSConstants.S_OK, s.Engine.EnumCodeContexts(new DocPosition(Source, FirstLine), out codes));
+                Assert.Equal(VSConstants.S_OK, s.Engine.EnumCodeContexts(new VSHost.LineRequest(Source, FirstLine), out codes));
                 IDebugCodeContext2[] one = new IDebugCodeContext2[1];
                 uint fetched = 0;
                 codes.Next(1, one, ref fetched);

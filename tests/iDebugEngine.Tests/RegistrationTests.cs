@@ -15,13 +15,13 @@ namespace iDebugEngine.Tests
         [Fact]
         public void Registration_joins_the_engine_its_program_provider_and_the_default_port()
         {
-            Registry registry = new VsHost().Registry;
+            VSHost.Registry registry = new VsHost().Registry;
             var metrics = registry[@"AD7Metrics\Engine\{7745DC5B-3E73-4B8B-B0CA-245D03DDCE59}"];
             Assert.Equal("{708C1ECA-FF48-11D2-904F-00C04FA302A1}", metrics["PortSupplier"]);
             Assert.Equal(1, metrics["AlwaysLoadLocal"]);
 
             var engine = registry[@"CLSID\" + metrics["CLSID"]];
-            Assert.EndsWith(@"\iDebugEngine.dll", (string)engine["CodeBase"]);
+            Assert.Equal(System.IO.Path.Combine(Session.TestDir, "iDebugEngine.dll"), engine["CodeBase"]);
             var provider = registry[@"CLSID\" + metrics["ProgramProvider"]];
             Assert.Equal(engine["Assembly"], provider["Assembly"]);
 

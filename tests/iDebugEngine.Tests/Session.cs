@@ -67,7 +67,7 @@ namespace iDebugEngine.Tests
         public IDebugPendingBreakpoint2 Breakpoint(string file, int line, out int bindResult)
         {
             IDebugPendingBreakpoint2 pending;
-            Check(Engine.CreatePendingBreakpoint(new LineRequest(file, line), out pending));
+            Check(Engine.CreatePendingBreakpoint(new VSHost.LineRequest(file, line), out pending));
             Check(pending.Enable(1));
             bindResult = pending.Bind();
             return pending;

@@ -8,6 +8,7 @@ using Microsoft.VisualStudio.Debugger.Interop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using draleLia.iDebugEngine;
+using VSHost;
 
 namespace iDebugEngine.Tests
 {
@@ -16,8 +17,11 @@ namespace iDebugEngine.Tests
     /// <summary>
     /// The package's service provider and the IDE debugger that Utils.LaunchDebug hands the target
     /// to. Like the SDM it finds the engine through its registration (written by
-    /// ProvideDebugEngineAttribute), launches it suspended on the default port and resumes it.
+    /// ProvideDebugEngineAttribute, which it carries as the package that ships the engine does),
+    /// launches it suspended on the default port and resumes it. The pkgdef and the process, program
+    /// and breakpoint request objects are the Visual Studio stand-in's (stubs/VSHost/DebugObjects.cs).
     /// </summary>
+    [ProvideDebugEngine]
     sealed class VsHost : IServiceProvider, IVsDebugger3
     {
         public readonly Registry Registry = new Registry();
@@ -26,7 +30,7 @@ namespace iDebugEngine.Tests
         public IDebugProcess2 Process;
         public int LaunchResult = -1, ResumeResult = -1;
 
-        public VsHost() { new ProvideDebugEngineAttribute().Register(Registry); }
+        public VsHost() { Registry.RegisterPackage(typeof(VsHost)); }
 
         public object GetService(Type serviceType) { return serviceType == typeof(IVsDebugger) ? this : null; }
 
@@ -48,40 +52,6 @@ namespace iDebugEngine.Tests
         }
 
         public int IsProcessRecycleRequired(VsDebugTargetProcessInfo[] pProcessInfo) { return VSConstants.E_NOTIMPL; }
-    }
-
-    /// <summary>The pkgdef the registration attribute writes: key → value name → value.</summary>
-    sealed class Registry : RegistrationAttribute.RegistrationContext
-    {
-        readonly Dictionary<string, Dictionary<string, object>> keys = new Dictionary<string, Dictionary<string, object>>();
-        public Dictionary<string, object> this[string key] { get { return keys[key]; } }
-        public bool Has(string key) { return keys.ContainsKey(key); }
-
-        public override RegistrationAttribute.Key CreateKey(string name)
-        {
-            if (!keys.ContainsKey(name)) keys[name] = new Dictionary<string, object>();
-            return new RegKey(keys[name]);
-        }
-        public override void RemoveKey(string name) { keys.Remove(name); }
-        public override void RemoveKeyIfEmpty(string name) { }
-        public override void RemoveValue(string keyname, string valuename) { }
-        public override string EscapePath(string str) { return str; }
-        public override string CodeBase { get { return @"$PackageFolder$\IXBEREX.ProjectManager.dll"; } }
-        public override string ComponentPath { get { return "$PackageFolder$"; } }
-        public override Type ComponentType { get { return null; } }
-        public override string InprocServerPath { get { return @"$WinDir$\SYSTEM32\MSCOREE.DLL"; } }
-        public override System.IO.TextWriter Log { get { return System.IO.TextWriter.Null; } }
-        public override RegistrationMethod RegistrationMethod { get { return RegistrationMethod.CodeBase; } }
-        public override string RootFolder { get { return ""; } }
-
-        sealed class RegKey : RegistrationAttribute.Key
-        {
-            readonly Dictionary<string, object> values;
-            public RegKey(Dictionary<string, object> values) { this.values = values; }
-            public override void Close() { }
-            public override RegistrationAttribute.Key CreateSubkey(string name) { throw new NotSupportedException(); }
-            public override void SetValue(string valueName, object value) { values[valueName] = value; }
-        }
     }
 
     /// <summary>The SDM's event callback: keeps every event with the name of its interface.</summary>
@@ -164,95 +134,5 @@ namespace iDebugEngine.Tests
         public int GetPortSupplier(out IDebugPortSupplier2 ppSupplier) { ppSupplier = null; return VSConstants.E_NOTIMPL; }
         public int GetServer(out IDebugCoreServer3 ppServer) { ppServer = null; return VSConstants.E_NOTIMPL; }
         public int QueryIsLocal() { return VSConstants.S_OK; }
-    }
-
-    sealed class HostProcess : IDebugProcess2
-    {
-        public readonly uint Pid;
-        readonly Port port;
-        public HostProcess(uint pid, Port port) { Pid = pid; this.port = port; }
-
-        public int GetPhysicalProcessId(AD_PROCESS_ID[] pProcessId)
-        {
-            pProcessId[0].ProcessIdType = (uint)enum_AD_PROCESS_ID.AD_PROCESS_ID_SYSTEM;
-            pProcessId[0].dwProcessId = Pid;
-            return VSConstants.S_OK;
-        }
-        public int GetPort(out IDebugPort2 ppPort) { ppPort = port; return VSConstants.S_OK; }
-
-        public int Attach(IDebugEventCallback2 pCallback, Guid[] rgguidSpecificEngines, uint celtSpecificEngines, int[] rghrEngineAttach) { return VSConstants.E_NOTIMPL; }
-        public int CanDetach() { return VSConstants.E_NOTIMPL; }
-        public int CauseBreak() { return VSConstants.E_NOTIMPL; }
-        public int Detach() { return VSConstants.E_NOTIMPL; }
-        public int EnumPrograms(out IEnumDebugPrograms2 ppEnum) { ppEnum = null; return VSConstants.E_NOTIMPL; }
-        public int EnumThreads(out IEnumDebugThreads2 ppEnum) { ppEnum = null; return VSConstants.E_NOTIMPL; }
-        public int GetAttachedSessionName(out string pbstrSessionName) { pbstrSessionName = null; return VSConstants.E_NOTIMPL; }
-        public int GetInfo(enum_PROCESS_INFO_FIELDS Fields, PROCESS_INFO[] pProcessInfo) { return VSConstants.E_NOTIMPL; }
-        public int GetName(enum_GETNAME_TYPE gnType, out string pbstrName) { pbstrName = null; return VSConstants.E_NOTIMPL; }
-        public int GetProcessId(out Guid pguidProcessId) { pguidProcessId = Guid.Empty; return VSConstants.E_NOTIMPL; }
-        public int GetServer(out IDebugCoreServer2 ppServer) { ppServer = null; return VSConstants.E_NOTIMPL; }
-        public int Terminate() { return VSConstants.E_NOTIMPL; }
-    }
-
-    /// <summary>The SDM's own program object, which Attach receives (the engine's GetProcess is not implemented).</summary>
-    sealed class SdmProgram : IDebugProgram2
-    {
-        public static readonly Guid Id = new Guid("5E1C1E47-0000-4000-8000-000000000001");
-        readonly IDebugProcess2 process;
-        public SdmProgram(IDebugProcess2 process) { this.process = process; }
-
-        public int GetProcess(out IDebugProcess2 ppProcess) { ppProcess = process; return VSConstants.S_OK; }
-        public int GetProgramId(out Guid pguidProgramId) { pguidProgramId = Id; return VSConstants.S_OK; }
-
-        public int Attach(IDebugEventCallback2 pCallback) { return VSConstants.E_NOTIMPL; }
-        public int CanDetach() { return VSConstants.E_NOTIMPL; }
-        public int CauseBreak() { return VSConstants.E_NOTIMPL; }
-        public int Continue(IDebugThread2 pThread) { return VSConstants.E_NOTIMPL; }
-        public int Detach() { return VSConstants.E_NOTIMPL; }
-        public int EnumCodeContexts(IDebugDocumentPosition2 pDocPos, out IEnumDebugCodeContexts2 ppEnum) { ppEnum = null; return VSConstants.E_NOTIMPL; }
-        public int EnumCodePaths(string pszHint, IDebugCodeContext2 pStart, IDebugStackFrame2 pFrame, int fSource, out IEnumCodePaths2 ppEnum, out IDebugCodeContext2 ppSafety) { ppEnum = null; ppSafety = null; return VSConstants.E_NOTIMPL; }
-        public int EnumModules(out IEnumDebugModules2 ppEnum) { ppEnum = null; return VSConstants.E_NOTIMPL; }
-        public int EnumThreads(out IEnumDebugThreads2 ppEnum) { ppEnum = null; return VSConstants.E_NOTIMPL; }
-        public int Execute() { return VSConstants.E_NOTIMPL; }
-        public int GetDebugProperty(out IDebugProperty2 ppProperty) { ppProperty = null; return VSConstants.E_NOTIMPL; }
-        public int GetDisassemblyStream(enum_DISASSEMBLY_STREAM_SCOPE dwScope, IDebugCodeContext2 pCodeContext, out IDebugDisassemblyStream2 ppDisassemblyStream) { ppDisassemblyStream = null; return VSConstants.E_NOTIMPL; }
-        public int GetENCUpdate(out object ppUpdate) { ppUpdate = null; return VSConstants.E_NOTIMPL; }
-        public int GetEngineInfo(out string pbstrEngine, out Guid pguidEngine) { pbstrEngine = null; pguidEngine = Guid.Empty; return VSConstants.E_NOTIMPL; }
-        public int GetMemoryBytes(out IDebugMemoryBytes2 ppMemoryBytes) { ppMemoryBytes = null; return VSConstants.E_NOTIMPL; }
-        public int GetName(out string pbstrName) { pbstrName = null; return VSConstants.E_NOTIMPL; }
-        public int Step(IDebugThread2 pThread, enum_STEPKIND sk, enum_STEPUNIT Step) { return VSConstants.E_NOTIMPL; }
-        public int Terminate() { return VSConstants.E_NOTIMPL; }
-        public int WriteDump(enum_DUMPTYPE DUMPTYPE, string pszDumpUrl) { return VSConstants.E_NOTIMPL; }
-    }
-
-    /// <summary>A source position, as the editor gives one for a breakpoint (line is 1-based here).</summary>
-    sealed class DocPosition : IDebugDocumentPosition2
-    {
-        readonly string file; readonly int line;
-        public DocPosition(string file, int line) { this.file = file; this.line = line; }
-        public int GetFileName(out string pbstrFileName) { pbstrFileName = file; return VSConstants.S_OK; }
-        public int GetRange(TEXT_POSITION[] pBegPosition, TEXT_POSITION[] pEndPosition)
-        {
-            pBegPosition[0].dwLine = (uint)(line - 1);
-            if (pEndPosition != null) pEndPosition[0].dwLine = (uint)(line - 1);
-            return VSConstants.S_OK;
-        }
-        public int GetDocument(out IDebugDocument2 ppDoc) { ppDoc = null; return VSConstants.E_NOTIMPL; }
-        public int IsPositionInDocument(IDebugDocument2 pDoc) { return VSConstants.E_NOTIMPL; }
-    }
-
-    /// <summary>A file:line breakpoint request, as the breakpoint window sends one.</summary>
-    sealed class LineRequest : IDebugBreakpointRequest2
-    {
-        readonly DocPosition position;
-        public LineRequest(string file, int line) { position = new DocPosition(file, line); }
-        public int GetLocationType(enum_BP_LOCATION_TYPE[] pBPLocationType) { pBPLocationType[0] = enum_BP_LOCATION_TYPE.BPLT_CODE_FILE_LINE; return VSConstants.S_OK; }
-        public int GetRequestInfo(enum_BPREQI_FIELDS dwFields, BP_REQUEST_INFO[] pBPRequestInfo)
-        {
-            pBPRequestInfo[0].dwFields = enum_BPREQI_FIELDS.BPREQI_BPLOCATION;
-            pBPRequestInfo[0].bpLocation.bpLocationType = (uint)enum_BP_LOCATION_TYPE.BPLT_CODE_FILE_LINE;
-            pBPRequestInfo[0].bpLocation.unionmember2 = Marshal.GetIUnknownForObject(position);
-            return VSConstants.S_OK;
-        }
     }
 }

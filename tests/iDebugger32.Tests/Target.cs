@@ -18,6 +18,7 @@ namespace iDebugger32.Tests
     /// A tiny Cortex-M3 program built with arm-none-eabi-gcc for QEMU's lm3s6965evb (flash at 0,
     /// SRAM at 0x20000000), and a wrapper that starts qemu-system-arm on that machine, because the
     /// emulator line 006 writes names no machine. Built once per run in a fresh folder.
+    /// tests/iDebugEngine.Tests builds its own program with Build and runs it the same way.
     /// </summary>
     public static class Target
     {
@@ -49,7 +50,12 @@ int main(void)
     }
 }
 
-extern unsigned long _estack;
+" + Startup;
+
+        /// <summary>
+        /// The end of every program here: the reset handler that calls main, and the vector table.
+        /// </summary>
+        public const string Startup = @"extern unsigned long _estack;
 void Reset_Handler(void)
 {
     main();
@@ -83,7 +89,7 @@ SECTIONS
 }
 ";
 
-        static readonly Lazy<string> dir = new Lazy<string>(Build);
+        static readonly Lazy<string> dir = new Lazy<string>(() => Build("idebugger32", Source, LinkerScript));
 
         public static string Dir { get { return dir.Value; } }
         public static string Elf { get { return Path.Combine(Dir, "test.elf"); } }
@@ -103,12 +109,17 @@ SECTIONS
             throw new ArgumentException(marker);
         }
 
-        static string Build()
+        /// <summary>
+        /// Builds a program (main.c) into test.elf and writes the QEMU wrapper, in a fresh folder
+        /// named after <paramref name="name"/>, which goes (with the processes that name it) when
+        /// the test domain unloads.
+        /// </summary>
+        public static string Build(string name, string source, string linkerScript)
         {
-            string d = Path.Combine(Path.GetTempPath(), "idebugger32-" + Process.GetCurrentProcess().Id + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            string d = Path.Combine(Path.GetTempPath(), name + "-" + Process.GetCurrentProcess().Id + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(d);
-            File.WriteAllText(Path.Combine(d, "main.c"), Source);
-            File.WriteAllText(Path.Combine(d, "link.ld"), LinkerScript);
+            File.WriteAllText(Path.Combine(d, "main.c"), source);
+            File.WriteAllText(Path.Combine(d, "link.ld"), linkerScript);
             Run("arm-none-eabi-gcc", "-mcpu=cortex-m3 -mthumb -g -O0 -nostdlib -nostartfiles -T \"" + Path.Combine(d, "link.ld") +
                 "\" \"" + Path.Combine(d, "main.c") + "\" -o \"" + Path.Combine(d, "test.elf") + "\"", d);
             string wrapper = Path.Combine(d, "qemu-cortex-m");
@@ -118,7 +129,7 @@ SECTIONS
             Directory.CreateDirectory(Path.Combine(d, "server"));
             AppDomain.CurrentDomain.DomainUnload += (o, e) =>
             {
-                KillLeftovers();
+                KillLeftovers(d);
                 try { Directory.Delete(d, true); } catch (Exception) { }
             };
             return d;
@@ -145,18 +156,26 @@ SECTIONS
         /// </summary>
         public static Metadata EmulatorMetadata(OnMemoryCallback memory)
         {
+            return EmulatorMetadata(Dir, memory);
+        }
+
+        /// <summary>
+        /// The same keys for a program that Build put in <paramref name="folder"/>.
+        /// </summary>
+        public static Metadata EmulatorMetadata(string folder, OnMemoryCallback memory)
+        {
             Metadata md = new Metadata();
             md.SetMetadata("DebuggerType", 32);
             md.SetMetadata("DebugTool", "Emulator");
-            md.SetMetadata("EmulatorPath", Emulator);
+            md.SetMetadata("EmulatorPath", Path.Combine(folder, "qemu-cortex-m"));
             md.SetMetadata("isQEMU", true);
-            md.SetMetadata("ElfFile", Elf);
+            md.SetMetadata("ElfFile", Path.Combine(folder, "test.elf"));
             md.SetMetadata("GDBPath", Gdb);
-            md.SetMetadata("GDBServerPath", Path.Combine(Dir, "server", "Emulator.exe"));
+            md.SetMetadata("GDBServerPath", Path.Combine(folder, "server", "Emulator.exe"));
             md.SetMetadata("MemoryCallback", memory ?? new OnMemoryCallback(() => { }));
             md.SetMetadata("MaxPoint", 5);
             md.SetMetadata("Processor", "Cortex-M3");
-            md.SetMetadata("SourceFolder", Dir);
+            md.SetMetadata("SourceFolder", folder);
             return md;
         }
 
@@ -166,8 +185,15 @@ SECTIONS
         /// </summary>
         public static void KillLeftovers()
         {
-            if (!dir.IsValueCreated)
-                return;
+            if (dir.IsValueCreated)
+                KillLeftovers(Dir);
+        }
+
+        /// <summary>
+        /// Kills the GDB and QEMU processes that name <paramref name="folder"/>.
+        /// </summary>
+        public static void KillLeftovers(string folder)
+        {
             foreach (string proc in Directory.GetDirectories("/proc"))
             {
                 int pid;
@@ -176,7 +202,7 @@ SECTIONS
                 try
                 {
                     string cmd = File.ReadAllText(Path.Combine(proc, "cmdline")).Replace('\0', ' ');
-                    if (cmd.Contains(Dir) && (cmd.Contains("qemu") || cmd.Contains("gdb")))
+                    if (cmd.Contains(folder) && (cmd.Contains("qemu") || cmd.Contains("gdb")))
                         Process.GetProcessById(pid).Kill();
                 }
                 catch (Exception)
