@@ -329,9 +329,13 @@ namespace draleLia.iDebugEngine
             {
                 case (int)DebuggingMode.THUMB:
                     iDeviceProcess = (IDeviceProcess)new iDebugger.DebugProcessControl();
+                    // The back ends log through their shared instance, as LaunchDevice sets it up;
+                    // before the first launch there is no launch log yet.
+                    ((DebugTarget)iDebugger.DebugProcessControl.Instance).Logger = logger ?? new Log();
                     break;
                 case (int)DebuggingMode.ARM:
                     iDeviceProcess = (IDeviceProcess)new iDebugger32.DebugProcessControl();
+                    ((DebugTarget)iDebugger32.DebugProcessControl.Instance).Logger = logger ?? new Log();
                     break;
                 default:
                     {

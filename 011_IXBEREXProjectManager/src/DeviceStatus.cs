@@ -20,6 +20,9 @@ namespace IXBEREX.ProjectManager
         public int OpenDevice(out DeviceInfo info, int device_type)
         {
             info = new DeviceInfo();
+            // 012 logs through its shared instance, which a launch or the device page hands the IDE's log.
+            if (DebugProcessControl.Instance.Logger == null)
+                DebugProcessControl.Instance.Logger = draleLia.iDebugEngine.Utils.Instance.Logger ?? new draleLia.iDebugEngine.Log();
             DeviceInfo[] devices = controller.ResearchDevices();
             if (devices == null)
                 return -1;

@@ -20,9 +20,8 @@ namespace iDebugEngine.Tests
 
         public Thumb8Jobs()
         {
-            // GetDeviceInfos does not hand 012 a logger (only LaunchDevice does), and 012 logs
-            // through it: set it as an earlier session would have.
-            draleLia.iDebugger.DebugProcessControl.Instance.Logger = new Log();
+            // As 011's device page does before any launch: GetDeviceInfos hands 012 its logger.
+            draleLia.iDebugger.DebugProcessControl.Instance.Logger = null;
             try
             {
                 DeviceInfo[] devices = null;
