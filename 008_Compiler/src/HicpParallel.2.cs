@@ -259,9 +259,12 @@ namespace Compiler
                                 msgfinished &= mc.IsErrorFinished() & mc.IsOutputFinished();
                         }
                     }
-                    // The monitor thread is blocked in WaitOne, and it stays there for good if no
-                    // run signalled a failure. Aborting it here keeps it from outliving the task.
-                    if (hicp_thread.IsAlive)
+                    // A failed run's signal may not have reached the monitor thread yet, or the
+                    // monitor may still be setting continueSwitch: take the signal here, give the
+                    // monitor a moment, and only then abort it (it waits for good when no run failed).
+                    if (hicp_terminate.WaitOne(0))
+                        continueSwitch = 0;
+                    if (!hicp_thread.Join(50))
                         hicp_thread.Abort();
                     #endregion
                 }

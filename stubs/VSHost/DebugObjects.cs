@@ -99,6 +99,16 @@ namespace VSHost
         public Dictionary<string, object> this[string key] { get { return keys[key]; } }
         public bool Has(string key) { return keys.ContainsKey(key); }
 
+        /// <summary>Writes the keys under a path (e.g. Languages\) into a registry hive, as the pkgdef is merged into the config hive.</summary>
+        public void WriteTo(Microsoft.Win32.RegistryKey hive, string under)
+        {
+            foreach (KeyValuePair<string, Dictionary<string, object>> k in keys)
+                if (k.Key.StartsWith(under, StringComparison.OrdinalIgnoreCase))
+                    using (Microsoft.Win32.RegistryKey key = hive.CreateSubKey(k.Key))
+                        foreach (KeyValuePair<string, object> v in k.Value)
+                            key.SetValue(v.Key, v.Value is int || v.Value is string ? v.Value : v.Value.ToString());
+        }
+
         /// <summary>Runs the registration attributes of a package type, as the pkgdef is made from them.</summary>
         public void RegisterPackage(Type package)
         {

@@ -22,6 +22,10 @@ namespace VSHost
         public readonly IVsTextView View;
         public readonly EnvDTE.Document DteDocument;
         public int CaretLine, CaretCol;
+        /// <summary>The selection's anchor (its other end is the caret).</summary>
+        public int AnchorLine, AnchorCol;
+        /// <summary>The first command filter a language service put on the view (its view filter), where the editor's commands go.</summary>
+        public Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget Filter;
         /// <summary>The spans of the brace pair the language service last highlighted.</summary>
         public TextSpan[] Highlighted;
         public LanguageService Language;
@@ -49,6 +53,7 @@ namespace VSHost
             };
             buf.On["GetData"] = a => { a[1] = Path; return 0; };   // IVsUserData: the buffer moniker
             buf.On["GetColorStateAtStartOfLine"] = a => { a[1] = StateAt((int)a[0]); return 0; };
+            buf.On["ReColorizeLines"] = a => 0;   // the host colours lines when asked (StateAt)
             // IVsExpansion: the buffer takes code snippets (a view filter's expansion provider holds it); none is inserted here.
             // IVsCompoundAction: an edit of several lines (comment selection) is one undo step; the host keeps no undo.
             buf.On["OpenCompoundAction"] = a => 0;
@@ -67,9 +72,19 @@ namespace VSHost
             view.On["GetTextStream"] = a => { a[4] = Text((int)a[0], (int)a[1], (int)a[2], (int)a[3]); return 0; };
             view.On["CenterLines"] = a => 0;
             view.On["EnsureSpanVisible"] = a => 0;
-            view.On["SetSelection"] = a => { CaretLine = (int)a[2]; CaretCol = (int)a[3]; return 0; };
+            // SetSelection(iAnchorLine, iAnchorCol, iEndLine, iEndCol): the caret goes to the end.
+            view.On["SetSelection"] = a => { AnchorLine = (int)a[0]; AnchorCol = (int)a[1]; CaretLine = (int)a[2]; CaretCol = (int)a[3]; return 0; };
+            view.On["GetSelection"] = a => { a[0] = AnchorLine; a[1] = AnchorCol; a[2] = CaretLine; a[3] = CaretCol; return 0; };
+            view.On["GetSelectionSpan"] = a =>
+            {
+                bool back = AnchorLine > CaretLine || (AnchorLine == CaretLine && AnchorCol > CaretCol);
+                ((TextSpan[])a[0])[0] = back ? new TextSpan { iStartLine = CaretLine, iStartIndex = CaretCol, iEndLine = AnchorLine, iEndIndex = AnchorCol }
+                    : new TextSpan { iStartLine = AnchorLine, iStartIndex = AnchorCol, iEndLine = CaretLine, iEndIndex = CaretCol };
+                return 0;
+            };
+            view.On["GetSelectionMode"] = a => TextSelMode.SM_STREAM;
             // AddCommandFilter(pNewCmdTarg, out ppNextCmdTarg): a language service's view filter; no editor command follows it.
-            view.On["AddCommandFilter"] = a => { a[1] = null; return 0; };
+            view.On["AddCommandFilter"] = a => { Filter = Filter ?? (Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget)a[0]; a[1] = null; return 0; };
             view.On["RemoveCommandFilter"] = a => 0;
             // HighlightMatchingBrace(dwFlags, cSpans, rgBaseSpans)
             view.On["HighlightMatchingBrace"] = a => { Highlighted = (TextSpan[])((TextSpan[])a[2]).Clone(); return 0; };
@@ -116,7 +131,7 @@ namespace VSHost
         }
 
         /// <summary>FindConnectionPoint(riid, out ppCP): a point for the asked-for events that takes any sink (the editor raises none).</summary>
-        static object ConnectionPoint(object[] a)
+        public static object ConnectionPoint(object[] a)
         {
             Guid events = (Guid)a[0];
             var point = new Com(typeof(Microsoft.VisualStudio.OLE.Interop.IConnectionPoint));

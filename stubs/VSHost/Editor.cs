@@ -29,7 +29,7 @@ namespace VSHost
         public Editor(Shell shell)
         {
             this.shell = shell;
-            var tm = new Com(typeof(IVsTextManager), typeof(IVsTextManager2));
+            var tm = new Com(typeof(IVsTextManager), typeof(IVsTextManager2), typeof(Microsoft.VisualStudio.OLE.Interop.IConnectionPointContainer));
             // GetActiveView(fMustHaveFocus, pBuffer, out ppView)
             tm.On["GetActiveView"] = a => { a[2] = Active == null ? null : Active.View; return Active == null ? VSConstants.E_FAIL : VSConstants.S_OK; };
             tm.On["GetActiveView2"] = a => { a[3] = Active == null ? null : Active.View; return Active == null ? VSConstants.E_FAIL : VSConstants.S_OK; };
@@ -44,6 +44,19 @@ namespace VSHost
                 Shell.Say("[editor] " + d.Path + ":" + (d.CaretLine + 1) + ":" + d.CaretCol);
                 return VSConstants.S_OK;
             };
+            // GetUserPreferences2(pViewPrefs, pFramePrefs, pLangPrefs, pColorPrefs): a language's settings (Tools > Options > Text Editor), the defaults here.
+            tm.On["GetUserPreferences2"] = a =>
+            {
+                var lang = a[2] as LANGPREFERENCES2[];
+                if (lang != null)
+                {
+                    lang[0].uTabSize = lang[0].uIndentSize = 4;
+                    lang[0].IndentStyle = vsIndentStyle.vsIndentStyleSmart;
+                }
+                return VSConstants.S_OK;
+            };
+            // IConnectionPointContainer: the text manager's events, which a language service's preferences listen to
+            tm.On["FindConnectionPoint"] = Doc.ConnectionPoint;
             TextManager = tm.Proxy;
             var cdv = new Com(typeof(IVsCodeDefView));
             cdv.On["SetContext"] = a => VSConstants.S_OK;

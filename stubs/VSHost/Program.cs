@@ -12,6 +12,8 @@
 //   colors <file>          the colours of each token of a file, from its language service
 //   complete <file> <line> <col>   the completion list at a place (line and column from 1), as typing
 //                          there asks for it (the member list after '.' or '->')
+//   comment <file> <line1> <line2> | uncomment ...   select the lines and give Edit.CommentSelection /
+//                          UncommentSelection to the view; the lines after it are printed
 //   window <name>          open a registered tool window
 //   command <name> | dialog <name>  run a package command, by its command-table name (cmdidX or X) or number;
 //                          the dialogs and message boxes it opens and the programs it starts are printed
@@ -78,6 +80,9 @@ namespace VSHost
 
             foreach (Type t in PackageTypes)
                 LoadPackage(t);
+            // The language services' settings (EnableCommenting ...), which their preferences read from the config hive.
+            using (Microsoft.Win32.RegistryKey config = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Shell.ConfigRoot))
+                shell.Registry.WriteTo(config, @"Languages\");
             ReadCommandTables();
             Shell.Say("[host] ready");
 
@@ -196,6 +201,8 @@ namespace VSHost
                 case "regs": Registers(); break;
                 case "colors": Colors(rest); break;
                 case "complete": Complete(rest); break;
+                case "comment": Comment(rest, VSConstants.VSStd2KCmdID.COMMENT_BLOCK); break;
+                case "uncomment": Comment(rest, VSConstants.VSStd2KCmdID.UNCOMMENT_BLOCK); break;
                 case "window": Window(rest); break;
                 case "command":
                 case "dialog": Command(rest); break;
@@ -391,6 +398,33 @@ namespace VSHost
             var names = new List<string>();
             for (int i = 0; i < decls.GetCount(); i++) names.Add(decls.GetDisplayText(i));
             Say("[complete] " + names.Count + ": " + string.Join(" ", names));
+        }
+
+        /// <summary>
+        /// Edit.CommentSelection / UncommentSelection on whole lines (from 1): the lines are selected
+        /// in the view and the command goes, after its status (as a menu shows it), into the view's
+        /// command chain, where the language service's view filter (made when the code window
+        /// manager first sees the view) edits the buffer.
+        /// </summary>
+        static void Comment(string args, VSConstants.VSStd2KCmdID id)
+        {
+            string[] a = args.Split(' ');
+            Doc d = OpenDoc(a[0]);
+            int l1 = int.Parse(a[1]) - 1, l2 = int.Parse(a[2]) - 1;
+            if (d.Filter == null)
+                ErrorHandler.ThrowOnFailure(new CodeWindowManager(d.Language, new Com(typeof(IVsCodeWindow)).As<IVsCodeWindow>(), d.Source).OnNewView(d.View));
+            d.View.SetSelection(l1, 0, l2, d.Lines[l2].Length);
+            Guid group = typeof(VSConstants.VSStd2KCmdID).GUID;
+            var status = new[] { new Microsoft.VisualStudio.OLE.Interop.OLECMD { cmdID = (uint)id } };
+            d.Filter.QueryStatus(ref group, 1, status, IntPtr.Zero);
+            if ((status[0].cmdf & (uint)Microsoft.VisualStudio.OLE.Interop.OLECMDF.OLECMDF_ENABLED) == 0)
+            {
+                Say("[" + (id == VSConstants.VSStd2KCmdID.COMMENT_BLOCK ? "comment" : "uncomment") + "] disabled");
+                return;
+            }
+            ErrorHandler.ThrowOnFailure(d.Filter.Exec(ref group, (uint)id, 0, IntPtr.Zero, IntPtr.Zero));
+            for (int i = l1; i <= l2; i++)
+                Say("[text] " + (i + 1) + ": " + d.Lines[i]);
         }
 
         // ---- tool windows, commands and dialogs ----

@@ -58,6 +58,15 @@ namespace VSHost
             Add(typeof(IVsDebugger), Debugger.Proxy);
             Add(typeof(SVsShellDebugger), Debugger.Proxy);
             Add(typeof(IOleServiceProvider), this);
+            // The local registry: the config hive (the merged pkgdef) and the user settings, under HKCU.
+            var localRegistry = new Com(typeof(ILocalRegistry4));
+            localRegistry.On["GetLocalRegistryRootEx"] = a =>
+            {
+                a[1] = unchecked((uint)__VsLocalRegistryRootHandle.RegHandle_CurrentUser);
+                a[2] = (uint)a[0] == (uint)__VsLocalRegistryType.RegType_Configuration ? ConfigRoot : UserRoot;
+                return VSConstants.S_OK;
+            };
+            Add(typeof(SLocalRegistry), localRegistry.Proxy);
             var log = new Com(typeof(IVsActivityLog));
             // The shell's activity log: the host keeps it on stderr when VSHOST_TRACE=1.
             log.On["LogEntry"] = a => { if (Com.Trace) Console.Error.WriteLine("[log] " + a[1] + ": " + a[2]); return VSConstants.S_OK; };
@@ -73,6 +82,8 @@ namespace VSHost
             Panes[VSConstants.BuildOutput] = new Pane("Build");
             Panes[VSConstants.DebugOutput] = new Pane("Debug");
         }
+
+        public const string UserRoot = @"Software\IXBEREX\HRIDE4.0\1.0", ConfigRoot = UserRoot + "_Config";
 
         public void Add(Type type, object service) { services[type.GUID] = () => service; }
         public void Add(Type type, Func<object> service) { services[type.GUID] = service; }

@@ -247,5 +247,33 @@ namespace VSHost.Tests
             Assert.Contains("[colors] 1: ; blink=Comment", output);
             Assert.Contains("[colors] 4: MOVLW=Identifier 0x10=Number ; load=Comment", output);
         }
+
+        /// <summary>
+        /// Edit.CommentSelection then UncommentSelection on two selected lines of a .S (010, '#'),
+        /// an .asm (015, ';') and a .c file (013, '//'), through each language service's view filter.
+        /// </summary>
+        [Fact]
+        public void CommentAndUncomment_SAsmAndCFiles_ThroughTheirViewFilters()
+        {
+            string dir = ide.Folder("comment", "mcu_startup.S", StartupS, "blink.asm", "; blink\n    ORG 0000H\n    GOTO start\n    END\n", "main.c", MainC);
+            var commands = new System.Collections.Generic.List<string>();
+            foreach (string c in new[] { "mcu_startup.S 11 12", "blink.asm 2 3", "main.c 6 7" })
+            {
+                commands.Add("comment " + Path.Combine(dir, c));
+                commands.Add("uncomment " + Path.Combine(dir, c));
+            }
+
+            string[] text = Lines(ide.Run(commands.ToArray()), "[text] ");
+
+            Assert.Equal(new[]
+            {
+                "[text] 11:     #ldr r0, =_sdata", "[text] 12:     #ldr r1, =_edata",
+                "[text] 11:     ldr r0, =_sdata", "[text] 12:     ldr r1, =_edata",
+                "[text] 2:     ;ORG 0000H", "[text] 3:     ;GOTO start",
+                "[text] 2:     ORG 0000H", "[text] 3:     GOTO start",
+                "[text] 6:     //for (;;) { counter = add(counter, 1); }", "[text] 7:     //return 0;",
+                "[text] 6:     for (;;) { counter = add(counter, 1); }", "[text] 7:     return 0;",
+            }, text);
+        }
     }
 }
