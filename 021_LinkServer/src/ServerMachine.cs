@@ -101,10 +101,12 @@ namespace LinkServer
 							{
 								return null;
 							}
-							// Bytes after the ':' are the write data. For "X10,2:ab" with i_index
-							// 5, the length is 8-1-5=2.
-							XBuffer=new byte[data.Count()-1-i_index];
-							Buffer.BlockCopy(data,i_index+1,XBuffer,0,XBuffer.Count());
+							// Bytes after the ':' are the write data, with each escape undone: 0x7d
+							// (}) then the byte xor 0x20, so "X10,1:}\x03" writes '#' (0x23).
+							List<byte> binary=new List<byte>();
+							for(int j=i_index+1;j<data.Length;j++)
+								binary.Add(data[j]==0x7d&&j+1<data.Length?(byte)(data[++j]^0x20):data[j]);
+							XBuffer=binary.ToArray();
 							return Encoding.Default.GetString(data,0,i_index);
 						}
 						return Encoding.Default.GetString(data);
