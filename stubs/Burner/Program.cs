@@ -10,6 +10,8 @@
 //                        then "时序更新成功"; "不支持指定芯片" for an unknown chip; a line with "失败"
 //                        when the device is not connected
 //   -q                   ends the program
+// Started with a programmer's name instead of "-" (011's Tools menu: "Burner.exe HR10M"), the tool opens
+// its window for that programmer: here it stays running, as that window would, until it is ended (2 min at most).
 using System;
 using System.IO;
 using System.Linq;
@@ -29,6 +31,11 @@ namespace Burner
             string devices = Path.Combine(home, "devices");
             string timing = Path.Combine(home, "timing");
 
+            if (args.Length > 0 && args[0] != "-")
+            {
+                System.Threading.Thread.Sleep(TimeSpan.FromMinutes(2));
+                return 0;
+            }
             Console.WriteLine(Prompt);
             string line;
             while ((line = Console.ReadLine()) != null)
