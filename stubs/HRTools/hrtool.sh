@@ -3,17 +3,20 @@
 # idb, HDASM), which are not to be had here. Each tools/bin/*.exe and toolsasm/bin/*.exe runs this
 # script with the tool's name. It takes the command lines that part 008's tasks (HicpParallel,
 # EVMERIA, HRCO, HASM, HLINK) write, and writes the files the next step reads; it does not compile.
+# hrtool.pl beside it carries a unit from source to program: the functions, globals and source
+# lines evmeria finds become code words with their lines (hrco, hasm), placed by hlink into the
+# hex and the .cof/.ccof, from which idb writes the debug file iDebugger (012) reads.
 #   hicp    -sf<src.c> -df<o/n.I> [-E<o/n.err>]       -> n.I            ("#error" in a line: Error["file"] line : text)
 #   evmeria -sf<o/n.I> -df<o/n.bk> -sy<o/n.symt>       -> n.bk, n.symt   ("EVMERIA_ERROR" in a line: Error[100] "file" line : text)
 #   hrco    -cf<o/compiled.hrco> <o/n.bk>...           -> n.asm per unit, compiled.hrco
 #   hasm    -sf<x.asm> -df<o/n.obj|o/n.hex> [-obj] [-lst<f>] -> n.obj, or n.hex and n.cof   (".error" in a line: error)
-#   hlink   <o/n.obj>... /out<o/P.hex> [-ns] [-lst<f>] [-E<f>] [-map] -> P.hex, P.cof (-ns, assembler) or P.ccof, P.map, P.lst
+#   hlink   <o/n.obj>... /out<o/P.hex> [-ns] [-lst<f>] [-E<f>] [-map] -> P.hex, P.cof (-ns, assembler) or P.ccof, P.idb, [P.map], [lst]
 #   idb     -coff<o/P.cof|ccof> [-rela<f>]             -> P.idb
 #   HDASM   -ide /p<proc> [-ini<f>] <P.hex> <o/P dis.asm> -> "P dis.asm"
 # Arguments arrive split as a shell splits them (Mono's Process does), so -sf"C:\a b.c" is -sfC:\a b.c.
 set -u
 tool="$1"; shift
-hex=$':020000000000FE\n:00000001FF'
+pl() { perl "$(dirname "$(readlink -f "$0")")/hrtool.pl" "$@" || exit 1; }
 die() { echo "$@" >&2; exit 1; }
 out=""; src=""; syms=""; err=""; lst=""; cf=""; obj=0; ns=0; map=0; coff=""; pos=()
 for a in "$@"; do
@@ -51,15 +54,14 @@ case "$tool" in
     if n=$(first_match "$src" 'EVMERIA_ERROR'); [ -n "$n" ]; then
       echo "Error[100] \"$src\" $n : EVMERIA_ERROR" >&2; exit 1
     fi
-    { echo "; evmeria stand-in: unit $(base "$out")"; grep -o '[A-Za-z_][A-Za-z0-9_]* *(' "$src" | tr -d ' (' | sort -u | sed 's/^/FUNC /'; } > "$out"
-    grep '^FUNC ' "$out" | sed 's/^FUNC //' > "$syms" ;;
+    pl evmeria "$src" "$out" "$syms" ;;
   hrco)
     [ ${#pos[@]} -gt 0 ] || die "Error[1] \"\" 0 : no units"
     : > "$cf"
     for u in "${pos[@]}"; do
       [ -f "$u" ] || die "Error[2] \"$u\" 0 : cannot open unit"
       n=$(base "$u"); d="${u%/*}"
-      { echo "; hrco stand-in: code of $n"; sed -n 's/^FUNC \(.*\)/\1:\n\tRET/p' "$u"; } > "$d/$n.asm"
+      pl hrco "$u" "$d/$n.asm"
       echo "$u" >> "$cf"
     done ;;
   hasm)
@@ -69,23 +71,24 @@ case "$tool" in
     fi
     [ -n "$lst" ] && cat "$src" > "$lst"
     if [ $obj = 1 ]; then
-      { echo "HROBJ stand-in object of $src"; grep -o '^[A-Za-z_][A-Za-z0-9_]*:' "$src" | tr -d ':'; } > "$out"
+      pl obj "$src" "$out"
     else
-      echo "$hex" > "$out"; echo "COFF stand-in of $src" > "${out%.*}.cof"
+      pl asmhex "$src" "$out" "${out%.*}.cof"
     fi
     echo "$(base "$src").asm: 0 errors, 0 warnings" ;;
   hlink)
     [ -n "$out" ] || die "Error: no /out file"
     for o in "${pos[@]}"; do [ -f "$o" ] || die "Error: cannot open object file $o"; done
-    stem="${out%.*}"
-    echo "$hex" > "$out"
-    if [ $ns = 1 ]; then printf '%s\n' "${pos[@]}" > "$stem.cof"; else printf '%s\n' "${pos[@]}" > "$stem.ccof"; fi
-    [ $map = 1 ] && printf '%s\n' "${pos[@]}" > "$stem.map"
+    stem="${out%.*}"; cof="$stem.ccof"; [ $ns = 1 ] && cof="$stem.cof"
+    pl hlink "$out" "$cof" "$([ $map = 1 ] && echo "$stem.map")" "${pos[@]}"
+    # A tool chain with idb in its assembler folder links C programs with their debug file: 008 runs
+    # that idb after hlink for assembler projects only.
+    [ $ns = 0 ] && pl idb "$cof" "$stem.idb"
     [ -n "$lst" ] && printf '%s\n' "${pos[@]}" > "$lst"
     echo "hlink: ${#pos[@]} object(s) linked" ;;
   idb)
     [ -f "$coff" ] || die "idb: cannot open $coff"
-    cat "$coff" > "${coff%.*}.idb" ;;
+    pl idb "$coff" "${coff%.*}.idb" ;;
   HDASM)
     [ ${#pos[@]} -ge 2 ] || die "HDASM: usage"
     [ -f "${pos[0]}" ] || die "HDASM: cannot open ${pos[0]}"

@@ -42,8 +42,11 @@ namespace VSHost.Tests
             Directory.CreateDirectory(bin);
             foreach (string f in Directory.GetFiles(Path.Combine(stubs, "tools", "bin")))
                 Process.Start("ln", "-s \"" + f + "\" \"" + Path.Combine(bin, Path.GetFileName(f)) + "\"").WaitForExit();
-            // The assembler's processor list and an instruction set, which 015 reads its keywords from.
-            File.WriteAllText(Path.Combine(bin, "processor.ini"), "[MCU8A]\r\nInstructionSet=\\mcu8a.ins\r\n");
+            // The assembler's processor list and an instruction set, which 015 reads its keywords from;
+            // the disassembler's template, which 012 reads (mask, opcode, name, operands, jump, variable,
+            // call), for the words the stand-ins' hasm writes.
+            File.WriteAllText(Path.Combine(bin, "processor.ini"), "[MCU8A]\r\nInstructionSet=\\mcu8a.ins\r\nHdasmInstSet=hdasm_mcu8a.ini\r\n");
+            File.WriteAllText(Path.Combine(bin, "hdasm_mcu8a.ini"), "1111111111111111 0000000000000000 NOP 0 0 0 0\n1111111111111111 0000000000001000 RET 0 0 0 0\n");
             File.WriteAllText(Path.Combine(bin, "mcu8a.ins"), "[Set]\r\nInstructionCount=3\r\n[1]\r\nMn=MOVLW\r\n[2]\r\nMn=GOTO\r\n[3]\r\nMn=GOSUB\r\n");
             Registry(@"Software\IXBEREX\ToolChains\hr8", "path", hr8, "type", "HR", "version", "1.0", "support", "EVMERIA;EVMERIALib;HASM");
             // The programmer tool (ESBurner), here the stand-in of stubs/Burner, with no programmer connected.
@@ -102,12 +105,44 @@ namespace VSHost.Tests
         /// </summary>
         public string Run(params string[] commands)
         {
+            return Run(null, commands);
+        }
+
+        /// <summary>
+        /// As Run, with the probe stand-in (stubs/ProbeSim: an HR10M, device type 0x501, which MCU8A lists, with an
+        /// 8-bit HR chip) started for this run; the IDE lists it through COMM_TCP_DEVICES.
+        /// </summary>
+        public string RunOnProbe(params string[] commands)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(FindUp(Path.Combine("stubs", "ProbeSim", "bin", "Debug")), "ProbeSim.exe") + "\" --port 0 --type 0x501")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true,
+            };
+            using (Process probe = Process.Start(psi))
+            {
+                try
+                {
+                    // Its first line: "listening on 127.0.0.1:<port>".
+                    string line = probe.StandardOutput.ReadLine() ?? "";
+                    if (!line.StartsWith("listening on ")) throw new InvalidOperationException("ProbeSim did not start: " + line);
+                    return Run(line.Substring("listening on ".Length), commands);
+                }
+                finally
+                {
+                    if (!probe.HasExited) probe.Kill();
+                }
+            }
+        }
+
+        string Run(string devices, string[] commands)
+        {
             var psi = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(Here, "VSHost.exe") + "\"")
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root,
             };
             psi.EnvironmentVariables["HOME"] = Home;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (devices != null) psi.EnvironmentVariables["COMM_TCP_DEVICES"] = devices;
             var output = new StringBuilder();
             using (var p = new Process { StartInfo = psi })
             {

@@ -11,7 +11,7 @@ namespace VSHost.Tests
     [Collection("Ide")]
     public class IdeJobs
     {
-        const string MainC =
+        internal const string MainC =
             "#include \"app.h\"\n" +
             "volatile int counter = APP_START;\n" +
             "int add(int a, int b) { return a + b; }\n" +
@@ -22,14 +22,14 @@ namespace VSHost.Tests
             "}\n";
 
         /// <summary>Reset handler: copies .data, clears .bss, calls main (as the chip's startup file does).</summary>
-        const string StartupS =
+        internal const string StartupS =
             "    .syntax unified\n    .cpu cortex-m0\n    .thumb\n    .section .vectors, \"a\"\n    .word _estack\n    .word Reset_Handler\n" +
             "    .text\n    .thumb_func\n    .global Reset_Handler\nReset_Handler:\n" +
             "    ldr r0, =_sdata\n    ldr r1, =_edata\n    ldr r2, =_sidata\n1:  cmp r0, r1\n    bhs 2f\n    ldr r3, [r2]\n    str r3, [r0]\n" +
             "    adds r0, #4\n    adds r2, #4\n    b 1b\n2:  ldr r0, =_sbss\n    ldr r1, =_ebss\n    movs r3, #0\n3:  cmp r0, r1\n    bhs 4f\n" +
             "    str r3, [r0]\n    adds r0, #4\n    b 3b\n4:  bl main\n5:  b 5b\n";
 
-        const string Project =
+        internal const string Project =
             "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
             "<Project DefaultTargets=\"Build\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">\n" +
             "  <PropertyGroup>\n" +
