@@ -45,6 +45,9 @@ namespace Compiler
             try
             {
                 continueSwitch = 1;
+                // A single-file build ends with the compiled unit: HRCO, which writes the units' .asm, skips it.
+                if (Configuration.BuildSingleFile != null)
+                    return true;
                 Configuration.ReadOption("hasm");
                 bool evmeria = Configuration.ProjectType == "EVMERIA" || Configuration.ProjectType == "EVMERIALib";
                 if (!evmeria && Configuration.asm_items.Length == 0)

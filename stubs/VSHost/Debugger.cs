@@ -50,6 +50,7 @@ namespace VSHost
                 : Mode == DBGMODE.DBGMODE_Run ? EnvDTE.dbgDebugMode.dbgRunMode : EnvDTE.dbgDebugMode.dbgDesignMode;
             dbg.On["get_Breakpoints"] = a => DteBreakpoints();
             dbg.On["get_CurrentThread"] = a => null;
+            dbg.On["GetExpression"] = a => Expression((string)a[0]);
             Dte = dbg.Proxy;
         }
 
@@ -251,6 +252,42 @@ namespace VSHost
                 where += " at " + Path.GetFileName(file) + ":" + (begin[0].dwLine + 1);
             }
             return where;
+        }
+
+        /// <summary>
+        /// DTE Debugger.GetExpression: the text evaluated, as the watch window does, by the expression
+        /// context of the stopped thread's top frame (its value, type and whether it is valid).
+        /// </summary>
+        object Expression(string text)
+        {
+            string value = "", type = "";
+            bool valid = false;
+            IEnumDebugFrameInfo2 frames;
+            FRAMEINFO[] one = new FRAMEINFO[1];
+            uint fetched = 0;
+            IDebugExpressionContext2 context;
+            IDebugExpression2 expression;
+            IDebugProperty2 property;
+            uint at;
+            if (Thread != null && Thread.EnumFrameInfo(enum_FRAMEINFO_FLAGS.FIF_FRAME, 10, out frames) == VSConstants.S_OK
+                && frames.Next(1, one, ref fetched) == VSConstants.S_OK && fetched == 1
+                && one[0].m_pFrame.GetExpressionContext(out context) == VSConstants.S_OK
+                && context.ParseText(text, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out expression, out value, out at) == VSConstants.S_OK
+                && expression.EvaluateSync(0, 1000, null, out property) == VSConstants.S_OK)
+            {
+                var info = new DEBUG_PROPERTY_INFO[1];
+                property.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE
+                    | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_ATTRIB, 10, 1000, null, 0, info);
+                value = info[0].bstrValue;
+                type = info[0].bstrType;
+                valid = (info[0].dwAttrib & enum_DBG_ATTRIB_FLAGS.DBG_ATTRIB_VALUE_ERROR) == 0;
+            }
+            var e = new Com(typeof(EnvDTE.Expression));
+            e.On["get_Name"] = a => text;
+            e.On["get_Value"] = a => value ?? "";
+            e.On["get_Type"] = a => type ?? "";
+            e.On["get_IsValidValue"] = a => valid;
+            return e.Proxy;
         }
 
         /// <summary>Stop debugging as Visual Studio does: Terminate, DestroyProgram, TerminateProcess.</summary>

@@ -4,6 +4,7 @@
 // commands on stdin, one a line, and prints what the IDE does:
 //   open <file>            open a .hrccproj through its registered project factory, or a file in the editor
 //   build | clean          build or clean the startup project (the Build pane is printed)
+//   compile <file>         compile one file: its project node's build-one-file command, as its context menu gives it
 //   debug                  build, then start debugging the startup project (F5)
 //   break <file>:<line>    set a breakpoint (bound when the program has loaded)
 //   continue | pause | step [into|over|out] | where | stop
@@ -16,11 +17,17 @@
 //                          UncommentSelection to the view; the lines after it are printed
 //   window <name>          open a registered tool window
 //   command <name> | dialog <name>  run a package command, by its command-table name (cmdidX or X) or number;
-//                          the dialogs and message boxes it opens and the programs it starts are printed
+//                          the dialogs and message boxes it opens and the programs it starts are printed;
+//                          a debug session it starts or a debug command it raises is waited for, as F5 and step are
+//   answer [field=value | field ...]  the next dialog a command opens gets these values (its fields by name;
+//                          a field alone is printed) and OK
+//   show <window>          what an open tool window shows: list and grid rows, property grid values, texts
+//   type <window> <text>   type a line into the window's input box and press Enter
 //   idle <ms>              give the packages idle time
 //   quit
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Globalization;
 using System.IO;
@@ -61,6 +68,8 @@ namespace VSHost
             typeof(ThreadHelper).GetField("uiThreadDispatcher", BindingFlags.NonPublic | BindingFlags.Static)
                 .SetValue(null, System.Windows.Threading.Dispatcher.CurrentDispatcher);
             Application.EnableVisualStyles();
+            AppDomain.CurrentDomain.UnhandledException += (s, e) =>
+                Shell.Say("[error] a worker thread ended: " + ((Exception)e.ExceptionObject).GetBaseException().Message);
             shell = new Shell();
             var proffered = new Dictionary<Guid, Microsoft.VisualStudio.OLE.Interop.IServiceProvider>();
             var proffer = new Com(typeof(IProfferService));
@@ -189,6 +198,7 @@ namespace VSHost
                 case "open": Open(rest); break;
                 case "build": Say("[build] " + (shell.Build(Startup(), "Build") ? "succeeded" : "failed")); break;
                 case "clean": Say("[clean] " + (shell.Build(Startup(), "Clean") ? "succeeded" : "failed")); break;
+                case "compile": Compile(rest); break;
                 case "debug": Debug(); break;
                 case "break": Break(rest); break;
                 case "continue": Stopped(shell.Debugger.Continue, "Breakpoint", "Break", "StepComplete"); break;
@@ -206,6 +216,9 @@ namespace VSHost
                 case "window": Window(rest); break;
                 case "command":
                 case "dialog": Command(rest); break;
+                case "answer": answer = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList(); break;
+                case "show": Show(rest); break;
+                case "type": TypeLine(rest); break;
                 case "idle": Idle(rest.Length == 0 ? 1000 : int.Parse(rest)); break;
                 default: throw new ArgumentException("unknown command");
             }
@@ -258,6 +271,27 @@ namespace VSHost
                 return;
             }
             shell.Editor.Open(file);
+        }
+
+        /// <summary>
+        /// The build-one-file command (cmdidBuildSingleFile) on the file's node, as Solution Explorer
+        /// routes it from the file's context menu: the node's status first, and only an enabled command runs.
+        /// </summary>
+        static void Compile(string file)
+        {
+            file = Path.GetFullPath(file);
+            HierarchyNode node = shell.Projects.Select(p => p.FindChild(file)).FirstOrDefault(n => n != null);
+            if (node == null) throw new ArgumentException("no open project holds " + file);
+            KeyValuePair<Guid, int> cmd = commandTable["BuildSingleFile"];
+            var status = QueryStatusResult.NOTSUPPORTED;
+            node.QueryStatusCommand(cmd.Key, (uint)cmd.Value, ref status);
+            if ((status & QueryStatusResult.ENABLED) == 0)
+            {
+                Say("[compile] " + ((status & QueryStatusResult.INVISIBLE) != 0 ? "hidden" : "disabled"));
+                return;
+            }
+            int hr = node.ExecCommand(cmd.Key, (uint)cmd.Value);
+            Say("[compile] " + (hr == VSConstants.S_OK ? "run" : "0x" + hr.ToString("X8")));
         }
 
         static void Tree(HierarchyNode node, string indent)
@@ -473,10 +507,19 @@ namespace VSHost
                     Say("[command] " + name + " disabled");
                     return;
                 }
+                bool debugging = shell.Debugger.Engine != null;
+                int from = shell.Debugger.EventCount, raised = shell.Raised;
                 int hr = ((IOleCommandTarget)package).Exec(ref group, (uint)cmd.Value, 0, IntPtr.Zero, IntPtr.Zero);
                 Application.DoEvents();
                 Say("[command] " + name + (hr == VSConstants.S_OK ? " run" : " 0x" + hr.ToString("X8")));
                 ReportPrograms();
+                // A session the command started stops after its reset (as F5); a debug command it raised stops as a step does.
+                if ((!debugging && shell.Debugger.Engine != null) || shell.Raised != raised)
+                {
+                    string e = WaitPumping(from, "Breakpoint", "Break", "StepComplete");
+                    Say(e == null ? "[stopped] no (still running)" : "[stopped] " + shell.Debugger.Where());
+                    if (e != null && !debugging) shell.Debugger.BindAll();
+                }
                 return;
             }
             throw new ArgumentException("no package handles " + name);
@@ -531,6 +574,105 @@ namespace VSHost
         }
 
         static readonly HashSet<Form> reported = new HashSet<Form>();
+        /// <summary>The values the next dialog gets (field=value), then OK; null: it is closed with Cancel.</summary>
+        static List<string> answer;
+
+        /// <summary>The pane of an open tool window, by its type name.</summary>
+        static Frame Find(string window)
+        {
+            Frame f = shell.Frames.LastOrDefault(x => x.Pane != null && string.Equals(x.Pane.GetType().Name, window, StringComparison.OrdinalIgnoreCase));
+            if (f == null || f.Window == null) throw new ArgumentException("no open window " + window);
+            return f;
+        }
+
+        static void Show(string window)
+        {
+            Frame f = Find(window);
+            var lines = new List<string>();
+            Contents(f.Window, lines);
+            Say("[show] " + f.Caption);
+            foreach (string l in lines) Say("[show] " + l);
+        }
+
+        /// <summary>What a control shows: list rows (cells joined by " | "), grid rows, property grid values, text box lines, labels and tabs.</summary>
+        static void Contents(Control c, List<string> lines)
+        {
+            if (c is ListView)
+                foreach (ListViewItem i in ((ListView)c).Items)
+                    lines.Add(string.Join(" | ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text)));
+            else if (c is DataGridView)
+                foreach (DataGridViewRow r in ((DataGridView)c).Rows)
+                    lines.Add(r.HeaderCell.Value + ": " + string.Join(" ", r.Cells.Cast<DataGridViewCell>().Select(x => Convert.ToString(x.Value))));
+            else if (c is PropertyGrid && ((PropertyGrid)c).SelectedObject != null)
+                Properties(((PropertyGrid)c).SelectedObject, "", TypeDescriptor.GetProperties(((PropertyGrid)c).SelectedObject, Browsable), lines);
+            else if (c is TextBoxBase)
+                lines.AddRange(((TextBoxBase)c).Lines);
+            else if ((c is Label || c is TabPage) && c.Text.Length > 0)
+                lines.Add(c.Text);
+            foreach (Control child in c.Controls)
+                Contents(child, lines);
+        }
+
+        static readonly Attribute[] Browsable = { BrowsableAttribute.Yes };
+
+        /// <summary>Property grid rows (as the grid asks for them): name = value, with the rows of an expandable value under it.</summary>
+        static void Properties(object o, string indent, PropertyDescriptorCollection properties, List<string> lines)
+        {
+            foreach (PropertyDescriptor p in properties)
+            {
+                object v = p.GetValue(o);
+                lines.Add(indent + p.DisplayName + " = " + (v == null ? "" : p.Converter.ConvertToString(v)));
+                if (v != null && indent.Length < 4 && p.Converter.GetPropertiesSupported())
+                    Properties(v, indent + "  ", p.Converter.GetProperties(null, v, Browsable), lines);
+            }
+        }
+
+        /// <summary>Types a line into the window's first editable text box and presses Enter there.</summary>
+        static void TypeLine(string args)
+        {
+            string[] a = args.Split(new[] { ' ' }, 2);
+            TextBox box = All(Find(a[0]).Window).OfType<TextBox>().FirstOrDefault(t => !t.ReadOnly);
+            if (box == null) throw new ArgumentException("no input box in " + a[0]);
+            box.Text = a.Length > 1 ? a[1] : "";
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { new KeyEventArgs(Keys.Enter) });
+        }
+
+        static IEnumerable<Control> All(Control c)
+        {
+            yield return c;
+            foreach (Control child in c.Controls)
+                foreach (Control d in All(child)) yield return d;
+        }
+
+        /// <summary>
+        /// Gives a dialog the values asked for (text boxes, check boxes, numbers and lists, by field
+        /// name), then clicks its OK button; one that stays open (its input refused) is printed again and cancelled.
+        /// </summary>
+        static void Answer(Form f, List<string> values)
+        {
+            foreach (string v in values)
+            {
+                int eq = v.IndexOf('=');
+                FieldInfo field = f.GetType().GetField(eq < 0 ? v : v.Substring(0, eq), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                object control = field == null ? null : field.GetValue(f);
+                string value = v.Substring(eq + 1);
+                if (eq < 0 && control is Control)
+                    Say("[dialog] " + v + ": " + (control is CheckBox ? ((CheckBox)control).Checked.ToString() : ((Control)control).Text));
+                else if (control is CheckBox) ((CheckBox)control).Checked = value == "1" || value == "true";
+                else if (control is NumericUpDown) ((NumericUpDown)control).Value = decimal.Parse(value);
+                else if (control is Control) ((Control)control).Text = value;
+                else throw new ArgumentException("no field " + v);
+            }
+            var ok = (f.AcceptButton ?? f.GetType().GetField("btnOK", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)) as Button;
+            ok.PerformClick();
+            if (f.Visible && f.DialogResult == DialogResult.None)
+            {
+                Describe("[dialog] not taken: ", f);
+                f.DialogResult = DialogResult.Cancel;
+            }
+            else
+                Say("[dialog] OK");
+        }
 
         /// <summary>
         /// A modal dialog or message box a command opens: printed (title and texts), then closed
@@ -545,6 +687,9 @@ namespace VSHost
                 // A message box draws its text: print it from the box.
                 FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                 Describe("[dialog] " + (text == null ? "" : text.GetValue(f) + " "), f);
+                List<string> values = text == null ? answer : null;
+                answer = null;
+                if (values != null) { Answer(f, values); continue; }
                 f.DialogResult = DialogResult.Cancel;
                 f.Close();
             }

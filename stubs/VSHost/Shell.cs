@@ -122,6 +122,8 @@ namespace VSHost
             {
                 var frame = new Frame(this, (Guid)a[4], (uint)a[1], a[2] as IVsWindowPane, (string)a[7]);
                 Frames.Add(frame);
+                // CTW_fForceCreate: the pane's window is made now, not when the frame is first shown.
+                if (((uint)a[0] & (uint)__VSCREATETOOLWIN.CTW_fForceCreate) != 0) frame.Create();
                 a[9] = frame.Com.As<IVsWindowFrame>();
                 return VSConstants.S_OK;
             };
@@ -263,6 +265,9 @@ namespace VSHost
 
         // ---- DTE ----
 
+        /// <summary>The debug commands raised through DTE.Commands so far.</summary>
+        public int Raised;
+
         /// <summary>The startup project: the first project opened, as a one-project solution has it.</summary>
         public ProjectNode StartupProject { get { return Projects.FirstOrDefault(); } }
 
@@ -311,6 +316,7 @@ namespace VSHost
             // Raise(Guid, ID, CustomIn, CustomOut): the standard debug commands the packages raise.
             commands.On["Raise"] = a =>
             {
+                Raised++;
                 Debugger.Raise(new Guid((string)a[0]), (int)a[1]);
                 return null;
             };
@@ -473,18 +479,23 @@ namespace VSHost
             }
         }
 
+        /// <summary>The frame's form with the pane's window in it, both with their window handles.</summary>
+        public void Create()
+        {
+            if (Form != null) return;
+            Form = new Form { Text = Caption, Width = 480, Height = 360, ShowInTaskbar = false };
+            Control c = Window;
+            if (c != null)
+            {
+                c.Dock = DockStyle.Fill;
+                Form.Controls.Add(c);
+                IntPtr made = c.Handle;   // reading Handle makes the window
+            }
+        }
+
         int Show()
         {
-            if (Form == null)
-            {
-                Form = new Form { Text = Caption, Width = 480, Height = 360, ShowInTaskbar = false };
-                Control c = Window;
-                if (c != null)
-                {
-                    c.Dock = DockStyle.Fill;
-                    Form.Controls.Add(c);
-                }
-            }
+            Create();
             Form.Show();
             Shell.Say("[window] " + Caption + " shown");
             return VSConstants.S_OK;
