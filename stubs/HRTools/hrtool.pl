@@ -140,9 +140,11 @@ sub hlink {
 sub asmhex { my ($src, $hex, $cof) = @_; place($hex, $cof, '', 0, [assemble($src)]); }
 
 # The IDB layout of DebugInfo (012): 4-byte little-endian numbers; header (magic, file type 1 C /
-# 2 assembler, version 2, start offset, string-table offset, main bucket), then the type, section
+# 2 assembler, version, start offset, string-table offset, main bucket), then the type, section
 # (with its symbols and lines) and bucket tables, each a count and its records, and the string
 # table (count, then key and length-prefixed text). Records are named by nonzero pointers.
+# Version 1 (012's OLD_VERSION): 4-byte floats, as hlink places them; locals relative to SPB (the
+# stand-in has none); 012 works each bucket's end out from its lines, as written here.
 sub idb {
     my ($cof, $out) = @_;
     my $c = $cof =~ /\.ccof$/i;
@@ -210,6 +212,6 @@ sub idb {
     my $body = $i32->($ntypes) . $types . $sections . $buckets;
     my $table = $i32->(scalar @strings) . join('', map { $i32->($_ + 1, length $strings[$_]) . $strings[$_] } 0 .. $#strings);
     open(my $h, '>:raw', $out) or die "cannot write $out\n";
-    print $h $i32->(0x12344321, $c ? 1 : 2, 2, 0, 24 + length $body, $main // 0), $body, $table;
+    print $h $i32->(0x12344321, $c ? 1 : 2, 1, 0, 24 + length $body, $main // 0), $body, $table;
     close $h;
 }

@@ -49,7 +49,7 @@ namespace VSHost
             dbg.On["get_CurrentMode"] = a => Mode == DBGMODE.DBGMODE_Break ? EnvDTE.dbgDebugMode.dbgBreakMode
                 : Mode == DBGMODE.DBGMODE_Run ? EnvDTE.dbgDebugMode.dbgRunMode : EnvDTE.dbgDebugMode.dbgDesignMode;
             dbg.On["get_Breakpoints"] = a => DteBreakpoints();
-            dbg.On["get_CurrentThread"] = a => null;
+            dbg.On["get_CurrentThread"] = a => DteThread();
             dbg.On["GetExpression"] = a => Expression((string)a[0]);
             Dte = dbg.Proxy;
         }
@@ -67,6 +67,36 @@ namespace VSHost
             }).ToList().GetEnumerator();
             list.On["get_Count"] = a => Breakpoints.Count;
             return list.Proxy;
+        }
+
+        /// <summary>
+        /// DTE Debugger.CurrentThread: the program's thread (none out of a session), whose StackFrames
+        /// are the engine's frames, innermost first, with the function and module names it gives.
+        /// </summary>
+        object DteThread()
+        {
+            if (Thread == null) return null;
+            var thread = new Com(typeof(EnvDTE.Thread));
+            thread.On["get_StackFrames"] = a =>
+            {
+                var list = new List<EnvDTE.StackFrame>();
+                IEnumDebugFrameInfo2 frames;
+                FRAMEINFO[] one = new FRAMEINFO[1];
+                uint fetched = 0;
+                if (Thread.EnumFrameInfo(enum_FRAMEINFO_FLAGS.FIF_FUNCNAME | enum_FRAMEINFO_FLAGS.FIF_MODULE, 10, out frames) == VSConstants.S_OK)
+                    while (frames.Next(1, one, ref fetched) == VSConstants.S_OK && fetched == 1)
+                    {
+                        FRAMEINFO info = one[0];
+                        var frame = new Com(typeof(EnvDTE.StackFrame));
+                        frame.On["get_FunctionName"] = b => (info.m_dwValidFields & enum_FRAMEINFO_FLAGS.FIF_FUNCNAME) != 0 ? info.m_bstrFuncName : "";
+                        frame.On["get_Module"] = b => (info.m_dwValidFields & enum_FRAMEINFO_FLAGS.FIF_MODULE) != 0 ? info.m_bstrModule : "";
+                        list.Add(frame.As<EnvDTE.StackFrame>());
+                    }
+                var stack = new Com(typeof(EnvDTE.StackFrames));
+                stack.On["GetEnumerator"] = b => list.GetEnumerator();
+                return stack.Proxy;
+            };
+            return thread.Proxy;
         }
 
         public object Proxy { get { return com.Proxy; } }

@@ -70,7 +70,7 @@ namespace VSHost.Tests
                 "command UserCommand", "type UserCommandWindow counter", "show UserCommandWindow",
                 "answer txtStart=20000010 txtEnd=20000013 txtValue=A5", "command FillRam", "mem 0x20000010 8",
                 "answer txtStart=20000000 txtEnd=2000001F", "command ExportRam",
-                "command Reset", "mem 0x20000010 4", "stop", "command SFR");
+                "command Reset", "mem 0x20000010 4", "command IntSFR", "show SFRWindow", "mem 0x00000000 4", "stop", "command SFR");
 
             // Only while the program is stopped.
             Assert.Equal(new[] { "[command] SFR disabled", "[command] SFR run", "[command] SFR disabled" }, Lines(output, "[command] SFR "));
@@ -94,17 +94,21 @@ namespace VSHost.Tests
             // Reset: the device starts again (its RAM cleared) and stops at the reset handler.
             Assert.EndsWith("Reset_Handler at mcu_startup.S:12", Stop(output, "command Reset"));
             Assert.True(output.Contains("[mem] 0x20000010: 00 00 00 00"), output);
+            // IntSFR: the chip file's core registers, each read from the device (none unsupported); after the reset SP holds the vector table's first word.
+            string[] core = After(output, "show SFRWindow").Skip(1).ToArray();
+            Assert.All(core, l => Assert.Matches(@"^\[show\] \w+ \| 0x[0-9A-F]{8} \| 0x[0-9A-F]{2}$", l));
+            Assert.Contains("[show] SP | " + Word(output, "0x00000000") + " | 0x0D", core);
         }
 
         [Fact]
-        public void EightBitSession_SfrDebugStateRunClockEepromConditionBreakUserCommandFillExportReset()
+        public void EightBitSession_SfrStackDebugStateRunClockEepromConditionBreakUserCommandFillExportReset()
         {
             string dir = ide.Folder("debugcommands8", "Demo8.hrccproj", Ide8Jobs.Project, "main.c", Ide8Jobs.MainC);
 
             string output = ide.RunOnProbe("open " + Path.Combine(dir, "Demo8.hrccproj"), "break " + Path.Combine(dir, "main.c") + ":9",
                 "command RunClock", "answer cbxAReg=1 tbxARegValue=3C", "command ConditionBreak",
                 "debug", "continue", "answer tbxMsgText", "command ConditionBreak", "command IntSFR", "command StackInfo",
-                "command RunClock", "regs", "step", "show RunClockWindow",
+                "show StackInfoWindow", "command RunClock", "regs", "step", "show RunClockWindow",
                 "answer txtStart=0003 txtEnd=0003 txtValue=05", "command FillRam", "command SFR", "show SFRWindow",
                 "command DebugState", "show DebugStateWindow", "command EEPROM", "show EEPROMWindow", "mem 0xF000 16",
                 "answer txtStart=0020 txtEnd=0021 txtValue=5A", "command FillRam",
@@ -116,9 +120,9 @@ namespace VSHost.Tests
             Assert.Equal(new[] { "[command] RunClock disabled", "[command] RunClock run" }, Lines(output, "[command] RunClock "));
             Assert.Equal(new[] { "[dialog] OK", "[dialog] tbxMsgText: 0082 0000 003C 0000 0000 0000 0000 0000 0000 0000", "[dialog] OK" },
                 Lines(output, "[dialog] ").Where(l => !l.Contains(" | ")).Take(3));
-            // The 32-bit peripherals window is off for an 8-bit project; the stack window too, with a debug file of version 2.
+            // The 32-bit peripherals window is off for an 8-bit project; the stack window shows the call stack at the breakpoint.
             Assert.Contains("[command] IntSFR disabled", output);
-            Assert.Contains("[command] StackInfo disabled", output);
+            Assert.Equal(new[] { "[show]  0 : main(@0x00000006) | " }, After(output, "show StackInfoWindow").Skip(1));
             // The run clock: the device's cycle counter (register 7) when the step set it running.
             string cycles = BitConverter.ToUInt32(Enumerable.Range(0, 4).Select(i => Convert.ToByte(Lines(output, "[regs] 7: ").Single().Substring(10 + 2 * i, 2), 16)).ToArray(), 0).ToString();
             Assert.Equal("[show] " + cycles, Next(After(output, "show RunClockWindow"), "[show] Cycles"));
