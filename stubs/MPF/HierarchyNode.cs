@@ -392,9 +392,9 @@ namespace Microsoft.VisualStudio.Project
         #endregion
     }
 
-    /// <summary>The object the property browser shows for a node.</summary>
+    /// <summary>The object the property browser shows for a node (its browse object), which names the node's property pages.</summary>
     [ComVisible(true)]
-    public class NodeProperties
+    public class NodeProperties : Microsoft.VisualStudio.OLE.Interop.ISpecifyPropertyPages
     {
         private readonly HierarchyNode node;
 
@@ -411,6 +411,16 @@ namespace Microsoft.VisualStudio.Project
         public virtual string GetClassName()
         {
             return node.GetType().Name;
+        }
+
+        /// <summary>The property pages the shell shows for the node: the project's, for the project node.</summary>
+        public virtual void GetPages(Microsoft.VisualStudio.OLE.Interop.CAUUID[] pages)
+        {
+            Guid[] guids = node is ProjectNode ? ((ProjectNode)node).GetPropertyPageGuids() : new Guid[0];
+            pages[0].cElems = (uint)guids.Length;
+            pages[0].pElems = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(Guid)) * guids.Length);
+            for (int i = 0; i < guids.Length; i++)
+                Marshal.StructureToPtr(guids[i], new IntPtr(pages[0].pElems.ToInt64() + Marshal.SizeOf(typeof(Guid)) * i), false);
         }
     }
 }

@@ -193,6 +193,11 @@ namespace Microsoft.VisualStudio.Project
 
         public override int MenuCommandId { get { return VsMenus.IDM_VS_CTXT_PROJNODE; } }
 
+        protected override NodeProperties CreatePropertiesObject()
+        {
+            return new NodeProperties(this);
+        }
+
         public override int SortPriority { get { return 0; } }
 
         /// <summary>The evaluated MSBuild project.</summary>

@@ -152,7 +152,8 @@ namespace Microsoft.VisualStudio.Project
                 if (project != null) break;
             }
             if (project != null) BindProperties();
-            UpdateObjects();
+            // Shown in the grid only while the page is active (Activate shows them).
+            if (active && project != null) UpdateObjects();
         }
 
         /// <summary>The grid shows this page again.</summary>

@@ -1,8 +1,9 @@
 // Stand-in for the objects the Visual Studio debugger (SDM) hands an AD7 engine besides its port:
 // the process and program objects of a launch, a file:line breakpoint request (also the document
-// position the editor gives), and the pkgdef that the packages' registration attributes write, from
-// which the SDM creates the engine. Kept in their own file so that tests/iDebugEngine.Tests, which
-// drives the engine as the SDM does, compiles the same objects.
+// position the editor gives), a code-context request (Run To Cursor), and the pkgdef that the
+// packages' registration attributes write, from which the SDM creates the engine. Kept in their
+// own file so that tests/iDebugEngine.Tests, which drives the engine as the SDM does, compiles the
+// same objects.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -89,6 +90,21 @@ namespace VSHost
         }
         public int GetDocument(out IDebugDocument2 ppDoc) { ppDoc = null; return VSConstants.E_NOTIMPL; }
         public int IsPositionInDocument(IDebugDocument2 pDoc) { return VSConstants.E_NOTIMPL; }
+    }
+
+    /// <summary>A breakpoint request at a code context, as the debugger makes one for Run To Cursor.</summary>
+    sealed class CodeRequest : IDebugBreakpointRequest2
+    {
+        readonly IDebugCodeContext2 code;
+        public CodeRequest(IDebugCodeContext2 code) { this.code = code; }
+        public int GetLocationType(enum_BP_LOCATION_TYPE[] pBPLocationType) { pBPLocationType[0] = enum_BP_LOCATION_TYPE.BPLT_CODE_CONTEXT; return VSConstants.S_OK; }
+        public int GetRequestInfo(enum_BPREQI_FIELDS dwFields, BP_REQUEST_INFO[] pBPRequestInfo)
+        {
+            pBPRequestInfo[0].dwFields = enum_BPREQI_FIELDS.BPREQI_BPLOCATION;
+            pBPRequestInfo[0].bpLocation.bpLocationType = (uint)enum_BP_LOCATION_TYPE.BPLT_CODE_CONTEXT;
+            pBPRequestInfo[0].bpLocation.unionmember1 = Marshal.GetIUnknownForObject(code);
+            return VSConstants.S_OK;
+        }
     }
 
     /// <summary>The host's pkgdef: what the packages' registration attributes write (key → value name → value).</summary>

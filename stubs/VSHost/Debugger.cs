@@ -29,7 +29,7 @@ namespace VSHost
         readonly Dictionary<uint, IVsDebuggerEvents> modeListeners = new Dictionary<uint, IVsDebuggerEvents>();
         public readonly List<string> Events = new List<string>();
         public readonly List<KeyValuePair<string, int>> Breakpoints = new List<KeyValuePair<string, int>>();
-        readonly List<IDebugPendingBreakpoint2> pending = new List<IDebugPendingBreakpoint2>();
+        readonly Dictionary<KeyValuePair<string, int>, IDebugPendingBreakpoint2> pending = new Dictionary<KeyValuePair<string, int>, IDebugPendingBreakpoint2>();
         public IDebugEngine2 Engine;
         public IDebugProcess2 Process;
         public IDebugThread2 Thread;
@@ -240,8 +240,36 @@ namespace VSHost
             if (Engine.CreatePendingBreakpoint(new LineRequest(file, line), out bp) != VSConstants.S_OK) return;
             bp.Enable(1);
             int hr = bp.Bind();
-            pending.Add(bp);
-            Shell.Say("[breakpoint] " + Path.GetFileName(file) + ":" + line + (hr == VSConstants.S_OK ? " bound" : " not bound"));
+            pending[new KeyValuePair<string, int>(file, line)] = bp;
+            Shell.Say("[breakpoint] " + Path.GetFileName(file) + ":" + line + (hr == VSConstants.S_OK ? " bound" : " not bound" + BindError(bp)));
+        }
+
+        /// <summary>The engine's message for a breakpoint it could not bind, as the breakpoints window shows it.</summary>
+        static string BindError(IDebugPendingBreakpoint2 bp)
+        {
+            IEnumDebugErrorBreakpoints2 errors;
+            var one = new IDebugErrorBreakpoint2[1];
+            uint fetched = 0;
+            IDebugErrorBreakpointResolution2 resolution;
+            var info = new BP_ERROR_RESOLUTION_INFO[1];
+            if (bp.EnumErrorBreakpoints(enum_BP_ERROR_TYPE.BPET_ALL, out errors) != VSConstants.S_OK || errors.Next(1, one, ref fetched) != VSConstants.S_OK
+                || fetched == 0 || one[0].GetBreakpointResolution(out resolution) != VSConstants.S_OK
+                || resolution.GetResolutionInfo(enum_BPERESI_FIELDS.BPERESI_MESSAGE, info) != VSConstants.S_OK)
+                return "";
+            return ": " + info[0].bstrMessage;
+        }
+
+        /// <summary>Deletes a breakpoint as the editor's margin does: out of the list, and its pending breakpoint in the engine.</summary>
+        public bool RemoveBreakpoint(string file, int line)
+        {
+            var key = new KeyValuePair<string, int>(file, line);
+            IDebugPendingBreakpoint2 bp;
+            if (pending.TryGetValue(key, out bp))
+            {
+                bp.Delete();
+                pending.Remove(key);
+            }
+            return Breakpoints.Remove(key);
         }
 
         public int Continue() { return Run(() => ((IDebugProgram2)Engine).Execute()); }

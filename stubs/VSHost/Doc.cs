@@ -83,8 +83,11 @@ namespace VSHost
                 return 0;
             };
             view.On["GetSelectionMode"] = a => TextSelMode.SM_STREAM;
-            // AddCommandFilter(pNewCmdTarg, out ppNextCmdTarg): a language service's view filter; no editor command follows it.
-            view.On["AddCommandFilter"] = a => { Filter = Filter ?? (Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget)a[0]; a[1] = null; return 0; };
+            // AddCommandFilter(pNewCmdTarg, out ppNextCmdTarg): a language service's view filter; the editor's own commands follow it.
+            var editor = new Com(typeof(Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget));
+            editor.On["QueryStatus"] = a => NotSupported;
+            editor.On["Exec"] = a => (Guid)a[0] == typeof(Microsoft.VisualStudio.VSConstants.VSStd2KCmdID).GUID && (uint)a[1] == (uint)Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.RETURN ? Return() : NotSupported;
+            view.On["AddCommandFilter"] = a => { Filter = Filter ?? (Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget)a[0]; a[1] = editor.Proxy; return 0; };
             view.On["RemoveCommandFilter"] = a => 0;
             // HighlightMatchingBrace(dwFlags, cSpans, rgBaseSpans)
             view.On["HighlightMatchingBrace"] = a => { Highlighted = (TextSpan[])((TextSpan[])a[2]).Clone(); return 0; };
@@ -139,6 +142,20 @@ namespace VSHost
             point.On["Advise"] = b => { b[1] = 1u; return 0; };
             point.On["Unadvise"] = b => 0;
             a[1] = point.Proxy;
+            return 0;
+        }
+
+        const int NotSupported = unchecked((int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED);
+
+        /// <summary>The editor's Enter: the line breaks at the caret, and the new line, with the caret, keeps the indent of the line above (block indent).</summary>
+        object Return()
+        {
+            string line = Lines[CaretLine], indent = new string(line.TakeWhile(char.IsWhiteSpace).ToArray());
+            Lines[CaretLine] = line.Substring(0, CaretCol);
+            Lines.Insert(CaretLine + 1, indent + line.Substring(CaretCol));
+            CaretLine++;
+            CaretCol = AnchorCol = indent.Length;
+            AnchorLine = CaretLine;
             return 0;
         }
 

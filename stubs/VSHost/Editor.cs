@@ -61,6 +61,8 @@ namespace VSHost
             var cdv = new Com(typeof(IVsCodeDefView));
             cdv.On["SetContext"] = a => VSConstants.S_OK;
             cdv.On["IsVisible"] = a => VSConstants.S_FALSE;
+            // IsCodeDefView(pView, out pfIsCodeDefView): an editor's view is not the code definition window's.
+            cdv.On["IsCodeDefView"] = a => { a[1] = 0; return VSConstants.S_OK; };
             CodeDefView = cdv.Proxy;
         }
 

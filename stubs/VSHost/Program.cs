@@ -45,7 +45,7 @@ using IOleCommandTarget = Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget;
 
 namespace VSHost
 {
-    static class Program
+    static partial class Program
     {
         /// <summary>The packages Visual Studio loads for the IDE.</summary>
         static readonly Type[] PackageTypes =
@@ -199,6 +199,12 @@ namespace VSHost
                 case "build": Say("[build] " + (shell.Build(Startup(), "Build") ? "succeeded" : "failed")); break;
                 case "clean": Say("[clean] " + (shell.Build(Startup(), "Clean") ? "succeeded" : "failed")); break;
                 case "compile": Compile(rest); break;
+                case "new": New(rest); break;
+                case "add": Add(rest); break;
+                case "rename": Rename(rest); break;
+                case "remove": Remove(rest); break;
+                case "save": Save(); break;
+                case "pages": Pages(rest); break;
                 case "debug": Debug(); break;
                 case "break": Break(rest); break;
                 case "continue": Stopped(shell.Debugger.Continue, "Breakpoint", "Break", "StepComplete"); break;
@@ -209,10 +215,22 @@ namespace VSHost
                 case "stop": shell.Debugger.Stop(); break;
                 case "mem": Memory(rest); break;
                 case "regs": Registers(); break;
+                case "stack": Stack(); break;
+                case "watch": Watch(rest); break;
+                case "poke": Poke(rest); break;
+                case "disasm": Disassembly(rest); break;
+                case "unbreak": Unbreak(rest); break;
+                case "runto": RunTo(rest); break;
                 case "colors": Colors(rest); break;
                 case "complete": Complete(rest); break;
                 case "comment": Comment(rest, VSConstants.VSStd2KCmdID.COMMENT_BLOCK); break;
                 case "uncomment": Comment(rest, VSConstants.VSStd2KCmdID.UNCOMMENT_BLOCK); break;
+                case "outline": Outline(rest); break;
+                case "braces": Braces(rest); break;
+                case "enter": Enter(rest); break;
+                case "validate": Validate(rest); break;
+                case "openheader": OpenHeader(rest); break;
+                case "gotobrace": GotoBrace(rest); break;
                 case "window": Window(rest); break;
                 case "command":
                 case "dialog": Command(rest); break;

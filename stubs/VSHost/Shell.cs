@@ -52,6 +52,9 @@ namespace VSHost
             Add(typeof(SVsFileChangeEx), FileChange().Proxy);
             Add(typeof(SVsTrackProjectDocuments), TrackDocuments().Proxy);
             Add(typeof(SVsUIShellOpenDocument), OpenDocument().Proxy);
+            Add(typeof(SVsSolution), Solution().Proxy);
+            Add(typeof(IVsAddProjectItemDlg), AddItemDialog().Proxy);
+            Add(typeof(Microsoft.VisualStudio.Designer.Interfaces.IVSMDPropertyBrowser), PropertyBrowser().Proxy);
             Add(typeof(SVsTextManager), Editor.TextManager);
             Add(typeof(SVsCodeDefView), Editor.CodeDefView);
             Add(typeof(SDTE), Dte);
@@ -139,7 +142,9 @@ namespace VSHost
             c.On["ShowMessageBox"] = a =>
             {
                 Say("[message] " + a[2] + ": " + a[3]);
-                a[10] = (int)DialogResult.OK;
+                // The user takes the box's default button.
+                DialogResult[] buttons = MessageBoxButtons[(int)(OLEMSGBUTTON)a[6]];
+                a[10] = (int)buttons[Math.Min(Array.IndexOf(Enum.GetValues(typeof(OLEMSGDEFBUTTON)), a[7]), buttons.Length - 1)];
                 return VSConstants.S_OK;
             };
             c.On["GetDialogOwnerHwnd"] = a => { a[0] = IntPtr.Zero; return VSConstants.S_OK; };
@@ -149,6 +154,15 @@ namespace VSHost
             c.On["RefreshPropertyBrowser"] = a => VSConstants.S_OK;
             return c;
         }
+
+        /// <summary>The buttons of each OLEMSGBUTTON, in order: what each returns.</summary>
+        static readonly DialogResult[][] MessageBoxButtons =
+        {
+            new[] { DialogResult.OK }, new[] { DialogResult.OK, DialogResult.Cancel },
+            new[] { DialogResult.Abort, DialogResult.Retry, DialogResult.Ignore },
+            new[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel }, new[] { DialogResult.Yes, DialogResult.No },
+            new[] { DialogResult.Retry, DialogResult.Cancel },
+        };
 
         // ---- the output window ----
 
@@ -259,6 +273,80 @@ namespace VSHost
                 bool open = Editor.Find((string)a[2]) != null;
                 a[8] = open ? 1 : 0;
                 return VSConstants.S_OK;
+            };
+            return c;
+        }
+
+        /// <summary>
+        /// The solution, as New Project uses it: CreateProject through the project type's factory (for
+        /// GUID_NULL, the one registered for the file's extension); the project joins the solution.
+        /// </summary>
+        Com Solution()
+        {
+            var c = new Com(typeof(IVsSolution));
+            // CreateProject(rguidProjectType, lpszMoniker, lpszLocation, lpszName, grfCreateFlags, iidProject, out ppProject)
+            c.On["CreateProject"] = a =>
+            {
+                Guid type = (Guid)a[0], iid = (Guid)a[5];
+                string ext = System.IO.Path.GetExtension((string)a[1]).TrimStart('.');
+                if (type == Guid.Empty)
+                    type = ProjectFactories.Keys.FirstOrDefault(g => Registry.Has(@"Projects\" + g.ToString("B").ToUpperInvariant())
+                        && string.Equals(Registry[@"Projects\" + g.ToString("B").ToUpperInvariant()]["DefaultProjectExtension"] as string, ext, StringComparison.OrdinalIgnoreCase));
+                IVsProjectFactory factory;
+                if (!ProjectFactories.TryGetValue(type, out factory)) return VSConstants.E_INVALIDARG;
+                IntPtr unk;
+                int canceled;
+                int hr = factory.CreateProject((string)a[1], (string)a[2], (string)a[3], (uint)a[4], ref iid, out unk, out canceled);
+                a[6] = unk;
+                if (ErrorHandler.Failed(hr) || unk == IntPtr.Zero) return ErrorHandler.Failed(hr) ? hr : VSConstants.OLE_E_PROMPTSAVECANCELLED;
+                Projects.Add((ProjectNode)Marshal.GetObjectForIUnknown(unk));
+                return VSConstants.S_OK;
+            };
+            return c;
+        }
+
+        /// <summary>The files the user picks in the next Add Item dialog (for a new item: its name); null: the dialog is cancelled.</summary>
+        public string[] Pick;
+
+        /// <summary>
+        /// The Add New Item / Add Existing Item dialog: the picked files go to the project's AddItem
+        /// (a new item is the dialog's blank file template cloned under the name given).
+        /// </summary>
+        Com AddItemDialog()
+        {
+            var c = new Com(typeof(IVsAddProjectItemDlg));
+            // AddProjectItemDlg(itemidLoc, rguidProject, pProject, grfAddFlags, lpszExpand, lpszSelect, out pbstrLocation, out pbstrFilter, out pfDontShowAgain)
+            c.On["AddProjectItemDlg"] = a =>
+            {
+                string[] files = Pick;
+                Pick = null;
+                bool add = ((uint)a[3] & (uint)__VSADDITEMFLAGS.VSADDITEM_AddNewItems) != 0;
+                Say("[dialog] " + (add ? "Add New Item: " : "Add Existing Item: ") + (files == null ? "cancelled" : string.Join(", ", files)));
+                a[8] = 0;
+                if (files == null) return VSConstants.S_OK;
+                var project = (IVsProject)a[2];
+                var result = new VSADDRESULT[1];
+                if (!add) return project.AddItem((uint)a[0], VSADDITEMOPERATION.VSADDITEMOP_OPENFILE, null, (uint)files.Length, files, IntPtr.Zero, result);
+                string blank = System.IO.Path.GetTempFileName();
+                try { return project.AddItem((uint)a[0], VSADDITEMOPERATION.VSADDITEMOP_CLONEFILE, files[0], 1, new[] { blank }, IntPtr.Zero, result); }
+                finally { System.IO.File.Delete(blank); }
+            };
+            return c;
+        }
+
+        /// <summary>The property browser's grids, which property pages show their objects in: WinForms property grids.</summary>
+        static Com PropertyBrowser()
+        {
+            var c = new Com(typeof(Microsoft.VisualStudio.Designer.Interfaces.IVSMDPropertyBrowser));
+            c.On["CreatePropertyGrid"] = a =>
+            {
+                var grid = new PropertyGrid { ToolbarVisible = false };
+                var g = new Com(typeof(Microsoft.VisualStudio.Designer.Interfaces.IVSMDPropertyGrid));
+                g.On["get_Handle"] = b => grid.Handle;
+                g.On["set_GridSort"] = b => null;
+                g.On["SetSelectedObjects"] = b => { grid.SelectedObjects = ((IntPtr[])b[1]).Take((int)b[0]).Select(Marshal.GetObjectForIUnknown).ToArray(); return null; };
+                g.On["Refresh"] = b => { grid.Refresh(); return null; };
+                return g.Proxy;
             };
             return c;
         }

@@ -1,5 +1,0 @@
-// $projectname$
-int $projectname$_version()
-{
-    return 1;
-}
