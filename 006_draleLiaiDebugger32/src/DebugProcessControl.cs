@@ -327,18 +327,12 @@ namespace draleLia.iDebugger32
         }
 
         /// <summary>
-        /// Runs to the first address of file:line with a one-time breakpoint.
+        /// Checks only that file:line has code, as 012's does: the C service's view filter passes
+        /// Run To Cursor on to the debugger, whose own Run To Cursor runs there.
         /// </summary>
         public int GotoCursor(string file, int line)
         {
-            if (Running())
-                return (int)ErrorType.S_RunStateError;
-            LineInfo info = controller.GetLineInfo(file, line);
-            if (info == null)
-                return (int)ErrorType.S_InvalidLineNum;
-            string kind = (uint)info.StartAddress < 0x20000000 ? "thbreak" : "tbreak";
-            controller.CommandString(kind + " *0x" + Convert.ToString(info.StartAddress, 16));
-            return Code(controller.Execute(false));
+            return controller.GetLineInfo(file, line) == null ? (int)ErrorType.S_InvalidLineNum : iConstants.S_OK;
         }
 
         /// <summary>

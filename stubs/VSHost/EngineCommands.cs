@@ -1,12 +1,18 @@
 // The start program's commands for what Visual Studio's debugger windows ask of the debug engine
 // (004) while the program is stopped: the Call Stack and Watch windows, the Memory window's
 // write, the Disassembly window, deleting a breakpoint and Run To Cursor. Each makes the AD7 calls
-// that window makes, on the stopped thread's frames.
+// that window makes, on the stopped thread's frames; Run To Cursor goes first through the editor's
+// view, as Visual Studio routes it.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.VisualStudio;
+using System.Windows.Forms;
 using Microsoft.VisualStudio.Debugger.Interop;
+using Microsoft.VisualStudio.Shell.Interop;
+using IOleCommandTarget = Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget;
+using OLECMD = Microsoft.VisualStudio.OLE.Interop.OLECMD;
+using OLECMDF = Microsoft.VisualStudio.OLE.Interop.OLECMDF;
 
 namespace VSHost
 {
@@ -140,13 +146,46 @@ namespace VSHost
         }
 
         /// <summary>
-        /// Run To Cursor as the debugger does it: the engine's code context for the line, a breakpoint
-        /// there for this run only, run, and the breakpoint deleted once the program stops.
+        /// Run To Cursor as Visual Studio routes it: the file open in the editor with the caret at the
+        /// line's start, the command (VSStd97 RunToCursor) into the view's command chain, its state
+        /// first (a language service's view filter may hide it) and then the chain runs it; what no
+        /// one there handles goes on to the debugger's own Run To Cursor. A run the chain starts is
+        /// waited for as the debugger's is.
         /// </summary>
         static void RunTo(string at)
         {
             int line;
             string file = FileLine(at, out line);
+            Doc d = OpenDoc(file);
+            d.View.SetSelection(line - 1, 0, line - 1, 0);
+            IOleCommandTarget filter = ViewFilterOf(d);
+            Guid group = typeof(VSConstants.VSStd97CmdID).GUID;
+            uint id = (uint)VSConstants.VSStd97CmdID.RunToCursor;
+            var status = new[] { new OLECMD { cmdID = id } };
+            if (filter.QueryStatus(ref group, 1, status, IntPtr.Zero) == VSConstants.S_OK && (status[0].cmdf & (uint)OLECMDF.OLECMDF_ENABLED) == 0)
+            {
+                Say("[runto] disabled");
+                return;
+            }
+            int from = shell.Debugger.EventCount, raised = shell.Raised;
+            int hr = filter.Exec(ref group, id, 0, IntPtr.Zero, IntPtr.Zero);
+            Application.DoEvents();
+            if (hr == (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED)
+            {
+                DebuggerRunTo(file, line);
+                return;
+            }
+            if (shell.Raised == raised && shell.Debugger.Mode != DBGMODE.DBGMODE_Run) return;
+            string e = WaitPumping(from, "Breakpoint", "Break", "StepComplete");
+            Say(e == null ? "[stopped] no (still running)" : "[stopped] " + shell.Debugger.Where());
+        }
+
+        /// <summary>
+        /// The debugger's own Run To Cursor: the engine's code context for the line, a breakpoint
+        /// there for this run only, run, and the breakpoint deleted once the program stops.
+        /// </summary>
+        static void DebuggerRunTo(string file, int line)
+        {
             IEnumDebugCodeContexts2 codes;
             var one = new IDebugCodeContext2[1];
             uint fetched = 0;

@@ -35,14 +35,17 @@ namespace VSHost.Tests
 
             string output = ide.Run("open " + Path.Combine(dir, "Demo.hrccproj"), "break " + main + ":10", "debug", "continue",
                 "break " + main + ":1", "break " + main + ":5", "continue", "stack", "poke 0x20000000 07 00 00 00", "watch counter",
-                "watch nosuch", "disasm 3", "unbreak " + main + ":5", "continue", "continue", "runto " + main + ":1", "runto " + main + ":6", "stop");
+                "watch nosuch", "disasm 3", "unbreak " + main + ":5", "continue", "continue", "runto " + main + ":1", "unbreak " + main + ":1", "runto " + main + ":1",
+                "runto " + main + ":6", "stop");
 
             // A comment line: the engine's error, as the breakpoints window shows it.
-            Assert.Matches(@"^\[breakpoint\] main\.c:1 not bound: \S", Lines(output, "[breakpoint] main.c:1 ").Single());
+            Assert.Matches(@"^\[breakpoint\] main\.c:1 not bound: \S", Lines(output, "[breakpoint] main.c:1 ").First());
             string[] stops = Lines(output, "[stopped]");
-            Assert.True(stops.Length == 5, output);
-            // The deleted breakpoint in add no longer stops the loop; Run To Cursor stops on a line with none.
-            Assert.Equal(new[] { "main at main.c:10", "add at main.c:5", "main at main.c:10", "main at main.c:10", "add at main.c:6" },
+            Assert.True(stops.Length == 6, output);
+            // The deleted breakpoint in add no longer stops the loop; Run To Cursor on a line with a breakpoint
+            // (line 1's, which did not bind) is a plain Start (013's view filter), which stops at the loop's;
+            // on a line with none it runs there.
+            Assert.Equal(new[] { "main at main.c:10", "add at main.c:5", "main at main.c:10", "main at main.c:10", "main at main.c:10", "add at main.c:6" },
                 stops.Select(s => s.Substring(s.IndexOf(':') + 2)));
             string[] stack = Lines(output, "[stack] ");
             Assert.True(stack.Length == 2 && stack[0].Contains(" add 0x") && stack[0].EndsWith(" at main.c:5") && stack[1].EndsWith(" at main.c:10"), output);
@@ -56,7 +59,9 @@ namespace VSHost.Tests
             Assert.Equal(Convert.ToUInt32(stack[0].Split(new[] { " add 0x" }, StringSplitOptions.None)[1].Split(' ')[0], 16),
                 Convert.ToUInt32(disasm[0].Split(' ')[1].TrimEnd(':'), 16));
             Assert.Matches(@"^\[disasm\] 0X[0-9a-fA-F]{8}: [0-9A-F]+ \w+", disasm[0]);
-            Assert.StartsWith("[runto] main.c:1 has no code", Lines(output, "[runto] ").Single());
+            Assert.Empty(Lines(output, "[runto] "));
+            // With the breakpoint deleted, the C service's GotoCursor refuses the line without code.
+            Assert.Single(Lines(output, "[dialog] 无法运行到光标处"));
         }
 
         [Fact]
@@ -67,9 +72,9 @@ namespace VSHost.Tests
 
             string output = ide.RunOnProbe("open " + Path.Combine(dir, "Demo8.hrccproj"), "break " + main + ":9", "debug", "continue",
                 "break " + main + ":1", "break " + main + ":4", "continue", "stack", "poke 0x20 A5 5A", "watch ticks", "disasm 2",
-                "unbreak " + main + ":4", "continue", "continue", "runto " + main + ":1", "runto " + main + ":4", "stop");
+                "unbreak " + main + ":4", "continue", "continue", "unbreak " + main + ":1", "runto " + main + ":1", "runto " + main + ":4", "stop");
 
-            Assert.Matches(@"^\[breakpoint\] main\.c:1 not bound: \S", Lines(output, "[breakpoint] main.c:1 ").Single());
+            Assert.Matches(@"^\[breakpoint\] main\.c:1 not bound: \S", Lines(output, "[breakpoint] main.c:1 ").First());
             string[] stops = Lines(output, "[stopped]");
             Assert.True(stops.Length == 5, output);
             Assert.Equal(new[] { "main.c:9", "main.c:4", "main.c:9", "main.c:9", "main.c:4" }, stops.Select(s => s.Substring(s.LastIndexOf(' ') + 1)));
@@ -79,7 +84,8 @@ namespace VSHost.Tests
             Assert.Equal("[watch] ticks = " + 0x5AA5 + " (int(@0x0020))", Lines(output, "[watch] ").Single());
             string[] disasm = Lines(output, "[disasm] ");
             Assert.True(disasm.Length == 2 && disasm[0].StartsWith("[disasm] 0X00000002: "), output);
-            Assert.StartsWith("[runto] main.c:1 has no code", Lines(output, "[runto] ").Single());
+            Assert.Empty(Lines(output, "[runto] "));
+            Assert.Single(Lines(output, "[dialog] 无法运行到光标处"));
         }
     }
 }

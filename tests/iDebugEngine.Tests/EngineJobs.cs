@@ -33,8 +33,6 @@ namespace iDebugEngine.Tests
         protected abstract uint Ram { get; }
         protected abstract int Register { get; }
         protected virtual bool RegistersWritable { get { return true; } }
-        /// <summary>Whether GotoCursor runs the device itself, or only checks the line (the IDE's run-to-cursor runs it).</summary>
-        protected virtual bool GotoCursorRuns { get { return true; } }
 
         Session Launch()
         {
@@ -271,15 +269,8 @@ namespace iDebugEngine.Tests
                 }
 
                 Assert.NotEqual(0, Utils.Instance.GotoCursor(Source, 99999));
-                if (GotoCursorRuns)
-                {
-                    s.RunToStop(() => Utils.Instance.GotoCursor(Source, LaterLine));
-                    Assert.Equal(LaterLine, s.StoppedLine());
-                }
-                else
-                {
-                    Assert.Equal(0, Utils.Instance.GotoCursor(Source, LaterLine));
-                }
+                // GotoCursor checks only that the line has code; the IDE's run-to-cursor runs there.
+                Assert.Equal(0, Utils.Instance.GotoCursor(Source, LaterLine));
             }
         }
     }

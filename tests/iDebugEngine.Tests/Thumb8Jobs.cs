@@ -47,8 +47,6 @@ namespace iDebugEngine.Tests
         protected override int Register { get { return draleLia.iDebugger.Debug_Constant.D_AReg; } }
         // 012 reads the A register but does not write registers.
         protected override bool RegistersWritable { get { return false; } }
-        // 012's GotoCursor only checks that the line has code; 013 then lets the IDE run to it.
-        protected override bool GotoCursorRuns { get { return false; } }
 
         public void Dispose()
         {

@@ -164,10 +164,9 @@ namespace iDebugger32.Tests
                     Assert.Equal(add.StartAddress, s.Pc());
                     Assert.Equal(0, s.Debug.RemoveBreakpoint(flash));
     
-                    // Run to a line with a one-time breakpoint.
+                    // Run to cursor: the line is checked for code (the debugger runs there).
                     Assert.Equal(0, s.Debug.GotoCursor(Target.SourceFile, Line("L_COUNTER")));
-                    s.WaitStop();
-                    Assert.Equal(Line("L_COUNTER"), s.Here().LineNo);
+                    Assert.NotEqual(0, s.Debug.GotoCursor(Target.SourceFile, 1000));
     
                     // A line without code is no breakpoint.
                     Assert.NotEqual(0, s.Debug.SetBreakpoint(new BreakpointInfo(BreakpointInfo.BreakpointType.CodeFileLine, 0, Target.SourceFile, 1000, "")));
