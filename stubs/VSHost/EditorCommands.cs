@@ -123,6 +123,19 @@ namespace VSHost
                 Say("[caret] " + At(d.CaretLine, d.CaretCol));
         }
 
+        /// <summary>A double-click there: the view filter sees it first; printed is the selection it leaves (anchor-caret).</summary>
+        static void DoubleClick(string args)
+        {
+            string[] a = args.Split(' ');
+            Doc d = OpenDoc(a[0]);
+            Check(d);
+            int line = int.Parse(a[1]) - 1, col = int.Parse(a[2]) - 1;
+            d.View.SetSelection(line, col, line, col);
+            Guid group = typeof(VSConstants.VSStd2KCmdID).GUID;
+            ViewFilterOf(d).Exec(ref group, (uint)VSConstants.VSStd2KCmdID.DOUBLECLICK, 0, IntPtr.Zero, IntPtr.Zero);
+            Say("[selection] " + At(d.AnchorLine, d.AnchorCol) + "-" + At(d.CaretLine, d.CaretCol));
+        }
+
         static Guid EvnoDexCommands
         {
             get { return (Guid)typeof(IXBEREX.EvnoDex.EvnoDexPackage).Assembly.GetType("IXBEREX.EvnoDex.GuidList").GetField("guidEvnoDexCmdSet").GetValue(null); }

@@ -231,6 +231,7 @@ namespace VSHost
                 case "validate": Validate(rest); break;
                 case "openheader": OpenHeader(rest); break;
                 case "gotobrace": GotoBrace(rest); break;
+                case "dblclick": DoubleClick(rest); break;
                 case "window": Window(rest); break;
                 case "command":
                 case "dialog": Command(rest); break;

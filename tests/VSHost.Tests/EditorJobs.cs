@@ -92,5 +92,16 @@ namespace VSHost.Tests
             Assert.Equal("[openheader] disabled", Lines(output, "[openheader] ").Single());
             Assert.True(output.Contains("[active] " + Path.Combine(ide.Root, "openheader", "inc", "app.h")), output);
         }
+
+        /// <summary>A double-click in a decimal number selects the whole number, not the part before or after its dot.</summary>
+        [Fact]
+        public void DoubleClick_SelectsAWholeDecimalNumber()
+        {
+            string dir = ide.Folder("dblclick", "f.c", "float gain = 12.75;\n");
+
+            string output = ide.Run("dblclick " + Path.Combine(dir, "f.c") + " 1 16");
+
+            Assert.True(output.Contains("[selection] 1:14-1:19"), output);
+        }
     }
 }
