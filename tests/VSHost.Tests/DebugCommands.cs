@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static VSHost.Tests.Ide;
 
 namespace VSHost.Tests
 {
@@ -17,11 +18,6 @@ namespace VSHost.Tests
     {
         readonly Ide ide;
         public DebugCommands(Ide ide) { this.ide = ide; }
-
-        static string[] Lines(string output, string prefix)
-        {
-            return output.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith(prefix)).ToArray();
-        }
 
         /// <summary>The lines a command printed, up to the host's [done] line for it.</summary>
         static string[] After(string output, string command)

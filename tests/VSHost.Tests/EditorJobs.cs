@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Xunit;
+using static VSHost.Tests.Ide;
 
 namespace VSHost.Tests
 {
@@ -31,11 +32,6 @@ namespace VSHost.Tests
         {
             string dir = ide.Folder(name, "Demo.hrccproj", IdeJobs.Project, "main.c", MainC, "inc/app.h", "#define APP_START 5\n", "mcu_startup.S", IdeJobs.StartupS);
             return ide.Run(new[] { "open " + Path.Combine(dir, "Demo.hrccproj") }.Concat(commands.Select(c => c.Replace("main.c", Path.Combine(dir, "main.c")))).ToArray());
-        }
-
-        static string[] Lines(string output, string prefix)
-        {
-            return output.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith(prefix)).ToArray();
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static VSHost.Tests.Ide;
 
 namespace VSHost.Tests
 {
@@ -21,11 +22,6 @@ namespace VSHost.Tests
 
         readonly Ide ide;
         public EngineJobs(Ide ide) { this.ide = ide; }
-
-        static string[] Lines(string output, string prefix)
-        {
-            return output.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith(prefix)).ToArray();
-        }
 
         [Fact]
         public void Hr32BitSession_BreakpointErrorAndDelete_StackWatchMemoryDisassemblyRunToCursor()

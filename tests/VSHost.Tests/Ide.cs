@@ -87,6 +87,12 @@ namespace VSHost.Tests
             File.WriteAllText(Path.Combine(dir, "values.xml"), sb.Append("</values>\n").ToString());
         }
 
+        /// <summary>The lines of the IDE's output that start with the prefix.</summary>
+        public static string[] Lines(string output, string prefix)
+        {
+            return output.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith(prefix)).ToArray();
+        }
+
         /// <summary>A folder under Root with the given files (relative name, text, ...).</summary>
         public string Folder(string name, params string[] files)
         {

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Xunit;
+using static VSHost.Tests.Ide;
 
 namespace VSHost.Tests
 {
@@ -42,11 +43,6 @@ namespace VSHost.Tests
 
         readonly Ide ide;
         public Ide8Jobs(Ide ide) { this.ide = ide; }
-
-        static string[] Lines(string output, string prefix)
-        {
-            return output.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith(prefix)).ToArray();
-        }
 
         [Fact]
         public void Debug_Evmeria8BitProjectOnProbe_BreakContinueStepMemoryRegisters()

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Xunit;
+using static VSHost.Tests.Ide;
 
 namespace VSHost.Tests
 {
@@ -54,11 +55,6 @@ namespace VSHost.Tests
         string NewProject(string name)
         {
             return Path.Combine(ide.Folder(name, "Demo.hrccproj", Project, "main.c", MainC, "inc/app.h", "#define APP_START 5\n", "mcu_startup.S", StartupS), "Demo.hrccproj");
-        }
-
-        static string[] Lines(string output, string prefix)
-        {
-            return output.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith(prefix)).ToArray();
         }
 
         [Fact]
