@@ -362,7 +362,7 @@ namespace IXBEREX.ProjectManager
                 OLEMSGICON icon = OLEMSGICON.OLEMSGICON_CRITICAL;
                 OLEMSGBUTTON buttons = OLEMSGBUTTON.OLEMSGBUTTON_OK;
                 OLEMSGDEFBUTTON defaultButton = OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST;
-                VsShellUtilities.ShowMessageBox(this.ProjectMgr.Site, title, message, icon, buttons, defaultButton);
+                VsShellUtilities.ShowMessageBox(this.ProjectMgr.Site, message, title, icon, buttons, defaultButton);
                 // After the box is shown the rename returns S_OK with no change made, so the label
                 // goes back to its old text.
                 return VSConstants.S_OK;
@@ -398,7 +398,7 @@ namespace IXBEREX.ProjectManager
                 OLEMSGBUTTON buttons = OLEMSGBUTTON.OLEMSGBUTTON_YESNO;
                 OLEMSGDEFBUTTON defaultButton = OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST;
                 response = VsShellUtilities.ShowMessageBox(
-                    this.ProjectMgr.Site, title, message, icon, buttons, defaultButton);
+                    this.ProjectMgr.Site, message, title, icon, buttons, defaultButton);
             }
             else
             {

@@ -113,7 +113,7 @@ namespace IXBEREX.ProjectManager
                 OLEMSGBUTTON buttons = OLEMSGBUTTON.OLEMSGBUTTON_YESNO;
                 OLEMSGDEFBUTTON defaultButton = OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST;
                 response = VsShellUtilities.ShowMessageBox(
-                    this.ProjectMgr.Site, title, message, icon, buttons, defaultButton);
+                    this.ProjectMgr.Site, message, title, icon, buttons, defaultButton);
             }
             else
             {

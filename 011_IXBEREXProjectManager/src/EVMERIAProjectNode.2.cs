@@ -955,7 +955,7 @@ namespace IXBEREX.ProjectManager
                         OLEMSGICON icon = OLEMSGICON.OLEMSGICON_QUERY;
                         OLEMSGBUTTON buttons = OLEMSGBUTTON.OLEMSGBUTTON_YESNO;
                         OLEMSGDEFBUTTON defaultButton = OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST;
-                        int messageboxResult = VsShellUtilities.ShowMessageBox(this.Site, title, message, icon, buttons, defaultButton);
+                        int messageboxResult = VsShellUtilities.ShowMessageBox(this.Site, message, title, icon, buttons, defaultButton);
                         if (messageboxResult == NativeMethods.IDNO)
                         {
                             result[0] = VSADDRESULT.ADDRESULT_Cancel;

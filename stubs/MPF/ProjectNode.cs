@@ -616,7 +616,7 @@ namespace Microsoft.VisualStudio.Project
             if (Utilities.IsInAutomationFunction(Site)) return VSConstants.S_OK;
             string message = string.Format(CultureInfo.CurrentCulture, SR.GetString(SR.FileAlreadyExists, CultureInfo.CurrentUICulture), Path.GetFileName(computedNewFileName));
             int answer = Site == null ? NativeMethods.IDYES
-                : VsShellUtilities.ShowMessageBox(Site, string.Empty, message, OLEMSGICON.OLEMSGICON_QUERY, OLEMSGBUTTON.OLEMSGBUTTON_YESNO, OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
+                : VsShellUtilities.ShowMessageBox(Site, message, string.Empty, OLEMSGICON.OLEMSGICON_QUERY, OLEMSGBUTTON.OLEMSGBUTTON_YESNO, OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
             return answer == NativeMethods.IDYES ? VSConstants.S_OK : (int)OleConstants.OLECMDERR_E_CANCELED;
         }
 
