@@ -368,6 +368,10 @@ namespace IXBEREX.ProjectManager
 
         public override void Activate(IntPtr parent, RECT[] pRect, int bModal) {
             base.Activate(parent, pRect, bModal);
+            // A value changed in the grid marks the page dirty, so Apply writes it.
+            PropertyGrid grid = Control.FromHandle(Grid.Handle) as PropertyGrid;
+            if (grid != null)
+                grid.PropertyValueChanged += (s, e) => Dirty = true;
             // Pushes the current property set into the grid. While the page is active, the
             // package's compile_page points to it; Deactivate clears it.
             this.SetSelected();
