@@ -1,5 +1,5 @@
 /* $projectname$ */
-void main(void)
+int main(void)
 {
     while (1)
     {
