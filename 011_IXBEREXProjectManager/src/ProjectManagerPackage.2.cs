@@ -1695,7 +1695,7 @@ namespace IXBEREX.ProjectManager
             }
 
             string app_path = System.Windows.Forms.Application.StartupPath;
-            app_path = app_path + "\\HR10M.exe";
+            app_path = Path.Combine(app_path, "HR10M.exe");
             System.Diagnostics.Process my_process = new System.Diagnostics.Process();
             my_process.StartInfo.FileName = app_path;
             my_process.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal;
@@ -2026,7 +2026,7 @@ namespace IXBEREX.ProjectManager
             try
             {
                 string app_path = System.Windows.Forms.Application.StartupPath;
-                app_path = app_path + "\\IDE项目文件转换工具.exe";
+                app_path = Path.Combine(app_path, "IDE项目文件转换工具.exe");
                 System.Diagnostics.Process my_process = new System.Diagnostics.Process();
                 my_process.StartInfo.FileName = app_path;
                 my_process.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal;
@@ -2129,7 +2129,7 @@ namespace IXBEREX.ProjectManager
         }
         public void ShowMagicoKit(object sender, EventArgs e)
         {
-            string dll_path = Application.StartupPath + "\\ImportImage.exe";
+            string dll_path = Path.Combine(Application.StartupPath, "ImportImage.exe");
             string font_path = Application.StartupPath + "\\HZK";
             if (!File.Exists(dll_path))
             {

@@ -176,11 +176,13 @@ namespace VSHost.Tests
         [Fact]
         public void ExternalPrograms_StartedAsTheIdeStartsThem()
         {
-            string output = ide.Run("command ProjectTranslate", "command BurnerHR10M", "command BurnerESLink");
+            string output = ide.Run("command ProjectTranslate", "windows", "command BurnerHR10M", "command BurnerESLink");
 
             string[] programs = Lines(output, "[program] ");
             Assert.True(programs.Length == 3, output);
-            Assert.EndsWith(" " + Ide.Here + "\\IDE项目文件转换工具.exe", programs[0]);
+            Assert.EndsWith(" " + Path.Combine(Ide.Here, "IDE项目文件转换工具.exe"), programs[0]);
+            // The converter's window is on the screen.
+            Assert.Equal("[display] 项目文件转换工具", Lines(output, "[display] ").Single());
             Assert.EndsWith(Path.Combine(ide.Root, "burner", "Burner.exe") + " HR10M", programs[1]);
             Assert.EndsWith(Path.Combine(ide.Root, "burner", "Burner.exe") + " ESLink2", programs[2]);
         }
