@@ -19,10 +19,12 @@
 //   command <name> | dialog <name>  run a package command, by its command-table name (cmdidX or X) or number;
 //                          the dialogs and message boxes it opens and the programs it starts are printed;
 //                          a debug session it starts or a debug command it raises is waited for, as F5 and step are
-//   answer [field=value | field ...]  the next dialog a command opens gets these values (its fields by name;
-//                          a field alone is printed) and OK
+//   answer [field=value | field ...] [; ...]  the next dialog a command opens gets these values (its fields by name;
+//                          a field alone is printed) and OK; after ';' those of the dialog after it; a message box
+//                          gets the button named
 //   show <window>          what an open tool window shows: list and grid rows, property grid values, texts
 //   type <window> <text>   type a line into the window's input box and press Enter
+//   windows                the titles of the top-level windows on the display (the programs' windows)
 //   idle <ms>              give the packages idle time
 //   quit
 using System;
@@ -68,6 +70,8 @@ namespace VSHost
             typeof(ThreadHelper).GetField("uiThreadDispatcher", BindingFlags.NonPublic | BindingFlags.Static)
                 .SetValue(null, System.Windows.Threading.Dispatcher.CurrentDispatcher);
             Application.EnableVisualStyles();
+            // Windows gives every program TEMP (011 unpacks chip packs there).
+            if (Environment.GetEnvironmentVariable("TEMP") == null) Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
             AppDomain.CurrentDomain.UnhandledException += (s, e) =>
                 Shell.Say("[error] a worker thread ended: " + ((Exception)e.ExceptionObject).GetBaseException().Message);
             shell = new Shell();
@@ -238,6 +242,7 @@ namespace VSHost
                 case "answer": answer = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList(); break;
                 case "show": Show(rest); break;
                 case "type": TypeLine(rest); break;
+                case "windows": Windows(); break;
                 case "idle": Idle(rest.Length == 0 ? 1000 : int.Parse(rest)); break;
                 default: throw new ArgumentException("unknown command");
             }
@@ -672,8 +677,10 @@ namespace VSHost
             foreach (string v in values)
             {
                 int eq = v.IndexOf('=');
-                FieldInfo field = f.GetType().GetField(eq < 0 ? v : v.Substring(0, eq), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                object control = field == null ? null : field.GetValue(f);
+                // Mono's Open File dialog is a form of the FileDialog, which holds its fields (fileNameComboBox).
+                object holder = f.GetType().DeclaringType == typeof(CommonDialog) ? f.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f) : f;
+                FieldInfo field = (holder is FileDialog ? typeof(FileDialog) : holder.GetType()).GetField(eq < 0 ? v : v.Substring(0, eq), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                object control = field == null ? null : field.GetValue(holder);
                 string value = v.Substring(eq + 1);
                 if (eq < 0 && control is Control)
                     Say("[dialog] " + v + ": " + (control is CheckBox ? ((CheckBox)control).Checked.ToString() : ((Control)control).Text));
@@ -706,9 +713,13 @@ namespace VSHost
                 // A message box draws its text: print it from the box.
                 FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                 Describe("[dialog] " + (text == null ? "" : text.GetValue(f) + " "), f);
-                List<string> values = text == null ? answer : null;
+                List<string> values = answer;
                 answer = null;
-                if (values != null) { Answer(f, values); continue; }
+                if (values != null && values.Contains(";")) { answer = values.Skip(values.IndexOf(";") + 1).ToList(); values = values.Take(values.IndexOf(";")).ToList(); }
+                if (values != null && text == null) { Answer(f, values); continue; }
+                // A message box: the button named in the answer.
+                Button button = values == null ? null : All(f).OfType<Button>().FirstOrDefault(b => values.Contains(b.Text.Replace("&", "")));
+                if (button != null) { Say("[dialog] " + button.Text.Replace("&", "")); button.PerformClick(); continue; }
                 f.DialogResult = DialogResult.Cancel;
                 f.Close();
             }
