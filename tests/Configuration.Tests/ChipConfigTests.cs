@@ -39,7 +39,7 @@ namespace Configuration.Tests
             Assert.Equal("RomSize: 4096 words; RamSize: 256 bytes; Pins: 20", cc.GetChipSizeInfo("MCU8A"));
             // sramsize, when given, is the RAM figure shown.
             Assert.Equal("RomSize: 32768 words; RamSize: 8192 bytes; Pins: 48", cc.GetChipSizeInfo("MCU32A"));
-            Assert.Equal("startup_mcu32a.s", cc.GetStartupFile("MCU32A"));
+            Assert.Equal("mcu32a_startup.S", cc.GetStartupFile("MCU32A"));
             Assert.Equal(new List<int> { 0x200, 0x501 }, cc.GetChipDeviceInfoInt("MCU8A"));
             PSW psw = cc.GetPSW("MCU8A");
             Assert.Equal("0x03", psw.addr);
