@@ -131,10 +131,14 @@ namespace ProjectManager.Tests
                 Assert.True(Guid.TryParse(node.GetProjectProperty("ProjectGuid"), out guid), type);
                 HierarchyNode source = Child(node, "Source Files");
                 Assert.NotNull(source);
-                FileNode main = Assert.IsType<EVMERIAFileNode>(Children(source).Single());
-                Assert.True(File.Exists(main.Url), type);
-                Assert.Contains("Blinky", File.ReadAllText(main.Url));
-                Assert.DoesNotContain("$projectname$", File.ReadAllText(main.Url));
+                Assert.NotEmpty(Children(source));
+                foreach (HierarchyNode n in Children(source))
+                {
+                    FileNode main = Assert.IsType<EVMERIAFileNode>(n);
+                    Assert.True(File.Exists(main.Url), type);
+                    Assert.Contains("Blinky", File.ReadAllText(main.Url));
+                    Assert.DoesNotContain("$projectname$", File.ReadAllText(main.Url));
+                }
                 int dirty;
                 node.IsDirty(out dirty);
                 Assert.Equal(0, dirty);
