@@ -148,6 +148,8 @@ namespace VSHost.Tests
             };
             psi.EnvironmentVariables["HOME"] = Home;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            // Temporary files (011 unpacks chip packs into TEMP) go with the fixture's folder.
+            psi.EnvironmentVariables["TEMP"] = Root;
             if (devices != null) psi.EnvironmentVariables["COMM_TCP_DEVICES"] = devices;
             var output = new StringBuilder();
             using (var p = new Process { StartInfo = psi })
