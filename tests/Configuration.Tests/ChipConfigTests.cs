@@ -51,7 +51,7 @@ namespace Configuration.Tests
         {
             if (InChild.Ran(this)) return;
             var cc = new ChipConfig();
-            Assert.Equal("3FFB", cc.GetDefaultConfig("MCU8A"));
+            Assert.Equal("3FFB003F", cc.GetDefaultConfig("MCU8A"));
             Assert.Equal("", cc.GetDefaultConfig("NOCHIP"));
 
             // One item per configbit/enterbyte, whether written with an end tag or not; the
@@ -60,16 +60,16 @@ namespace Configuration.Tests
             Assert.Equal(new[] { "FOSC", "WDTEN", "CP" }, items.Select(i => i.config_name));
             ConfigItem fosc = items[0];
             Assert.Equal("Oscillator", fosc.box_name);
-            Assert.Equal("0", fosc.control_type);
-            Assert.Equal("0x8000", fosc.byte_value);
+            Assert.Equal("choice", fosc.control_type);
+            Assert.Equal("0", fosc.byte_value);
             Assert.Equal("System_Config", fosc.item_type);
-            Assert.Equal("0x3", fosc.default_value);
+            Assert.Equal("3", fosc.default_value);
             Assert.Equal("2", fosc.value_len);
-            Assert.Equal("LP,XT,HS,RC", fosc.text_list);
+            Assert.Equal("LP;XT;HS;RC", fosc.text_list);
             Assert.Equal("0", fosc.byte_index);
             ConfigItem cp = items[2];
-            Assert.Equal("0x3F", cp.value_max);
-            Assert.Equal("1", cp.byte_index);
+            Assert.Equal("3F", cp.value_max);
+            Assert.Equal("1", cp.byte_value);
             Assert.Equal("protect bits", cp.note);
             Assert.Empty(cc.GetConfigItems("NOCHIP"));
         }

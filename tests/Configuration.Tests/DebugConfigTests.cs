@@ -35,8 +35,8 @@ namespace Configuration.Tests
             Assert.Equal("0034" + "fc0e" + "12" + "0001" + "0" + "1" + "00001234" + "00000000" + "01", dc.ChipInfo[0x501]);
             Assert.EndsWith("MCU8A.hex", dc.TimingFile[0x501]);
             Assert.Equal(new[] { Tuple.Create(0, 4), Tuple.Create(0x18C, 1) }, dc.SFRRanges);
-            Assert.Equal("0000", dc.ConfigMask0);
-            Assert.Equal("FFFF", dc.ConfigMask1);
+            Assert.Equal("00000000", dc.ConfigMask0);
+            Assert.Equal("FFFFFFFF", dc.ConfigMask1);
         }
 
         [Fact]

@@ -139,7 +139,7 @@ namespace UserInterface.Tests
 
             InChild.Show(config, f =>
             {
-                // The default word 3FFB: FOSC (bits 0-1) = 3 "RC", WDTEN (bit 2) = 0 "Off", CP (bits 8-13) = 3F.
+                // The default words 3FFB 003F: FOSC (word 0 bits 0-1) = 3 "RC", WDTEN (bit 2) = 0 "Off", CP (word 1 bits 0-5) = 3F.
                 Assert.Equal("RC", Find<ComboBox>(config, "FOSC").Text);
                 Assert.Equal("Off", Find<ComboBox>(config, "WDTEN").Text);
                 Assert.Equal("3F", Find<TextBox>(config, "CP").Text);
@@ -159,14 +159,14 @@ namespace UserInterface.Tests
 
             // As 011 reads it back: the save flag, the word and the crystal.
             Assert.True(config.save);
-            Assert.Equal("15FD", config.ConfigWord);
+            Assert.Equal("3FFD0015", config.ConfigWord);
             Assert.Equal("12", config.crystal_value);
 
             // A stored word too short for the items throws, which 011 answers by padding it with F.
             ConfigDialog again = new ConfigDialog(false, "");
             again.SetChip("MCU8A", chip_config);
             Assert.ThrowsAny<ArgumentException>(() => again.SetProperties("3F"));
-            again.SetProperties("3FFB".PadRight(4, 'F'));
+            again.SetProperties("3FFB".PadRight(8, 'F'));
             again.Dispose();
         }
 
