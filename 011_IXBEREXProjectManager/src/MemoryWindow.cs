@@ -11,7 +11,7 @@ namespace IXBEREX.ProjectManager
     /// Tool window with the RAM of a 32-bit target in 007's hex editor. The range is the debugging
     /// project's GCCRamAddress/GCCRamSize (hex), or 0x20000000 and the chip's RAM size when they
     /// are not set, as for the fill command. While the target runs, timer_refresh reads it again
-    /// every second.
+    /// every second, until the session has ended.
     /// </summary>
     [Guid("4E1B7F36-A9C2-4D85-9F3E-0C6A8B2D5E71")]
     public class MemoryWindow : ToolWindowPane
@@ -25,14 +25,24 @@ namespace IXBEREX.ProjectManager
         {
             this.Caption = "内存";
             control = new HexEditor.HexEditor();
+            // Applies the text box's template now, which sets control.ScrollViewer: SetHexFile needs it
+            // before the window first shows.
+            control.scroll_tb.ApplyTemplate();
             this.Content = control;
             timer_refresh = new System.Windows.Forms.Timer();
             timer_refresh.Interval = 1000;
-            timer_refresh.Tick += (sender, e) => RefreshCurrentPageData();
+            timer_refresh.Tick += (sender, e) =>
+            {
+                if (Utils.Instance.IDebugProcess == null)
+                    StopRefresh();
+                else
+                    RefreshCurrentPageData();
+            };
         }
 
         /// <summary>
-        /// Makes the editor's data for the RAM range of the debugging project.
+        /// Makes the editor's data for the RAM range of the debugging project; while the range stays the
+        /// same, the bytes read last are kept.
         /// </summary>
         public void SetHexData()
         {
@@ -52,7 +62,10 @@ namespace IXBEREX.ProjectManager
                 info.StartAddress = Convert.ToInt32(address_str, 16);
                 info.Size = Convert.ToInt32(package.DebuggingProjectNode.GetProjectProperty("GCCRamSize"), 16);
             }
+            if (hex_data != null && hex_data.Info.StartAddress == info.StartAddress && hex_data.Info.Size == info.Size)
+                return;
             hex_data = new HexData(info);
+            hex_data.EditorMode = DisplayMode.OneByte;
             hex_data.Hex = new byte[info.Size];
             control.SetHexData(hex_data);
         }
