@@ -31,6 +31,12 @@ namespace VSHost
         public LanguageService Language;
         public Source Source;
         public IScanner Scanner;
+        /// <summary>The view's event sinks (IVsTextViewEvents: a language service's view filter), told when the view gets focus.</summary>
+        public readonly List<IVsTextViewEvents> ViewEvents = new List<IVsTextViewEvents>();
+        /// <summary>The tip window the view last showed (UpdateTipWindow): a method tip's.</summary>
+        public IVsTipWindow TipWindow;
+        /// <summary>The buffer's event sinks (IVsTextLinesEvents: the language service's source), told of each change of its text.</summary>
+        public readonly List<IVsTextLinesEvents> LinesEvents = new List<IVsTextLinesEvents>();
 
         public Doc(string path, string text)
         {
@@ -49,6 +55,9 @@ namespace VSHost
                 string all = Text(), ins = Marshal.PtrToStringAuto((IntPtr)a[4], (int)a[5]);
                 int s = Pos((int)a[0], (int)a[1]), e = Pos((int)a[2], (int)a[3]);
                 Lines = (all.Substring(0, s) + ins + all.Substring(e)).Split('\n').ToList();
+                int l, c;
+                LineCol(s + ins.Length, out l, out c);
+                Changed((int)a[0], (int)a[1], (int)a[2], (int)a[3], l, c);
                 return 0;
             };
             buf.On["GetData"] = a => { a[1] = Path; return 0; };   // IVsUserData: the buffer moniker
@@ -61,7 +70,13 @@ namespace VSHost
             buf.On["AbortCompoundAction"] = a => 0;
             buf.On["GetLanguageServiceID"] = a => { a[0] = Language == null ? Guid.Empty : Language.GetType().GUID; return 0; };
             // IConnectionPointContainer: the buffer's events, which the source listens to
-            buf.On["FindConnectionPoint"] = ConnectionPoint;
+            buf.On["FindConnectionPoint"] = a =>
+            {
+                ConnectionPoint(a);
+                if ((Guid)a[0] == typeof(IVsTextLinesEvents).GUID)
+                    ((Com)System.Runtime.Remoting.RemotingServices.GetRealProxy(a[1])).On["Advise"] = b => { LinesEvents.Add((IVsTextLinesEvents)b[0]); b[1] = (uint)LinesEvents.Count; return 0; };
+                return 0;
+            };
             Buffer = buf.As<IVsTextLines>();
 
             var view = new Com(typeof(IVsTextView), typeof(Microsoft.VisualStudio.OLE.Interop.IConnectionPointContainer));
@@ -86,13 +101,23 @@ namespace VSHost
             // AddCommandFilter(pNewCmdTarg, out ppNextCmdTarg): a language service's view filter; the editor's own commands follow it.
             var editor = new Com(typeof(Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget));
             editor.On["QueryStatus"] = a => NotSupported;
-            editor.On["Exec"] = a => (Guid)a[0] == typeof(Microsoft.VisualStudio.VSConstants.VSStd2KCmdID).GUID && (uint)a[1] == (uint)Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.RETURN ? Return() : NotSupported;
+            editor.On["Exec"] = a => (Guid)a[0] != typeof(Microsoft.VisualStudio.VSConstants.VSStd2KCmdID).GUID ? NotSupported
+                : (uint)a[1] == (uint)Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.RETURN ? Return()
+                : (uint)a[1] == (uint)Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.TYPECHAR ? TypeChar((char)(ushort)Marshal.ReadInt64((IntPtr)a[3], 8)) : NotSupported;
             view.On["AddCommandFilter"] = a => { Filter = Filter ?? (Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget)a[0]; a[1] = editor.Proxy; return 0; };
             view.On["RemoveCommandFilter"] = a => 0;
             // HighlightMatchingBrace(dwFlags, cSpans, rgBaseSpans)
             view.On["HighlightMatchingBrace"] = a => { Highlighted = (TextSpan[])((TextSpan[])a[2]).Clone(); return 0; };
+            // UpdateTipWindow(pTipWindow, dwFlags): a method tip shown (or moved) over the view.
+            view.On["UpdateTipWindow"] = a => { TipWindow = (IVsTipWindow)a[0]; return 0; };
             // IConnectionPointContainer: the view's events, which a language service's view filter listens to
-            view.On["FindConnectionPoint"] = ConnectionPoint;
+            view.On["FindConnectionPoint"] = a =>
+            {
+                ConnectionPoint(a);
+                if ((Guid)a[0] == typeof(IVsTextViewEvents).GUID)
+                    ((Com)System.Runtime.Remoting.RemotingServices.GetRealProxy(a[1])).On["Advise"] = b => { ViewEvents.Add((IVsTextViewEvents)b[0]); b[1] = (uint)ViewEvents.Count; return 0; };
+                return 0;
+            };
             View = view.As<IVsTextView>();
 
             var dteDoc = new Com(typeof(EnvDTE.Document));
@@ -129,7 +154,26 @@ namespace VSHost
             Set(typeof(Source), src, "completionSet", new CompletionSet(ls.GetImageList(), src));
             foreach (FieldInfo f in t.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
                 if (f.FieldType.IsInstanceOfType(ls)) f.SetValue(src, ls);
+            // It hears of the buffer's changes, as that constructor has it do.
+            src.RegisterTextBufferEventHandlers(Buffer);
             ((List<Source>)typeof(LanguageService).GetField("sources", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ls)).Add(src);
+            // Its method tips: the MethodData that constructor would make, with the tip window from the shell's
+            // local registry (where the shell has one), its pointer taken back by GetObjectForIUnknown, as Mono's
+            // GetTypedObjectForIUnknown (which MethodData's constructor uses) cannot unwrap Mono's own COM wrapper.
+            var registry = ls.Site.GetService(typeof(Microsoft.VisualStudio.Shell.Interop.SLocalRegistry)) as Microsoft.VisualStudio.Shell.Interop.ILocalRegistry3;
+            if (registry != null)
+            {
+                Guid clsid = typeof(VsMethodTipWindowClass).GUID, iid = typeof(IVsMethodTipWindow).GUID;
+                IntPtr unk;
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(registry.CreateInstance(clsid, null, ref iid, 1, out unk));
+                var tip = (IVsMethodTipWindow)Marshal.GetObjectForIUnknown(unk);
+                Marshal.Release(unk);
+                var data = (MethodData)FormatterServices.GetUninitializedObject(typeof(MethodData));
+                Set(typeof(MethodData), data, "provider", ls.Site);
+                Set(typeof(MethodData), data, "methodTipWindow", tip);
+                tip.SetMethodData(data);
+                Set(typeof(Source), src, "methodData", data);
+            }
             Source = src;
         }
 
@@ -153,10 +197,29 @@ namespace VSHost
             string line = Lines[CaretLine], indent = new string(line.TakeWhile(char.IsWhiteSpace).ToArray());
             Lines[CaretLine] = line.Substring(0, CaretCol);
             Lines.Insert(CaretLine + 1, indent + line.Substring(CaretCol));
+            Changed(CaretLine, CaretCol, CaretLine, CaretCol, CaretLine + 1, indent.Length);
             CaretLine++;
             CaretCol = AnchorCol = indent.Length;
             AnchorLine = CaretLine;
             return 0;
+        }
+
+        /// <summary>A typed character: the editor puts it in at the caret, and the caret after it.</summary>
+        object TypeChar(char ch)
+        {
+            Lines[CaretLine] = Lines[CaretLine].Insert(CaretCol, ch.ToString());
+            Changed(CaretLine, CaretCol, CaretLine, CaretCol, CaretLine, CaretCol + 1);
+            AnchorCol = ++CaretCol;
+            AnchorLine = CaretLine;
+            return 0;
+        }
+
+        /// <summary>A change of the text (from its start to its old end, now ending at the new end): the buffer's sinks hear of it.</summary>
+        void Changed(int line, int col, int oldEndLine, int oldEndCol, int newEndLine, int newEndCol)
+        {
+            var change = new[] { new TextLineChange { iStartLine = line, iStartIndex = col, iOldEndLine = oldEndLine, iOldEndIndex = oldEndCol, iNewEndLine = newEndLine, iNewEndIndex = newEndCol } };
+            foreach (IVsTextLinesEvents e in LinesEvents.ToList())
+                e.OnChangeLineText(change, 1);
         }
 
         static readonly HashSet<LanguageService> Initialized = new HashSet<LanguageService>();

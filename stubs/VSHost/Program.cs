@@ -232,6 +232,12 @@ namespace VSHost
                 case "openheader": OpenHeader(rest); break;
                 case "gotobrace": GotoBrace(rest); break;
                 case "dblclick": DoubleClick(rest); break;
+                case "quickinfo": QuickInfo(rest); break;
+                case "methodtip": MethodTip(rest); break;
+                case "gotodef": GotoDefinition(rest); break;
+                case "findrefs": FindReferences(rest); break;
+                case "dropdowns": Dropdowns(rest); break;
+                case "codedef": CodeDefinition(rest); break;
                 case "window": Window(rest); break;
                 case "command":
                 case "dialog": Command(rest); break;
@@ -626,6 +632,8 @@ namespace VSHost
                 Properties(((PropertyGrid)c).SelectedObject, "", TypeDescriptor.GetProperties(((PropertyGrid)c).SelectedObject, Browsable), lines);
             else if (c is TextBoxBase)
                 lines.AddRange(((TextBoxBase)c).Lines);
+            else if (c is TreeView)
+                TreeLines(((TreeView)c).Nodes, "", lines);
             else if ((c is Label || c is TabPage) && c.Text.Length > 0)
                 lines.Add(c.Text);
             foreach (Control child in c.Controls)
@@ -633,6 +641,16 @@ namespace VSHost
         }
 
         static readonly Attribute[] Browsable = { BrowsableAttribute.Yes };
+
+        /// <summary>A tree's nodes, each under its parent indented.</summary>
+        static void TreeLines(TreeNodeCollection nodes, string indent, List<string> lines)
+        {
+            foreach (TreeNode n in nodes)
+            {
+                lines.Add(indent + n.Text);
+                TreeLines(n.Nodes, indent + "  ", lines);
+            }
+        }
 
         /// <summary>Property grid rows (as the grid asks for them): name = value, with the rows of an expandable value under it.</summary>
         static void Properties(object o, string indent, PropertyDescriptorCollection properties, List<string> lines)

@@ -62,7 +62,9 @@ namespace VSHost
             Add(typeof(SVsShellDebugger), Debugger.Proxy);
             Add(typeof(IOleServiceProvider), this);
             // The local registry: the config hive (the merged pkgdef) and the user settings, under HKCU.
-            var localRegistry = new Com(typeof(ILocalRegistry4));
+            var localRegistry = new Com(typeof(ILocalRegistry4), typeof(ILocalRegistry3));
+            // CreateInstance: the editor's method tip window.
+            localRegistry.On["CreateInstance"] = Editor.CreateInstance;
             localRegistry.On["GetLocalRegistryRootEx"] = a =>
             {
                 a[1] = unchecked((uint)__VsLocalRegistryRootHandle.RegHandle_CurrentUser);
@@ -80,6 +82,15 @@ namespace VSHost
             var jtc = new Microsoft.VisualStudio.Threading.JoinableTaskContext(System.Threading.Thread.CurrentThread, System.Threading.SynchronizationContext.Current);
             var tasks = new Com(typeof(IVsTaskSchedulerService), typeof(IVsTaskSchedulerService2));
             tasks.On["GetAsyncTaskContext"] = a => jtc;
+            // CreateTask(context, pTaskBody): a task that, once started, runs its body on the UI thread.
+            var ui = System.Threading.SynchronizationContext.Current;
+            tasks.On["CreateTask"] = a =>
+            {
+                var body = (IVsTaskBody)a[1];
+                var task = new Com(typeof(IVsTask));
+                task.On["Start"] = b => { ui.Post(_ => { object result; body.DoWork(task.As<IVsTask>(), 0, new IVsTask[0], out result); }, null); return null; };
+                return task.As<IVsTask>();
+            };
             Add(typeof(SVsTaskSchedulerService), tasks.Proxy);
             // The panes the shell always has.
             Panes[VSConstants.BuildOutput] = new Pane("Build");
@@ -267,11 +278,14 @@ namespace VSHost
             var c = new Com(typeof(IVsUIShellOpenDocument));
             // OpenSpecificEditor(grfOpenSpecific, pszMkDocument, ...): the host has one editor for every file.
             c.On["OpenSpecificEditor"] = a => { Editor.Open((string)a[1]); a[10] = null; return VSConstants.S_OK; };
-            c.On["OpenDocumentViaProject"] = a => { Editor.Open((string)a[0]); return VSConstants.S_OK; };
+            // OpenDocumentViaProject(pszMkDocument, rguidLogicalView, out ppSP, out ppHier, out pitemid, out ppWindowFrame)
+            c.On["OpenDocumentViaProject"] = a => { a[5] = Editor.DocFrames[Editor.Open((string)a[0])]; return VSConstants.S_OK; };
+            // IsDocumentOpen(pHierCaller, itemidCaller, pszMkDocument, rguidLogicalView, grfIDO, out ppHierOpen, pitemidOpen, out ppWindowFrame, out pfOpen)
             c.On["IsDocumentOpen"] = a =>
             {
-                bool open = Editor.Find((string)a[2]) != null;
-                a[8] = open ? 1 : 0;
+                Doc d = Editor.Find((string)a[2]);
+                a[7] = d == null ? null : Editor.DocFrames[d];
+                a[8] = d != null ? 1 : 0;
                 return VSConstants.S_OK;
             };
             return c;
@@ -527,6 +541,7 @@ namespace VSHost
             Com.On["Hide"] = a => { if (Form != null) Form.Hide(); return VSConstants.S_OK; };
             Com.On["CloseFrame"] = a => { if (Form != null) Form.Close(); Form = null; return VSConstants.S_OK; };
             Com.On["IsVisible"] = a => Form != null && Form.Visible ? VSConstants.S_OK : VSConstants.S_FALSE;
+            Com.On["IsOnScreen"] = a => { a[0] = Form != null && Form.Visible ? 1 : 0; return VSConstants.S_OK; };
             Com.On["SetProperty"] = a =>
             {
                 properties[(int)a[0]] = a[1];
