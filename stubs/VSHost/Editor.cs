@@ -1,7 +1,8 @@
 // Stand-in for Visual Studio's text editor as the language services use it: the text manager (the
-// active view), the open documents (Doc.cs: text buffers and views over a file's lines), the
-// code definition window, and the language service of each file chosen by its extension from the
-// packages' [ProvideLanguageExtension] registrations.
+// active view), the open documents (Doc.cs: text buffers and views over a file's lines), each in a
+// code window (with the dropdown bar a language service adds) and a document frame, the method tip
+// window, the code definition window, and the language service of each file chosen by its extension
+// from the packages' [ProvideLanguageExtension] registrations.
 using System;
 using System.Collections.Generic;
 using System.IO;

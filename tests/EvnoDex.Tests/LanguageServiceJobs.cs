@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -230,18 +229,6 @@ namespace EvnoDex.Tests
         }
 
         [Fact]
-        public void QuickInfoGivesAVariablesTypeAndAFunctionsSignature()
-        {
-            if (InChild.Ran(this)) return;
-            OpenAndParse();
-            TextSpan span;
-            Assert.Equal("int", Request(ParseReason.QuickInfo, 22, 12).GetDataTipText(22, 12, out span));
-            Assert.Equal(22, span.iStartLine);
-            Assert.Equal("int add (int, int)", Request(ParseReason.QuickInfo, 17, 11).GetDataTipText(17, 11, out span));
-            Assert.Equal("#define LIMIT 10", Request(ParseReason.QuickInfo, 18, 18).GetDataTipText(18, 18, out span));
-        }
-
-        [Fact]
         public void QuickInfoWorksInACppFileOfTheProject()
         {
             if (InChild.Ran(this)) return;
@@ -251,53 +238,6 @@ namespace EvnoDex.Tests
             OpenAndParse(cpp);
             TextSpan span;
             Assert.Equal("int", Request(ParseReason.QuickInfo, 22, 12).GetDataTipText(22, 12, out span));
-        }
-
-        [Fact]
-        public void GoToDefinitionOpensTheHeaderAtTheMacro()
-        {
-            if (InChild.Ran(this)) return;
-            OpenAndParse();
-            doc.CaretLine = 18; doc.CaretCol = 18;
-            AuthoringScope scope = Request(ParseReason.Goto, 18, 18);
-            Assert.Equal(header, host.Opened.Last());
-            TextSpan span;
-            string file = scope.Goto(VSConstants.VSStd97CmdID.GotoDefn, doc.View, 18, 18, out span);
-            Assert.Equal(header, file);
-            Assert.Equal(0, span.iStartLine);
-            Assert.Equal(8, span.iStartIndex);
-            Assert.Equal(13, span.iEndIndex);
-        }
-
-        [Fact]
-        public void CodeDefinitionWindowGetsTheDefinitionOfTheTokenUnderTheCaret()
-        {
-            if (InChild.Ran(this)) return;
-            OpenAndParse();
-            Request(ParseReason.CodeSpan, 17, 11);
-            Assert.NotNull(host.CodeDefContext);
-            var context = (IVsCodeDefViewContext)host.CodeDefContext;
-            context.GetFileName(0, out string file);
-            context.GetLine(0, out uint line);
-            Assert.Equal(main, file);
-            Assert.Equal(6u, line);
-        }
-
-        [Fact]
-        public void FindAllReferencesListsEveryUseOfTheDeclarationInTheResultWindow()
-        {
-            if (InChild.Ran(this)) return;
-            OpenAndParse();
-            ls.Parser().ParseSymbol("counter", main, doc.Source.GetText(), 9, 4, host, out List<symbol> refs);
-            Assert.Equal(new[] { 3, 10, 21, 23 }, refs.Where(r => r.filename == main).Select(r => r.line).ToArray());
-            Assert.Equal("    counter++;", refs[1].source);
-
-            var window = new FindSymbolWindow();
-            window.Initilize(host, "counter", refs);
-            var tree = (TreeView)((Control)window.Window).Controls[0];
-            Assert.Equal(main + " (4) :               ", tree.Nodes[0].Text);
-            Assert.Equal("(10, 5) : " + "    counter++;", tree.Nodes[0].Nodes[1].Text);
-            Assert.Equal("查找符号结果", window.Caption);
         }
 
         [Fact]
@@ -332,21 +272,6 @@ namespace EvnoDex.Tests
             var tree = (TreeView)((Control)window.Window).Controls[0];
             Assert.Equal(2, tree.Nodes[0].Nodes.Count);
             Assert.Equal(header, tree.Nodes[0].Nodes[0].Text);
-        }
-
-        [Fact]
-        public void DropdownBarListsTheFunctionsAndSelectsTheOneAtTheCaret()
-        {
-            if (InChild.Ran(this)) return;
-            OpenAndParse();
-            var bars = (TypeAndMemberDropdownBars)Activator.CreateInstance(typeof(EVMERIALanguageService).Assembly.GetType("IXBEREX.EvnoDex.DropDownBars"), ls);
-            var types = new ArrayList();
-            var members = new ArrayList();
-            int type = -1, member = -1;
-            bars.OnSynchronizeDropdowns(ls, doc.View, 16, 4, types, members, ref type, ref member);
-            Assert.Equal("Global", ((DropDownMember)types[0]).Label);
-            Assert.Equal(new[] { "add (int, int)", "main ()" }, members.Cast<DropDownMember>().Select(m => m.Label).ToArray());
-            Assert.Equal(1, member);
         }
 
         [Fact]

@@ -18,17 +18,15 @@ namespace EvnoDex.Tests
 
     /// <summary>
     /// The shell around the C language service: the package that sites it (its services are the
-    /// text manager with the active view, DTE.ItemOperations.OpenFile, the code definition window),
+    /// text manager with the active view, DTE.ItemOperations.OpenFile),
     /// and the documents the editor opens, each with the language service's own source.
     /// </summary>
     sealed class Host : Package
     {
         public readonly Dictionary<Guid, object> Services = new Dictionary<Guid, object>();
         public readonly List<Doc> Docs = new List<Doc>();
-        public readonly List<string> Opened = new List<string>();
         public readonly TestLanguageService Ls = new TestLanguageService();
         public Doc Active;
-        public object CodeDefContext;
 
         public Host()
         {
@@ -40,9 +38,6 @@ namespace EvnoDex.Tests
             var dte = new Com(typeof(EnvDTE._DTE), typeof(EnvDTE.DTE));
             dte.On["get_ItemOperations"] = a => ops.Proxy;
             Services[typeof(SDTE).GUID] = dte.Proxy;
-            var cdv = new Com(typeof(IVsCodeDefView));
-            cdv.On["SetContext"] = a => { CodeDefContext = a[0]; return 0; };
-            Services[typeof(SVsCodeDefView).GUID] = cdv.Proxy;
             Ls.SetSite(this);
         }
 
@@ -57,7 +52,6 @@ namespace EvnoDex.Tests
         /// <summary>Opens a file in the editor (once), joined to the language service, and makes it the active view.</summary>
         public Doc Open(string path)
         {
-            Opened.Add(path);
             Doc d = Docs.FirstOrDefault(x => x.Path == path);
             if (d == null)
             {
