@@ -2,8 +2,9 @@
 // that throw NotImplementedException. Only the members 013's memory check (EVMERIALanguageService.
 // LoseMemory, Configuration.GetSystemInfo) calls: ManagementClass(name).GetInstances(), the collection
 // enumerated with foreach, and an instance's property by name. The one class served is
-// Win32_ComputerSystem with TotalPhysicalMemory, read from this machine's /proc/meminfo; any other
-// class (HDidkey's Win32_DiskDrive among them) is not served, so its query fails as before.
+// Win32_ComputerSystem with TotalPhysicalMemory, read from this machine's /proc/meminfo; no other
+// class is served. HDidkey's disk query (Win32_DiskDrive, read through Properties, which is not here)
+// still fails, so machine-bound .jml chip files stay unreadable.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
