@@ -409,7 +409,7 @@ namespace LinkServer
 				// size.
 				if(len<0||len>MaxPacketSize/2)
 				{
-					HandleSend("E 02");
+					HandleSend("E02");
 					return;
 				}
 				byte[] buffer;
@@ -425,7 +425,7 @@ namespace LinkServer
 					return;
 				}
 			}
-			HandleSend("E 02");
+			HandleSend("E02");
 		}
 		public void HandleWriteMemory(string recieve)
 		{

@@ -431,7 +431,7 @@ namespace LinkServer
 
             try
             {
-                if (metadata.GetMetadata("ChipIDWord") == null || metadata.GetMetadata("TimingFile") == null)
+                if (metadata.GetMetadata("ChipIDWord") == null || string.IsNullOrEmpty(metadata.GetMetadata("TimingFile") as string))
                 {
                     return 0;
                 }

@@ -216,7 +216,7 @@ namespace LinkServer.Tests
 
         /// <summary>
         /// A Cortex-M image at 0: initial SP 0x20001000, reset vector 0x41 (Thumb), then 128 NOPs
-        /// from 0x40 to 0x13F.
+        /// from 0x40 to 0x13F and a branch to itself.
         /// </summary>
         public string Program()
         {
@@ -228,6 +228,7 @@ namespace LinkServer.Tests
             {
                 image.AddRange(new byte[] { 0x00, 0xBF });
             }
+            image.AddRange(new byte[] { 0xFE, 0xE7 });   // b . : the core runs until stopped
             return Hex("program.hex", 0, image.ToArray());
         }
 

@@ -12,9 +12,8 @@ namespace iDebugger32.Tests
 {
     /// <summary>
     /// The default tool, HRLink: LinkServer.exe (021) as the GDB server over the ES-Link ARM probe
-    /// stand-in (stubs/ProbeSim, reached over TCP through COMM_TCP_DEVICES). The stand-in's core
-    /// moves the PC one halfword per step, so these jobs check connection, registers, memory,
-    /// address breakpoints and instruction steps, not statement steps.
+    /// stand-in (stubs/ProbeSim, reached over TCP through COMM_TCP_DEVICES): connection, registers,
+    /// memory, address breakpoints and instruction steps.
     /// </summary>
     public class HRLinkJobs
     {
@@ -104,11 +103,13 @@ namespace iDebugger32.Tests
                         Assert.Equal(0, s.Debug.ReadMemory(0x20000100, 4, out memory));
                         Assert.Equal(new byte[] { 1, 2, 3, 4 }, memory.OrderBy(m => m.Key).SelectMany(m => m.Value).ToArray());
 
-                        BreakpointInfo bp = new BreakpointInfo(BreakpointInfo.BreakpointType.CodeAddress, pc + 8, "", 0, "");
+                        LineInfo main;
+                        Assert.Equal(0, s.Debug.GetLineInfo("main", out main));
+                        BreakpointInfo bp = new BreakpointInfo(BreakpointInfo.BreakpointType.CodeAddress, main.StartAddress, "", 0, "");
                         Assert.Equal(0, s.Debug.SetBreakpoint(bp));
                         Assert.Equal(0, s.Debug.Execute());
                         s.WaitStop();
-                        Assert.Equal(pc + 8, s.Pc());
+                        Assert.Equal(main.StartAddress, s.Pc());
                         Assert.Equal(0, s.Debug.RemoveBreakpoint(bp));
                     }
                 }
