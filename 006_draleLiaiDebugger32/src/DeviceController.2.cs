@@ -1730,6 +1730,8 @@ namespace draleLia.iDebugger32
                         ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_monitor_reset[Reset]");
                         return -1;
                     }
+                    // GDB still holds the registers it read before the reset: the step below starts at the reset PC.
+                    SynSend(CmdGen.Create(CmdKind.CK_other, new CmdPara().Add(20u, "flushregs")));
                 }
 
                 // Queued breakpoints are applied once after connecting, and the pools are then

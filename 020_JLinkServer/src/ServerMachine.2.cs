@@ -493,7 +493,7 @@ namespace JLinkServer
                 }
                 Marshal.FreeHGlobal(x);
             }
-            HandleSend("E 02");
+            HandleSend("E02");
         }
 
         public void HandleWriteMemory(string recieve)
@@ -672,7 +672,7 @@ namespace JLinkServer
                     int result =JLINKARM.SetBPEx(address, BP_TYPE[type]);
                     if (result>0)
                     {
-                        PointsHandle.Add(address, result);
+                        PointsHandle.Add((ulong)type << 32 | address, result);
                         HandleSend("OK");
                         return;
                     }
@@ -689,12 +689,12 @@ namespace JLinkServer
                 uint type = Convert.ToUInt32(m.Result("${type}"), 16);
                 uint address = Convert.ToUInt32(m.Result("${address}"), 16);
                 int length = Convert.ToInt32(m.Result("${length}"), 16);
-                if (PointsHandle.ContainsKey(address))
+                if (PointsHandle.ContainsKey((ulong)type << 32 | address))
                 {
-                    int _result = JLINKARM.ClrBPEx(PointsHandle[address]);
+                    int _result = JLINKARM.ClrBPEx(PointsHandle[(ulong)type << 32 | address]);
                     if (_result == 0)
                     {
-                        PointsHandle.Remove(address);
+                        PointsHandle.Remove((ulong)type << 32 | address);
                         HandleSend("OK");
                         return;
                     }

@@ -30,7 +30,8 @@ namespace JLinkServer
 
         #region Breakpoints and Watchpoints
 
-        Dictionary<uint, int> PointsHandle = new Dictionary<uint, int>();
+        // Keyed by type << 32 | address: gdb may put a Z0 where a Z1 already is.
+        Dictionary<ulong, int> PointsHandle = new Dictionary<ulong, int>();
 
         Regex Zregex = new Regex(@"Z(?<type>[0-9]+),(?<address>[0-9a-fA-F]+),(?<length>[0-9a-fA-F]+)");
 
