@@ -97,7 +97,8 @@ namespace draleLia.iDebugEngine
                     // With DebuggerType 32, the engine stack is scanned instead of using this
                     // frame's own line data. The first frame in returned order whose Deep is at
                     // least this frame's and whose address maps to a non-empty file name supplies
-                    // the line.
+                    // the line. A caller frame's address is its return address, so the byte
+                    // before it is looked up: the line of the call, as gdb gives it.
                     if ((int)debuggerType == 32) 
                     {
                         iEngine.FrameInfo[] iFrames;
@@ -108,7 +109,7 @@ namespace draleLia.iDebugEngine
                                 if (this.iFrameInfo.Deep <= iStackFrameInfo.Deep)
                                 {
                                     iEngine.LineInfo iLineFrameInfo;
-                                    if (Utils.Succeed(iEngine.DebugProcess.GetLineInfo(iStackFrameInfo.Address, out iLineFrameInfo)))
+                                    if (Utils.Succeed(iEngine.DebugProcess.GetLineInfo(iStackFrameInfo.Address - (iStackFrameInfo.Deep > 0 ? 1 : 0), out iLineFrameInfo)))
                                     {
                                         if (iLineFrameInfo != null && iLineFrameInfo.FileName != null && iLineFrameInfo.FileName != "")
                                         {

@@ -192,7 +192,8 @@ namespace draleLia.iDebugger32
                 info.OpcodeByte = asm.GetRawCodes() == null ? new byte[0] : asm.GetRawCodes().ToArray();
                 info.Opcode = asm.getOpcode();
                 info.Operands = asm.getArgs();
-                info.Symbol = asm.GetFunction() == "" ? "" : asm.GetFunction() + "+" + asm.GetOffset();
+                // The operands with their targets named (gdb writes "0x8c <add>"), as 012 gives them.
+                info.Symbol = info.Operands;
                 if (line != null && (uint)addr >= (uint)line.StartAddress && (uint)addr < (uint)line.EndAddress)
                 {
                     info.FileName = line.FileName;

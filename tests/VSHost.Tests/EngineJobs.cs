@@ -16,9 +16,11 @@ namespace VSHost.Tests
     [Collection("Ide")]
     public class EngineJobs
     {
-        /// <summary>IdeJobs' program with add over several lines, so that breakpoints and Run To Cursor stop in its body.</summary>
+        /// <summary>IdeJobs' program with add over several lines, so that breakpoints and Run To Cursor stop in its body,
+        /// and main's call to add on a line of its own, so that the call returns to the next line.</summary>
         static readonly string MainC = IdeJobs.MainC.Replace("int add(int a, int b) { return a + b; }\n",
-            "int add(int a, int b)\n{\n    int sum = a + b;\n    return sum;\n}\n");   // lines 3-7; main's loop: line 10
+            "int add(int a, int b)\n{\n    int sum = a + b;\n    return sum;\n}\n")   // lines 3-7; main's loop: line 10
+            .Replace("    for (;;) { counter = add(counter, 1); }\n", "    for (;;) { add(counter, 1);\n        counter++; }\n");
 
         readonly Ide ide;
         public EngineJobs(Ide ide) { this.ide = ide; }
@@ -44,6 +46,7 @@ namespace VSHost.Tests
             Assert.Equal(new[] { "main at main.c:10", "add at main.c:5", "main at main.c:10", "main at main.c:10", "main at main.c:10", "add at main.c:6" },
                 stops.Select(s => s.Substring(s.IndexOf(':') + 2)));
             string[] stack = Lines(output, "[stack] ");
+            // The caller's frame at the line of the call, not the line its return address is on (11).
             Assert.True(stack.Length == 2 && stack[0].Contains(" add 0x") && stack[0].EndsWith(" at main.c:5") && stack[1].EndsWith(" at main.c:10"), output);
             // The memory window's write into counter, read back by the watch window.
             Assert.Contains("[poke] 0X20000000: 07 00 00 00", output);
@@ -54,7 +57,8 @@ namespace VSHost.Tests
             Assert.True(disasm.Length == 3, output);
             Assert.Equal(Convert.ToUInt32(stack[0].Split(new[] { " add 0x" }, StringSplitOptions.None)[1].Split(' ')[0], 16),
                 Convert.ToUInt32(disasm[0].Split(' ')[1].TrimEnd(':'), 16));
-            Assert.Matches(@"^\[disasm\] 0X[0-9a-fA-F]{8}: [0-9A-F]+ \w+", disasm[0]);
+            // add's first statement loads a from its frame: the operands, not the function and offset (add+8).
+            Assert.Matches(@"^\[disasm\] 0X[0-9a-fA-F]{8}: [0-9A-F]+ ldr r\d, \[r7, #\d+\]$", disasm[0]);
             Assert.Empty(Lines(output, "[runto] "));
             // With the breakpoint deleted, the C service's GotoCursor refuses the line without code.
             Assert.Single(Lines(output, "[dialog] 无法运行到光标处"));

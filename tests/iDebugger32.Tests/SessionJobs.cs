@@ -277,7 +277,7 @@ namespace iDebugger32.Tests
                     Assert.Equal(line.StartAddress, code[0].Address);
                     Assert.True(code[0].HasSource);
                     Assert.Equal(line.LineNo, code[0].LineNo);
-                    Assert.StartsWith("add", code[0].Symbol);
+                    Assert.Equal(code[0].Operands, code[0].Symbol);
                     Assert.All(code, c => Assert.False(string.IsNullOrEmpty(c.Opcode)));
                     Assert.All(code, c => Assert.True(c.OpcodeByte.Length == 2 || c.OpcodeByte.Length == 4));
                     for (int i = 1; i < code.Length; i++)
