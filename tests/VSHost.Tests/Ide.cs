@@ -120,7 +120,14 @@ namespace VSHost.Tests
         /// </summary>
         public string RunOnProbe(params string[] commands)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(FindUp(Path.Combine("stubs", "ProbeSim", "bin", "Debug")), "ProbeSim.exe") + "\" --port 0 --type 0x501")
+            return RunOnProbe("0x501", commands);
+        }
+
+        /// <summary>As RunOnProbe, with a probe of the given device type (0x701: the ES-Link ARM probe, with a Cortex-M chip);
+        /// what the probe printed after its first line follows, as "[probe] ..." lines.</summary>
+        public string RunOnProbe(string type, string[] commands)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(FindUp(Path.Combine("stubs", "ProbeSim", "bin", "Debug")), "ProbeSim.exe") + "\" --port 0 --type " + type)
             {
                 UseShellExecute = false, RedirectStandardOutput = true,
             };
@@ -131,7 +138,10 @@ namespace VSHost.Tests
                     // Its first line: "listening on 127.0.0.1:<port>".
                     string line = probe.StandardOutput.ReadLine() ?? "";
                     if (!line.StartsWith("listening on ")) throw new InvalidOperationException("ProbeSim did not start: " + line);
-                    return Run(line.Substring("listening on ".Length), commands);
+                    string output = Run(line.Substring("listening on ".Length), commands);
+                    probe.Kill();
+                    probe.WaitForExit();
+                    return output + string.Concat(probe.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Trim() != "").Select(l => "[probe] " + l.Trim() + "\n"));
                 }
                 finally
                 {
