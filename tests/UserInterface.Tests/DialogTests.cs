@@ -179,7 +179,7 @@ namespace UserInterface.Tests
             dialog.StartPosition = FormStartPosition.CenterScreen;
             DialogResult res = InChild.Show(dialog, f =>
             {
-                Assert.Equal(new object[] { "MCU32A" }, new List<object>(dialog.lstChips.Items.Cast<object>()).ToArray());
+                Assert.Equal(new object[] { "MCU32A", "MCU32R" }, new List<object>(dialog.lstChips.Items.Cast<object>()).ToArray());
                 dialog.btnOK.PerformClick();
                 Assert.Equal("Please select a chip firstly.", dialog.lblMessage.Text);
                 dialog.lstChips.SelectedIndex = 0;
