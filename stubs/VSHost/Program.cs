@@ -706,6 +706,7 @@ namespace VSHost
                 // A message box draws its text: print it from the box.
                 FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                 Describe("[dialog] " + (text == null ? "" : text.GetValue(f) + " "), f);
+                if (f is JLinkServer.IProgressBar) continue;   // a progress form closes itself when its job ends
                 List<string> values = text == null ? answer : null;
                 answer = null;
                 if (values != null) { Answer(f, values); continue; }
