@@ -19,8 +19,8 @@ namespace draleLia.iDebugger32
         private string dev_name = "";
 
         private DeviceController my_gdb = null;
-        private string server_path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase.Substring(8)) + "\\CKDebugServer\\DebugServerConsole.exe";
-        private string elf_path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase.Substring(8)) + "\\CKDebugServer\\es32vf2264.elf";
+        private string server_path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CKDebugServer\\DebugServerConsole.exe";
+        private string elf_path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\CKDebugServer\\es32vf2264.elf";
 
         private string port = "";
 
@@ -134,7 +134,7 @@ namespace draleLia.iDebugger32
 
             // The presence of link2.ini next to the assembly is the only thing that selects the
             // server arguments used in StartServer.
-            if (File.Exists(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase.Substring(8)) + "\\link2.ini"))
+            if (File.Exists(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\link2.ini"))
                 is_link2 = true;
             else
                 is_link2 = false;

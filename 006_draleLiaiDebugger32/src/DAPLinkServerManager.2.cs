@@ -21,8 +21,8 @@ namespace draleLia.iDebugger32
          * Vender interface
          */
         // 1. Construction
-        string daplink_path = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase.Substring(8)), "DAPServer");
-        string flash_tool_path = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase.Substring(8)), @"FlashTool\flash_tool.exe");
+        string daplink_path = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "DAPServer");
+        string flash_tool_path = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), @"FlashTool\flash_tool.exe");
         public DAPLinkServerManager()
         {
             daplink_path = Path.Combine(daplink_path, "DAPServer.exe");

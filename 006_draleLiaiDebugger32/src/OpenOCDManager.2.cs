@@ -24,7 +24,7 @@ namespace draleLia.iDebugger32
         private string dev_name="";
         private DeviceController my_gdb = null;
         //path
-        private string server_path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase.Substring(8)), @"openocd\bin\openocd.exe");
+        private string server_path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"openocd\bin\openocd.exe");
 
         private string port = "";
 
@@ -47,7 +47,7 @@ namespace draleLia.iDebugger32
 
         private Dictionary<string, string> interface_map = new Dictionary<string, string>() {{ "Olimex ARM-USB-Tiny-H", "interface/ftdi/olimex-arm-usb-tiny-h.cfg" }, {"JLink", "interface/jlink.cfg"}};
 
-        private string device_file = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase.Substring(8)), @"openocd\devices.ini");
+        private string device_file = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"openocd\devices.ini");
         /// <summary>
         /// Matches "name = cfg" lines; both sides must be free of whitespace, so a device name
         /// containing spaces cannot come from the file.

@@ -76,6 +76,12 @@ namespace VSHost.Tests
             Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
         }
 
+        /// <summary>Installs the J-Link software: HKCU\Software\SEGGER\J-Link InstallPath names the IDE folder's SEGGER/JLink.</summary>
+        public void InstallJLink()
+        {
+            Registry(@"Software\SEGGER\J-Link", "InstallPath", Path.Combine(Here, "SEGGER", "JLink"));
+        }
+
         /// <summary>Writes a key of Mono's registry store (HOME/.mono/registry) with string values (name, value, ...).</summary>
         void Registry(string key, params string[] values)
         {
