@@ -103,7 +103,10 @@ namespace Configuration
             peripheral_dict = new Dictionary<string, Dictionary<string, List<Peripheral>>>();
             // Throws if the Platform folder is missing. The static constructor calls this method,
             // so that would fail the type's initialization.
+            // In name order, as Windows lists them: the first chip of a project type is the default
+            // of a new project (GetUsefulChips), and Mono gives the directory's own order.
             string[] files = Directory.GetFiles(platform);
+            Array.Sort(files, StringComparer.OrdinalIgnoreCase);
 
             foreach (var file in files)
             {

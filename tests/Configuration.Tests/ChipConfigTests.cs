@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Configuration.Tests
 {
-    /// <summary>The chip database read from Configure\Platform (MCU8A and MCU8X: 8-bit, MCU32A: 32-bit).</summary>
+    /// <summary>The chip database read from Configure\Platform (MCU8A and MCU8X: 8-bit, MCU32A and MCU32R: 32-bit).</summary>
     public class ChipConfigTests
     {
         [Fact]
@@ -13,8 +13,9 @@ namespace Configuration.Tests
         {
             if (InChild.Ran(this)) return;
             var cc = new ChipConfig();
-            Assert.Equal(new[] { "MCU32A" }, cc.GetUsefulChips("HR32Bit"));
-            Assert.Equal(new[] { "MCU32A" }, cc.GetUsefulChips("CPP"));
+            // In name order: the first is a new project's chip.
+            Assert.Equal(new[] { "MCU32A", "MCU32R" }, cc.GetUsefulChips("HR32Bit"));
+            Assert.Equal(new[] { "MCU32A", "MCU32R" }, cc.GetUsefulChips("CPP"));
             // MCU8X has cansimulate="0" and is not offered.
             Assert.Equal(new[] { "MCU8A" }, cc.GetUsefulChips("EVMERIA"));
             Assert.Equal(new[] { "MCU8A" }, cc.GetUsefulChips("HASM"));
