@@ -697,16 +697,17 @@ namespace Compiler
                 para += LinkerExtraOption;
             para += @" -T """ + Configuration.ldFileName + @""" ";
             // Every processor other than Cortex-M0 is linked as ARMv7-M Cortex-M3.
-            // --target is clang's: GNU gcc (TC_GCC) rejects it.
+            // --target is clang's: only ES32CC links with clang (Execute), the others with gcc,
+            // which rejects it.
             if (Configuration.processor == "Cortex-M0")
             {
-                para += (Configuration.tool_chain_type == Configuration.ToolChainType.TC_GCC ? "" : @" --target=armv6m-none-eabi") + @" -mcpu=cortex-m0 -mthumb -mfloat-abi=soft -gdwarf-3 ";
+                para += (Configuration.tool_chain_type == Configuration.ToolChainType.TC_ES32CC ? @" --target=armv6m-none-eabi" : "") + @" -mcpu=cortex-m0 -mthumb -mfloat-abi=soft -gdwarf-3 ";
             }
             else
             {
-                para += (Configuration.tool_chain_type == Configuration.ToolChainType.TC_GCC ? "" : @" --target=armv7m-none-eabi") + @" -mcpu=cortex-m3 -mthumb -mfloat-abi=soft -gdwarf-3 ";
+                para += (Configuration.tool_chain_type == Configuration.ToolChainType.TC_ES32CC ? @" --target=armv7m-none-eabi" : "") + @" -mcpu=cortex-m3 -mthumb -mfloat-abi=soft -gdwarf-3 ";
             }
-            if (Configuration.tool_chain_type == Configuration.ToolChainType.TC_GCC)
+            if (Configuration.tool_chain_type != Configuration.ToolChainType.TC_ES32CC)
             {
                 para += "-nostartfiles -Xlinker --print-map ";
                 para += "-Xlinker --no-enum-size-warning ";

@@ -254,7 +254,7 @@ namespace Compiler
             parameters = parameters + " -" + Configuration.OptimizationLevel + " ";
             
             // 发现需要添加该选项
-            parameters += " -mno-global-merge";
+            parameters += " -mno-global-merge ";
             if (CExtraOption != null)
             {
                 parameters = parameters + CExtraOption + " ";
@@ -813,10 +813,10 @@ namespace Compiler
 
         /// <summary>
         /// Matches a header such as "In file included from C:\p\a.h:12:". This is a drive-letter
-        /// path to a .h, .c or .s file, then a line number and nothing else.
+        /// path (or, on Unix, one from '/') to a .h, .c or .s file, then a line number and nothing else.
         /// </summary>
         Regex llvmerrh = new Regex(
-            @"[\w\s]*(?<file>[\w]:[\\\w\s\.\$\^\{\[\(\)\]\}\+/-]+\.[HhCcSs]):(?<line>\d+):$",
+            @"[\w\s]*(?<file>(?:[\w]:|/)[\\\w\s\.\$\^\{\[\(\)\]\}\+/-]+\.[HhCcSs]):(?<line>\d+):$",
             RegexOptions.Compiled);
         /// <summary>
         /// Matches a tool-level message of the form "name: ... error: text" that carries no source
@@ -827,12 +827,12 @@ namespace Compiler
             RegexOptions.Compiled);
         #region llvmerrl
         /// <summary>
-        /// Matches the head of a clang diagnostic: a drive-letter path, then line and column (both
-        /// required), an optional error or warning tag, and the message. Paths without a drive
-        /// letter never match.
+        /// Matches the head of a clang diagnostic: a drive-letter path (or, on Unix, one from '/'),
+        /// then line and column (both required), an optional error or warning tag, and the message.
+        /// Relative paths never match.
         /// </summary>
         Regex llvmerrl = new Regex(
-            @"[\w\s]*(?<file>[\w]:[\\\w\s\.\$\^\{\[\(\)\]\}\+/-]+\.[HhCcSs]):(?<line>\d+):(?<col>\d+):(?<err>[\w\s]*[Ee]rror\s*:)?(?<war>\s*warning\s*:)?(?<msg>.*)",
+            @"[\w\s]*(?<file>(?:[\w]:|/)[\\\w\s\.\$\^\{\[\(\)\]\}\+/-]+\.[HhCcSs]):(?<line>\d+):(?<col>\d+):(?<err>[\w\s]*[Ee]rror\s*:)?(?<war>\s*warning\s*:)?(?<msg>.*)",
             RegexOptions.Compiled);
         #endregion
         #region GccPrint
