@@ -7,7 +7,7 @@
  *   RAM_TEXTn     the objects whose code runs from RAM bank n;
  *   SIZE          the chip's RAM size (the stack starts at its top).
  * The startup file copies .data (and the code of RAM1) from _sidata to _sdata.._edata and
- * clears _sbss.._ebss.
+ * clears _sbss.._ebss. RV32 chips link with it too: their small data (.sdata, .sbss) joins these.
  */
 ENTRY(Reset_Handler)
 
@@ -61,6 +61,7 @@ $$$TEXT$$$
 $$$RAM_TEXT1$$$
     *(.data)
     *(.data*)
+    *(.sdata*)
     . = ALIGN(4);
     _edata = .;
   } > RAM1
@@ -80,6 +81,7 @@ $$$RAM_TEXT3$$$
     . = ALIGN(4);
     _sbss = .;
     __bss_start__ = _sbss;
+    *(.sbss*)
     *(.bss)
     *(.bss*)
     *(COMMON)
