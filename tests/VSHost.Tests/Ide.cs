@@ -20,7 +20,7 @@ namespace VSHost.Tests
         public readonly string Root = Path.Combine(Path.GetTempPath(), "vshost-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         public static readonly string Here = Path.GetDirectoryName(new Uri(typeof(Ide).Assembly.CodeBase).LocalPath);
         string Home { get { return Path.Combine(Root, "home"); } }
-        string ToolChain { get { return Path.Combine(Root, "toolchain"); } }
+        internal string ToolChain { get { return Path.Combine(Root, "toolchain"); } }
 
         public Ide()
         {
@@ -70,7 +70,7 @@ namespace VSHost.Tests
         }
 
         /// <summary>A tool chain program: the Debian tool, with backslashes in its arguments made '/'.</summary>
-        static void Script(string path, string tool)
+        internal static void Script(string path, string tool)
         {
             File.WriteAllText(path, "#!/bin/bash\nargs=(); for a in \"$@\"; do args+=(\"${a//\\\\//}\"); done\nexec " + tool + " \"${args[@]}\"\n");
             Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
@@ -83,7 +83,7 @@ namespace VSHost.Tests
         }
 
         /// <summary>Writes a key of Mono's registry store (HOME/.mono/registry) with string values (name, value, ...).</summary>
-        void Registry(string key, params string[] values)
+        internal void Registry(string key, params string[] values)
         {
             string dir = Path.Combine(new[] { Home, ".mono", "registry", "CurrentUser" }.Concat(key.ToLowerInvariant().Split('\\')).ToArray());
             Directory.CreateDirectory(dir);
