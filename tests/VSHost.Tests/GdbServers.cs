@@ -18,8 +18,13 @@ namespace VSHost.Tests
 
         string Session(string name, string tool)
         {
-            string dir = ide.Folder(name, "Demo.hrccproj", IdeJobs.Project.Replace("<DebugTool>Emulator<", "<DebugTool>" + tool + "<"),
-                "main.c", IdeJobs.MainC, "inc/app.h", "#define APP_START 5\n", "mcu_startup.S", IdeJobs.StartupS);
+            return Session(ide, name, IdeJobs.Project.Replace("<DebugTool>Emulator<", "<DebugTool>" + tool + "<"), "mcu_startup.S", IdeJobs.StartupS);
+        }
+
+        /// <summary>F5 on a project of IdeJobs' program with the startup file given, a breakpoint in main's loop, continue, stop.</summary>
+        internal static string Session(Ide ide, string name, string project, string startup, string startupS)
+        {
+            string dir = ide.Folder(name, "Demo.hrccproj", project, "main.c", IdeJobs.MainC, "inc/app.h", "#define APP_START 5\n", startup, startupS);
             string main = Path.Combine(dir, "main.c");
             string output = ide.Run("open " + Path.Combine(dir, "Demo.hrccproj"), "break " + main + ":6", "debug", "continue", "stop");
             // F5 stops at the reset handler (the program's entry), continue at the breakpoint.
@@ -44,6 +49,24 @@ namespace VSHost.Tests
         {
             string output = Session("daplink", "DAPLink");
             Assert.Equal(File.ReadAllText(Path.Combine(ide.Root, "daplink", "debug", "Demo.hex")), File.ReadAllText(Path.Combine(Here, "DAPServer", "flash.hex")));
+        }
+    }
+
+    /// <summary>The RV32 probe's server (OpenOCD, whose board cfg names an RV32 core) on the RV32 chip MCU32R, built with the RV32 tool chain.</summary>
+    [Collection("Ide")]
+    public class GdbServersRv32 : IClassFixture<ToolChainRoutes.Chains>
+    {
+        readonly ToolChainRoutes.Chains chains;
+        public GdbServersRv32(ToolChainRoutes.Chains chains) { this.chains = chains; }
+
+        /// <summary>OpenOCD: GDB loads the program through it (006's -target-download).</summary>
+        [Fact]
+        public void OpenOcd_F5BreakContinueStop()
+        {
+            chains.Ide.Registry(@"Software\IXBEREX\ToolChains\riscv64-unknown-elf", "path", chains.Rv32, "type", "GCC", "version", "12.2.0", "support", "HR32Bit;CPP;ES32Lib");
+            string project = IdeJobs.Project.Replace("MCU32A", "MCU32R").Replace("mcu_startup.S", "mcu32r_startup.S").Replace("<DebugTool>Emulator<", "<DebugTool>OpenOCD<")
+                .Replace("<Name>Demo</Name>", "<Name>Demo</Name>\n    <ToolChain>riscv64-unknown-elf</ToolChain>");
+            GdbServers.Session(chains.Ide, "openocd", project, "mcu32r_startup.S", ToolChainRoutes.Rv32StartupS);
         }
     }
 }

@@ -70,7 +70,7 @@ namespace VSHost.Tests
         const string BadC = "int broken(void)\n{\n    return undefined_name;\n}\n";
 
         /// <summary>Reset handler of an RV32 chip: stack, .data copied, .bss cleared, then main.</summary>
-        const string Rv32StartupS =
+        internal const string Rv32StartupS =
             "    .section .vectors, \"ax\"\n    .global Reset_Handler\nReset_Handler:\n    la sp, _estack\n" +
             "    la a0, _sdata\n    la a1, _edata\n    la a2, _sidata\n1:  bgeu a0, a1, 2f\n    lw a3, 0(a2)\n    sw a3, 0(a0)\n" +
             "    addi a0, a0, 4\n    addi a2, a2, 4\n    j 1b\n2:  la a0, _sbss\n    la a1, _ebss\n3:  bgeu a0, a1, 4f\n" +
