@@ -49,7 +49,7 @@ static const char *reg_names[NREGS] = {
 static char target_xml[4096];
 
 #define MAX_BPS 64
-static struct { U32 addr; int handle; } bps[MAX_BPS];
+static struct { U32 addr; int type, handle; } bps[MAX_BPS];
 static int nbps;
 
 static int conn = -1;
@@ -201,16 +201,18 @@ static void monitor(const char *hex)
         reply("");
 }
 
-static void breakpoint(int insert, U32 addr)
+/* A breakpoint of GDB's (Z0 software, Z1 hardware: the driver's either way), kept per type and address. */
+static void breakpoint(int insert, int type, U32 addr)
 {
     int i;
-    for (i = 0; i < nbps && bps[i].addr != addr; i++)
+    for (i = 0; i < nbps && (bps[i].addr != addr || bps[i].type != type); i++)
         ;
     if (insert) {
         int h;
         if (i < nbps) { reply("OK"); return; }
         if (nbps == MAX_BPS || (h = jl_set_bp(addr, 0)) <= 0) { reply("E01"); return; }
         bps[nbps].addr = addr;
+        bps[nbps].type = type;
         bps[nbps++].handle = h;
         reply("OK");
     } else {
@@ -289,7 +291,7 @@ static void serve(void)
         case 'Z':
         case 'z':
             if ((pkt[1] == '0' || pkt[1] == '1') && sscanf(pkt + 3, "%lx", &a) == 1)
-                breakpoint(pkt[0] == 'Z', (U32)a);
+                breakpoint(pkt[0] == 'Z', pkt[1] - '0', (U32)a);
             else
                 reply("");
             break;
