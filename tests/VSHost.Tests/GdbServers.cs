@@ -1,0 +1,72 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+using static VSHost.Tests.Ide;
+
+namespace VSHost.Tests
+{
+    /// <summary>
+    /// Debugging an HR32Bit project through each outside GDB server 006 starts (the stand-ins of
+    /// stubs/GdbServers, laid out in the IDE folder): F5 programs the chip the server's way, then a
+    /// breakpoint, continue and stop.
+    /// </summary>
+    [Collection("Ide")]
+    public class GdbServers
+    {
+        readonly Ide ide;
+        public GdbServers(Ide ide) { this.ide = ide; }
+
+        string Session(string name, string tool)
+        {
+            return Session(ide, name, IdeJobs.Project.Replace("<DebugTool>Emulator<", "<DebugTool>" + tool + "<"), "mcu_startup.S", IdeJobs.StartupS);
+        }
+
+        /// <summary>F5 on a project of IdeJobs' program with the startup file given, a breakpoint in main's loop, continue, stop.</summary>
+        internal static string Session(Ide ide, string name, string project, string startup, string startupS)
+        {
+            string dir = ide.Folder(name, "Demo.hrccproj", project, "main.c", IdeJobs.MainC, "inc/app.h", "#define APP_START 5\n", startup, startupS);
+            string main = Path.Combine(dir, "main.c");
+            string output = ide.Run("open " + Path.Combine(dir, "Demo.hrccproj"), "break " + main + ":6", "debug", "continue", "stop");
+            // F5 stops at the reset handler (the program's entry), continue at the breakpoint.
+            Assert.True(output.Contains("[breakpoint] main.c:6 bound"), output);
+            Assert.True(Lines(output, "[stopped]").SingleOrDefault()?.EndsWith("main at main.c:6") == true, output);
+            Assert.True(output.Contains("[event] ProgramDestroy"), output);
+            return output;
+        }
+
+        /// <summary>J-Link: its GDB server from the install folder the registry names; 006 programs the flash through it with the chip's IAP routines.</summary>
+        [Fact]
+        public void JLink_F5BreakContinueStop()
+        {
+            ide.InstallJLink();
+            string output = Session("jlink", "JLink");
+            Assert.Contains("JLinkGDBServerCL: Cortex-M0 connected", output);
+        }
+
+        /// <summary>DAPLink: flash_tool lists the probe and programs the hex; DAPServer serves the board.</summary>
+        [Fact]
+        public void DapLink_F5BreakContinueStop()
+        {
+            string output = Session("daplink", "DAPLink");
+            Assert.Equal(File.ReadAllText(Path.Combine(ide.Root, "daplink", "debug", "Demo.hex")), File.ReadAllText(Path.Combine(Here, "DAPServer", "flash.hex")));
+        }
+    }
+
+    /// <summary>The RV32 probe's server (OpenOCD, whose board cfg names an RV32 core) on the RV32 chip MCU32R, built with the RV32 tool chain.</summary>
+    [Collection("Ide")]
+    public class GdbServersRv32 : IClassFixture<ToolChainRoutes.Chains>
+    {
+        readonly ToolChainRoutes.Chains chains;
+        public GdbServersRv32(ToolChainRoutes.Chains chains) { this.chains = chains; }
+
+        /// <summary>OpenOCD: GDB loads the program through it (006's -target-download).</summary>
+        [Fact]
+        public void OpenOcd_F5BreakContinueStop()
+        {
+            chains.Ide.Registry(@"Software\IXBEREX\ToolChains\riscv64-unknown-elf", "path", chains.Rv32, "type", "GCC", "version", "12.2.0", "support", "HR32Bit;CPP;ES32Lib");
+            string project = IdeJobs.Project.Replace("MCU32A", "MCU32R").Replace("mcu_startup.S", "mcu32r_startup.S").Replace("<DebugTool>Emulator<", "<DebugTool>OpenOCD<")
+                .Replace("<Name>Demo</Name>", "<Name>Demo</Name>\n    <ToolChain>riscv64-unknown-elf</ToolChain>");
+            GdbServers.Session(chains.Ide, "openocd", project, "mcu32r_startup.S", ToolChainRoutes.Rv32StartupS);
+        }
+    }
+}
