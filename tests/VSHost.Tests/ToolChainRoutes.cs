@@ -14,8 +14,9 @@ namespace VSHost.Tests
     /// clang also links, through lld), and the RV32 chip MCU32R (riscv64-unknown-elf-gcc with picolibc, or clang),
     /// debugged on qemu-system-riscv32 through the emulator stand-in. The tool chains are Debian's tools under the
     /// names the IDE calls, in roots laid out as the IDE reads them. An IDE state of its own (Chains), as the tests
-    /// change a tool chain's type between runs.
+    /// change a tool chain's type between runs; in the Ide collection, so its sessions don't race the others for a GDB port.
     /// </summary>
+    [Collection("Ide")]
     public class ToolChainRoutes : IClassFixture<ToolChainRoutes.Chains>
     {
         /// <summary>
