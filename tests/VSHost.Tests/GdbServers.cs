@@ -59,14 +59,27 @@ namespace VSHost.Tests
         readonly ToolChainRoutes.Chains chains;
         public GdbServersRv32(ToolChainRoutes.Chains chains) { this.chains = chains; }
 
+        /// <summary>F5 through the DebugTool's server on a project of the chip MCU32R on the RV32 tool chain, then a breakpoint, continue, stop.</summary>
+        void Session(string name, string tool)
+        {
+            chains.Ide.Registry(@"Software\IXBEREX\ToolChains\riscv64-unknown-elf", "path", chains.Rv32, "type", "GCC", "version", "12.2.0", "support", "HR32Bit;CPP;ES32Lib");
+            string project = IdeJobs.Project.Replace("MCU32A", "MCU32R").Replace("mcu_startup.S", "mcu32r_startup.S").Replace("<DebugTool>Emulator<", "<DebugTool>" + tool + "<")
+                .Replace("<Name>Demo</Name>", "<Name>Demo</Name>\n    <ToolChain>riscv64-unknown-elf</ToolChain>");
+            GdbServers.Session(chains.Ide, name, project, "mcu32r_startup.S", ToolChainRoutes.Rv32StartupS);
+        }
+
         /// <summary>OpenOCD: GDB loads the program through it (006's -target-download).</summary>
         [Fact]
         public void OpenOcd_F5BreakContinueStop()
         {
-            chains.Ide.Registry(@"Software\IXBEREX\ToolChains\riscv64-unknown-elf", "path", chains.Rv32, "type", "GCC", "version", "12.2.0", "support", "HR32Bit;CPP;ES32Lib");
-            string project = IdeJobs.Project.Replace("MCU32A", "MCU32R").Replace("mcu_startup.S", "mcu32r_startup.S").Replace("<DebugTool>Emulator<", "<DebugTool>OpenOCD<")
-                .Replace("<Name>Demo</Name>", "<Name>Demo</Name>\n    <ToolChain>riscv64-unknown-elf</ToolChain>");
-            GdbServers.Session(chains.Ide, "openocd", project, "mcu32r_startup.S", ToolChainRoutes.Rv32StartupS);
+            Session("openocd", "OpenOCD");
+        }
+
+        /// <summary>CK-Link: 006 programs the flash through the server with the chip's IAP routines, then resets the board (the CK gdb's reset).</summary>
+        [Fact]
+        public void CkLink_F5BreakContinueStop()
+        {
+            Session("cklink", "CKLink");
         }
     }
 }

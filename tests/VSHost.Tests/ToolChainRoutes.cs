@@ -46,9 +46,12 @@ namespace VSHost.Tests
                 Directory.CreateDirectory(Path.Combine(Rv32, "clang"));
                 // Debian's gcc has no libc of its own: picolibc's specs give it one.
                 Script(Path.Combine(Rv32, "bin", "riscv64-unknown-elf-gcc.exe"), "/usr/bin/riscv64-unknown-elf-gcc --specs=picolibc.specs");
-                foreach (string t in new[] { "objcopy", "size" })
+                foreach (string t in new[] { "objcopy", "objdump", "size" })
                     Script(Path.Combine(Rv32, "bin", "riscv64-unknown-elf-" + t + ".exe"), "/usr/bin/riscv64-unknown-elf-" + t);
-                Script(Path.Combine(Rv32, "bin", "riscv64-unknown-elf-gdb.exe"), "gdb-multiarch");
+                // The CK tool chain's gdb has a reset command (the target reset through the server), which 006 sends on
+                // CK-Link: here a gdb script, the reset as the CK-Link stand-in takes it, and gdb's registers read again.
+                File.WriteAllText(Path.Combine(Rv32, "bin", "reset.gdb"), "define reset\n  monitor system_reset\n  maintenance flush register-cache\nend\n");
+                Script(Path.Combine(Rv32, "bin", "riscv64-unknown-elf-gdb.exe"), "gdb-multiarch -x \"" + Path.Combine(Rv32, "bin", "reset.gdb") + "\"");
                 // The tool chain's clang targets RV32 and hands its assembly to the tool chain's GNU as, which takes
                 // the IDE's -Wa,--gdwarf2.
                 Script(Path.Combine(Rv32, "clang", "clang.exe"), "clang --target=riscv32-unknown-elf --gcc-toolchain=/usr -fno-integrated-as -B\"" + Path.Combine(Rv32, "clang") + "\"");
