@@ -24,14 +24,6 @@ namespace VSHost
 {
     static partial class Program
     {
-        /// <summary>The language service's view filter on the document's view, made as the code window manager makes it when it first sees the view.</summary>
-        static IOleCommandTarget ViewFilterOf(Doc d)
-        {
-            if (d.Filter == null)
-                ErrorHandler.ThrowOnFailure(new CodeWindowManager(d.Language, new Com(typeof(IVsCodeWindow)).As<IVsCodeWindow>(), d.Source).OnNewView(d.View));
-            return d.Filter;
-        }
-
         /// <summary>The opened file's first parse (ParseReason.Check, as the source starts it at idle time), with the sink the editor reads its hidden regions from.</summary>
         static AuthoringSink Check(Doc d)
         {
@@ -63,7 +55,7 @@ namespace VSHost
         {
             string[] a = args.Split(' ');
             Doc d = OpenDoc(a[0]);
-            IOleCommandTarget filter = ViewFilterOf(d);
+            IOleCommandTarget filter = d.Filter;
             Check(d);
             d.Highlighted = null;
             d.View.SetSelection(int.Parse(a[1]) - 1, int.Parse(a[2]) - 1, int.Parse(a[1]) - 1, int.Parse(a[2]) - 1);
@@ -80,7 +72,7 @@ namespace VSHost
         {
             string[] a = args.Split(' ');
             Doc d = OpenDoc(a[0]);
-            IOleCommandTarget filter = ViewFilterOf(d);
+            IOleCommandTarget filter = d.Filter;
             int line = int.Parse(a[1]) - 1, col = int.Parse(a[2]) - 1;
             d.View.SetSelection(line, col, line, col);
             Guid group = typeof(VSConstants.VSStd2KCmdID).GUID;
@@ -132,7 +124,7 @@ namespace VSHost
             int line = int.Parse(a[1]) - 1, col = int.Parse(a[2]) - 1;
             d.View.SetSelection(line, col, line, col);
             Guid group = typeof(VSConstants.VSStd2KCmdID).GUID;
-            ViewFilterOf(d).Exec(ref group, (uint)VSConstants.VSStd2KCmdID.DOUBLECLICK, 0, IntPtr.Zero, IntPtr.Zero);
+            d.Filter.Exec(ref group, (uint)VSConstants.VSStd2KCmdID.DOUBLECLICK, 0, IntPtr.Zero, IntPtr.Zero);
             Say("[selection] " + At(d.AnchorLine, d.AnchorCol) + "-" + At(d.CaretLine, d.CaretCol));
         }
 
@@ -148,7 +140,7 @@ namespace VSHost
         /// </summary>
         static bool ContextCommand(Doc d, string name, Guid group, uint id)
         {
-            IOleCommandTarget filter = ViewFilterOf(d);
+            IOleCommandTarget filter = d.Filter;
             var status = new[] { new OLECMD { cmdID = id } };
             filter.QueryStatus(ref group, 1, status, IntPtr.Zero);
             if ((status[0].cmdf & (uint)OLECMDF.OLECMDF_ENABLED) == 0) { Say("[" + name + "] disabled"); return false; }

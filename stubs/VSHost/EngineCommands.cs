@@ -158,7 +158,7 @@ namespace VSHost
             string file = FileLine(at, out line);
             Doc d = OpenDoc(file);
             d.View.SetSelection(line - 1, 0, line - 1, 0);
-            IOleCommandTarget filter = ViewFilterOf(d);
+            IOleCommandTarget filter = d.Filter;
             Guid group = typeof(VSConstants.VSStd97CmdID).GUID;
             uint id = (uint)VSConstants.VSStd97CmdID.RunToCursor;
             var status = new[] { new OLECMD { cmdID = id } };

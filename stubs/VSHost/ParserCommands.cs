@@ -54,7 +54,7 @@ namespace VSHost
         static void QuickInfo(string args)
         {
             Doc d = Caret(args);
-            var filter = (IVsTextViewFilter)ViewFilterOf(d);
+            var filter = (IVsTextViewFilter)d.Filter;
             string text = null;
             int hr = VSConstants.E_PENDING;
             // As the editor's hover timer does: asked again while the answer is pending (at most 10 s).
@@ -75,7 +75,7 @@ namespace VSHost
         static void MethodTip(string args)
         {
             Doc d = Caret(args);
-            IOleCommandTarget filter = ViewFilterOf(d);
+            IOleCommandTarget filter = d.Filter;
             d.TipWindow = null;
             IntPtr ch = Marshal.AllocCoTaskMem(16);
             try
@@ -124,7 +124,7 @@ namespace VSHost
         {
             Doc d = Caret(args);
             Guid group = typeof(VSConstants.VSStd2KCmdID).GUID;
-            ViewFilterOf(d).Exec(ref group, (uint)VSConstants.VSStd2KCmdID.ECMD_LEFTCLICK, 0, IntPtr.Zero, IntPtr.Zero);
+            d.Filter.Exec(ref group, (uint)VSConstants.VSStd2KCmdID.ECMD_LEFTCLICK, 0, IntPtr.Zero, IntPtr.Zero);
             Idle(1500);
             DropdownBar bar;
             if (!shell.Editor.Bars.TryGetValue(d, out bar)) { Say("[dropdown] none"); return; }
@@ -145,7 +145,7 @@ namespace VSHost
             Doc d = Caret(args);
             shell.Editor.CodeDefContext = null;
             Guid group = typeof(VSConstants.VSStd2KCmdID).GUID;
-            ViewFilterOf(d).Exec(ref group, (uint)VSConstants.VSStd2KCmdID.ECMD_LEFTCLICK, 0, IntPtr.Zero, IntPtr.Zero);
+            d.Filter.Exec(ref group, (uint)VSConstants.VSStd2KCmdID.ECMD_LEFTCLICK, 0, IntPtr.Zero, IntPtr.Zero);
             WaitForParse(d, () => shell.Editor.CodeDefContext != null);
             IVsCodeDefViewContext c = shell.Editor.CodeDefContext;
             uint count = 0, line, col;

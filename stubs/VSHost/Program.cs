@@ -467,16 +467,14 @@ namespace VSHost
         /// <summary>
         /// Edit.CommentSelection / UncommentSelection on whole lines (from 1): the lines are selected
         /// in the view and the command goes, after its status (as a menu shows it), into the view's
-        /// command chain, where the language service's view filter (made when the code window
-        /// manager first sees the view) edits the buffer.
+        /// command chain, where the language service's view filter (made when the document's code
+        /// window was adorned) edits the buffer.
         /// </summary>
         static void Comment(string args, VSConstants.VSStd2KCmdID id)
         {
             string[] a = args.Split(' ');
             Doc d = OpenDoc(a[0]);
             int l1 = int.Parse(a[1]) - 1, l2 = int.Parse(a[2]) - 1;
-            if (d.Filter == null)
-                ErrorHandler.ThrowOnFailure(new CodeWindowManager(d.Language, new Com(typeof(IVsCodeWindow)).As<IVsCodeWindow>(), d.Source).OnNewView(d.View));
             d.View.SetSelection(l1, 0, l2, d.Lines[l2].Length);
             Guid group = typeof(VSConstants.VSStd2KCmdID).GUID;
             var status = new[] { new Microsoft.VisualStudio.OLE.Interop.OLECMD { cmdID = (uint)id } };
