@@ -689,12 +689,13 @@ namespace JLinkServer
                 uint type = Convert.ToUInt32(m.Result("${type}"), 16);
                 uint address = Convert.ToUInt32(m.Result("${address}"), 16);
                 int length = Convert.ToInt32(m.Result("${length}"), 16);
-                if (PointsHandle.ContainsKey((ulong)type << 32 | address))
+                ulong key = (ulong)type << 32 | address;
+                if (PointsHandle.ContainsKey(key))
                 {
-                    int _result = JLINKARM.ClrBPEx(PointsHandle[(ulong)type << 32 | address]);
+                    int _result = JLINKARM.ClrBPEx(PointsHandle[key]);
                     if (_result == 0)
                     {
-                        PointsHandle.Remove((ulong)type << 32 | address);
+                        PointsHandle.Remove(key);
                         HandleSend("OK");
                         return;
                     }
