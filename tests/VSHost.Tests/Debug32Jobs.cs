@@ -19,10 +19,9 @@ namespace VSHost.Tests
 
         string[] Session(string name, string tool)
         {
-            string dir = ide.Folder(name, "Demo.hrccproj", IdeJobs.Project.Replace("<DebugTool>Emulator<", "<DebugTool>" + tool + "<"),
-                "main.c", IdeJobs.MainC, "inc/app.h", "#define APP_START 5\n", "mcu_startup.S", IdeJobs.StartupS);
-            string main = Path.Combine(dir, "main.c");
-            return new[] { "open " + Path.Combine(dir, "Demo.hrccproj"), "break " + main + ":6", "debug", "continue", "step", "mem 0x20000000 4", "regs", "stop" };
+            string project = IdeJobs.DemoProject(ide, name, IdeJobs.Project.Replace("<DebugTool>Emulator<", "<DebugTool>" + tool + "<"), "mcu_startup.S", IdeJobs.StartupS);
+            string main = Path.Combine(Path.GetDirectoryName(project), "main.c");
+            return new[] { "open " + project, "break " + main + ":6", "debug", "continue", "step", "mem 0x20000000 4", "regs", "stop" };
         }
 
         /// <summary>F5 to the reset handler, the breakpoint, a step over the loop's line, counter and the registers, stop.</summary>

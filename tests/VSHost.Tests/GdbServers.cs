@@ -18,15 +18,14 @@ namespace VSHost.Tests
 
         string Session(string name, string tool)
         {
-            return Session(ide, name, IdeJobs.Project.Replace("<DebugTool>Emulator<", "<DebugTool>" + tool + "<"), "mcu_startup.S", IdeJobs.StartupS);
+            return Session(ide, IdeJobs.DemoProject(ide, name, IdeJobs.Project.Replace("<DebugTool>Emulator<", "<DebugTool>" + tool + "<"), "mcu_startup.S", IdeJobs.StartupS));
         }
 
-        /// <summary>F5 on a project of IdeJobs' program with the startup file given, a breakpoint in main's loop, continue, stop.</summary>
-        internal static string Session(Ide ide, string name, string project, string startup, string startupS)
+        /// <summary>F5 on a project of IdeJobs' program, a breakpoint in main's loop, continue, stop.</summary>
+        internal static string Session(Ide ide, string project)
         {
-            string dir = ide.Folder(name, "Demo.hrccproj", project, "main.c", IdeJobs.MainC, "inc/app.h", "#define APP_START 5\n", startup, startupS);
-            string main = Path.Combine(dir, "main.c");
-            string output = ide.Run("open " + Path.Combine(dir, "Demo.hrccproj"), "break " + main + ":6", "debug", "continue", "stop");
+            string main = Path.Combine(Path.GetDirectoryName(project), "main.c");
+            string output = ide.Run("open " + project, "break " + main + ":6", "debug", "continue", "stop");
             // F5 stops at the reset handler (the program's entry), continue at the breakpoint.
             Assert.True(output.Contains("[breakpoint] main.c:6 bound"), output);
             Assert.True(Lines(output, "[stopped]").SingleOrDefault()?.EndsWith("main at main.c:6") == true, output);
@@ -62,10 +61,8 @@ namespace VSHost.Tests
         /// <summary>F5 through the DebugTool's server on a project of the chip MCU32R on the RV32 tool chain, then a breakpoint, continue, stop.</summary>
         void Session(string name, string tool)
         {
-            chains.Ide.Registry(@"Software\IXBEREX\ToolChains\riscv64-unknown-elf", "path", chains.Rv32, "type", "GCC", "version", "12.2.0", "support", "HR32Bit;CPP;ES32Lib");
-            string project = IdeJobs.Project.Replace("MCU32A", "MCU32R").Replace("mcu_startup.S", "mcu32r_startup.S").Replace("<DebugTool>Emulator<", "<DebugTool>" + tool + "<")
-                .Replace("<Name>Demo</Name>", "<Name>Demo</Name>\n    <ToolChain>riscv64-unknown-elf</ToolChain>");
-            GdbServers.Session(chains.Ide, name, project, "mcu32r_startup.S", ToolChainRoutes.Rv32StartupS);
+            chains.Rv32ToolChain("GCC");
+            GdbServers.Session(chains.Ide, chains.Rv32Project(name, tool));
         }
 
         /// <summary>OpenOCD: GDB loads the program through it (006's -target-download).</summary>

@@ -54,7 +54,13 @@ namespace VSHost.Tests
 
         string NewProject(string name)
         {
-            return Path.Combine(ide.Folder(name, "Demo.hrccproj", Project, "main.c", MainC, "inc/app.h", "#define APP_START 5\n", "mcu_startup.S", StartupS), "Demo.hrccproj");
+            return DemoProject(ide, name, Project, "mcu_startup.S", StartupS);
+        }
+
+        /// <summary>A folder with this program (main.c, inc/app.h) and a startup file, in a project of the given text; the project's path.</summary>
+        internal static string DemoProject(Ide ide, string name, string project, string startup, string startupS)
+        {
+            return Path.Combine(ide.Folder(name, "Demo.hrccproj", project, "main.c", MainC, "inc/app.h", "#define APP_START 5\n", startup, startupS), "Demo.hrccproj");
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -67,6 +66,20 @@ namespace VSHost.Tests
                 Process.Start("ln", "-s \"" + target + "\" \"" + path + "\"").WaitForExit();
             }
 
+            /// <summary>The RV32 tool chain, of the type given.</summary>
+            public void Rv32ToolChain(string type)
+            {
+                Ide.Registry(@"Software\IXBEREX\ToolChains\riscv64-unknown-elf", "path", Rv32, "type", type, "version", "12.2.0", "support", "HR32Bit;CPP;ES32Lib");
+            }
+
+            /// <summary>IdeJobs' program in a project for the chip MCU32R on the RV32 tool chain, debugged with the tool given; the project's path.</summary>
+            public string Rv32Project(string name, string tool)
+            {
+                string project = IdeJobs.Project.Replace("MCU32A", "MCU32R").Replace("mcu_startup.S", "mcu32r_startup.S").Replace("<DebugTool>Emulator<", "<DebugTool>" + tool + "<")
+                    .Replace("<Name>Demo</Name>", "<Name>Demo</Name>\n    <ToolChain>riscv64-unknown-elf</ToolChain>");
+                return IdeJobs.DemoProject(Ide, name, project, "mcu32r_startup.S", Rv32StartupS);
+            }
+
             public void Dispose() { Ide.Dispose(); }
         }
 
@@ -74,7 +87,7 @@ namespace VSHost.Tests
         const string BadC = "int broken(void)\n{\n    return undefined_name;\n}\n";
 
         /// <summary>Reset handler of an RV32 chip: stack, .data copied, .bss cleared, then main.</summary>
-        internal const string Rv32StartupS =
+        const string Rv32StartupS =
             "    .section .vectors, \"ax\"\n    .global Reset_Handler\nReset_Handler:\n    la sp, _estack\n" +
             "    la a0, _sdata\n    la a1, _edata\n    la a2, _sidata\n1:  bgeu a0, a1, 2f\n    lw a3, 0(a2)\n    sw a3, 0(a0)\n" +
             "    addi a0, a0, 4\n    addi a2, a2, 4\n    j 1b\n2:  la a0, _sbss\n    la a1, _ebss\n3:  bgeu a0, a1, 4f\n" +
@@ -89,32 +102,10 @@ namespace VSHost.Tests
             ide.Registry(@"Software\IXBEREX\ToolChains\arm-none-eabi", "path", ide.ToolChain, "type", type, "version", "12.2.1", "support", "HR32Bit;CPP;ES32Lib;CPPLib");
         }
 
-        void Rv32ToolChain(string type)
-        {
-            ide.Registry(@"Software\IXBEREX\ToolChains\riscv64-unknown-elf", "path", chains.Rv32, "type", type, "version", "12.2.0", "support", "HR32Bit;CPP;ES32Lib");
-        }
-
-        /// <summary>
-        /// New Project HR32Bit in the folder, with a startup file when the template has none, and the files given;
-        /// then the commands.
-        /// </summary>
+        /// <summary>New Project HR32Bit in the folder (the template's startup file with it), the files' text.c added; then the commands.</summary>
         string[] NewProject(string dir, string files, params string[] commands)
         {
-            var all = new List<string> { "new HR32Bit " + dir + " Demo" };
-            if (Directory.GetFiles(Path.Combine(Here, "Templates", "Projects", "HR32Bit"), "*_startup.S").Length == 0)
-                all.Add("add " + Path.Combine(files, "mcu_startup.S"));
-            all.Add("add " + Path.Combine(files, "text.c"));
-            all.AddRange(commands);
-            return all.ToArray();
-        }
-
-        /// <summary>An RV32 project for the chip MCU32R on the RV32 tool chain, debugged on the emulator.</summary>
-        string Rv32Project(string name)
-        {
-            string project = IdeJobs.Project.Replace("MCU32A", "MCU32R").Replace("mcu_startup.S", "mcu32r_startup.S")
-                .Replace("<Name>Demo</Name>", "<Name>Demo</Name>\n    <ToolChain>riscv64-unknown-elf</ToolChain>");
-            return Path.Combine(ide.Folder(name, "Demo.hrccproj", project, "main.c", IdeJobs.MainC, "inc/app.h", "#define APP_START 5\n",
-                "mcu32r_startup.S", Rv32StartupS), "Demo.hrccproj");
+            return new[] { "new HR32Bit " + dir + " Demo", "add " + Path.Combine(files, "text.c") }.Concat(commands).ToArray();
         }
 
         static string ElfMachine(string elf)
@@ -128,7 +119,7 @@ namespace VSHost.Tests
         {
             ArmToolChain("LLVM");
             string dir = Path.Combine(ide.Root, "clang-llvm");
-            string files = ide.Folder("clang-llvm-files", "mcu_startup.S", IdeJobs.StartupS, "text.c", TextC, "bad.c", BadC);
+            string files = ide.Folder("clang-llvm-files", "text.c", TextC, "bad.c", BadC);
 
             string output = ide.Run(NewProject(dir, files, "build", "add " + Path.Combine(files, "bad.c"), "build"));
 
@@ -149,7 +140,7 @@ namespace VSHost.Tests
         {
             ArmToolChain("ES32CC");
             string dir = Path.Combine(ide.Root, "clang-es32cc");
-            string files = ide.Folder("clang-es32cc-files", "mcu_startup.S", IdeJobs.StartupS, "text.c", TextC);
+            string files = ide.Folder("clang-es32cc-files", "text.c", TextC);
 
             string output = ide.Run(NewProject(dir, files, "build"));
 
@@ -162,8 +153,8 @@ namespace VSHost.Tests
         [Fact]
         public void Rv32_GccBuild_DebugOnQemuRiscv32_BreakContinueStop()
         {
-            Rv32ToolChain("GCC");
-            string project = Rv32Project("rv32-gcc");
+            chains.Rv32ToolChain("GCC");
+            string project = chains.Rv32Project("rv32-gcc", "Emulator");
             string dir = Path.GetDirectoryName(project);
 
             string output = ide.Run("open " + project, "break " + Path.Combine(dir, "main.c") + ":6", "debug", "continue", "mem 0x20000000 4", "stop");
@@ -184,8 +175,8 @@ namespace VSHost.Tests
         [Fact]
         public void Rv32_ClangBuild()
         {
-            Rv32ToolChain("LLVM");
-            string project = Rv32Project("rv32-clang");
+            chains.Rv32ToolChain("LLVM");
+            string project = chains.Rv32Project("rv32-clang", "Emulator");
             string debug = Path.Combine(Path.GetDirectoryName(project), "debug");
 
             string output = ide.Run("open " + project, "build");
