@@ -42,7 +42,7 @@ namespace VSHost.Tests
             "    return total;\n" +                        // 17
             "}\n";                                         // 18
 
-        const string StartS = "    .syntax unified\n    .thumb\nReset_Handler:\n    movs r0, #1\n    ADDS r0, r0, #2\n    b Reset_Handler\n";
+        const string StartS = "    .syntax unified\n    .thumb\nReset_Handler:\n    movs r0, #1\n    ADDS r0, r0, #2\n    bne Reset_Handler\n";
 
         readonly Ide ide;
         public ParserJobs(Ide ide) { this.ide = ide; }
@@ -145,8 +145,9 @@ namespace VSHost.Tests
 
             Assert.Contains("[colors] 4: movs=Keyword r0=Text ,=Text #1=Number", output);
             Assert.Contains("[colors] 5: ADDS=Keyword", output);
+            Assert.Contains("[colors] 6: bne=Keyword", output);
             string list = Lines(output, "[complete] ").Single() + " ";
-            foreach (string m in new[] { " MOVS ", " movs ", " ADDS ", " BL ", " .thumb " })
+            foreach (string m in new[] { " MOVS ", " movs ", " ADDS ", " BL ", " BNE ", " .thumb " })
                 Assert.Contains(m, list);
         }
     }
