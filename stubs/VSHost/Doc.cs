@@ -33,7 +33,7 @@ namespace VSHost
         public IScanner Scanner;
         /// <summary>The view's event sinks (IVsTextViewEvents: a language service's view filter), told when the view gets focus.</summary>
         public readonly List<IVsTextViewEvents> ViewEvents = new List<IVsTextViewEvents>();
-        /// <summary>The tip window the view last showed (UpdateTipWindow): a method tip's.</summary>
+        /// <summary>The tip window the view last showed (UpdateTipWindow): a method tip's; null once it is dismissed.</summary>
         public IVsTipWindow TipWindow;
         /// <summary>The buffer's event sinks (IVsTextLinesEvents: the language service's source), told of each change of its text.</summary>
         public readonly List<IVsTextLinesEvents> LinesEvents = new List<IVsTextLinesEvents>();
@@ -108,8 +108,8 @@ namespace VSHost
             view.On["RemoveCommandFilter"] = a => 0;
             // HighlightMatchingBrace(dwFlags, cSpans, rgBaseSpans)
             view.On["HighlightMatchingBrace"] = a => { Highlighted = (TextSpan[])((TextSpan[])a[2]).Clone(); return 0; };
-            // UpdateTipWindow(pTipWindow, dwFlags): a method tip shown (or moved) over the view.
-            view.On["UpdateTipWindow"] = a => { TipWindow = (IVsTipWindow)a[0]; return 0; };
+            // UpdateTipWindow(pTipWindow, dwFlags): a method tip shown (or moved) over the view, or dismissed (UTW_DISMISS).
+            view.On["UpdateTipWindow"] = a => { TipWindow = ((uint)a[1] & (uint)TipWindowFlags.UTW_DISMISS) != 0 ? null : (IVsTipWindow)a[0]; return 0; };
             // IConnectionPointContainer: the view's events, which a language service's view filter listens to
             view.On["FindConnectionPoint"] = a =>
             {

@@ -85,11 +85,11 @@ namespace VSHost.Tests
         }
 
         [Fact]
-        public void MethodTip_TypingAnOpeningParenthesisAfterAFunctionsName()
+        public void MethodTip_TypingAnOpeningParenthesisAfterAFunctionsName_ThenAfterAStructVariable()
         {
-            string output = Run("methodtip", MainC.Replace("area(p, 2);", "area"), "methodtip main.c 16 17");
+            string output = Run("methodtip", MainC.Replace("area(p, 2);", "area"), "methodtip main.c 16 17", "methodtip main.c 14 7");
 
-            Assert.Equal("[methodtip] 1/1: int area(Shape *,int) | parameter: Shape *", Lines(output, "[methodtip] ").Single());
+            Assert.Equal(new[] { "[methodtip] 1/1: int area(Shape *,int) | parameter: Shape *", "[methodtip] none" }, Lines(output, "[methodtip] "));
         }
 
         [Fact]
