@@ -33,18 +33,22 @@ namespace VSHost.Tests
             Assert.Contains("[message] : 从项目中移除该筛选器及其中的文件？", output);
         }
 
-        /// <summary>Values entered on the Compile page are applied and saved.</summary>
+        /// <summary>
+        /// Values entered on the Compile page of a new HR32Bit project are applied and saved, with the
+        /// whole memory layout, so the project still builds: the RAM start reaches the linker script.
+        /// </summary>
         [Fact]
-        public void CompilePage_ValuesAreAppliedAndSaved()
+        public void CompilePage_ValuesAreAppliedAndSaved_AndTheProjectBuilds()
         {
-            string dir = ide.Folder("compile-page", "Demo.hrccproj", IdeJobs.Project, "main.c", IdeJobs.MainC);
-            string project = Path.Combine(dir, "Demo.hrccproj");
+            string dir = Path.Combine(ide.Root, "compile-page");
 
-            string output = ide.Run("open " + project, "pages CompilePropertyPage GCCCDefine=LED=1 GCCCInclude=drivers", "save");
+            string output = ide.Run("new HR32Bit " + dir + " Gear", "pages CompilePropertyPage GCCCDefine=LED=1 GCCCInclude=drivers GCCRamAddress=0x20000400", "save", "build");
 
             Assert.Contains("[pages] CompilePropertyPage applied", output);
-            string saved = File.ReadAllText(project);
+            string saved = File.ReadAllText(Path.Combine(dir, "Gear.hrccproj"));
             Assert.True(saved.Contains("<GCCCDefine>LED=1</GCCCDefine>") && saved.Contains("<GCCCInclude>drivers</GCCCInclude>"), saved);
+            Assert.True(output.Contains("[build] succeeded"), output);
+            Assert.Contains("ORIGIN = 0x20000400", File.ReadAllText(Path.Combine(dir, "Default.ld")));
         }
 
         /// <summary>A new HR32Bit project, from its template with the chip's startup file, builds as it is.</summary>
