@@ -243,7 +243,8 @@ namespace IXBEREX.ProjectManager
             // The memory check runs only for HR32Bit and CPP. Start address plus size must not
             // exceed twice dc[0]. With dc[0] = 4096 the limit is 0x2000, so 0x1000 + 0x1800 =
             // 0x2800 is rejected. Both values are parsed as hex with an optional "0x" prefix. A
-            // property that is missing counts as "0".
+            // property that is missing counts as "0"; a start address that holds the banks (a chip
+            // change's SetMemoryAssignToDefault) counts with ROM1's start.
             if (proj.GetProjectProperty("ProjectType") == "HR32Bit"||proj.GetProjectProperty("ProjectType") =="CPP") {
                 string[] dc = chip_config.GetChipInfo(chip);
                 int rom_size = Convert.ToInt32(dc[0]) * 2;
@@ -256,7 +257,7 @@ namespace IXBEREX.ProjectManager
                         rom_address = pp.Value.ToString();
                     }
                 }
-                if(Convert.ToInt32(rom_address,16)+Convert.ToInt32(rom_size2, 16)>rom_size){
+                if(Convert.ToInt32(LDConfig.RomStart(rom_address),16)+Convert.ToInt32(rom_size2, 16)>rom_size){
                     MessageBox.Show(Resources.RomOutOfRange);
                     // Returns before any property is written, so nothing from this apply is saved
                     // and the page stays dirty.

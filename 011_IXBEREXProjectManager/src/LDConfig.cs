@@ -86,6 +86,15 @@ namespace IXBEREX.ProjectManager
             }
         }
 
+        /// <summary>
+        /// ROM1's start address when a GCCRomAddress value holds the banks; any other value as it is.
+        /// </summary>
+        public static string RomStart(string value)
+        {
+            Tuple<string, string> rom1;
+            return ReadBanks(value).TryGetValue("ROM1", out rom1) ? rom1.Item1 : value;
+        }
+
         private void Save()
         {
             Dictionary<string, Tuple<string, string>> banks = new Dictionary<string, Tuple<string, string>>();

@@ -541,7 +541,7 @@ namespace IXBEREX.ProjectManager
                 else
                 {
                     ram_start = Convert.ToInt32(ram_str, 16);
-                    rom_start = Convert.ToInt32(rom_str, 16);
+                    rom_start = Convert.ToInt32(LDConfig.RomStart(rom_str), 16);
                     ram_range = Convert.ToInt32(ram_range_str, 16);
                     rom_range = Convert.ToInt32(rom_range_str, 16);
                 }
