@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -21,12 +22,13 @@ namespace VSHost.Tests
             return Session(ide, IdeJobs.DemoProject(ide, name, IdeJobs.Project.Replace("<DebugTool>Emulator<", "<DebugTool>" + tool + "<"), "mcu_startup.S", IdeJobs.StartupS));
         }
 
-        /// <summary>F5 on a project of IdeJobs' program, a breakpoint in main's loop, continue, stop.</summary>
+        /// <summary>F5 on a project of IdeJobs' program, a breakpoint in main's loop, F5's stop's stack, continue, counter's value, stop.</summary>
         internal static string Session(Ide ide, string project)
         {
             string main = Path.Combine(Path.GetDirectoryName(project), "main.c");
-            string output = ide.Run("open " + project, "break " + main + ":6", "debug", "continue", "stop");
-            // F5 stops at the reset handler (the program's entry), continue at the breakpoint.
+            string output = ide.Run("open " + project, "break " + main + ":6", "debug", "stack", "continue", "watch counter", "stop");
+            // F5 stops at the reset handler (the program's entry), continue at the breakpoint with the program's first values.
+            Assert.True(output.Contains("[watch] counter = 5 (volatile int)"), output);
             Assert.True(output.Contains("[breakpoint] main.c:6 bound"), output);
             Assert.True(Lines(output, "[stopped]").SingleOrDefault()?.EndsWith("main at main.c:6") == true, output);
             Assert.True(output.Contains("[event] ProgramDestroy"), output);
@@ -59,17 +61,21 @@ namespace VSHost.Tests
         public GdbServersRv32(ToolChainRoutes.Chains chains) { this.chains = chains; }
 
         /// <summary>F5 through the DebugTool's server on a project of the chip MCU32R on the RV32 tool chain, then a breakpoint, continue, stop.</summary>
-        void Session(string name, string tool)
+        string Session(string name, string tool)
         {
             chains.Rv32ToolChain("GCC");
-            GdbServers.Session(chains.Ide, chains.Rv32Project(name, tool));
+            return GdbServers.Session(chains.Ide, chains.Rv32Project(name, tool));
         }
 
-        /// <summary>OpenOCD: GDB loads the program through it (006's -target-download).</summary>
+        /// <summary>OpenOCD: GDB loads the program through it (006's -target-download), then 006 resets the core (monitor reset).</summary>
         [Fact]
         public void OpenOcd_F5BreakContinueStop()
         {
-            Session("openocd", "OpenOCD");
+            string output = Session("openocd", "OpenOCD");
+            // F5 stops one instruction (la's 4-byte auipc) into the reset handler, at its address in the ELF.
+            var nm = Process.Start(new ProcessStartInfo("riscv64-unknown-elf-nm", "\"" + Path.Combine(chains.Ide.Root, "openocd", "debug", "Demo.elf") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            uint reset = System.Convert.ToUInt32(nm.StandardOutput.ReadToEnd().Split('\n').Single(l => l.EndsWith(" Reset_Handler")).Substring(0, 8), 16);
+            Assert.Contains("[stack]  -2 : Reset_Handler 0x" + (reset + 4).ToString("x8") + " at ", output);
         }
 
         /// <summary>CK-Link: 006 programs the flash through the server with the chip's IAP routines, then resets the board (the CK gdb's reset).</summary>
