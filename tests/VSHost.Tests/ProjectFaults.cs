@@ -66,7 +66,7 @@ namespace VSHost.Tests
         /// <summary>
         /// Import Chip takes a chip pack (.esc: a zip with a Readme and the chip's files) picked in
         /// its Open File dialog; once confirmed, Chip Select offers the new chip. A pack without a
-        /// Readme is refused.
+        /// Readme is refused. OK on the Compile page then applies on the new chip.
         /// </summary>
         [Fact]
         public void ImportChip_PackWithReadme_ChipSelectOffersTheChip()
@@ -81,7 +81,8 @@ namespace VSHost.Tests
                 string output = ide.Run("new HR32Bit " + Path.Combine(ide.Root, "import") + " Blinky",
                     "answer fileNameComboBox=" + bad, "command ImportChip",
                     "answer fileNameComboBox=" + good + " ; Yes", "command ImportChip",
-                    "answer lstChips=MCU32T lstChips", "command ChipSelect");
+                    "answer lstChips=MCU32T lstChips", "command ChipSelect",
+                    "pages CompilePropertyPage GCCCDefine=X=1");
 
                 string[] dialogs = Ide.Lines(output, "[dialog] ");
                 Assert.True(dialogs.Length == 11, output);
@@ -90,6 +91,8 @@ namespace VSHost.Tests
                 Assert.Equal("[dialog] Yes", dialogs[6]);
                 Assert.Equal("[dialog] 芯片包导入成功。", dialogs[7]);
                 Assert.Equal("[dialog] lstChips: MCU32T", dialogs[9]);
+                // The chip change keeps the memory banks in GCCRomAddress; the Compile page's ROM check reads ROM1's start from them.
+                Assert.True(output.Contains("[pages] CompilePropertyPage applied"), output);
             }
             finally
             {
