@@ -178,12 +178,13 @@ namespace CommunicationDLL
         public uint Close()
         {
             try {
-                if (m_port.IsOpen == true) {
-                    // The reader is aborted before the port closes, because its loop would
-                    // otherwise reopen the port.
+                // The reader is aborted before the port closes, because its loop would
+                // otherwise reopen the port.
+                if (read_thread != null) {
                     read_thread.Abort();
                     read_thread = null;
-
+                }
+                if (m_port.IsOpen == true) {
                     m_port.Close();
                 }
             }
