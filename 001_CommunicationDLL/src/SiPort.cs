@@ -252,7 +252,7 @@ namespace CommunicationDLL
             {
                 int size = Marshal.SizeOf(overlapped);
                 to_overlapped = Marshal.AllocCoTaskMem(size);
-                Marshal.StructureToPtr(overlapped, to_overlapped, true);
+                Marshal.StructureToPtr(overlapped, to_overlapped, false);
             }
 
             uint real_length;
@@ -267,6 +267,7 @@ namespace CommunicationDLL
                 UnmanagedMemoryStream stream = new UnmanagedMemoryStream((byte*)buf.ToPointer(), real_length);
                 stream.Read(buffer, 0, (int)real_length);
             }
+            Marshal.FreeCoTaskMem(buf);
 
             SiCaller.SI_SetTimeouts(old_read, old_write);
 
@@ -303,6 +304,7 @@ namespace CommunicationDLL
 
             IntPtr product_string_ptr = Marshal.AllocCoTaskMem((int)SiCaller.SI_MaxDeviceStringLength);
             int status = SiCaller.SI_GetProductString((uint)device_id, product_string_ptr, (uint)SiCaller.SI_ProductLinkName);
+            Marshal.FreeCoTaskMem(product_string_ptr);
             if (status != (int)SiCaller.SI_Success) {
                 return false;
             }
@@ -319,7 +321,7 @@ namespace CommunicationDLL
             } else {
                 int size = Marshal.SizeOf(overlapped);
                 to_overlapped = Marshal.AllocCoTaskMem(size);
-                Marshal.StructureToPtr(overlapped, to_overlapped, true);
+                Marshal.StructureToPtr(overlapped, to_overlapped, false);
             }
 
             uint out_length;
