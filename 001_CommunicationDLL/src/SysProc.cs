@@ -252,6 +252,10 @@ namespace CommunicationDLL
                 return 1;
             }
             int data_length = 1525;
+            if (sys_paras.Start + data_length > sys_paras.DataField.Length)
+            {
+                return 1;
+            }
 
             out_buf = Utils.fill_data(ref sys_paras.DataField, sys_paras.Start, data_length);
             user_paras["#data"] = Comm.ParaVal.GetParaVal(out_buf);
