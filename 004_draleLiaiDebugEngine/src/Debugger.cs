@@ -128,7 +128,12 @@ namespace draleLia.iDebugEngine
         {
             string ids;
             // Messages built from an id are looked up at the time the string is read, not when the
-            // event is sent; an event built from text falls back to id 0 here.
+            // event is sent; an event built from text returns that text.
+            if (iMessage != null)
+            {
+                pbstrString = iMessage;
+                return Constants.S_OK;
+            }
             iEngine.DebugProcess.GetMessageInfo(iMsgID, out ids);
             pbstrString = string.Format("error[{0}] {1}\r\n",iMsgID,ids);
             return Constants.S_OK;
