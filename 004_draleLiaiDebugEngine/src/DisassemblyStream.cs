@@ -341,7 +341,7 @@ namespace draleLia.iDebugEngine
                             // iInstructions > 0 guard so the index stays non-negative.
                             if ((outInfo[arrayIndex - 1].Address < (int)OrgAddr) && (outInfo[arrayIndex + 1].Address > (int)OrgAddr) && (arrayIndex + iInstructions > 0))
                             {
-                                iInstAddr = outInfo[arrayIndex + iInstructions + 1].Address;
+                                iInstAddr = outInfo[arrayIndex + iInstructions].Address;
                                 break;
                             }
                             arrayIndex++;
