@@ -58,8 +58,8 @@ namespace draleLia.iDebugEngine
 
         /// <summary>
         /// Copies at most celt elements from the cursor and moves it forward. With 5 elements,
-        /// position 3 and celt 4, 2 are fetched and position becomes 5; at the end 0 are fetched
-        /// and S_OK is still returned.
+        /// position 3 and celt 4, 2 are fetched and position becomes 5; whenever fewer than celt
+        /// are fetched, S_FALSE is returned.
         /// </summary>
         private int Move(uint celt, T[] rgelt, out uint celtFetched)
         {
@@ -72,7 +72,7 @@ namespace draleLia.iDebugEngine
                     for (int i = 0; i < celtFetched; i++)
                         rgelt[i] = this.data[this.position + i];
                 this.position += celtFetched;
-                return VSConstants.S_OK;
+                return celtFetched == celt ? VSConstants.S_OK : VSConstants.S_FALSE;
             }
         }
     }
