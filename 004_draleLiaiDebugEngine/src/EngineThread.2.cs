@@ -168,7 +168,7 @@ namespace draleLia.iDebugEngine
                         ppEnum = new EnumDebugFrameInfo(Frames);
 
                         LineInfo LocalLineInfo;
-                        if (Utils.Succeed(this.Engine.DebugProcess.GetLineInfo((int)Frames[0].m_addrMin, out LocalLineInfo)))
+                        if (Utils.Succeed(this.Engine.DebugProcess.GetLineInfo((int)Frames[0].m_addrMin, out LocalLineInfo)) && LocalLineInfo != null)
                         {
                             // The source file of the top frame is saved for use elsewhere; if the
                             // line lookup fails, the previous value stays.
