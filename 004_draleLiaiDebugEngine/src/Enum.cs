@@ -56,7 +56,7 @@ namespace draleLia.iDebugEngine
         /// <summary>
         /// Copies min(celt, remaining) items and advances the cursor by that many. For example,
         /// with Length 5, position 3 and celt 4, two items are fetched and position becomes 5. The
-        /// result is S_OK even when fewer than celt items were returned.
+        /// result is S_FALSE when fewer than celt items were returned.
         /// </summary>
         private int Move(UInt32 celt, T[] rgelt, out UInt32 celtFetched)
         {
@@ -79,7 +79,7 @@ namespace draleLia.iDebugEngine
                 }
                 position += celtFetched;
 
-                return VSConstants.S_OK;
+                return (celtFetched == celt) ? VSConstants.S_OK : VSConstants.S_FALSE;
             }
 
         }
