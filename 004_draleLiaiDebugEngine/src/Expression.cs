@@ -35,18 +35,15 @@ namespace draleLia.iDebugEngine
         bool IsMemoryAddress(string Expr, out int Address)
         {
 			Address = 0;
-            if (Expr[0] == '0' )
+            if (Expr[0] == '0' && Expr.Length > 2 && ( Expr[1] == 'x' || Expr[1] == 'X'))
             {
-				if (Expr.Length > 2 && ( Expr[1] == 'x' || Expr[1] == 'X'))
+				//'0x'
+				for (int i = 2; i < Expr.Length; i++)
 				{
-					//'0x'
-					for (int i = 2; i < Expr.Length; i++)
-					{
-						if (HexChar.Contains(Expr[i]) == false)
-							return false;
-					}
-					Address = Convert.ToInt32(Expr, 16); 
+					if (HexChar.Contains(Expr[i]) == false)
+						return false;
 				}
+				Address = Convert.ToInt32(Expr, 16);
             }
             else
             {
