@@ -167,9 +167,12 @@ namespace draleLia.iDebugEngine {
         }
 
         public int Enable(int fEnable) {
-            // This only records the flag, so it affects the next Bind and not a breakpoint that is
+            // This records the flag for the next Bind and passes it on to a breakpoint that is
             // already bound.
             iEnable = fEnable;
+            if (iBondBreakpoint != null) {
+                iBondBreakpoint.Enable(fEnable);
+            }
             return Constants.S_OK;
         }
 
