@@ -272,9 +272,11 @@ namespace draleLia.iDebugEngine
         /// <returns></returns>
         public int Enable(int fEnable)
         {
-            // Only records the flag. Device state is untouched; the flag takes effect at the next
-            // Bind.
+            // Records the flag for the next Bind and passes it on to an already bound breakpoint,
+            // which updates the device state.
             this.iEnable = fEnable;
+            if (null != this.iBondBreakpoint)
+                return this.iBondBreakpoint.Enable(fEnable);
             return VSConstants.S_OK;
         }
 
