@@ -601,10 +601,10 @@ namespace draleLia.iDebugEngine
                                         if (data[i - 1].Address < pre_instruction && data[i + 1].Address > pre_instruction && (i + iInstructions) > 0)
                                         {
                                             // Only reached for a negative count, so i +
-                                            // iInstructions + 1 is at most i, and with the (i +
-                                            // iInstructions) > 0 test it is at least 2, which
+                                            // iInstructions is below i, and with the (i +
+                                            // iInstructions) > 0 test it is at least 1, which
                                             // keeps the index inside the array.
-                                            iInstAddr = data[i + iInstructions + 1].Address;
+                                            iInstAddr = data[i + iInstructions].Address;
                                             break;
                                         }
                                     }
