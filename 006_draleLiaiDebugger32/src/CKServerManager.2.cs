@@ -302,6 +302,8 @@ namespace draleLia.iDebugger32
             {
                 if (!DownloadHex())
                 {
+                    my_gdb.Terminate();
+                    Terminate();
                     return false;
                 }
             }
@@ -568,7 +570,7 @@ namespace draleLia.iDebugger32
         {
             
             user_hex = new HexFile();
-            user_hex.load_hex(hex_filename, mem_info.rom_size, 0xFF, mem_info.rom_start, mem_info.rom_size, (uint)this.flash_info.BufferLength);
+            user_hex.load_hex(hex_filename, mem_info.rom_size, 0xFF, mem_info.rom_start, mem_info.rom_start + mem_info.rom_size - 1, (uint)this.flash_info.BufferLength);
             user_hex.fill_jlink_buf();
 
             return 0;
@@ -949,7 +951,7 @@ namespace draleLia.iDebugger32
                     string[] tmp = strLine.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                     int start = Convert.ToInt32(tmp[0], 16);
                     // Lines before the "DevDscr" header are skipped by the begin flag.
-                    for (int i = 1; i < Math.Min(4, tmp.Length - 1); ++i)
+                    for (int i = 1; i < Math.Min(5, tmp.Length - 1); ++i)
                     {
                         for (int j = 0; j < tmp[i].Length / 2; ++j)
                         {
