@@ -320,6 +320,8 @@ namespace draleLia.iDebugger32
             // succeeds.
             if ((erase_type != 2) && (!DownloadHex()))
             {
+                my_gdb.Terminate();
+                Terminate();
                 return false;
             }
 
@@ -568,7 +570,7 @@ namespace draleLia.iDebugger32
             // The frame size is the g_rwBuffer size, so LoadFLMSymbolInfo must have run first;
             // StoreMetadata guarantees this by loading symbols before DebugInitialize reaches
             // here.
-            user_hex.load_hex(hex_filename, mem_info.rom_size, 255, mem_info.rom_start, mem_info.rom_size, (uint)flash_info.BufferLength);
+            user_hex.load_hex(hex_filename, mem_info.rom_size, 255, mem_info.rom_start, mem_info.rom_start + mem_info.rom_size - 1, (uint)flash_info.BufferLength);
             user_hex.fill_jlink_buf();
             return 0;
         }
@@ -896,7 +898,7 @@ namespace draleLia.iDebugger32
                     // only switch on parsing.
                     string[] res = testline.Split(new String[] { " " }, System.StringSplitOptions.RemoveEmptyEntries);
                     Int32 base_address = Convert.ToInt32(res[0], 16);
-                    for (int i = 1; i < Math.Min(4, res.Length - 1); ++i)
+                    for (int i = 1; i < Math.Min(5, res.Length - 1); ++i)
                     {
                         for (int j = 0; j < (res[i].Length / 2); ++j)
                         {
