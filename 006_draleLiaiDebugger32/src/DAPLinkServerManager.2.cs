@@ -173,7 +173,7 @@ namespace draleLia.iDebugger32
         public bool Reset(WeldeLia.Metadata metadata)
         {
             object val = null;
-            val = metadata.GetMetadata("SkipDownloadHex", out val);
+            metadata.GetMetadata("SkipDownloadHex", out val);
 
             metadata.SetMetadata("SkipDownloadHex", 2);
             if (!DebugInitialize(metadata))
@@ -298,7 +298,7 @@ namespace draleLia.iDebugger32
 
             metadata.GetMetadata("RamSize", out val);
             if (val != null)
-                mem_info.ram_size = (uint)val;
+                mem_info.ram_size = Convert.ToUInt32(val);
             else return false;
 
 
@@ -932,6 +932,7 @@ namespace draleLia.iDebugger32
             try
             {
                 query_process.Start();
+                query_process.BeginErrorReadLine();
                 System.IO.StreamReader msgs = query_process.StandardOutput;
                 string inputLine = msgs.ReadLine();
 
