@@ -880,6 +880,7 @@ namespace draleLia.iDebugger32
             try
             {
                 flash_process.Start();
+                flash_process.BeginErrorReadLine();
                 StreamReader stdout_reader = flash_process.StandardOutput;
                 string line = stdout_reader.ReadLine();
                 // No output at all counts as an error.
