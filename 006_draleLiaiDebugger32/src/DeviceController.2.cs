@@ -134,18 +134,21 @@ namespace draleLia.iDebugger32
             }
 
             /// <summary>
-            /// Counts the commands still waiting for a reply. It reads the dictionary without
-            /// taking its lock.
+            /// Counts the commands still waiting for a reply. It reads the dictionary under
+            /// its lock.
             /// </summary>
             internal int GetSynCount()
             {
-                int count = 0;
-                foreach (KeyValuePair<int, ReceiveInfo> item in syn_info)
+                lock (syn_info)
                 {
-                    if (item.Value.syn_output == null)
-                        count++;
+                    int count = 0;
+                    foreach (KeyValuePair<int, ReceiveInfo> item in syn_info)
+                    {
+                        if (item.Value.syn_output == null)
+                            count++;
+                    }
+                    return count;
                 }
-                return count;
             }
         }
         public static List<int> pids = new List<int>();
@@ -1150,20 +1153,21 @@ namespace draleLia.iDebugger32
             // Reader loop run on its own thread. Lines are gathered until a "(gdb)" prompt closes
             // a block, then the block is parsed once. The local flag is 0 while lines are being
             // gathered and 1 while a parsed asynchronous block waits to be dispatched. The loop
-            // runs until the field flag is set false.
+            // runs until the field flag is set false or another reader thread replaces this one.
             StringBuilder sb = new StringBuilder();
             StringBuilder sb_break = new StringBuilder();
             String str = "";
 
             byte flag = 0;
+            StreamReader reader = rd_stream;
 
-            while (this.flag)
+            while (this.flag && this.read_thread == Thread.CurrentThread)
             {
                 try
                 {
                     if (flag == 0)
                     {
-                        String input = rd_stream.ReadLine();
+                        String input = reader.ReadLine();
                         if (input != null && input != "")
                         {
                             // A "*stopped" line is answered with an empty line written back to
