@@ -65,9 +65,10 @@ namespace draleLia.iDebugger32
             internal int GetSynCount()
             {
                 int count = 0;
-                foreach (KeyValuePair<int, ReceiveInfo> kv in syn_info)
-                    if (kv.Value.syn_output == null)
-                        count++;
+                lock (syn_info)
+                    foreach (KeyValuePair<int, ReceiveInfo> kv in syn_info)
+                        if (kv.Value.syn_output == null)
+                            count++;
                 return count;
             }
         }
@@ -892,13 +893,14 @@ namespace draleLia.iDebugger32
             StringBuilder output_temp = new StringBuilder();
             string m_name = "";
             byte status = 0;
-            while (flag)
+            StreamReader reader = rd_stream;
+            while (flag && reader == rd_stream)
             {
                 try
                 {
                     if (status == 0)
                     {
-                        string lineStr = rd_stream.ReadLine();
+                        string lineStr = reader.ReadLine();
                         if (lineStr != null && lineStr != "")
                         {
                             if (lineStr.StartsWith("*stopped"))
@@ -1431,6 +1433,8 @@ namespace draleLia.iDebugger32
                     virtual_break_call_back_event.WaitOne(-1, true);
                 return (int)ErrorType.S_Success;
             }
+            if (vbreak_flag)
+                ExitVirtualBreak();
             ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_exec_interrupt[CauseBreak]");
             return -1;
         }
