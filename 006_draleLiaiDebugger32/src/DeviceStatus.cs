@@ -31,6 +31,7 @@ namespace draleLia.iDebugger32
             metadata.SetMetadata("GDBServerPath", path);
             metadata.SetMetadata("TargetFile", target_file);
 
+            Close();
             server_manager = new ServerManager();
             if(!server_manager.DeviceInitialize(metadata))
                 return false;
