@@ -182,6 +182,11 @@ namespace draleLia.iDebugger32
             {
                 String line = "";
                 line = ReadLine();
+                if (line == null)
+                {
+                    startup_ok = false;
+                    break;
+                }
                 if (line != null && line != "")
                 {
                     if (line.Trim() == "[emulator status: socket initialization failed]")
@@ -253,6 +258,10 @@ namespace draleLia.iDebugger32
         /// <returns>复位并初始化是否成功</returns>
         public bool Reset(Metadata metadata)
         {
+            if (gdbserver_handle != null && !gdbserver_handle.HasExited)
+            {
+                Terminate();
+            }
             bool dev_result = DeviceInitialize(metadata);
             if (!dev_result)
             {
