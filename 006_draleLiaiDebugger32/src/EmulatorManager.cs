@@ -134,6 +134,7 @@ namespace draleLia.iDebugger32
             // reports success.
             if (is_qemu)
             {
+                gdbserver_handle.BeginOutputReadLine();//持续读取QEMU输出，避免管道写满
                 Thread.Sleep(1000);
 
             }
