@@ -60,7 +60,11 @@ namespace draleLia.iDebugger32
             HexFile iap = new HexFile();
             // The routine image is loaded with a 0x10000 byte window, 0xFF fill and 0x400 frames.
             // It must fit there and in RAM below iap_end_addr.
-            iap.load_hex(iap_info.filename, 0x10000, 0xFF, 0, 0x10000, 0x400);
+            if (!iap.load_hex(iap_info.filename, 0x10000, 0xFF, 0, 0x10000, 0x400))
+            {
+                ErrorInfo.SetLastError(ErrorType.S_InitFail, "Load IAP program failed");
+                return -1;
+            }
             iap.fill_jlink_buf();
             iap_info.LoadSectors(iap);
             bool b_continue = true;
