@@ -78,7 +78,7 @@ namespace draleLia.iDebugger32.MI
             else
             {
                 Clone();
-                buf = buf.Remove(pos + start,end - start +1);
+                buf = buf.Remove(pos + start,end - start);
             }
             return this;
         }
