@@ -63,7 +63,7 @@ namespace draleLia.iDebugger32.MI
                           if (v.GetType().Name == "MITuple")
                           {
                               bp = new MIBreakpoint((MITuple)v);
-                              bp.SetAccessWatchpoint(true);
+                              bp.SetAccessWatchpoint(false);
                               bp.SetEnabled(true);
                           }
                       }
