@@ -285,8 +285,6 @@ namespace draleLia.iDebugger32.MI
 
 					if (type.StartsWith("breakpoint"))
 					{
-						isWWpt= true;
-						isWpt = true;
 						isStw = true;
 					}
 
