@@ -94,6 +94,9 @@ namespace draleLia.iDebugger32.MI
                 return;
             }
 
+            globals = null;
+            t2v_table = null;
+
             for (int i = 0; i < oobs.Count; i++)
             {
                 MIOOBRecord oob = oobs[i];
@@ -139,7 +142,7 @@ namespace draleLia.iDebugger32.MI
                     if (filename.EndsWith(".h"))
                     {
                         i = i + 3;
-                        pos = 100000;
+                        pos = i;
                     } // special for C++ STL code
                     else if (filename.EndsWith(".hh") && content[i + 1] == '\\' && content[i + 2] == 'n' && content[i + 3] == '"')
                     {
