@@ -31,7 +31,7 @@ namespace draleLia.iDebugger32.MICmd
                 strCmd += ((string)obj) + " ";
             }
 
-			// The location must contain "0x"; the text from there on is parsed as the address.
+			// An address location contains "0x"; the text from there on is parsed as the address.
 			obj = cmd_para.GetVal(CmdPara.K_BreakInsertLoc);
 
 			if (obj != null)
@@ -44,8 +44,12 @@ namespace draleLia.iDebugger32.MICmd
             }
 
             int addr;
-            // With no "0x", IndexOf returns -1 and Substring throws.
+            // With no "0x", the location is passed on as given.
             int n = obj.ToString().IndexOf("0x");
+            if (n < 0)
+            {
+                return ("-break-insert " + strCmd);
+            }
             addr = Convert.ToInt32(obj.ToString().Substring(n), 16);
 
             //切换软件断点
