@@ -175,6 +175,7 @@ namespace draleLia.iDebugger32
 
             // 开始读取
             receive_buf.Clear();
+            flag = true;
             read_thread = new Thread(new ThreadStart(OnReceived));
             read_thread.Start();
 
@@ -447,8 +448,12 @@ namespace draleLia.iDebugger32
 
             read_resume.Set();
             syn_cmd_event.Reset();
-            // Waits with no timeout; if the server never sends a complete reply, the caller hangs.
-            if (syn_cmd_event.WaitOne(-1, false))
+            // Waits until a complete reply arrives or the server process exits.
+            bool replied = false;
+            while (!(replied = syn_cmd_event.WaitOne(100, false)) && !gdbserver_handle.HasExited)
+            {
+            }
+            if (replied || syn_cmd_event.WaitOne(100, false))
             {
                 if (receive_buf.Count >= 3 && receive_buf[0] == "($receive)query_device" && receive_buf[receive_buf.Count - 1] == "($receive end)")
                 {
