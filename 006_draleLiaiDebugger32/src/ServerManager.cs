@@ -134,6 +134,8 @@ namespace draleLia.iDebugger32
                 return false;
             }
 
+            Terminate();
+            StopReadThread();
             gdbserver_handle = new Process();
             gdbserver_handle.StartInfo.FileName = gdbserver_path;
             gdbserver_handle.StartInfo.Arguments = "--remote-debug --multi -c :" + port + " \"" + target_file + "\"";
@@ -155,6 +157,7 @@ namespace draleLia.iDebugger32
             wt_stream = gdbserver_handle.StandardInput;
             rd_stream = gdbserver_handle.StandardOutput;
             receive_buf.Clear();
+            flag = true;
             read_thread = new Thread(OnReceived);
             read_thread.Start();
 
@@ -423,10 +426,10 @@ namespace draleLia.iDebugger32
             //device = STC15W101
             //device = IAP15F2K61S2
             //($receive end)
+            syn_cmd_event.Reset();
             WriteLine("($send) query_device");
             WriteLine("($send end)");
             is_continue_read = true;
-            syn_cmd_event.Reset();
             if (syn_cmd_event.WaitOne(-1, false))
             {
                 if (receive_buf.Count >= 3 && receive_buf[0] == "($receive)query_device" && receive_buf[receive_buf.Count - 1] == "($receive end)")
