@@ -353,6 +353,11 @@ namespace draleLia.iDebugger32
                         gdb_server_send(real_buf);
 
                     }
+                    else
+                    {
+                        gdb_comm.Close();
+                        gdb_comm = null;
+                    }
                 }
             }
             catch (Exception)
@@ -386,6 +391,10 @@ namespace draleLia.iDebugger32
                             
                             gdb_send(real_buf);
 
+                        }
+                        else
+                        {
+                            break;
                         }
                     }
                 }
