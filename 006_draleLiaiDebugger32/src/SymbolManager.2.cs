@@ -237,7 +237,7 @@ namespace draleLia.iDebugger32
 
         /// <summary>
         /// This is a heuristic test for expressions that would modify state when evaluated. It
-        /// flags "++" or "--", a lone '=' that is not part of "==", and any identifier or ')' or
+        /// flags "++" or "--", a lone '=' that is not part of "==", "<=", ">=" or "!=", and any identifier or ')' or
         /// ']' directly before '(' (a call). sizeof is the one allowed exception. A parse exception
         /// counts as no side effect.
         /// </summary>
@@ -250,6 +250,8 @@ namespace draleLia.iDebugger32
                     return true;
                 }
                 bool assignment = false;
+                char prev = '\0';
+                char prev2 = '\0';
                 foreach (char c in expr)
                 {
                     // The assignment flag is set by one '=' and cleared by a second '=' that
@@ -267,11 +269,13 @@ namespace draleLia.iDebugger32
                     }
                     else
                     {
-                        if (c == '=')
+                        if (c == '=' && prev != '!' && !((prev == '<' || prev == '>') && prev2 != prev))
                         {
                             assignment = true;
                         }
                     }
+                    prev2 = prev;
+                    prev = c;
                 }
                 string[] names = expr.Split(new char[] { '(' });
                 // The last split piece follows the final '(' and can never name a callee, so it is
@@ -564,7 +568,7 @@ namespace draleLia.iDebugger32
             {
                 MIVarListChildrenInfo children_info = null;
                 string mi_children = children.Substring(0, children.LastIndexOf('.'));
-                if (eval_info_map.ContainsKey(sym.GetGDBRoot() + mi_children) == false)
+                if (eval_info_map.ContainsKey(sym.GetGDBRoot() + mi_children + "#") == false)
                 {
                     para.Add(5, sym.GetGDBRoot() + mi_children).Add(6, "--simple-values ");
                     my_cmd = CmdGen.Create(CmdKind.CK_var_list_children, para);
@@ -575,12 +579,12 @@ namespace draleLia.iDebugger32
                     children_info = (MIVarListChildrenInfo)my_cmd.my_mi_info;
                     if (is_buf)
                     {
-                        eval_info_map[sym.GetGDBRoot() + mi_children] = my_cmd.my_mi_info;
+                        eval_info_map[sym.GetGDBRoot() + mi_children + "#"] = my_cmd.my_mi_info;
                     }
                 }
                 else
                 {
-                    children_info = (MIVarListChildrenInfo)eval_info_map[sym.GetGDBRoot() + mi_children];
+                    children_info = (MIVarListChildrenInfo)eval_info_map[sym.GetGDBRoot() + mi_children + "#"];
                 }
                 MIVar var = children_info.GetMIVar(sym.GetGDBRoot() + children);
                 if (var == null)
@@ -1292,7 +1296,7 @@ namespace draleLia.iDebugger32
                 {
                     name = n;
                 }
-                else if (remove_path_name.Contains(n) || IsNumber(n.Substring(0, 1)))
+                else if (remove_path_name.Contains(n) || (IsNumber(n.Substring(0, 1)) && !IsNumber(n)))
                 {
                     continue;
                 }
@@ -1467,13 +1471,12 @@ namespace draleLia.iDebugger32
                 realneed = "p";
             }
             string type = parent.Type;
-            // A type with a "class" prefix only has the prefix removed, and no command is added,
-            // so the bare "p" or "pi" is returned.
+            // A type with a "class" prefix has the prefix removed before the container is matched.
             if (type.StartsWith("class"))
             {
                 type = parent.Type.Substring(6).Trim();//去class和struct关键字
             }
-            else if (type.StartsWith("std::__cxx11::list<"))//list
+            if (type.StartsWith("std::__cxx11::list<"))//list
             {
                 realneed += "list $a \"" + Replace(internaltype[0]) + "\"";
             }
@@ -1502,13 +1505,13 @@ namespace draleLia.iDebugger32
 
                 uint size = MemoryOffset(Treal_internaltype);
 
-                realneed += "map $a \"" + Replace(internaltype[0]) + " \"" + Replace(internaltype[1]) + "\" " + size.ToString();
+                realneed += "map $a \"" + Replace(internaltype[0]) + "\" \"" + Replace(internaltype[1]) + "\" " + size.ToString();
             }
             else if (type.StartsWith("std::queue<"))
             {
                 realneed += "queue $a \"" + Replace(internaltype[0]) + "\"";
             }
-            else if (parent.Type.StartsWith("std::priority_queue<"))
+            else if (type.StartsWith("std::priority_queue<"))
             {
                 realneed += "pqueue $a \"" + Replace(internaltype[0]) + "\"";
             }
@@ -1950,7 +1953,7 @@ namespace draleLia.iDebugger32
             {
                 newsubname += "." + children[i];
                 // A failed step along the path only aborts a fresh lookup. For a placeholder the
-                // loop carries on, and the cached child list of the last step is read next.
+                // loop carries on, and the lookup stops if the last step has no cached child list.
                 if (CreateChildInfo(sym, newsubname) == -1)
                 {
                     if (S.Name == null)
@@ -1960,6 +1963,10 @@ namespace draleLia.iDebugger32
                 }
             }
 
+            if (child_info_map[sym.GetGDBRoot()].ContainsKey(newsubname) == false)
+            {
+                return null;
+            }
             MIVarListChildrenInfo children_info = GetChildInfo(sym, newsubname);//获得表达式的所有子节点
             MIVarInfoTypeInfo type_info = GetVarType(sym, newsubname);
             if (type_info == null)
@@ -2185,6 +2192,9 @@ namespace draleLia.iDebugger32
             realtype_info_map.Clear();
             typestruct_info_map.Clear();
             remove_path_name.Clear();
+            remove_path_name.Add("public");
+            remove_path_name.Add("protected");
+            remove_path_name.Add("private");
             auto_variable_manager.Clear();
         }
     }
