@@ -498,7 +498,7 @@ namespace draleLia.iDebugger32
         }
         /// <summary>
         /// For a member path, the value comes from the parent's child listing with simple values,
-        /// keyed by the parent's GDB name. For a bare root, -var-evaluate-expression is used. With
+        /// keyed by the parent's GDB name followed by '.'. For a bare root, -var-evaluate-expression is used. With
         /// is_buf false the answer is not stored, so it is fetched again next time. Returns null on
         /// failure or when the child is not listed.
         /// </summary>
@@ -511,7 +511,8 @@ namespace draleLia.iDebugger32
             {
                 MIVarListChildrenInfo  eval_inf = null;
                 string parent_name = children.Substring(0, children.LastIndexOf('.'));
-                if (!eval_info_map.ContainsKey(sym.GetGDBRoot() + parent_name))
+                string list_key = sym.GetGDBRoot() + parent_name + ".";
+                if (!eval_info_map.ContainsKey(list_key))
                 {
                     cp.Add((uint)CmdParaKind.CPK_Name, sym.GetGDBRoot() + parent_name).Add((uint)CmdParaKind.CPK_others, "--simple-values ");
                     cmd = CmdGen.Create(CmdKind.CK_var_list_children, cp);
@@ -523,12 +524,12 @@ namespace draleLia.iDebugger32
                     eval_inf = (MIVarListChildrenInfo)cmd.my_mi_info;
                     if (is_buf)
                     {
-                        eval_info_map[sym.GetGDBRoot() + parent_name] = cmd.my_mi_info;
+                        eval_info_map[list_key] = cmd.my_mi_info;
                     }
                 }
                 else
                 {
-                    eval_inf =  (MIVarListChildrenInfo)eval_info_map[sym.GetGDBRoot() + parent_name];
+                    eval_inf =  (MIVarListChildrenInfo)eval_info_map[list_key];
                 }
                 MIVar mivar = eval_inf.GetMIVar(sym.GetGDBRoot() + children);
                 if (mivar == null)
@@ -804,6 +805,18 @@ namespace draleLia.iDebugger32
             return rty;
         }
 
+        private static int FindSingleColon(string s)
+        {
+            for (int k = 0; k < s.Length; k++)
+            {
+                if (s[k] == ':' && (k == 0 || s[k - 1] != ':') && (k + 1 >= s.Length || s[k + 1] != ':'))
+                {
+                    return k;
+                }
+            }
+            return -1;
+        }
+
         /// <summary>
         /// Parses ptype output line by line. "type =" lines supply base classes after ':'. Access
         /// labels set the level for the members that follow. Other lines are members. The first
@@ -854,7 +867,7 @@ namespace draleLia.iDebugger32
                     {
                         ++i;
                     }
-                    found = str.IndexOf(":");//找到“：”的idx 
+                    found = FindSingleColon(str);//找到“：”的idx 
                     if (found != -1)
                     {
                         str = str.Substring(found + 1);//去掉冒号前的字段及冒号
@@ -918,7 +931,11 @@ namespace draleLia.iDebugger32
                                 // The cached entry for the base type is relabelled in place as
                                 // "<Base>" with its access level. Every class that has this base
                                 // shares the same object.
-                                type_struct_info temp = typestruct_info_map[type_name];
+                                type_struct_info temp;
+                                if (!typestruct_info_map.TryGetValue(type_name, out temp))
+                                {
+                                    temp = new type_struct_info(type_name);
+                                }
                                 temp.member_name = "<" + str_temp + ">";  
                                 switch (priority)
                                 {
@@ -1494,7 +1511,7 @@ namespace draleLia.iDebugger32
                 ty_ty[0] = (RemoveConstVolatile(GetRealTypeInfo(internaltype[0])));
                 ty_ty[1] = (RemoveConstVolatile(GetRealTypeInfo(internaltype[1])));
                 uint offset = MemoryOffset(ty_ty);
-                str += "map $a \"" + Replace(internaltype[0]) + " \"" + Replace(internaltype[1]) + "\" " + offset;
+                str += "map $a \"" + Replace(internaltype[0]) + "\" \"" + Replace(internaltype[1]) + "\" " + offset;
             }
             else if (ty.StartsWith("std::queue<"))
             {
@@ -2179,6 +2196,9 @@ namespace draleLia.iDebugger32
             realtype_info_map.Clear();
             typestruct_info_map.Clear();
             remove_path_name.Clear();
+            remove_path_name.Add("public");
+            remove_path_name.Add("protected");
+            remove_path_name.Add("private");
             this.auto_variable_manager.Clear();
         }
         #endregion
