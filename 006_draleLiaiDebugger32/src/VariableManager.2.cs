@@ -174,6 +174,11 @@ namespace draleLia.iDebugger32
 				return symbol;
 			}
 
+			if (!var_info_map.ContainsKey(mi_info.GetName()))
+			{
+				return null;
+			}
+
 			string mi_var_name = var_info_map[mi_info.GetName()].GetName();
 			MIVarInfoTypeInfo type_info = GetVarType(mi_info);
 			if (type_info == null)
@@ -184,6 +189,10 @@ namespace draleLia.iDebugger32
 			symbol.Type = type_info.GetTypeInfo();
 			symbol.RealType = symbol_manager.GetRealTypeInfo(symbol.Type);
 			symbol.Children = new SymbolInfo[0];
+			if (CreateChildInfo(mi_info) == -1)
+			{
+				return null;
+			}
 			MIVarListChildrenInfo children = (MIVarListChildrenInfo) child_info_map[mi_var_name];
 			// Aggregates show "{...}" and skip update and evaluation. Their Children array stays
 			// empty.
