@@ -170,6 +170,10 @@ namespace draleLia.iDebugger32
                 symbolInfo.Value = "Conflict with locals";
                 return symbolInfo;
             }
+            if (var_info_map.ContainsKey(mi_info.GetName()) == false)
+            {
+                return null;
+            }
             string objname = var_info_map[mi_info.GetName()].GetName();
             MI.MIVarInfoTypeInfo typeinfo = GetVarType(mi_info);
 
@@ -183,6 +187,10 @@ namespace draleLia.iDebugger32
             symbolInfo.RealType = symbol_manager.GetRealTypeInfo(symbolInfo.Type);
             symbolInfo.Children = new WeldeLia.SymbolInfo[0];
 
+            if (CreateChildInfo(mi_info) == -1)
+            {
+                return null;
+            }
             MI.MIVarListChildrenInfo children_info = child_info_map[objname];
             // Aggregates show "{...}". Only leaves are refreshed and evaluated.
             if (children_info.GetMIVars().Length != 0)
