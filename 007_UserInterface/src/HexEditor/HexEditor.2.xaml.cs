@@ -210,7 +210,8 @@ namespace HexEditor
                         --line;
                     break;
                 case Key.Down:
-                    ++line;
+                    if (line < HexObject.Info.Size / (HexObject.HexLineBase) - 1)
+                        ++line;
                     break;
                 case Key.Left:
                     // Moving left from the first digit wraps to the last digit of the previous
@@ -314,7 +315,8 @@ namespace HexEditor
 
             // The character column sits at the end of the row, and the fixed 18 locates this
             // byte's character within it.
-            hex_tb.Select(HexObject.LineLength * (row + 1) - (18 - hex_index_in_line), 1);
+            selected = new Tuple<int, int>(HexObject.LineLength * (row + 1) - (18 - hex_index_in_line), 1);
+            hex_tb.Select(selected.Item1, 1);
             RemoveTextChangedEvent();
             // The character is written with the text handler detached, or writing it would
             // re-enter this handler as if a hex digit had been typed.
