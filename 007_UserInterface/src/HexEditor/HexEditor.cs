@@ -272,9 +272,16 @@ namespace HexEditor
                     // 0xFFFF read as -1 still compares equal to an all-ones default.
                     inst = System.BitConverter.ToInt16(data, index * inst_width_in_byte);
                 }
-                else
+                else if (inst_width_in_byte == 4)
                 {
                     inst = System.BitConverter.ToInt32(data, index * inst_width_in_byte);
+                }
+                else
+                {
+                    for (int byte_index = inst_width_in_byte - 1; byte_index >= 0; byte_index--)
+                    {
+                        inst = (inst << 8) | data[index * inst_width_in_byte + byte_index];
+                    }
                 }
 
                 // Instructions equal to the fill value are not written. They end the current
