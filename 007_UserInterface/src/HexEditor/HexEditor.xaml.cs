@@ -324,8 +324,11 @@ namespace HexEditor
                     }
                 case (Key.Down):
                     {
-                        // Down is not bounded here.
-                        line++;
+                        // Down stops at the last line.
+                        if (line < HexObject.Info.Size / HexObject.HexLineBase - 1)
+                        {
+                            line++;
+                        }
                         break;
                     }
                 case (Key.Left):
@@ -450,6 +453,7 @@ namespace HexEditor
 
             //将行的最后一个ASCII码自动删除（会有几个十六进制数并到一个字符），
             //之后将进行插入。
+            RemoveSelectionChangedEvent();
             hex_tb.Select(this.HexObject.LineLength * (line + 1) - (18 - hexCol), 1);
             // The selection just made is this byte's ASCII character. For 16 bytes per line, it
             // sits 18 - hexCol before the next line starts (CRLF 2 + ASCII 16). The handler is
@@ -457,6 +461,7 @@ namespace HexEditor
             RemoveTextChangedEvent();
             hex_tb.SelectedText = HexHelper.GetASCII(data).ToString();
             AddTextChangedEvent();
+            AddSelectionChangedEvent();
 
             // Moves to the next digit so that typing continues along the row.
             SelectIndex(stringIndex, Key.Right);
