@@ -70,7 +70,7 @@ namespace UserInterface
         private void CrystalFocusOut(object sender, System.EventArgs e)
         {
            string data = text_crystal.Text.Trim();
-           // A blank crystal is accepted here, and the next CalculateTime then fails and resets.
+           // A blank crystal is accepted here, and the next CalculateTime then fails and reports it.
            if(data.Length > 0)
            {
               try
@@ -131,9 +131,11 @@ namespace UserInterface
            }
            catch(System.Exception)
            {
-              // Any parse or lookup failure here clears every field, including the running total
-              // and the crystal, which goes back to 2.
-              InitText();
+              // Any parse or lookup failure here clears the step time and is reported; the crystal
+              // and the running total keep their values.
+              text_time.Text  = "0";
+              label_ms.Text = "msec";
+              MessageBox.Show(Resource.InvalidValue);
            }
         }
 
@@ -169,7 +171,7 @@ namespace UserInterface
         public void SetCrystal(string crystal)
         {
            // A crystal value the user has already typed is never overwritten.
-           if(text_crystal.Text.Trim() == "")
+           if(text_crystal.Text.Trim() == "" || !text_crystal.Modified)
            {
               text_crystal.Text = crystal;
            }
