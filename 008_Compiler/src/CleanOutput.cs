@@ -112,12 +112,13 @@ namespace Compiler
                     if (Configuration.LibDependences != "")
                     {
                         // LibDependences is comma separated. Each entry's base name is a folder in
-                        // the output path that is deleted. An empty entry, as from "a,,b", yields
-                        // OutputPath + "\" and Directory.Exists then matches the output folder
-                        // itself.
+                        // the output path that is deleted. An entry with an empty base name, as
+                        // from "a,,b", is skipped.
                         string[] libs = Configuration.LibDependences.Split(',');
                         foreach (string lib in libs)
                         {
+                            if (string.IsNullOrWhiteSpace(Path.GetFileNameWithoutExtension(lib)))
+                                continue;
                             string extractedPath = Configuration.OutputPath + "\\" + Path.GetFileNameWithoutExtension(lib);
                             if (Directory.Exists(extractedPath))
                                 Directory.Delete(extractedPath, true);
