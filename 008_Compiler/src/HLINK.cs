@@ -275,6 +275,7 @@ namespace Compiler
                 }
                 else if (Configuration.ProjectType == "HASM")
                 {
+                    ESCCMode = global::Configuration.CompileOption.HRType == "ESCC";
                     if (ESCCMode)
                     {
                         compilerController.StartInfo.FileName = Configuration.asm_bin_path + "\\" + Configuration.eslinkExeName;
