@@ -244,6 +244,10 @@ namespace Compiler
                 {
                     Console.Write(e.Message);
                     continueSwitch = 0;
+                    if (hicp_thread != null && hicp_thread.IsAlive)
+                    {
+                        hicp_thread.Abort();
+                    }
                     LogFile.LogException(e);
                     Util.EndCompiling();
                     return false;
@@ -364,6 +368,11 @@ namespace Compiler
                         if (!tempPath.Contains(":"))
                         {
                             tempPath = Path.GetDirectoryName(Configuration.project_path) + "\\" + tempPath.Trim();
+                        }
+                        tempPath = tempPath.Trim();
+                        while (tempPath[tempPath.Length - 1] == '\\')
+                        {
+                            tempPath = tempPath.Substring(0, tempPath.Length - 1);
                         }
                         param += "-" + Configuration.SearchOptions("HiccInclude").paraname + "\"" + tempPath.Trim() + "\" ";
                     }
