@@ -223,6 +223,7 @@ namespace Compiler
             /// Raised after every property change, including the one made in the constructor, so
             /// callers can mark the project as modified.
             /// </summary>
+            [field: NonSerializedAttribute()]
             public event Action LocalProjectIsDirty;
 
             public Section()
@@ -341,7 +342,7 @@ namespace Compiler
                     _allocationType = value;
 
                     // Needs Contents and a non-null file name; ContainsKey throws on a null key.
-                    if (Contents.ContainsKey(_fileName) && Contents[_fileName].ContainsKey(value))
+                    if (value != null && Contents.ContainsKey(_fileName) && Contents[_fileName].ContainsKey(value))
                     {
                         // This setter only stores the list and raises ContentOptions; the getter
                         // recomputes it from Contents.
