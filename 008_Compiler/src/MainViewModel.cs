@@ -95,7 +95,7 @@ namespace Compiler
 
         //用于给新加入的存储区编号（对应ui的号码）
         int flash_num = 2;
-        int ram_num = 2;
+        int ram_num = 4;
 
         global::Configuration.DebugConfig debug_config  = new global::Configuration.DebugConfig();
 
