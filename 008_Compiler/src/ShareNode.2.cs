@@ -265,6 +265,7 @@ namespace Compiler
                         }
                     }
                     Configuration.c_items = c_items1.ToArray();
+                    Configuration.cpp_items = new ITaskItem[0];
                     Configuration.asm_items = asm_items1.ToArray();
                     Configuration.obj_items = obj_items1.ToArray();
                     Configuration.S_items = S_items1.ToArray();
