@@ -169,6 +169,8 @@ namespace IXBEREX.HSManager
 		{
 			try
 			{
+				try
+				{
 				if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
 				{
 					// Backups go into a single folder under the user's temp path, one file per
@@ -221,13 +223,18 @@ namespace IXBEREX.HSManager
 					}
 
 				}
+				}
+				catch (System.Exception)
+				{
+					// A failed backup does not stop the save itself.
+				}
 
 				// Allow normal processing to occur
 				return base.ExecCommand(ref guidCmdGroup, nCmdId, nCmdexecopt, pvaIn, pvaOut);
 			}
 			catch (System.Exception)
 			{
-				// Any failure, in the backup or in normal processing, is reported as S_FALSE.
+				// Any failure in normal processing is reported as S_FALSE.
 				return VSConstants.S_FALSE;
 			}
 		}
