@@ -62,6 +62,7 @@ namespace IXBEREX.ProjectManager
                 // Falls back to the first chip valid for the project type, so that list must not
                 // be empty.
                 chip = chip_config.GetUsefulChips(ProjectMgr.GetProjectProperty("ProjectType"))[0];
+                this.chip = chip;
             }
             //根据配置生成控件的属性列表
             properties = new PropertyCollection();
@@ -69,7 +70,7 @@ namespace IXBEREX.ProjectManager
             string rom_addr = "";
             string ram_addr = "";
             //判断芯片类型
-            string[] dc = chip_config.GetChipInfo(debug_config.ChipName);
+            string[] dc = chip_config.GetChipInfo(chip);
             // Code 0 stays for any other project type and is passed unchanged to GetValidParaList.
             int chip_type=0;
             if (ProjectMgr.GetProjectProperty("ProjectType") == "EVMERIA") {
