@@ -213,7 +213,7 @@ namespace IXBEREX.ProjectManager
                 designer.ProjectMgr.SetProjectFileDirty(true);
                 designer.IsDirty = true;
             
-                if(debug_cbx.Text == "JLink" || debug_cbx.Text == "DAPLink" || debug_cbx.Text == "ESLinkII")
+                if(debug_cbx.Text == "JLink" || debug_cbx.Text == "DAPLink" || debug_cbx.Text == "ESLinkII" || debug_cbx.Text == "OpenOCD" || debug_cbx.Text == "CKLink")
                 {
                     rb_erasesector.Enabled = true;
                 }
