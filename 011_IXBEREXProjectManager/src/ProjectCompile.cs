@@ -12,7 +12,7 @@ namespace IXBEREX.ProjectManager
 {
     /// <summary>
     /// Lets the user pick one linker script (*.ld) and stores it as a path relative to base_path
-    /// rather than as an absolute path.
+    /// rather than as an absolute path, unless no relative path exists (such as on another drive).
     /// </summary>
     internal class FileEditor : UITypeEditor
     {
@@ -57,6 +57,10 @@ namespace IXBEREX.ProjectManager
                         // to its parent folder.
                         Uri u2 = new Uri(fdlg.FileName);
                         Uri relative_uri = u1.MakeRelativeUri(u2);
+                        if (relative_uri.IsAbsoluteUri)
+                        {
+                            return fdlg.FileName;
+                        }
                         string ss = relative_uri.OriginalString;
                         // MakeRelativeUri yields '/' separators and percent-escapes. For example,
                         // "ld/my%20map.ld" becomes "ld\my map.ld" after the replace and the
