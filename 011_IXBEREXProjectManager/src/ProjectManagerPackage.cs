@@ -1441,20 +1441,20 @@ namespace IXBEREX.ProjectManager
             if (write_memory_flag == 0)
             {
                 SFRWindow win1 = FindToolWindow(typeof(SFRWindow), 0, false) as SFRWindow;
-                IVsWindowFrame sfrframe = (IVsWindowFrame)win1.Frame;
-                if (sfrframe.IsVisible() == 0)
+                IVsWindowFrame sfrframe = win1 == null ? null : (IVsWindowFrame)win1.Frame;
+                if (sfrframe != null && sfrframe.IsVisible() == 0)
                 {
                     win1.Refresh();
                 }
                 DebugStateWindow win2 = FindToolWindow(typeof(DebugStateWindow), 0, false) as DebugStateWindow;
-                IVsWindowFrame dbgstframe = (IVsWindowFrame)win2.Frame;
-                if (dbgstframe.IsVisible() == 0)
+                IVsWindowFrame dbgstframe = win2 == null ? null : (IVsWindowFrame)win2.Frame;
+                if (dbgstframe != null && dbgstframe.IsVisible() == 0)
                 {
                     win2.Refresh();
                 }
                 IntSFRWindow win3 = FindToolWindow(typeof(IntSFRWindow), 0, false) as IntSFRWindow;
-                IVsWindowFrame iintFrame = (IVsWindowFrame)win3.Frame;
-                if (iintFrame.IsVisible() == 0)
+                IVsWindowFrame iintFrame = win3 == null ? null : (IVsWindowFrame)win3.Frame;
+                if (iintFrame != null && iintFrame.IsVisible() == 0)
                 {
                     win3.Refresh();
                 }
