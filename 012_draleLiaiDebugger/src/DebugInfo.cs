@@ -1538,7 +1538,7 @@ namespace draleLia.iDebugger
 
                     // The pointer value is always read as 16 bits, little-endian, from the first
                     // two bytes.
-                    int ptr_val = BitConverter.ToInt16(parent_value, 0);
+                    int ptr_val = BitConverter.ToUInt16(parent_value, 0);
                     Dictionary<UInt32, byte[]> next_value_dict;
                     if (parent_type.Type == Debug_Constant.ST_Pointer)
                     {
@@ -1745,7 +1745,7 @@ namespace draleLia.iDebugger
                 if (address < 0)
                 {
                     memory = null;
-                    return ret;
+                    return -1;
                 }
             }
 
