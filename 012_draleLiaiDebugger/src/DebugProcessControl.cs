@@ -206,6 +206,8 @@ namespace draleLia.iDebugger
 
             if (Simulate) //如果为仿真模式就不走下面代码            
             {
+                RomBuffer = new byte[dwRomSize];
+                Utils.LoadHex(File.ReadAllText(hex_file), ref RomBuffer);
                 if (!my_device_object.CurrentResource.SkipDownloadHex)
                 {
                     nFirmWare = my_device_object.DownloadHex();
@@ -925,8 +927,8 @@ namespace draleLia.iDebugger
 
         public int GetConstValue(uint address, int size, out Dictionary<uint, byte[]> buffer)
         {
-            // RomBuffer is filled only on the hardware path of Initialize; in simulate mode it
-            // stays null.
+            // RomBuffer is filled from the hex file in Initialize on both the simulate and
+            // hardware paths.
             byte[] ret = new byte[size];
             for (int i = 0; i < size; i++)
             {
