@@ -774,6 +774,20 @@ namespace draleLia.iDebugger
                         }  
                         return;
                     }
+                    if (current_resource.SpecialRunning)
+                    {
+                        if (current_resource.TempBreakpoint != null)
+                        {
+                            DeleteBreakpoint(current_resource.TempBreakpoint);
+                            current_resource.TempBreakpoint = null;
+                        }
+                        if (current_resource.RentBreakpoint != null)
+                        {
+                            SetBreakpoint(current_resource.RentBreakpoint);
+                            current_resource.RentBreakpoint = null;
+                        }
+                        current_resource.SpecialRunning = false;
+                    }
                 }
                 else
                 {
@@ -1113,6 +1127,11 @@ namespace draleLia.iDebugger
                 }
                 catch (Exception)
                 {
+                    ++count;
+                    if (count > 10)
+                    {
+                        break;
+                    }
                 }
                 Thread.Sleep(200);
             }
