@@ -1022,7 +1022,7 @@ namespace draleLia.iDebugger
             foreach (var range in current_resource.RamBuffer)
             {
                 if (current_resource.SPB_Address >= range.Key.Item1 
-                    && current_resource.SPB_Address + 1 <= range.Key.Item1 + range.Key.Item2)
+                    && current_resource.SPB_Address + 2 <= range.Key.Item1 + range.Key.Item2)
                 {
                     current_resource.SPB_Value = BitConverter.ToUInt16(range.Value,
                         (int)(current_resource.SPB_Address - range.Key.Item1));
@@ -1068,7 +1068,7 @@ namespace draleLia.iDebugger
                 return -1;
             }
 
-            byte[] write_buffer = buffer;
+            byte[] write_buffer = paraRam;
             int length = write_buffer.Length / 3;
 
             for (int i = 0; i < write_buffer.Length / 3; ++i)
