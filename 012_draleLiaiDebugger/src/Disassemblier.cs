@@ -80,8 +80,8 @@ namespace draleLia.iDebugger
                 ++index;
             }
 
-            // This check reads FileLine[index] without a bounds test.
-            if (FileLine[index] == '\r' || FileLine[index] == '\n')
+            // The end of the line, or a CR or LF, means there is no further token.
+            if (index >= FileLine.Length || FileLine[index] == '\r' || FileLine[index] == '\n')
             {
                 token = null;
             }
@@ -175,7 +175,7 @@ namespace draleLia.iDebugger
 
             i = 0;
             tmp = 0;
-            while (i < str_end.Length)
+            while (str_end != null && i < str_end.Length)
             {
                 tmp *= 10;
                 tmp += (str_end[i] - '0');
@@ -269,6 +269,8 @@ namespace draleLia.iDebugger
                     pstatus = parse_status.invalid;
                 }
             }
+            // A line without fields, such as an empty one, holds no instruction.
+            if (pstatus == parse_status.opmask) return;
             // An operand ending past bit 16 means the instruction spans two 16-bit words, so its
             // length becomes 32. Operands beyond OperandNum are never checked.
             for (byte i = 0; i < instruction.OperandNum; i += 1){
