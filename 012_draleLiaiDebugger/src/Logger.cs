@@ -53,15 +53,22 @@ namespace JLinkServer
         }
 
         /// <summary>
-        /// Not wrapped in try/catch, unlike the other methods: a failed write here propagates to
-        /// the caller, so a catch handler calling this can itself throw.
+        /// Wrapped in try/catch like the other methods: a failed write here is silently dropped,
+        /// so a catch handler calling this does not throw.
         /// </summary>
         public static void LogException(Exception e)
         {
-            string LogFile = Path.ChangeExtension(Assembly.GetExecutingAssembly().Location, ".socket");
-            if (File.Exists(LogFile))
+            try
             {
-                File.AppendAllText(LogFile, string.Format("DeviceException: {0} :\r\n {1}\r\n", e.Message, e.StackTrace));
+                string LogFile = Path.ChangeExtension(Assembly.GetExecutingAssembly().Location, ".socket");
+                if (File.Exists(LogFile))
+                {
+                    File.AppendAllText(LogFile, string.Format("DeviceException: {0} :\r\n {1}\r\n", e.Message, e.StackTrace));
+                }
+            }
+            catch (Exception)
+            {
+                return;
             }
         }
 
