@@ -19,6 +19,7 @@ namespace IXBEREX.EvnoDex
         /// </summary>
         public static bool detectDropMethods = true;
         public static bool refillDropMethods = false;
+        private bool filled = false;
         private List<Method> methods = null;
         private EVMERIAParser parser = null;
         private EVMERIALanguageService service = null;
@@ -35,7 +36,7 @@ namespace IXBEREX.EvnoDex
         {
             // When refillDropMethods is true, FindMembers is short-circuited and selected_member
             // is left as passed in.
-            if (refillDropMethods || (detectDropMethods && !FindMembers(dropdown_members, line, col, out selected_member)))
+            if (!filled || refillDropMethods || (detectDropMethods && !FindMembers(dropdown_members, line, col, out selected_member)))
             {
                 Source source = language_service.GetSource(text_view);
                 string path = source.GetFilePath();
@@ -61,6 +62,7 @@ namespace IXBEREX.EvnoDex
                 if (methods != null)
                 {
                     FillDropDownBars(methods, dropdown_types, dropdown_members, line, col, ref selected_type, ref selected_member);
+                    filled = true;
                 }
                 // Both flags are cleared even if no method list was found.
                 detectDropMethods = false;
