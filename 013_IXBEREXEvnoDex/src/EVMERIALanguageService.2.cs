@@ -1025,10 +1025,18 @@ namespace IXBEREX.EvnoDex {
 
                             if (ParseLine[start_n] == ',')
                                 next_param++;
-                            else if (ParseLine[start_n] == '(')
-                                start_n += ParseLine.Substring(start_n).IndexOf(')');
-                            else if (ParseLine[start_n] == '/' && ParseLine[start_n + 1] == '*')
-                                start_n += ParseLine.Substring(start_n).IndexOf("*/");
+                            else if (ParseLine[start_n] == '(') {
+                                int close_n = ParseLine.Substring(start_n).IndexOf(')');
+                                if (close_n < 0)
+                                    break;
+                                start_n += close_n;
+                            }
+                            else if (ParseLine[start_n] == '/' && ParseLine[start_n + 1] == '*') {
+                                int close_n = ParseLine.Substring(start_n).IndexOf("*/");
+                                if (close_n < 0)
+                                    break;
+                                start_n += close_n;
+                            }
                             else if (ParseLine[start_n] == '/' && ParseLine[start_n + 1] == '/')
                                 break;
                         }
