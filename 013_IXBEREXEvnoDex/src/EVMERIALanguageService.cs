@@ -1114,6 +1114,10 @@ namespace IXBEREX.EvnoDex
 										}
 										else if (line[i].Equals ('/') && line[i + 1].Equals ('*'))
 										{
+												if (line.Substring(i).IndexOf ("*/") < 0)
+												{
+														break;
+												}
 												i += line.Substring(i).IndexOf ("*/");
 										}
 										else if (line[i].Equals ('/') && line[i + 1].Equals ('/'))
