@@ -263,9 +263,10 @@ namespace IXBEREX.EvnoDex
                                     ts2.iEndIndex = col + 2;
                                     this.hiddenScope[path].Add(new TextSpan[] { ts, ts2 });
                                     this.comments[path].Add(new TextSpan { iStartLine = ts.iStartLine, iStartIndex = ts.iStartIndex, iEndLine = line, iEndIndex = col + 2 });
+                                    i = j + 1;
                                 }
                             }
-                            if (text[i + 1] == '/')
+                            else if (text[i + 1] == '/')
                             {
                                 ts = new TextSpan();
                                 textView.GetLineAndColumn(i, out line, out col);
