@@ -685,6 +685,8 @@ namespace IXBEREX.EvnoDex
 
                     // Backup
                     string backupFolder = Path.GetTempPath() + "draleLiaBackup";
+                    try
+                    {
                     // Backs up only this view's text. The backup is written before
                     // base.ExecCommand runs the command itself.
                     if (nCmdId == 331)
@@ -730,6 +732,11 @@ namespace IXBEREX.EvnoDex
                                 }
                             }
                         }
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        Configuration.Configuration.ExceptionShoot(ex);
                     }
                 }
                 else if (guidCmdGroup == typeof(VSConstants.VSStd2KCmdID).GUID)
