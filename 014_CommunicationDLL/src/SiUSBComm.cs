@@ -283,6 +283,7 @@ namespace CommunicationDLL {
             // Reset before sending, so that a reply signal left over from an earlier command is
             // not taken as the answer to this one.
             read_wait_event.Reset();
+            ClearReadBuffer();
             if (Write(ref in_buf) == 0) {
                 Thread.Sleep(wait_time);
 
@@ -431,8 +432,8 @@ namespace CommunicationDLL {
         private void AddReadData(byte[] buffer, int length) {
             if (length > 7 && read_data_index + length < data_length) {
                 // Frames with function code 0x70 are event frames. They go to the registered
-                // callback and are never queued for Write. The callback must be registered before
-                // such a frame arrives.
+                // callback and are never queued for Write. Such a frame is dropped when no callback
+                // is registered.
                 if (buffer[7] != 0x70) {
                     // 保存
                     buffer.CopyTo(read_data_buffer, read_data_index);
@@ -442,7 +443,7 @@ namespace CommunicationDLL {
                 }
                 else {
                     // Ticket
-                    callback(ref buffer);
+                    if (callback != null) callback(ref buffer);
                 }
             }
         }
