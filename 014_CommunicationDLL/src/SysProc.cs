@@ -176,6 +176,8 @@ namespace CommunicationDLL {
             if (full_length != 1536)
                 return 1;
             int data_length = 1525;
+            if ((sys_paras.Start + data_length) > sys_paras.DataField.Length)
+                return 1;
 
             out_buf = Utils.fill_data(ref sys_paras.DataField, sys_paras.Start, data_length);
 
