@@ -147,7 +147,7 @@ namespace IcdProc
 
 					// 分数据区和EEPROM区
 					// 只获取EEPROM区数据
-					if (part.address > m_start_addr - 1)
+					if (part.address >= m_start_addr)
 						eeprom_parts.Add(part);
 				}
 				// 扩展地址
