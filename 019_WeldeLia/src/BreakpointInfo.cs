@@ -84,10 +84,9 @@ namespace WeldeLia
         }
 
         /// <summary>
-        /// Declared without override, so it hides object.Equals and is reached only through a
-        /// BreakpointInfo-typed reference.
+        /// Overrides object.Equals, so collections compare breakpoints by these fields.
         /// </summary>
-        public bool Equals(object obj)
+        public override bool Equals(object obj)
         {
             // Throws InvalidCastException when obj is not a BreakpointInfo, and
             // NullReferenceException when obj is null.
@@ -108,5 +107,18 @@ namespace WeldeLia
             else
                 return false;
        }
+
+        public override int GetHashCode()
+        {
+            switch (Type)
+            {
+                case BreakpointType.CodeFileLine:
+                    return (FileName == null ? 0 : FileName.GetHashCode()) ^ LineNo;
+                case BreakpointType.CodeAddress:
+                    return Address;
+                default:
+                    return (int)Type;
+            }
+        }
     }
 }
