@@ -74,10 +74,13 @@ namespace WeldeLia
                     string type = match.Result("${type}");
                     object value = match.Result("${value}");
 
-                    if (type == "UInt32" || type == "Int32")
+                    if (type == "UInt32")
                     {
-                        // UInt32 is parsed as int as well, so values above Int32.MaxValue throw
-                        // OverflowException. Any other type stays a string.
+                        // UInt32 is parsed as uint and Int32 as int. Any other type stays a string.
+                        value = uint.Parse(value as string);
+                    }
+                    else if (type == "Int32")
+                    {
                         value = int.Parse(value as string);
                     }
                     md.SetMetadata(key, value);
