@@ -166,7 +166,7 @@ namespace JLinkServer
 						sector = new Tuple<uint, uint>(sector_start_address, sector_end_address);
 						sectors.Add(sector);
 					}
-					while (sector.Item2 < iter.Current.Item2);
+					while (sector.Item2 + 1 < iter.Current.Item2);
 					previous = iter.Current;
 				}
 				uint j = 0;
@@ -179,7 +179,7 @@ namespace JLinkServer
 					ss = new Tuple<uint, uint>(sector_start_address, sector_end_address);
 					sectors.Add(ss);
 				}
-				while (ss.Item2 < flash_end);
+				while (flash_address + ss.Item2 < flash_end);
 			}
 
 			return true;
