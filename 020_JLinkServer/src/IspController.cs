@@ -99,8 +99,9 @@ namespace JLinkServer
                 byte[] t = new byte[8];
                 IntPtr p = Marshal.AllocHGlobal(t.Length);
                 int ret = JLINKDYNAMIC.GetHWStatus(p);
-                if (ret != 0) return -2147483606;
+                if (ret != 0) { Marshal.FreeHGlobal(p); return -2147483606; }
                 Marshal.Copy(p, t, 0, t.Length);
+                Marshal.FreeHGlobal(p);
                 // The shift binds looser than the addition, so this is (t[0] + t[1]) << 4, not
                 // t[0] + (t[1] << 4). For example t[0]=0x10, t[1]=0x02 gives 0x120.
                 status.VTarget = (UInt16)(t[0] + t[1] << 4);
