@@ -149,6 +149,7 @@ namespace JLinkServer
             // The same trimming as in LoadModule: a quoted uninstaller command is cut at its first
             // invalid path character before the directory is taken.
             int j;
+            uninstall_path = uninstall_path.TrimStart('"');
             for (j = 0; j < (uninstall_path).Length; j++)
             {
                 if (System.IO.Path.GetInvalidPathChars().Contains(uninstall_path[j]))
@@ -480,7 +481,7 @@ namespace JLinkServer
 
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        delegate int JLINKARM_ExecCommand(string acIn, char[] acOut, int BufferSize);
+        delegate int JLINKARM_ExecCommand(string acIn, [In, Out] char[] acOut, int BufferSize);
         /// <summary>
         /// acOut is marshalled as a char array; BufferSize should not exceed its length.
         /// </summary>
