@@ -410,7 +410,17 @@ namespace JLinkServer
         {
             // config_word is hex text with two characters per byte, so an odd trailing character
             // is dropped. Only whole 4-byte words of config_array are written and verified below.
-            byte[] config_array = Util.GetBytes(config_word, config_word.Length / 2);
+            byte[] config_array;
+            try
+            {
+                config_array = Util.GetBytes(config_word, config_word.Length / 2);
+            }
+            catch (FormatException)
+            {
+                download_config_loader.iResult = int.MinValue;
+                download_config_pf.UpdateState("Error", 0);
+                return;
+            }
 
             int retstate = isp_controller.ResetAndUnlock();
             if (retstate != 0)
@@ -557,15 +567,22 @@ namespace JLinkServer
                     arry = new byte[] { 0, 0, 0, 32 };
                     retstate = isp_controller.WriteFlash(address, arry);
                     arry = new byte[] { 0xfd, 0, 0, 0 };
-                    retstate = isp_controller.WriteFlash(address + 4, arry);
+                    if (retstate == 0) retstate = isp_controller.WriteFlash(address + 4, arry);
                     arry = new byte[] { 0xfe, 0xe7, 0xfe, 0xe7 };
-                    retstate = isp_controller.WriteFlash(0xfc, arry);
+                    if (retstate == 0) retstate = isp_controller.WriteFlash(0xfc, arry);
                     arry = new byte[] { 0, 0, 0, 32 };
-                    retstate = isp_controller.WriteFlash(65536, arry);
+                    if (retstate == 0) retstate = isp_controller.WriteFlash(65536, arry);
                     arry = new byte[] { 0xfd, 0, 0, 0 };
-                    retstate = isp_controller.WriteFlash(65540, arry);
+                    if (retstate == 0) retstate = isp_controller.WriteFlash(65540, arry);
                     arry = new byte[] { 0xfe, 0xe7, 0xfe, 0xe7 };
-                    retstate = isp_controller.WriteFlash(65544, arry);
+                    if (retstate == 0) retstate = isp_controller.WriteFlash(65544, arry);
+                    if (retstate != 0)
+                    {
+                        CloseAndRehand();
+                        download_config_loader.iResult = retstate;
+                        download_config_pf.UpdateState("Error", 0);
+                        return;
+                    }
                 }
                 for (int i = 0; i < (config_array.Length / 4); i++)
                 {
