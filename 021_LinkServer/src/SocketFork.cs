@@ -66,11 +66,10 @@ namespace LinkServer
                     int iLength = iRemoteSocket.Receive(iSocketBuffer);
                     DateTime datetime0 = DateTime.Now;
                     Log.Ins.LogMessage(string.Format("[RecieveTime]{0}:{1}:{2}:{3}", datetime0.Hour, datetime0.Minute, datetime0.Second, datetime0.Millisecond));
-                    // A zero-length receive means the peer closed. This loop then spins without
-                    // blocking until HasDetach is set.
+                    // A zero-length receive means the peer closed, so the loop ends.
                     if (iLength == 0)
                     {
-                        continue;
+                        break;
                     }
 
                     // Copy exactly the received bytes, because the shared buffer is reused on the
