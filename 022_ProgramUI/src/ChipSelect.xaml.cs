@@ -58,14 +58,14 @@ namespace ProgramUI
                 cmbChipList.Items.Add(chip);
             }
             // The placeholder means no chip has been saved, so the first chip is selected. If a
-            // saved chip is no longer in the list, IndexOf returns -1 and nothing is selected.
+            // saved chip is no longer in the list, the first chip is selected instead.
             if (cur_chip == "$defaultchip$")
             {
                 cmbChipList.SelectedIndex = 0;
             }
             else
             {
-                cmbChipList.SelectedIndex = cmbChipList.Items.IndexOf(cur_chip);
+                cmbChipList.SelectedIndex = Math.Max(0, cmbChipList.Items.IndexOf(cur_chip));
             }
             ShowChipInfo();
         }
