@@ -455,6 +455,10 @@ namespace ProgramUI
         /// </summary>
         private void btn_DownloadConfig_Click(object sender, EventArgs e)
         {
+            if (!SpecialCheck())
+            {
+                return;
+            }
             // Order matters: GetProperties replaces configWord, so DisableEncrypt has to run after
             // it or its change is lost.
             configWord = GetProperties();
