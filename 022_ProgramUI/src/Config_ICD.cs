@@ -193,10 +193,13 @@ namespace ProgramUI
                     string[] strArray2 = pair.Key.TextList.Split(new char[] { ';' });
                     string[] strArray3 = pair.Key.ValueList.Split(new char[] { ';' });
                     // ValueList entries must be plain decimal without leading zeros to match this
-                    // string. An unmatched value gives index -1, and the next line throws.
+                    // string. An unmatched value gives index -1, and the field keeps its current text.
                     string s = Convert.ToInt32(newValue, 2).ToString();
                     int index = Array.IndexOf<string>(strArray3, s);
-                    pair.Value.Value = strArray2[index];
+                    if (index >= 0)
+                    {
+                        pair.Value.Value = strArray2[index];
+                    }
                 }
             }
             foreach (KeyValuePair<TextItem, CustomProperty> pair2 in this.textDict)
@@ -675,7 +678,7 @@ namespace ProgramUI
                         string str6 = Convert.ToString(int.Parse(s, NumberStyles.HexNumber), 2).PadLeft(0x10, '0');
                         // Sets the encryption bit to 1. For example, word 7FFF with bit 15 becomes
                         // FFFF.
-                        str5 = Convert.ToString(Convert.ToInt32(((str6.Substring(0, 15 - num2) + "1") + str6.Substring(0x10 - num2)), 2), 0x10).ToUpper();
+                        str5 = Convert.ToString(Convert.ToInt32(((str6.Substring(0, 15 - num2) + "1") + str6.Substring(0x10 - num2)), 2), 0x10).PadLeft(4, '0').ToUpper();
                         this.configWord = this.configWord.Substring(0, index * 4) + str5 + this.configWord.Substring(index * 4 + 4, this.configWord.Length - (index * 4) - 4);
                     }
                 }
