@@ -636,6 +636,7 @@ namespace ProgramUI
                     // other tab keeps its previous rows.
                     if (isFill)
                     {
+                        isFill = false;
                         if (this.Rom_Edit.IsSelected)
                         {
                             SeparateRom();
@@ -1352,6 +1353,7 @@ namespace ProgramUI
             if (dlg.ShowDialog() == true)
             {
                 string filename = dlg.FileName;
+                SaveBufferData();
                 LoadFileByName(filename);
             }
             else //取消了
@@ -1361,6 +1363,8 @@ namespace ProgramUI
             // A cancelled dialog returns before this, so the display is only rebuilt after a load
             // was tried.
             ProcessMergedData();
+            this.IsChanged = true;
+            this.save.IsEnabled = true;
         }
 
         /// <summary>
@@ -1444,6 +1448,8 @@ namespace ProgramUI
                     if (i % 8 == 0)
                     {
                         int differAddrFlow = i + 4;
+                        if (differAddrFlow + 3 >= bytesArray.Length)
+                            break;
                         int differAddrInt = bytesArray[differAddrFlow + 2] + bytesArray[differAddrFlow + 1] * 256 + bytesArray[differAddrFlow] * 256 * 256;
                         // If the second record of a pair is out of range, the pair is skipped
                         // rather than aborting the merge. An out-of-range first record stops the
