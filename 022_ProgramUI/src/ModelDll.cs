@@ -663,7 +663,7 @@ namespace ProgramUI
 
             // Timing download shows modal dialogs, so it is invoked on the UI thread from the
             // polling thread.
-            userinterface.Dispatcher.Invoke(delegateDownloadTiming);
+            userinterface.Dispatcher.BeginInvoke(delegateDownloadTiming);
         }
 
         public void DownloadTimingForDelegate()
@@ -1129,6 +1129,7 @@ namespace ProgramUI
             }
             else
             {
+                program_OK = false;
                 controller.DisplayUIInformation("编程失败");
             }
         }
@@ -1255,6 +1256,7 @@ namespace ProgramUI
             if (filePath == null || filePath.Length == 0)
             {
                 controller.DisplayUIInformation("找不到Hex文件");
+                program_OK = false;
                 return;
             }
             byte[] utf = null;
@@ -2099,6 +2101,8 @@ namespace ProgramUI
             }
             catch (Exception)
             { 
+                check_OK = false;
+                controller.DisplayUIInformation("校验失败");
                     
             }
         }
@@ -2205,6 +2209,8 @@ namespace ProgramUI
                 }
                 catch (Exception)
                 {
+                    check_OK = false;
+                    controller.DisplayUIInformation("校验失败");
 
                 }
         }
@@ -2705,7 +2711,7 @@ namespace ProgramUI
             xml += "\t<fileIdentify>IxbeRex</fileIdentify>\n";
             xml += "\t<fileVer>1</fileVer>\n";
             xml += "\t<createDate></createDate>\n";
-            xml += "\t<projectName>" + projectName + "</projectName>\n";
+            xml += "\t<projectName>" + System.Security.SecurityElement.Escape(projectName) + "</projectName>\n";
             xml += "\t<path></path>\n";
             xml += "\t<chip>" + chipname + "</chip>\n";
             xml += "\t<option>" + GetConfigWord() + "</option>\n";
