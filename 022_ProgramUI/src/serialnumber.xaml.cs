@@ -96,13 +96,34 @@ namespace ProgramUI
 
             // A length of 0 is rejected below and anything above 8 is rejected after the address
             // parse, so an accepted length is always 1 to 8.
-            this.serialLength = Convert.ToInt32(tb_Length.Text);
+            try
+            {
+                this.serialLength = Convert.ToInt32(tb_Length.Text);
+            }
+            catch
+            {
+                MessageBox.Show("长度最大为8。", "错误");
+                return;
+            }
             if (this.serialLength == 0 || tb_Length.Text == "")
             {
                 MessageBox.Show("长度必须大于0。", "错误");
                 return;
             }
-            this.serialAddr = Convert.ToInt32(tb_Addr.Text, 16);
+            try
+            {
+                this.serialAddr = Convert.ToInt32(tb_Addr.Text, 16);
+            }
+            catch
+            {
+                MessageBox.Show("地址范围越界。", "错误");
+                return;
+            }
+            if (this.serialAddr < 0)
+            {
+                MessageBox.Show("地址范围越界。", "错误");
+                return;
+            }
             if(this.serialLength>8)
             {
                 MessageBox.Show("长度最大为8。", "错误");
