@@ -155,6 +155,7 @@ namespace CommunicationDLL
             }
             IntPtr product_string_ptr = Marshal.AllocCoTaskMem((int)SiCaller.SI_MaxDeviceStringLength);
             int status = SiCaller.SI_GetProductString((uint)device_id, product_string_ptr, (uint)SiCaller.SI_ProductLinkName);
+            Marshal.FreeCoTaskMem(product_string_ptr);
             if (status != (int)SiCaller.SI_Success) {
                 return false;
             }
