@@ -485,7 +485,7 @@ namespace CommunicationDLL
             if (read_data_index + length < data_length)
             {
                 // Frames with command byte 0x70 bypass the read buffer and go to the registered
-                // callback, which must be set beforehand.
+                // callback; such a frame is dropped when no callback is registered.
                 if (buffer[7] != 0x70)	//判断数据长度的命令。
                 {
                     buffer.CopyTo(read_data_buffer, read_data_index);
@@ -495,7 +495,7 @@ namespace CommunicationDLL
                 }
                 else
                 {
-                    callback.Invoke(ref buffer);
+                    if (callback != null) callback.Invoke(ref buffer);
                 }
             }
         }
