@@ -308,6 +308,7 @@ namespace CommunicationDLL
         {
             // Reset before sending so only a reply that arrives after this write is picked up.
             read_wait_event.Reset();
+            ClearReadBuffer();
             if (Write(ref in_buf) == 0)
             {
                 Thread.Sleep(wait_time);
