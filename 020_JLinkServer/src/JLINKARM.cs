@@ -66,7 +66,7 @@ namespace JLinkServer
         [DllImport(DLL, EntryPoint = "JLINKARM_SelectUSB", CallingConvention = CallingConvention.Cdecl)]
         public static extern char SelectUSB(int Port);
         [DllImport(DLL, EntryPoint = "JLINKARM_ExecCommand", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int ExecCommand(string acIn, char[] acOut, int BufferSize);
+        public static extern int ExecCommand(string acIn, [In, Out] char[] acOut, int BufferSize);
         [DllImport(DLL, EntryPoint = "JLINKARM_Reset", CallingConvention = CallingConvention.Cdecl)]
         public static extern int Reset();
         [DllImport(DLL, EntryPoint = "JLINKARM_ReadMem", CallingConvention = CallingConvention.Cdecl)]
