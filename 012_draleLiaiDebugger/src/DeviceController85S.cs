@@ -668,7 +668,7 @@ namespace draleLia.iDebugger
                         return;
                     }
                 }
-                else
+                // Reached at a source line, or at a user breakpoint without one.
                 {
                     if (current_resource.SpecialRunning == true)
                     {
