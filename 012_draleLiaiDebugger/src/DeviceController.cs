@@ -1887,7 +1887,7 @@ namespace draleLia.iDebugger
 
             foreach (var buffer_peek in current_resource.RamBuffer)
             {
-                if (current_resource.SPB_Address >= buffer_peek.Key.Item1 && current_resource.SPB_Address + 1 <= (ulong)(buffer_peek.Key.Item1 + buffer_peek.Key.Item2))
+                if (current_resource.SPB_Address >= buffer_peek.Key.Item1 && current_resource.SPB_Address + 2 <= (ulong)(buffer_peek.Key.Item1 + buffer_peek.Key.Item2))
                 {
                     // The offset into the cached buffer is SPB_Address minus the start of the
                     // range. For example, a range starting at 0x80 with SPB_Address 0x84 reads
