@@ -32,15 +32,13 @@ namespace draleLia.iDebugEngine
         }
 
         /// <summary>
-        /// Returns true for a plain decimal number or for "0x" followed by hex digits. Text that
-        /// starts with '0' and is not hex, or is two characters or fewer such as "0" or "0x", also
-        /// returns true with Address left at 0.
+        /// Returns true for a plain decimal number or for "0x" followed by hex digits.
         /// </summary>
         private bool IsMemoryAddress(string Expr,out int Address)
         {
             Address = 0;
             // An empty string throws here, since Expr[0] is read before any length check.
-            if (Expr[0] == '0')
+            if (Expr[0] == '0' && Expr.Length > 2 && (Expr[1] == 'x' || Expr[1] == 'X'))
             {
                 if (Expr.Length > 2)
                 {
