@@ -409,6 +409,19 @@ namespace iDebugger.Tests
         }
 
         [Fact]
+        public void A_template_with_empty_lines_disassembles_the_same()
+        {
+            using (Session s = new Session())
+            {
+                System.IO.File.WriteAllText(s.Target.Template, System.IO.File.ReadAllText(s.Target.Template).Replace("\n", "\n\n"));
+                s.Start();
+                DisassemblyInfo[] code;
+                Assert.Equal(Debug_Constant.S_OK, s.Debug.GetDisassemblyStream(Target.MainAddress, 4, out code));
+                Assert.Equal(new[] { "MOVI", "MOVA", "CALL", "NOP" }, code.Select(c => c.Opcode));
+            }
+        }
+
+        [Fact]
         public void Reset_puts_the_chip_back_at_zero()
         {
             using (Session s = new Session().Start())
