@@ -101,6 +101,11 @@ namespace iDebugEngine.Tests
                 uint n;
                 bounds.GetCount(out n);
                 Assert.Equal(1u, n);
+                // Asked for more than it holds, the enumerator says so.
+                IDebugBoundBreakpoint2[] two = new IDebugBoundBreakpoint2[2];
+                uint got = 0;
+                Assert.Equal(VSConstants.S_FALSE, bounds.Next(2, two, ref got));
+                Assert.Equal(1u, got);
 
                 from = s.Events.Count;
                 IDebugPendingBreakpoint2 nowhere = s.Breakpoint(Source, 99999, out bound);
@@ -111,6 +116,21 @@ namespace iDebugEngine.Tests
                 Assert.Equal(VSConstants.S_OK, first.Delete());
                 s.Breakpoint(Source, LaterLine, out bound);
                 Assert.Equal(VSConstants.S_OK, bound);
+                s.RunToStop(s.Engine.Execute);
+                Assert.Equal(LaterLine, s.StoppedLine());
+            }
+        }
+
+        [Fact]
+        public void A_breakpoint_disabled_after_binding_does_not_stop_the_program()
+        {
+            using (Session s = Launch())
+            {
+                s.Reset();
+                int first, later;
+                Assert.Equal(VSConstants.S_OK, s.Breakpoint(Source, FirstLine, out first).Enable(0));
+                s.Breakpoint(Source, LaterLine, out later);
+                Assert.Equal(new[] { VSConstants.S_OK, VSConstants.S_OK }, new[] { first, later });
                 s.RunToStop(s.Engine.Execute);
                 Assert.Equal(LaterLine, s.StoppedLine());
             }
@@ -242,6 +262,12 @@ namespace iDebugEngine.Tests
                 Assert.True(read > 0);
                 Assert.Equal(top.m_addrMin, Convert.ToUInt64(lines[0].bstrAddress, 16));
                 Assert.False(string.IsNullOrEmpty(lines[0].bstrOpcode));
+
+                // One instruction back, then on to the stopped one.
+                Assert.Equal(VSConstants.S_OK, stream.Seek(enum_SEEK_START.SEEK_START_CODECONTEXT, code, 0, -1));
+                Assert.Equal(VSConstants.S_OK, stream.Read(2, enum_DISASSEMBLY_STREAM_FIELDS.DSF_ALL, out read, lines));
+                Assert.True(Convert.ToUInt64(lines[0].bstrAddress, 16) < top.m_addrMin);
+                Assert.Equal(top.m_addrMin, Convert.ToUInt64(lines[1].bstrAddress, 16));
             }
         }
 
