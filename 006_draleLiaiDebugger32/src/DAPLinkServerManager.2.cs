@@ -1028,9 +1028,12 @@ namespace draleLia.iDebugger32
             }
 
             HexFile iap_hex = new HexFile();
-            // The loader hex is read with a fixed 64 KiB size; unlike LoadHexFile, its result is
-            // not checked.
-            iap_hex.load_hex(iap_info.filename, 65536, 0xFF, 0, 65536, 1024);
+            // The loader hex is read with a fixed 64 KiB size.
+            if (!iap_hex.load_hex(iap_info.filename, 65536, 0xFF, 0, 65536, 1024))
+            {
+                ErrorInfo.SetLastError(ErrorType.S_InitFail, "Load IAP program failed");
+                return -1;
+            }
             iap_hex.fill_jlink_buf();
             iap_info.LoadSectors(iap_hex);
             bool bNext = true;
