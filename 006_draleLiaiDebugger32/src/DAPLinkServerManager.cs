@@ -99,7 +99,11 @@ namespace draleLia.iDebugger32
                 return -1;
             }
             HexFile hex = new HexFile();
-            hex.load_hex(iap_info.filename, 0x10000, 255, 0, 0x10000, 1024);
+            if (!hex.load_hex(iap_info.filename, 0x10000, 255, 0, 0x10000, 1024))
+            {
+                ErrorInfo.SetLastError(ErrorType.S_InitFail, "Load IAP program failed");
+                return -1;
+            }
             hex.fill_jlink_buf();
 
             iap_info.LoadSectors(hex);
