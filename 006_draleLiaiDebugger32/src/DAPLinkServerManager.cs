@@ -1137,7 +1137,7 @@ namespace draleLia.iDebugger32
             // through a fresh server without reprogramming. On failure the method returns before
             // writing the value back, leaving 2 in the metadata.
             object obj;
-            obj = metadata.GetMetadata("SkipDownloadHex", out obj);
+            metadata.GetMetadata("SkipDownloadHex", out obj);
             metadata.SetMetadata("SkipDownloadHex", 2);
             if (!DebugInitialize(metadata))
                 return false;
