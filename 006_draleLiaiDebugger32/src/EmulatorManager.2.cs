@@ -129,10 +129,11 @@ namespace draleLia.iDebugger32
                 return (int)IESReturn.IES_Failed;
             }
 
-            // In QEMU mode the output is not read; a fixed 1 s pause stands in for the readiness
-            // check.
+            // In QEMU mode the output is only drained, not parsed; a fixed 1 s pause stands in for
+            // the readiness check.
             if (is_qemu)
             {
+                gdbserver_handle.BeginOutputReadLine();
                 System.Threading.Thread.Sleep(1000);
             }
             else
