@@ -340,5 +340,56 @@ namespace iDebugger32.Tests
                 }
             });
         }
+
+        // Writes far more to the UART than a pipe holds; with -nographic QEMU prints it on its
+        // standard output.
+        const string Chatty = @"void written(void)
+{
+    while (1) { }
+}
+
+int main(void)
+{
+    for (int i = 0; i < 200000; i++)
+        *(volatile unsigned int *)0x4000C000 = 'x';
+    written();
+    return 0;
+}
+
+" + Target.Startup;
+
+        [Fact]
+        public void Console_output_of_the_emulator_does_not_stall_the_program()
+        {
+            string folder = Target.Build("idebugger32-chatty", Chatty, Target.LinkerScript);
+            try
+            {
+                Bounded.Run(() =>
+                {
+                    using (Session s = new Session())
+                    {
+                        Metadata md = Target.EmulatorMetadata(folder, null);
+                        foreach (string key in new[] { "EmulatorPath", "ElfFile", "GDBServerPath", "SourceFolder" })
+                        {
+                            object value;
+                            md.GetMetadata(key, out value);
+                            s.Metadata.SetMetadata(key, value);
+                        }
+                        s.Open();
+                        s.Start();
+                        LineInfo written;
+                        Assert.Equal(0, s.Debug.GetLineInfo("written", out written));
+                        Assert.Equal(0, s.Debug.SetBreakpoint(new BreakpointInfo(BreakpointInfo.BreakpointType.CodeAddress, written.StartAddress, "", 0, "")));
+                        Assert.Equal(0, s.Debug.Execute());
+                        s.WaitStop(30000);
+                        Assert.Equal(written.StartAddress, s.Pc());
+                    }
+                });
+            }
+            finally
+            {
+                Target.KillLeftovers(folder);
+            }
+        }
     }
 }
