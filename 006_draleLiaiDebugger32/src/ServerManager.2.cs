@@ -269,9 +269,9 @@ namespace draleLia.iDebugger32
             WriteLine("($send end)");
 
             //Check reply
+            syn_cmd_event.Reset();
             is_continue_read = true;
             read_resume.Set();
-            syn_cmd_event.Reset();
             if (syn_cmd_event.WaitOne(5000, false))
             {
                 // A valid reply is exactly three lines: header, result, end. Any other shape falls
@@ -444,10 +444,10 @@ namespace draleLia.iDebugger32
             WriteLine("($send) query_device");
             WriteLine("($send end)");
 
+            syn_cmd_event.Reset();
             is_continue_read = true;
 
             read_resume.Set();
-            syn_cmd_event.Reset();
             // Waits until a complete reply arrives or the server process exits.
             bool replied = false;
             while (!(replied = syn_cmd_event.WaitOne(100, false)) && !gdbserver_handle.HasExited)
