@@ -2178,7 +2178,6 @@ namespace draleLia.iDebugger32
             typestruct_info_map.Clear();
             update_set.Clear();
 
-            remove_path_name.Clear();
             auto_variable_manager.Clear();
         }
 
