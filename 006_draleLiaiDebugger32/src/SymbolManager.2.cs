@@ -885,7 +885,7 @@ namespace draleLia.iDebugger32
                     {
                         i++;
                     }
-                    pos = result.IndexOf(":");
+                    pos = result.Replace("::", "  ").IndexOf(":");
                     if (pos == -1)
                     {
                         continue;
