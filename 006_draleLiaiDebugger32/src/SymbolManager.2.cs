@@ -951,11 +951,15 @@ namespace draleLia.iDebugger32
                         {
                             remove_path_name.Add(subresult);
                             string realtype = GetRealTypeInfo(subresult);
-                            // This requires that GetRealTypeInfo has put the base into
-                            // typestruct_info_map under its resolved name, which only happens when
-                            // ptype reported a class, struct or union. The cached base entry is
-                            // shared, so its name and access change in place.
-                            type_struct_info my_info = (type_struct_info)typestruct_info_map[realtype];
+                            // GetRealTypeInfo puts the base into typestruct_info_map under its
+                            // resolved name only when ptype reported a class, struct or union;
+                            // otherwise a new entry is made. The cached base entry is shared, so
+                            // its name and access change in place.
+                            type_struct_info my_info;
+                            if (!typestruct_info_map.TryGetValue(realtype, out my_info))
+                            {
+                                my_info = new type_struct_info(realtype);
+                            }
                             my_info.member_name = "<" + subresult + ">";
                             switch (access)
                             {
