@@ -209,7 +209,7 @@ namespace draleLia.iDebugger32
         }
         /// <summary>
         /// Treats these as side effects: "++" or "--"; any '=' not directly followed by another '='
-        /// (so "a==b" passes but "a=b" does not); and any '(' preceded by ']', ')' or an identifier
+        /// nor part of "<=", ">=" or "!=" (so "a==b" passes but "a=b" does not); and any '(' preceded by ']', ')' or an identifier
         /// other than sizeof. Example: "f(x)" is rejected and "sizeof(int)" passes. Any exception
         /// counts as no side effect.
         /// </summary>
@@ -222,6 +222,8 @@ namespace draleLia.iDebugger32
                     return true;
                 }
                 bool assign_ops = false;
+                char prev = '\0';
+                char prev2 = '\0';
                 foreach (char var in expr)
                 {
                     if (assign_ops)
@@ -233,10 +235,12 @@ namespace draleLia.iDebugger32
             }
                         return true;
                     }
-                    if (var == '=')
+                    if (var == '=' && prev != '!' && !((prev == '<' || prev == '>') && prev2 != prev))
                     {
                         assign_ops = true;
                     }
+                    prev2 = prev;
+                    prev = var;
                 }
 
                 string[] names = expr.Split(new char[] { '(' });
