@@ -1269,7 +1269,7 @@ namespace draleLia.iDebugger32
         /// <summary>
         /// Turns a FullName into a C expression GDB can print. The first '$' is removed and the
         /// first segment is kept. Segments listed in remove_path_name are dropped, as are segments
-        /// whose first character is a digit. Segments containing '[' are appended directly, and the
+        /// whose first character is a digit, unless they are all digits (an index). Segments containing '[' are appended directly, and the
         /// rest get a '.'. Example: "a$.public.b.[2]" becomes "a.b[2]".
         /// </summary>
         internal string GetPath(string name)
@@ -1296,7 +1296,7 @@ namespace draleLia.iDebugger32
                 }
                 if (!remove_path_name.Contains(np))
                 {
-                    if (!IsNumber(np.Substring(0, 1)))
+                    if (!IsNumber(np.Substring(0, 1)) || IsNumber(np))
                     {
                         if (IsNumber(np))
                         {
