@@ -1521,7 +1521,7 @@ namespace draleLia.iDebugger32
             {
                 str += "queue $a \"" + Replace(internaltype[0]) + "\"";
             }
-            else if (parent.Type.StartsWith("std::priority_queue<"))
+            else if (ty.StartsWith("std::priority_queue<"))
             {
                 str += "pqueue $a \"" + Replace(internaltype[0]) + "\"";
             }
