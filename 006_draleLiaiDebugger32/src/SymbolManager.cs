@@ -1956,6 +1956,10 @@ namespace draleLia.iDebugger32
                     }
                 }
                 
+                if (child_info_map[var.GetGDBRoot()].ContainsKey(chd_str) == false)
+                {
+                    return null;
+                }
                 MIVarListChildrenInfo list_inf = GetChildInfo(var, chd_str);
                 MIVarInfoTypeInfo type_inf = GetVarType(var, chd_str);
                 if (type_inf == null)
