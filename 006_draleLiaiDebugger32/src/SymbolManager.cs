@@ -2188,7 +2188,6 @@ namespace draleLia.iDebugger32
             type_info_map.Clear();
             typestruct_info_map.Clear();
             update_set.Clear();
-            remove_path_name.Clear();
             this.auto_variable_manager.Clear();
         }
         /// <summary>
