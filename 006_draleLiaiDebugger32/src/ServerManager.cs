@@ -414,7 +414,7 @@ namespace draleLia.iDebugger32
         }
 
         /// <summary>
-        /// Waits with no timeout. Device names come only from lines starting exactly with "device
+        /// Waits until a reply arrives or the server exits. Device names come only from lines starting exactly with "device
         /// =". With no device name set, any well-formed reply succeeds; otherwise the name must
         /// match a listed device exactly, including case.
         /// </summary>
@@ -430,7 +430,11 @@ namespace draleLia.iDebugger32
             WriteLine("($send) query_device");
             WriteLine("($send end)");
             is_continue_read = true;
-            if (syn_cmd_event.WaitOne(-1, false))
+            bool replied = false;
+            while (!(replied = syn_cmd_event.WaitOne(100, false)) && !gdbserver_handle.HasExited)
+            {
+            }
+            if (replied || syn_cmd_event.WaitOne(100, false))
             {
                 if (receive_buf.Count >= 3 && receive_buf[0] == "($receive)query_device" && receive_buf[receive_buf.Count - 1] == "($receive end)")
                 {
