@@ -333,6 +333,9 @@ namespace iDebugger32.Tests
                     SymbolInfo watch;
                     Assert.Equal(0, s.Debug.GetSymbolInfo("g_array[2] + sum", out watch));
                     Assert.Equal("9", watch.Value);
+                    // A comparison is no assignment, so it is watched too.
+                    Assert.Equal(0, s.Debug.GetSymbolInfo("sum >= 6", out watch));
+                    Assert.Equal("1", watch.Value);
     
                     Assert.Equal(0, s.Debug.SetSymbolInfo("g_counter", "41", 10));
                     Assert.Equal(0, s.Debug.GetSymbolInfo("g_counter", out watch));
