@@ -418,6 +418,10 @@ namespace Compiler
                         string s_ = s;
                         if (!s_.Contains(":"))
                             s_ = Path.GetDirectoryName(Configuration.project_path) + "\\" + s_.Trim();
+                        while (s_[s_.Length - 1] == '\\')
+                        {
+                            s_ = s_.Substring(0, s_.Length - 1);        //去除最后一个'\'
+                        }
                         hicp_parameter += "-" + Configuration.SearchOptions("HiccInclude").paraname + "\"" + s_.Trim() + "\" ";
                     }
                 }
