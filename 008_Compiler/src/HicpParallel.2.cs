@@ -274,6 +274,8 @@ namespace Compiler
                     // Only failures outside it reach the MessageBox.
                     Console.Write(e.Message);
                     continueSwitch = 0;
+                    if (hicp_thread != null && hicp_thread.IsAlive)
+                        hicp_thread.Abort();
                     LogFile.LogException(e);
                     Util.EndCompiling();
                     return false;
