@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -159,12 +160,25 @@ namespace UserInterface.Tests
                 Assert.Equal("0", text("text_time_sum"));
                 Assert.Equal("12", text("text_crystal"));
 
-                // A crystal that is not a number clears every field, the crystal back to 2.
+                // 12 MHz, 3000 cycles: 1 ms.
+                clock.SetCycle("3000");
+                clock.CalculateTime();
+                Assert.Equal("1.0000", text("text_time_sum"));
+
+                // A crystal that is not a number is reported; the crystal and the total keep their values.
                 clock.Controls.Find("text_crystal", true)[0].Text = "x";
                 clock.SetCycle("10");
-                clock.CalculateTime();
-                Assert.Equal("2", text("text_crystal"));
-                Assert.Equal("0", text("text_cycles"));
+                int told = 0;
+                using (System.Windows.Forms.Timer close = new System.Windows.Forms.Timer { Interval = 200 })
+                {
+                    close.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) { told++; f.DialogResult = DialogResult.OK; } };
+                    close.Start();
+                    clock.CalculateTime();
+                }
+                Assert.True(told > 0, "no message");
+                Assert.Equal("x", text("text_crystal"));
+                Assert.Equal("0", text("text_time"));
+                Assert.Equal("1.0000", text("text_time_sum"));
             }
         }
 
@@ -300,6 +314,15 @@ namespace UserInterface.Tests
 
             HexEditor.HexHelper.ByteArrayToText(16, data, text, HexEditor.DisplayMode.FourByte);
             Assert.StartsWith("00000000  43424140 47464544 4B4A4948 4F4E4D4C  @ABC", text.ToString());
+        }
+
+        /// <summary>Export to Intel HEX with one byte per instruction: a fill byte ends a record.</summary>
+        [Fact]
+        public void HexExport_EightBitInstructions()
+        {
+            string hex;
+            HexEditor.HexHelper.ByteArrayToHexString(new byte[] { 0x12, 0xFF, 0x34 }, 0x100, 8, 1, out hex);
+            Assert.Equal(":020000040000FA\r\n:0101000012EC\r\n:0101020034C8\r\n", hex);
         }
     }
 }
