@@ -571,6 +571,8 @@ namespace IXBEREX.EvnoDex
                     // Backups go to one folder under the user's temp path and are not cleared
                     // here. A later save of the same file overwrites the earlier copy.
                     string path = System.IO.Path.GetTempPath() + "draleLiaBackup";
+                    try
+                    {
                     if (nCmdId == (uint)VSConstants.VSStd97CmdID.SaveProjectItem)
                     {
                         if (!System.IO.Directory.Exists(path))
@@ -611,6 +613,12 @@ namespace IXBEREX.EvnoDex
                                 }
                             }
                         }
+                    }
+                    }
+                    catch (System.Exception err)
+                    {
+                        // A failed backup does not stop the save itself.
+                        Configuration.ExceptionShoot(err);
                     }
                 }
                 if (guidCmdGroup == typeof(Microsoft.VisualStudio.VSConstants.VSStd2KCmdID).GUID)
