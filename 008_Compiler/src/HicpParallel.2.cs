@@ -228,9 +228,16 @@ namespace Compiler
                             {
                                 foreach (Process process in hicp_processes)
                                 {
-                                    if (!process.HasExited)
+                                    try
                                     {
-                                        process.Kill();
+                                        if (!process.HasExited)
+                                        {
+                                            process.Kill();
+                                        }
+                                    }
+                                    catch (InvalidOperationException)
+                                    {
+                                        // it exited between the check and the kill
                                     }
                                 }
                             }
