@@ -242,6 +242,8 @@ namespace IXBEREX.HASMManager
         {
             try
             {
+                try
+                {
                 if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
                 {
                     // The backup folder sits directly under the user's temp path; both Save and
@@ -293,14 +295,18 @@ namespace IXBEREX.HASMManager
                         }
                     }
                 }
+                }
+                catch (Exception)
+                {
+                    // A failed backup does not stop the save itself.
+                }
                 // Runs after the backup, so the copy holds the text from before the save command
                 // takes effect.
                 return base.ExecCommand(ref guidCmdGroup, nCmdId, nCmdexecopt, pvaIn, pvaOut);
             }
             catch (Exception)
             {
-                // Any failure, in the backup or in the base command, is turned into a return of 1
-                // here.
+                // Any failure in the base command is turned into a return of 1 here.
                 return 1;
             }
         }
