@@ -107,22 +107,22 @@ namespace ProgramUI
                 {
                     if (propertyDescriptor.m_Property.Name.Contains("Crystal"))
                     {
-                        float num = float.Parse(propertyDescriptor.m_Property.Value.ToString());
-                        float num2 = float.Parse(propertyDescriptor.m_Property.Range[0]);
+                        float crystal = float.Parse(propertyDescriptor.m_Property.Value.ToString());
+                        float minCrystal = float.Parse(propertyDescriptor.m_Property.Range[0]);
                         // The upper crystal bound may carry the "(MHz)" suffix, so it is stripped
                         // before parsing.
-                        float num3 = float.Parse(propertyDescriptor.m_Property.Range[1].Replace("(MHz)", ""));
-                        if ((num < num2) || (num > num3))
+                        float maxCrystal = float.Parse(propertyDescriptor.m_Property.Range[1].Replace("(MHz)", ""));
+                        if ((crystal < minCrystal) || (crystal > maxCrystal))
                         {
                             propertyDescriptor.m_Property.Value = oldValue;
                         }
                     }
                     else
                     {
-                        int num4 = int.Parse(propertyDescriptor.m_Property.Value.ToString(), NumberStyles.HexNumber);
-                        int num5 = int.Parse(propertyDescriptor.m_Property.Range[0], NumberStyles.HexNumber);
-                        int num6 = int.Parse(propertyDescriptor.m_Property.Range[1], NumberStyles.HexNumber);
-                        if ((num4 < num5) || (num4 > num6))
+                        int value = int.Parse(propertyDescriptor.m_Property.Value.ToString(), NumberStyles.HexNumber);
+                        int min = int.Parse(propertyDescriptor.m_Property.Range[0], NumberStyles.HexNumber);
+                        int max = int.Parse(propertyDescriptor.m_Property.Range[1], NumberStyles.HexNumber);
+                        if ((value < min) || (value > max))
                         {
                             propertyDescriptor.m_Property.Value = oldValue;
                         }
@@ -165,40 +165,40 @@ namespace ProgramUI
                 // never overwrites them.
                 if ((!(pair.Value.Name.ToUpper() == "ICDEN") && !(pair.Value.Name.ToUpper() == "ICDEB")) && !(pair.Value.Name.ToUpper() == "DEBUG"))
                 {
-                    int num2 = int.Parse(pair.Key.ByteValue);
-                    string str = Convert.ToString(int.Parse(this.configWord.Substring(num2 * 4, 4), NumberStyles.HexNumber), 2);
-                    str = str.PadLeft(0x10, '0');
+                    int wordIndex = int.Parse(pair.Key.ByteValue);
+                    string wordBits = Convert.ToString(int.Parse(this.configWord.Substring(wordIndex * 4, 4), NumberStyles.HexNumber), 2);
+                    wordBits = wordBits.PadLeft(0x10, '0');
                     string newValue = "";
-                    string[] strArray = pair.Key.Offset.Split(new char[] { ';' });
-                    if (strArray.Length == 1)
+                    string[] offsets = pair.Key.Offset.Split(new char[] { ';' });
+                    if (offsets.Length == 1)
                     {
                         // With one offset, Offset is the field's lowest bit and the field spans
                         // ValueLen bits upward. Offset 3 with length 2 reads string indices 11 and
                         // 12, which are bits 4 and 3.
                         int startIndex = 15 - int.Parse(pair.Key.Offset);
-                        newValue = str.Substring(startIndex - int.Parse(pair.Key.ValueLen) + 1, int.Parse(pair.Key.ValueLen));
+                        newValue = wordBits.Substring(startIndex - int.Parse(pair.Key.ValueLen) + 1, int.Parse(pair.Key.ValueLen));
                     }
-                    else if (strArray.Length > 1)
+                    else if (offsets.Length > 1)
                     {
-                        string str5 = "";
+                        string fieldBits = "";
                         // With several offsets, each listed bit contributes one digit, and the
                         // first listed bit becomes the most significant.
-                        for (int k = 0; k < strArray.Length; k++)
+                        for (int k = 0; k < offsets.Length; k++)
                         {
-                            int num5 = 15 - int.Parse(strArray[k]);
-                            str5 = str5 + str.Substring(num5, 1);
+                            int bitIndex = 15 - int.Parse(offsets[k]);
+                            fieldBits = fieldBits + wordBits.Substring(bitIndex, 1);
                         }
-                        newValue = str5;
+                        newValue = fieldBits;
                     }
-                    string[] strArray2 = pair.Key.TextList.Split(new char[] { ';' });
-                    string[] strArray3 = pair.Key.ValueList.Split(new char[] { ';' });
+                    string[] texts = pair.Key.TextList.Split(new char[] { ';' });
+                    string[] values = pair.Key.ValueList.Split(new char[] { ';' });
                     // ValueList entries must be plain decimal without leading zeros to match this
                     // string. An unmatched value gives index -1, and the field keeps its current text.
-                    string s = Convert.ToInt32(newValue, 2).ToString();
-                    int index = Array.IndexOf<string>(strArray3, s);
+                    string valueText = Convert.ToInt32(newValue, 2).ToString();
+                    int index = Array.IndexOf<string>(values, valueText);
                     if (index >= 0)
                     {
-                        pair.Value.Value = strArray2[index];
+                        pair.Value.Value = texts[index];
                     }
                 }
             }
@@ -214,8 +214,8 @@ namespace ProgramUI
                 {
                     // ByteValue can list several word indices; ByteIndex picks the one this field
                     // lives in.
-                    int num6 = int.Parse(pair2.Key.ByteValue.Split(new char[] { ';' })[int.Parse(pair2.Key.ByteIndex)]);
-                    pair2.Value.Value = this.configWord.Substring(num6 * 4, 4);
+                    int wordIndex = int.Parse(pair2.Key.ByteValue.Split(new char[] { ';' })[int.Parse(pair2.Key.ByteIndex)]);
+                    pair2.Value.Value = this.configWord.Substring(wordIndex * 4, 4);
                 }
             }
         }
@@ -232,23 +232,23 @@ namespace ProgramUI
                     // for other chips DisableEncrypt sets them.
                     if (!(((item.config_name.ToUpper() == "ENCRYPT") || (item.config_name.ToUpper() == "N_CP")) || (item.config_name.ToUpper() == "CP")) || this.chip.Contains("187"))
                     {
-                        ChooseItem item2 = new ChooseItem(item.config_name, item.item_type, item.default_value, item.offset, item.value_len, item.value_list, item.text_list, item.byte_value, item.box_name);
-                        this.chooseList.Add(item2);
+                        ChooseItem chooseItem = new ChooseItem(item.config_name, item.item_type, item.default_value, item.offset, item.value_len, item.value_list, item.text_list, item.byte_value, item.box_name);
+                        this.chooseList.Add(chooseItem);
                     }
                 }
                 else if (item.control_type == "entertext")
                 {
-                    TextItem item3;
+                    TextItem textItem;
                     if (item.config_name.Contains("Crystal"))
                     {
                         // Crystal items get "(MHz)" appended to their name for display.
-                        item3 = new TextItem(item.config_name + "(MHz)", item.item_type, item.default_value, item.byte_index, item.offset, item.value_len, item.value_min, item.value_max, item.note, item.byte_value, item.box_name);
+                        textItem = new TextItem(item.config_name + "(MHz)", item.item_type, item.default_value, item.byte_index, item.offset, item.value_len, item.value_min, item.value_max, item.note, item.byte_value, item.box_name);
                     }
                     else
                     {
-                        item3 = new TextItem(item.config_name, item.item_type, item.default_value, item.byte_index, item.offset, item.value_len, item.value_min, item.value_max, item.note, item.byte_value, item.box_name);
+                        textItem = new TextItem(item.config_name, item.item_type, item.default_value, item.byte_index, item.offset, item.value_len, item.value_min, item.value_max, item.note, item.byte_value, item.box_name);
                     }
-                    this.textList.Add(item3);
+                    this.textList.Add(textItem);
                 }
             }
         }
@@ -259,30 +259,30 @@ namespace ProgramUI
             this.textDict = new System.Collections.Generic.Dictionary<TextItem, CustomProperty>();
             foreach (ChooseItem item in this.chooseList)
             {
-                string[] strArray = item.TextList.Split(new char[] { ';' });
-                string[] strArray2 = item.ValueList.Split(new char[] { ';' });
+                string[] texts = item.TextList.Split(new char[] { ';' });
+                string[] values = item.ValueList.Split(new char[] { ';' });
                 // DefaultValue is first looked up in ValueList. Failing that, it is used as an
                 // index into TextList, and if that also fails the first text is chosen.
-                int index = Array.IndexOf<string>(strArray2, item.DefaultValue);
+                int index = Array.IndexOf<string>(values, item.DefaultValue);
                 string defaultValue;
                 if (index < 0)
                 {
                     try
                     {
                         index = int.Parse(item.DefaultValue);
-                        defaultValue = strArray[index];
+                        defaultValue = texts[index];
                     }
                     catch (Exception exception)
                     {
-                        defaultValue = strArray[0];
+                        defaultValue = texts[0];
                         MessageBox.Show(exception.Message + "\n" + exception.Source);
                     }
                 }
                 else
                 {
-                    defaultValue = strArray[index];
+                    defaultValue = texts[index];
                 }
-                ConfigConverter converter = new ConfigConverter(strArray, strArray2);
+                ConfigConverter converter = new ConfigConverter(texts, values);
                 CustomProperty property = new CustomProperty(item.ConfigName, defaultValue, false, false, item.Caption, typeof(bool), converter);
                 // These debug fields are always shown as "Disable", and since GetProperties
                 // encodes the shown text, "Disable" is what gets written.
@@ -296,12 +296,12 @@ namespace ProgramUI
                 // this Add throw.
                 this.chooseDict.Add(item, property);
             }
-            foreach (TextItem item2 in this.textList)
+            foreach (TextItem textItem in this.textList)
             {
-                CustomProperty property2 = new CustomProperty(item2.ConfigName, item2.DefaultValue, false, false, item2.Caption, typeof(bool), null);
-                property2.Range = new string[] { item2.ValueMin, item2.ValueMax };
-                this.myProperties.Add(property2);
-                this.textDict.Add(item2, property2);
+                CustomProperty textProperty = new CustomProperty(textItem.ConfigName, textItem.DefaultValue, false, false, textItem.Caption, typeof(bool), null);
+                textProperty.Range = new string[] { textItem.ValueMin, textItem.ValueMax };
+                this.myProperties.Add(textProperty);
+                this.textDict.Add(textItem, textProperty);
             }
             this.propertyGrid_Config.Refresh();
         }
@@ -333,34 +333,33 @@ namespace ProgramUI
                 }
                 else
                 {
-                    string configWord = this.configWord;
-                    byte[] buf = this.dataFormat.GetByteArray(configWord);
+                    byte[] buf = this.dataFormat.GetByteArray(this.configWord);
                     byte[] bytes = Encoding.Default.GetBytes(this.configWord);
                     // The device receives the hex text itself as UTF-16, two bytes per character.
                     // The length passed is the character count, not the byte count.
-                    byte[] bs = Encoding.Convert(Encoding.Default, Encoding.Unicode, bytes);
+                    byte[] unicodeBytes = Encoding.Convert(Encoding.Default, Encoding.Unicode, bytes);
                     int configSum = 0;
-                    int num2 = 2;
+                    int wordBytes = 2;
                     // The checksum adds the two bytes of word config_checkOffset in buf, each word
                     // being 2 bytes. For example, bytes 0x3F and 0xFF give 0x13E.
-                    int tmpoffset = this.config_checkOffset * 2;
-                    for (int i = 0; i < num2; i++)
+                    int byteOffset = this.config_checkOffset * 2;
+                    for (int i = 0; i < wordBytes; i++)
                     {
-                        configSum += buf[tmpoffset];
-                        tmpoffset++;
+                        configSum += buf[byteOffset];
+                        byteOffset++;
                     }
                     // A second word is added only when config_sumMore is above zero, so word 0 can
                     // never be that extra word.
                     if (config_sumMore > 0)
                     {
-                        tmpoffset = config_sumMore * 2;
-                        for (int i = 0; i < num2; i++)
+                        byteOffset = config_sumMore * 2;
+                        for (int i = 0; i < wordBytes; i++)
                         {
-                            configSum += buf[tmpoffset];
-                            tmpoffset++;
+                            configSum += buf[byteOffset];
+                            byteOffset++;
                         }
                     }
-                    if (DllCaller.HRProDownloadConfigEx(bs, configWord.Length,this.config_startAddr, configSum) == 0)
+                    if (DllCaller.HRProDownloadConfigEx(unicodeBytes, this.configWord.Length,this.config_startAddr, configSum) == 0)
                     {
                         this.user.UpdateToUI("配置字下载完成. 配置字:" + ModelDll.AddSpace(this.configWord));
                     }
@@ -393,9 +392,8 @@ namespace ProgramUI
                 int bufSize = 600;
                 byte[] outbuf = new byte[bufSize];
                 int actualLength = 0;
-                int num3 = 0;
-                num3 = DllCaller.HRDProReadConfigBin(outbuf, bufSize, ref actualLength);
-                if (num3 != 0)
+                int result = DllCaller.HRDProReadConfigBin(outbuf, bufSize, ref actualLength);
+                if (result != 0)
                 {
                     MessageBox.Show("读取配置字错误。", "错误");
                 }
@@ -423,7 +421,7 @@ namespace ProgramUI
                     {
                         this.CheckEncrypted();
                     }
-                    if (num3 == 0)
+                    if (result == 0)
                     {
                         this.user.UpdateToUI("读取配置字完成. 配置字:" + ModelDll.AddSpace(config));
                     }
@@ -441,74 +439,72 @@ namespace ProgramUI
         /// </summary>
         public string GetProperties()
         {
-            string configWord = "";
-            string[] strArray = new string[this.manage.GetDefaultConfig(this.chip).Length / 4];
+            string[] words = new string[this.manage.GetDefaultConfig(this.chip).Length / 4];
             for (int i = 0; i < (this.manage.GetDefaultConfig(this.chip).Length / 4); i++)
             {
-                strArray[i] = this.manage.GetDefaultConfig(this.chip).Substring(i * 4, 4);
+                words[i] = this.manage.GetDefaultConfig(this.chip).Substring(i * 4, 4);
             }
             foreach (KeyValuePair<ChooseItem, CustomProperty> pair in this.chooseDict)
             {
-                int num2 = int.Parse(pair.Key.ByteValue);
-                string str2 = Convert.ToString(int.Parse(strArray[num2], NumberStyles.HexNumber), 2);
-                str2 = this.FixString(str2, 0x10);
-                string[] strArray2 = pair.Key.TextList.Split(new char[] { ';' });
-                string[] strArray3 = pair.Key.ValueList.Split(new char[] { ';' });
+                int wordIndex = int.Parse(pair.Key.ByteValue);
+                string wordBits = Convert.ToString(int.Parse(words[wordIndex], NumberStyles.HexNumber), 2);
+                wordBits = this.FixString(wordBits, 0x10);
+                string[] texts = pair.Key.TextList.Split(new char[] { ';' });
+                string[] values = pair.Key.ValueList.Split(new char[] { ';' });
                 // The shown text is mapped back to its ValueList entry, and that value is padded
                 // to ValueLen binary digits.
-                int index = Array.IndexOf<object>(strArray2, pair.Value.Value);
-                string str3 = Convert.ToString(int.Parse(strArray3[index]), 2);
+                int index = Array.IndexOf<object>(texts, pair.Value.Value);
+                string valueBits = Convert.ToString(int.Parse(values[index]), 2);
                 int length = int.Parse(pair.Key.ValueLen);
-                str3 = this.FixString(str3, length);
-                string[] strArray4 = pair.Key.Offset.Split(new char[] { ';' });
+                valueBits = this.FixString(valueBits, length);
+                string[] offsets = pair.Key.Offset.Split(new char[] { ';' });
                 int startIndex = 0;
-                string str4 = "";
-                if (strArray4.Length == 1)
+                string newWordBits = "";
+                if (offsets.Length == 1)
                 {
                     // Uses the same lowest-bit rule as the read side. Offset 3, length 2 and value
                     // "10" give the first 11 digits, then "10", then the last 3 digits.
                     startIndex = ((15 - int.Parse(pair.Key.Offset)) - length) + 1;
-                    str4 = str2.Substring(0, startIndex) + str3 + str2.Substring(startIndex + length, 0x10 - startIndex - length);
+                    newWordBits = wordBits.Substring(0, startIndex) + valueBits + wordBits.Substring(startIndex + length, 0x10 - startIndex - length);
                 }
-                else if (strArray4.Length > 1)
+                else if (offsets.Length > 1)
                 {
-                    string str5 = "";
-                    for (int k = 0; k < strArray4.Length; k++)
+                    string updatedBits = "";
+                    for (int k = 0; k < offsets.Length; k++)
                     {
-                        startIndex = 15 - int.Parse(strArray4[k]);
+                        startIndex = 15 - int.Parse(offsets[k]);
                         // The k-th digit of the value goes to the k-th listed bit. With more
-                        // offsets than value digits, str3[k] throws.
-                        str5 = str2.Substring(0, startIndex) + str3[k] + str2.Substring(startIndex + 1, 15 - startIndex);
-                        str2 = str5;
+                        // offsets than value digits, valueBits[k] throws.
+                        updatedBits = wordBits.Substring(0, startIndex) + valueBits[k] + wordBits.Substring(startIndex + 1, 15 - startIndex);
+                        wordBits = updatedBits;
                     }
-                    str4 = str5;
+                    newWordBits = updatedBits;
                 }
-                strArray[num2] = Convert.ToString(Convert.ToInt32(str4, 2), 16).PadLeft(4, '0');
+                words[wordIndex] = Convert.ToString(Convert.ToInt32(newWordBits, 2), 16).PadLeft(4, '0');
             }
             // Text items run after choice items, so a text item sharing a word with choice fields
             // replaces those bits.
             foreach (KeyValuePair<TextItem, CustomProperty> pair2 in this.textDict)
             {
-                string[] strArray5 = pair2.Key.ByteValue.Split(new char[] { ';' });
-                int num5 = int.Parse(strArray5[int.Parse(pair2.Key.ByteIndex)]);
+                string[] wordIndices = pair2.Key.ByteValue.Split(new char[] { ';' });
+                int wordIndex = int.Parse(wordIndices[int.Parse(pair2.Key.ByteIndex)]);
                 if (pair2.Key.Caption.Contains("Crystal"))
                 {
                     this.crystal_value = pair2.Value.Value.ToString();
                     // Setting the crystal also updates crystal_value, so the next SetProperties
                     // shows it.
-                    strArray[num5] = this.FloatToHex(pair2.Value.Value.ToString()).PadLeft(4, '0');
+                    words[wordIndex] = this.FloatToHex(pair2.Value.Value.ToString()).PadLeft(4, '0');
                 }
                 else
                 {
                     // A hex entry is at most 4 digits because of the check in OnGridTextChanged,
                     // so padding keeps each word at exactly 4 characters.
-                    strArray[num5] = pair2.Value.Value.ToString().PadLeft(4, '0');
+                    words[wordIndex] = pair2.Value.Value.ToString().PadLeft(4, '0');
                 }
             }
             // Upper-casing matters because the checks against "FFFF" and "7FFF" elsewhere compare
             // text.
-            configWord = string.Concat(strArray).ToUpper();
-            return configWord;
+            return string.Concat(words).ToUpper();
         }
 
         /// <summary>
@@ -533,40 +529,38 @@ namespace ProgramUI
         /// </summary>
         public string FloatToHex(string input)
         {
-            string str = "";
-            string str2 = "";
-            string str3 = "";
-            double num = double.Parse(input) * 1000000.0;
-            double d = Math.Log10(num / 1039.0) * 3.322;
-            int i = Convert.ToInt32(Math.Floor(d));
-            string str4 = Convert.ToString(i, 2);
+            string exponentBits = "";
+            string valueBits = "";
+            double frequency = double.Parse(input) * 1000000.0;
+            double exponentEstimate = Math.Log10(frequency / 1039.0) * 3.322;
+            int exponent = Convert.ToInt32(Math.Floor(exponentEstimate));
+            string exponentBinary = Convert.ToString(exponent, 2);
             // Only the low 4 bits of the exponent are kept, so exponents above 15 wrap.
-            if (str4.Length > 4)
+            if (exponentBinary.Length > 4)
             {
-                str2 = str4.Substring(str4.Length - 4, 4);
+                exponentBits = exponentBinary.Substring(exponentBinary.Length - 4, 4);
             }
             else
             {
-                str2 = str4.PadLeft(4, '0');
+                exponentBits = exponentBinary.PadLeft(4, '0');
             }
-            double num3 = ((int)0x800) - (((int)0x81e) * (Math.Pow(2.0, (double)(10 + i)) / num));
-            int num4 = Convert.ToInt32(num3);
-            string str5 = Convert.ToString(num4, 2);
+            double value = 0x800 - (0x81e * (Math.Pow(2.0, 10 + exponent) / frequency));
+            int roundedValue = Convert.ToInt32(value);
+            string valueBinary = Convert.ToString(roundedValue, 2);
             // A negative value gives a 32-character two's-complement string, and only its low 10
             // bits are kept.
-            if (str5.Length > 10)
+            if (valueBinary.Length > 10)
             {
-                str3 = str5.Substring(str5.Length - 10, 10);
+                valueBits = valueBinary.Substring(valueBinary.Length - 10, 10);
             }
             else
             {
-                str3 = str5.PadLeft(10, '0');
+                valueBits = valueBinary.PadLeft(10, '0');
             }
             // The layout is 4 exponent bits, then 10 value bits, then a fixed "10" in the two
             // lowest bits.
-            string str6 = (str2 + str3) + "10";
-            str = Convert.ToString(Convert.ToInt32(str6, 2), 0x10);
-            return str;
+            string wordBits = (exponentBits + valueBits) + "10";
+            return Convert.ToString(Convert.ToInt32(wordBits, 2), 0x10);
         }
 
         public string ConfigWord
@@ -587,48 +581,48 @@ namespace ProgramUI
         /// </summary>
         private void CheckEncrypted()
         {
-            string str = this.manage.GetChipInfo(this.chip)[24];
-            bool flag = false;
-            if ((str != null) && (str != ""))
+            string encryptBit = this.manage.GetChipInfo(this.chip)[24];
+            bool encrypted = false;
+            if ((encryptBit != null) && (encryptBit != ""))
             {
-                string str2 = this.manage.GetChipInfo(this.chip)[0x10];
-                string str3 = this.manage.GetChipInfo(this.chip)[15];
+                string defaultFilter = this.manage.GetChipInfo(this.chip)[0x10];
+                string chipBits = this.manage.GetChipInfo(this.chip)[15];
                 // When info 16 is empty it is treated as "f", so only the exact value "0" selects
                 // the 0000 rule.
-                if ((str2 == null) || (str2 == ""))
+                if ((defaultFilter == null) || (defaultFilter == ""))
                 {
-                    str2 = "f";
+                    defaultFilter = "f";
                 }
-                string[] strArray = str.Split(new char[] { ';' });
-                int index = int.Parse(strArray[0]);
-                int num2 = int.Parse(strArray[1]);
-                string s = this.configWord.Substring(index * 4, 4);
-                if (num2 == -1)
+                string[] rule = encryptBit.Split(new char[] { ';' });
+                int wordIndex = int.Parse(rule[0]);
+                int bit = int.Parse(rule[1]);
+                string word = this.configWord.Substring(wordIndex * 4, 4);
+                if (bit == -1)
                 {
-                    if (str2 == "0")
+                    if (defaultFilter == "0")
                     {
-                        flag = s != "0000";
+                        encrypted = word != "0000";
                     }
-                    else if (str3 == "16")
+                    else if (chipBits == "16")
                     {
-                        flag = s.ToUpper() != "FFFF";
+                        encrypted = word.ToUpper() != "FFFF";
                     }
-                    else if (str3 == "15")
+                    else if (chipBits == "15")
                     {
-                        flag = !(s.ToUpper() == "FFFF") && !(s.ToUpper() == "7FFF");
+                        encrypted = !(word.ToUpper() == "FFFF") && !(word.ToUpper() == "7FFF");
                     }
                     else
                     {
-                        flag = (!(s.ToUpper() == "FFFF") && !(s.ToUpper() == "7FFF")) && !(s.ToUpper() == "3FFF");
+                        encrypted = (!(word.ToUpper() == "FFFF") && !(word.ToUpper() == "7FFF")) && !(word.ToUpper() == "3FFF");
                     }
                 }
                 else
                 {
-                    string str5 = Convert.ToString(int.Parse(s, NumberStyles.HexNumber), 2).PadLeft(0x10, '0');
+                    string wordBits = Convert.ToString(int.Parse(word, NumberStyles.HexNumber), 2).PadLeft(0x10, '0');
                     // In the single-bit case, a cleared bit means encrypted.
-                    flag = str5[15 - num2] == '0';
+                    encrypted = wordBits[15 - bit] == '0';
                 }
-                if (flag)
+                if (encrypted)
                 {
                     this.encryptinfo.Text = "芯片已加密";
                 }
@@ -646,40 +640,40 @@ namespace ProgramUI
         /// </summary>
         private void DisableEncrypt()
         {
-            string str = this.manage.GetChipInfo(this.chip)[24];
+            string encryptBit = this.manage.GetChipInfo(this.chip)[24];
             if (!this.chip.Contains("187") && (this.model_dll.DeviceType == "HR10M"))
             {
-                if ((str != null) && (str != ""))
+                if ((encryptBit != null) && (encryptBit != ""))
                 {
-                    string str2 = this.manage.GetChipInfo(this.chip)[0x10];
-                    string str3 = this.manage.GetChipInfo(this.chip)[15];
-                    if ((str2 == null) || (str2 == ""))
+                    string defaultFilter = this.manage.GetChipInfo(this.chip)[0x10];
+                    string chipBits = this.manage.GetChipInfo(this.chip)[15];
+                    if ((defaultFilter == null) || (defaultFilter == ""))
                     {
-                        str2 = "f";
+                        defaultFilter = "f";
                     }
-                    string[] strArray = str.Split(new char[] { ';' });
-                    int index = int.Parse(strArray[0]);
-                    int num2 = int.Parse(strArray[1]);
-                    string s = this.configWord.Substring(index * 4, 4);
-                    if (num2 == -1)
+                    string[] rule = encryptBit.Split(new char[] { ';' });
+                    int wordIndex = int.Parse(rule[0]);
+                    int bit = int.Parse(rule[1]);
+                    string word = this.configWord.Substring(wordIndex * 4, 4);
+                    if (bit == -1)
                     {
-                        if (str2 == "0")
+                        if (defaultFilter == "0")
                         {
-                            this.configWord = this.configWord.Substring(0, index * 4) + "0000" + this.configWord.Substring(index * 4 + 4, this.configWord.Length - (index * 4) - 4);
+                            this.configWord = this.configWord.Substring(0, wordIndex * 4) + "0000" + this.configWord.Substring(wordIndex * 4 + 4, this.configWord.Length - (wordIndex * 4) - 4);
                         }
                         else
                         {
-                            this.configWord = this.configWord.Substring(0, index * 4) + "FFFF" + this.configWord.Substring(index * 4 + 4, this.configWord.Length - (index * 4) - 4);
+                            this.configWord = this.configWord.Substring(0, wordIndex * 4) + "FFFF" + this.configWord.Substring(wordIndex * 4 + 4, this.configWord.Length - (wordIndex * 4) - 4);
                         }
                     }
                     else
                     {
-                        string str5;
-                        string str6 = Convert.ToString(int.Parse(s, NumberStyles.HexNumber), 2).PadLeft(0x10, '0');
+                        string newWord;
+                        string wordBits = Convert.ToString(int.Parse(word, NumberStyles.HexNumber), 2).PadLeft(0x10, '0');
                         // Sets the encryption bit to 1. For example, word 7FFF with bit 15 becomes
                         // FFFF.
-                        str5 = Convert.ToString(Convert.ToInt32(((str6.Substring(0, 15 - num2) + "1") + str6.Substring(0x10 - num2)), 2), 0x10).PadLeft(4, '0').ToUpper();
-                        this.configWord = this.configWord.Substring(0, index * 4) + str5 + this.configWord.Substring(index * 4 + 4, this.configWord.Length - (index * 4) - 4);
+                        newWord = Convert.ToString(Convert.ToInt32(((wordBits.Substring(0, 15 - bit) + "1") + wordBits.Substring(0x10 - bit)), 2), 0x10).PadLeft(4, '0').ToUpper();
+                        this.configWord = this.configWord.Substring(0, wordIndex * 4) + newWord + this.configWord.Substring(wordIndex * 4 + 4, this.configWord.Length - (wordIndex * 4) - 4);
                     }
                 }
             }
