@@ -92,12 +92,12 @@ namespace GaldeRel
     /// </summary>
     public class MemoryAllocation
     {
-        public MemoryAllocation(String name, String segment, String memory, String aa)
+        public MemoryAllocation(String allocationType, String fileName, String contentName, String runtimeClass)
         {
-            AllocationType = name;
-            FileName = segment;
-            ContentName = memory;
-            RuntimeClass = aa;
+            AllocationType = allocationType;
+            FileName = fileName;
+            ContentName = contentName;
+            RuntimeClass = runtimeClass;
         }
         public MemoryAllocation()
         {

@@ -14,8 +14,8 @@ namespace GaldeRel
         /// </summary>
         public void WriteLDFile(LDFile ldFile)
         {
-            List<string> s = new List<string>();
-            s.Add("ENTRY(__vector)");
+            List<string> lines = new List<string>();
+            lines.Add("ENTRY(__vector)");
 
             int ramsize = 0; ;
             foreach (RamMemory item in ldFile.RamMemories)
@@ -27,20 +27,20 @@ namespace GaldeRel
             }
             // The stack end is the fixed base 0x20000000 plus the sum of all RAM sizes, e.g. two
             // regions of 16384 and 4096 give 0x20000000 + 20480.
-            s.Add($"   __stack_end__ = 0x20000000  +  {ramsize};");
-            s.Add("MEMORY {");
+            lines.Add($"   __stack_end__ = 0x20000000  +  {ramsize};");
+            lines.Add("MEMORY {");
             foreach (FlashMemory item in ldFile.FlashMemories)
             {
-                s.Add("  " + item.flashName + "  (rx) :  ORIGIN = " + item.flashAddr + " , LENGTH = " + item.flashSize);
+                lines.Add("  " + item.flashName + "  (rx) :  ORIGIN = " + item.flashAddr + " , LENGTH = " + item.flashSize);
             }
             foreach (RamMemory item in ldFile.RamMemories)
             {
-                s.Add("  " + item.ramName + "  (wx) :   ORIGIN = " + item.ramAddr + " , LENGTH = " + item.ramSize);
+                lines.Add("  " + item.ramName + "  (wx) :   ORIGIN = " + item.ramAddr + " , LENGTH = " + item.ramSize);
             }
-            s.Add("}");
+            lines.Add("}");
 
-            s.Add("SECTIONS {");
-            s.Add(WriteDefaultString(ldFile));
+            lines.Add("SECTIONS {");
+            lines.Add(WriteDefaultString(ldFile));
 
             // Load addresses chain: each custom section loads right after the previous one's flash
             // image, starting at the end of the default read-only sections.
@@ -49,15 +49,15 @@ namespace GaldeRel
             {
                 foreach (var section in ldFile.Sections)
                 {
-                    s.Add(CreateMemoryAllocation(section, addrString, ldFile));
+                    lines.Add(CreateMemoryAllocation(section, addrString, ldFile));
                     addrString = WriteAddrString(section, addrString);
                 }
             }
             // The default .data is loaded after every custom section, so it follows them in
             // flash; with no custom sections it loads at _my_rom_end.
-            s.Add(WriteDefaultStringByData(ldFile, addrString));
-            s.Add("}");
-            File.WriteAllLines(ldFile.FilePath, s);
+            lines.Add(WriteDefaultStringByData(ldFile, addrString));
+            lines.Add("}");
+            File.WriteAllLines(ldFile.FilePath, lines);
 
         }
 
@@ -69,26 +69,26 @@ namespace GaldeRel
         private string WriteDefaultString(LDFile ld)
         {
             List<string> data = new List<string>();
-            List<Section> ss = GetDefaultSections();
-            foreach (var sections in ss)
+            List<Section> defaultSections = GetDefaultSections();
+            foreach (var section in defaultSections)
             {
-                switch (sections.Name)
+                switch (section.Name)
                 {
                     case DefaultSections.Text:
-                        string k1 = "KEEP( *(.vectors));\n";
-                        string s2 = WriteEXCLUDE_FILE(ld);
+                        string keepVectors = "KEEP( *(.vectors));\n";
+                        string excludeFiles = WriteEXCLUDE_FILE(ld);
                         // .text always goes to FLASH1 and starts with the kept vector table; files
                         // that have custom placements are kept out of its .text* match.
-                        data.Add(" ." + sections.Name + " : \n { \n\t" + k1 + s2 + sections.Segment + "\n\n } > FLASH1\n");
+                        data.Add(" ." + section.Name + " : \n { \n\t" + keepVectors + excludeFiles + section.Segment + "\n\n } > FLASH1\n");
                         break;
                     case DefaultSections.Init_array:
-                        data.Add(" ." + sections.Name + " :  \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        data.Add(" ." + section.Name + " :  \n { \n\t" + section.Segment + "\n\n } > " + section.Memory + "\n");
                         break;
                     case DefaultSections.ARM_extab:
-                        data.Add(" ." + sections.Name + " :  \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        data.Add(" ." + section.Name + " :  \n { \n\t" + section.Segment + "\n\n } > " + section.Memory + "\n");
                         break;
                     case DefaultSections.ARM_exidx:
-                        data.Add(" ." + sections.Name + " :  \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        data.Add(" ." + section.Name + " :  \n { \n\t" + section.Segment + "\n\n } > " + section.Memory + "\n");
                         data.Add(DATA_ALIGNMENT);
                         data.Add("_etext = . ;");
                         data.Add(" PROVIDE (etext = .);");
@@ -104,29 +104,29 @@ namespace GaldeRel
         private string WriteDefaultStringByData(LDFile ld, string addrString)
         {
             List<string> data = new List<string>();
-            List<Section> ss = GetDefaultSections();
-            foreach (var sections in ss)
+            List<Section> defaultSections = GetDefaultSections();
+            foreach (var section in defaultSections)
             {
-                switch (sections.Name)
+                switch (section.Name)
                 {
                     case DefaultSections.Data:
-                        data.Add(" ." + sections.Name + " : AT (" + addrString + ") \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        data.Add(" ." + section.Name + " : AT (" + addrString + ") \n { \n\t" + section.Segment + "\n\n } > " + section.Memory + "\n");
                         data.Add(DATA_ALIGNMENT);
                         data.Add("_edata = . ;");
                         data.Add("PROVIDE (edata = .);\n");
                         break;
                     case DefaultSections.Bss:
-                        data.Add(" ." + sections.Name + " : AT (_edata) \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        data.Add(" ." + section.Name + " : AT (_edata) \n { \n\t" + section.Segment + "\n\n } > " + section.Memory + "\n");
                         // Bss and heap are NOLOAD-style regions here, so their AT load address is
                         // only a running placeholder.
                         data.Add("_ram_current = ALIGN(4);\n");
                         break;
                     case DefaultSections.Heap:
-                        data.Add(" ." + sections.Name + " : AT (_ram_current) \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        data.Add(" ." + section.Name + " : AT (_ram_current) \n { \n\t" + section.Segment + "\n\n } > " + section.Memory + "\n");
                         data.Add("_ram_current = ALIGN(4);\n");
                         break;
                     case DefaultSections.Stack:
-                        data.Add(" ." + sections.Name + " : AT (_ram_current) \n { \n\t" + sections.Segment + "\n\n } > " + sections.Memory + "\n");
+                        data.Add(" ." + section.Name + " : AT (_ram_current) \n { \n\t" + section.Segment + "\n\n } > " + section.Memory + "\n");
                         break;
                 }
             }
@@ -136,46 +136,46 @@ namespace GaldeRel
         private List<Section> GetDefaultSections()
         {
             List<Section> defaultSections = new List<Section>();
-            Section t = new Section();
-            t.Name = DefaultSections.Text;
-            t.Segment = DefaultSectionContent.Text;
-            t.Memory = DefaultSectionMemory.Text;
-            defaultSections.Add(t);
-            Section t1 = new Section();
-            t1.Name = DefaultSections.Init_array;
-            t1.Segment = DefaultSectionContent.Init_array;
-            t1.Memory = DefaultSectionMemory.Init_array;
-            defaultSections.Add(t1);
-            Section t2 = new Section();
-            t2.Name = DefaultSections.ARM_extab;
-            t2.Segment = DefaultSectionContent.ARM_extab;
-            t2.Memory = DefaultSectionMemory.ARM_extab;
-            defaultSections.Add(t2);
-            Section t3 = new Section();
-            t3.Name = DefaultSections.ARM_exidx;
-            t3.Segment = DefaultSectionContent.ARM_exidx;
-            t3.Memory = DefaultSectionMemory.ARM_exidx;
-            defaultSections.Add(t3);
-            Section t4 = new Section();
-            t4.Name = DefaultSections.Data;
-            t4.Segment = DefaultSectionContent.Data;
-            t4.Memory = DefaultSectionMemory.Data;
-            defaultSections.Add(t4);
-            Section t5 = new Section();
-            t5.Name = DefaultSections.Bss;
-            t5.Segment = DefaultSectionContent.Bss;
-            t5.Memory = DefaultSectionMemory.Bss;
-            defaultSections.Add(t5);
-            Section t6 = new Section();
-            t6.Name = DefaultSections.Heap;
-            t6.Segment = DefaultSectionContent.Heap;
-            t6.Memory = DefaultSectionMemory.Heap;
-            defaultSections.Add(t6);
-            Section t7 = new Section();
-            t7.Name = DefaultSections.Stack;
-            t7.Segment = DefaultSectionContent.Stack;
-            t7.Memory = DefaultSectionMemory.Stack;
-            defaultSections.Add(t7);
+            Section textSection = new Section();
+            textSection.Name = DefaultSections.Text;
+            textSection.Segment = DefaultSectionContent.Text;
+            textSection.Memory = DefaultSectionMemory.Text;
+            defaultSections.Add(textSection);
+            Section initArraySection = new Section();
+            initArraySection.Name = DefaultSections.Init_array;
+            initArraySection.Segment = DefaultSectionContent.Init_array;
+            initArraySection.Memory = DefaultSectionMemory.Init_array;
+            defaultSections.Add(initArraySection);
+            Section armExtabSection = new Section();
+            armExtabSection.Name = DefaultSections.ARM_extab;
+            armExtabSection.Segment = DefaultSectionContent.ARM_extab;
+            armExtabSection.Memory = DefaultSectionMemory.ARM_extab;
+            defaultSections.Add(armExtabSection);
+            Section armExidxSection = new Section();
+            armExidxSection.Name = DefaultSections.ARM_exidx;
+            armExidxSection.Segment = DefaultSectionContent.ARM_exidx;
+            armExidxSection.Memory = DefaultSectionMemory.ARM_exidx;
+            defaultSections.Add(armExidxSection);
+            Section dataSection = new Section();
+            dataSection.Name = DefaultSections.Data;
+            dataSection.Segment = DefaultSectionContent.Data;
+            dataSection.Memory = DefaultSectionMemory.Data;
+            defaultSections.Add(dataSection);
+            Section bssSection = new Section();
+            bssSection.Name = DefaultSections.Bss;
+            bssSection.Segment = DefaultSectionContent.Bss;
+            bssSection.Memory = DefaultSectionMemory.Bss;
+            defaultSections.Add(bssSection);
+            Section heapSection = new Section();
+            heapSection.Name = DefaultSections.Heap;
+            heapSection.Segment = DefaultSectionContent.Heap;
+            heapSection.Memory = DefaultSectionMemory.Heap;
+            defaultSections.Add(heapSection);
+            Section stackSection = new Section();
+            stackSection.Name = DefaultSections.Stack;
+            stackSection.Segment = DefaultSectionContent.Stack;
+            stackSection.Memory = DefaultSectionMemory.Stack;
+            defaultSections.Add(stackSection);
             return defaultSections;
         }
         #endregion
@@ -186,38 +186,38 @@ namespace GaldeRel
         /// </summary>
         public string CreateMemoryAllocation(Section section, string addr, LDFile ld)
         {
-            List<string> s = new List<string>();
-            s.Add(DATA_ALIGNMENT);
-            s.Add("_my_" + section.Name + "_start = .;");
+            List<string> lines = new List<string>();
+            lines.Add(DATA_ALIGNMENT);
+            lines.Add("_my_" + section.Name + "_start = .;");
             HashSet<string> set = new HashSet<string>();
             var memAlloc = ld.MemoryAllocations.Where(a => a.RuntimeClass == section.Name);
             foreach (var item in memAlloc)
             {
                 // Replace changes every ".c" in the name, not only the extension.
-                string fil = item.FileName.Replace(".c", ".o");
+                string objectFile = item.FileName.Replace(".c", ".o");
                 // The allocation type strings must match the JSON exactly; entries with any other
                 // value add nothing.
-                if (item.AllocationType == "文件" && !set.Contains(fil))
+                if (item.AllocationType == "文件" && !set.Contains(objectFile))
                 {
-                    s.Add("*" + fil + "(.text*);");
-                    s.Add(DATA_ALIGNMENT);
-                    set.Add(fil);
+                    lines.Add("*" + objectFile + "(.text*);");
+                    lines.Add(DATA_ALIGNMENT);
+                    set.Add(objectFile);
                 }
                 if (item.AllocationType == "变量")
                 {
-                    s.Add("*" + fil + "(.data." + item.ContentName + ");");
-                    s.Add(DATA_ALIGNMENT);
+                    lines.Add("*" + objectFile + "(.data." + item.ContentName + ");");
+                    lines.Add(DATA_ALIGNMENT);
                 }
                 if (item.AllocationType == "函数")
                 {
-                    s.Add("*" + fil + "(.text." + item.ContentName + ");");
-                    s.Add(DATA_ALIGNMENT);
+                    lines.Add("*" + objectFile + "(.text." + item.ContentName + ");");
+                    lines.Add(DATA_ALIGNMENT);
                 }
             }
             string size = WriteSizeString(section);
             // The section runs in section.Memory but is loaded at addr in flash, and its size
             // symbol feeds the next load address.
-            return "." + section.Name + " : AT (" + addr + ") \n {\n \n\t" + string.Join("\n\t", s) + "\n\n } > " + section.Memory + "\n\n" + size;
+            return "." + section.Name + " : AT (" + addr + ") \n {\n \n\t" + string.Join("\n\t", lines) + "\n\n } > " + section.Memory + "\n\n" + size;
         }
         private string WriteSizeString(Section section)
         {
@@ -234,23 +234,22 @@ namespace GaldeRel
         /// </summary>
         private string WriteEXCLUDE_FILE(LDFile ld)
         {
-            string k = "";
+            string excludedFiles = "";
             HashSet<string> set = new HashSet<string>();
             for (int i = 0; i < ld.MemoryAllocations.Length; i++)
             {
-                string fil = ld.MemoryAllocations[i].FileName.Replace(".c", ".o");
-                if (!set.Contains(fil))
+                string objectFile = ld.MemoryAllocations[i].FileName.Replace(".c", ".o");
+                if (!set.Contains(objectFile))
                 {
-                    k += " *" + fil;
-                    set.Add(fil);
+                    excludedFiles += " *" + objectFile;
+                    set.Add(objectFile);
                 }
             }
-            if (k == "")
+            if (excludedFiles == "")
             {
                 return "";
             }
-            string s = "*(EXCLUDE_FILE(" + k + ").text*)";
-            return s;
+            return "*(EXCLUDE_FILE(" + excludedFiles + ").text*)";
         }
         #endregion
         /// <summary>
@@ -258,23 +257,23 @@ namespace GaldeRel
         /// </summary>
         public void GenerateText(LDFile ld, string path)
         {
-            List<string> s = new List<string>();
+            List<string> lines = new List<string>();
 
-            s.Add("#ifndef __DEFAULT_H__");
-            s.Add("#define __DEFAULT_H__");
+            lines.Add("#ifndef __DEFAULT_H__");
+            lines.Add("#define __DEFAULT_H__");
 
             for (int i = 0; i < ld.Sections.Length; i++)
             {
-                s.Add("extern unsigned long _my_" + ld.Sections[i].Name + "_start;");
-                s.Add("extern unsigned long _my_" + ld.Sections[i].Name + "_size;");
+                lines.Add("extern unsigned long _my_" + ld.Sections[i].Name + "_start;");
+                lines.Add("extern unsigned long _my_" + ld.Sections[i].Name + "_size;");
             }
-            s.Add("extern unsigned long _my_rom_end;");
-            s.Add("unsigned int volatile _my_rom_address;");
-            s.Add("void RamMemcpy (void) {");
+            lines.Add("extern unsigned long _my_rom_end;");
+            lines.Add("unsigned int volatile _my_rom_address;");
+            lines.Add("void RamMemcpy (void) {");
             // The size is passed as the address of the linker symbol, which only works if the
             // consumer treats that address as the byte count.
             if (ld.Sections.Length != 0)
-                s.Add("memcpy(&_my_" + ld.Sections[0].Name + "_start,&_my_rom_end, &_my_" + ld.Sections[0].Name + "_size);");
+                lines.Add("memcpy(&_my_" + ld.Sections[0].Name + "_start,&_my_rom_end, &_my_" + ld.Sections[0].Name + "_size);");
             string addrString = "_my_rom_address = (unsigned int)&_my_rom_end";
             // The source address is the running sum of earlier section sizes, matching the AT
             // chain in the linker script; e.g. sizes 0x100 and 0x40 put the third copy at
@@ -282,12 +281,12 @@ namespace GaldeRel
             for (int i = 0; i < ld.Sections.Length - 1; i++)
             {
                 addrString += " + (unsigned int)&_my_" + ld.Sections[i].Name + "_size";
-                s.Add(addrString+";");
-                s.Add(WriteMemcpy(ld.Sections[i + 1].Name));
+                lines.Add(addrString+";");
+                lines.Add(WriteMemcpy(ld.Sections[i + 1].Name));
             }
-            s.Add("}");
-            s.Add("#endif");
-            File.WriteAllLines(path, s);
+            lines.Add("}");
+            lines.Add("#endif");
+            File.WriteAllLines(path, lines);
         }
         private string WriteMemcpy(string ramName)
         {

@@ -15,17 +15,16 @@ namespace GaldeRel
             {
                 return;
             }
-            string str = args[0];
+            string json = args[0];
             string LDFilePath = args[1];
             // The whole JSON description comes in as one command-line argument, so quotes inside
             // it must be escaped by the caller.
-            LDFile ld = JsonConvert.DeserializeObject<LDFile>(str);
+            LDFile ld = JsonConvert.DeserializeObject<LDFile>(json);
             ld.FilePath = LDFilePath;
 
             // Default.h goes in the parent of the folder that holds the linker script.
             string dir = Directory.GetParent(Path.GetDirectoryName(ld.FilePath)).FullName;
-            string f = "Default.h";
-            string path = Path.Combine(dir, f);
+            string path = Path.Combine(dir, "Default.h");
 
             Output output = new Output();
             output.WriteLDFile(ld);
