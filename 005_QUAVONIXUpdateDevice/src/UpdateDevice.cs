@@ -98,24 +98,24 @@ namespace QUAVONIX.UpdateDevice
             reader = proc.StandardOutput;
             writer = proc.StandardInput;
 
-            String get = reader.ReadLine();
+            String line = reader.ReadLine();
 
             // The first line is expected to be the prompt. "-d" asks for the device list, which
             // arrives on the next line.
-            if (get.StartsWith("请输入"))
+            if (line.StartsWith("请输入"))
             {
-                string str = string.Format("-d");
-                Console.WriteLine(str);
-                writer.WriteLine(str);
+                string command = string.Format("-d");
+                Console.WriteLine(command);
+                writer.WriteLine(command);
             }
 
-            get = reader.ReadLine();
+            line = reader.ReadLine();
 
-            if (get.Contains("设备"))
+            if (line.Contains("设备"))
             {
                 // This exact match must come before the split, because this line also contains
                 // "设备".
-                if(get == "无有效设备")
+                if(line == "无有效设备")
                 {
                     writer.WriteLine("-q");
                     devices = null;
@@ -125,7 +125,7 @@ namespace QUAVONIX.UpdateDevice
                 {
                     // Drops the first five characters that come before the names. For example, a
                     // five-character prefix followed by "A;B" gives ["A", "B"].
-                    string[] devs = get.Substring(5).Split(';');
+                    string[] devs = line.Substring(5).Split(';');
                     // "-q" is written on every exit path so that the tool quits.
                     writer.WriteLine("-q");
                     devices = devs;
@@ -193,8 +193,8 @@ namespace QUAVONIX.UpdateDevice
 
             // The outcome is reported only through the callback. This method returns S_OK as soon
             // as the thread starts.
-            Thread thr = new Thread(Process);
-            thr.Start();
+            Thread thread = new Thread(Process);
+            thread.Start();
             return S_OK;
         }
 
@@ -234,50 +234,50 @@ namespace QUAVONIX.UpdateDevice
                 int step = -1;
                 while (true)
                 {
-                    String get = reader.ReadLine();
-                    while (get != null)
+                    String line = reader.ReadLine();
+                    while (line != null)
                     {
-                        Console.WriteLine(get);
+                        Console.WriteLine(line);
 
-                        string str = null;
-                        if (get.StartsWith("请输入"))
+                        string command = null;
+                        if (line.StartsWith("请输入"))
                         {
                             switch (step)
                             {
                                 case -1:
                                     {
-                                        str = string.Format("-d");
-                                        Console.WriteLine(str);
-                                        writer.WriteLine(str);
+                                        command = string.Format("-d");
+                                        Console.WriteLine(command);
+                                        writer.WriteLine(command);
                                     }
                                     break;
                                 case 0:
                                     {
-                                        str = string.Format("-s;{0};{1}", device_name, chip_name);
-                                        Console.WriteLine(str);
-                                        writer.WriteLine(str);
+                                        command = string.Format("-s;{0};{1}", device_name, chip_name);
+                                        Console.WriteLine(command);
+                                        writer.WriteLine(command);
                                     }
                                     break;
                                 case 1:
                                     {
-                                        str = string.Format("-c;{0};{1};{2}", chip_name, configword, hex_path);
-                                        Console.WriteLine(str);
-                                        writer.WriteLine(str);
+                                        command = string.Format("-c;{0};{1};{2}", chip_name, configword, hex_path);
+                                        Console.WriteLine(command);
+                                        writer.WriteLine(command);
                                     }
                                     break;
                                 default:
                                     break;
                             }
                         }
-                        else if (get.Contains("设备"))
+                        else if (line.Contains("设备"))
                         {
-                            if(get == "无有效设备")
+                            if(line == "无有效设备")
                             {
                                 callback("设备错误", -1);
                                 writer.WriteLine("-q");
                                 return;
                             }
-                            string[] devs = get.Substring(5).Split(';');
+                            string[] devs = line.Substring(5).Split(';');
                             List<string> dev_list = new List<string>(devs);
                             // The device named by the UpdateDevice metadata must appear exactly in
                             // the tool's list, otherwise the session ends.
@@ -290,47 +290,47 @@ namespace QUAVONIX.UpdateDevice
                             step = 0;
 
                         }
-                        else if (get == "不支持指定芯片")
+                        else if (line == "不支持指定芯片")
                         {
                             callback("不支持指定芯片", -1);
                             writer.WriteLine("-q");
                             return;
                         }
-                        else if(get.Contains("时序更新成功"))
+                        else if(line.Contains("时序更新成功"))
                         {
                             step = 1;
                             writer.WriteLine("-q");
                             callback("时序更新成功", 100);
                             return;
                         }
-                        else if (get == "下载配置字完成")
+                        else if (line == "下载配置字完成")
                         {
                             step = 2;
                             callback("下载配置字完成", 100);
                         }
-                        else if (get == "下载Hex")
+                        else if (line == "下载Hex")
                         {
                             step = 3;
                             callback("下载Hex开始", 0);
                         }
-                        else if (get == "下载Hex完成")
+                        else if (line == "下载Hex完成")
                         {
                             step = 4;
                             callback("下载Hex完成", 100);
                         }
-                        else if (get == "启动编程")
+                        else if (line == "启动编程")
                         {
                             callback("启动编程", 0);
                         }
-                        else if (get == "编程完成")
+                        else if (line == "编程完成")
                         {
                             callback("编程成功", -1);
                             writer.WriteLine("-q");
                             return;
                         }
-                        else if (get.Contains("失败"))
+                        else if (line.Contains("失败"))
                         {
-                            callback(get, -1);
+                            callback(line, -1);
                             writer.WriteLine("-q");
                             return;
                         }
@@ -338,17 +338,17 @@ namespace QUAVONIX.UpdateDevice
                         int progress = 0;
                         // Only lines that are bare integers count as progress, and only during
                         // step 0 or step 3.
-                        if(step == 0 && int.TryParse(get, out progress))
+                        if(step == 0 && int.TryParse(line, out progress))
                         {
                             callback("更新时序", progress);
                         }
 
-                        if (step == 3 && int.TryParse(get, out progress))
+                        if (step == 3 && int.TryParse(line, out progress))
                         {
                             callback("下载Hex", progress);
                         }
 
-                        get = reader.ReadLine();
+                        line = reader.ReadLine();
 
                     }
                     // ReadLine gives null once the tool has ended before its last line.
