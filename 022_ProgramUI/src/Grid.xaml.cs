@@ -941,12 +941,12 @@ namespace ProgramUI
             int defMark = bufferData.DefaultMarkInt;
             int defVaue = bufferData.DefaultValueInt;
 
-            // On 65541 the method returns without any message. Only 0 counts as success, which
+            // On DGC_INVALIDHEXFILE the method returns without any message. Only 0 counts as success, which
             // syncs the buffer and clears the changed state.
-            int flag = DllCaller.HEXSaveFile(filename, defVaue, defMark);
-            if (flag == 65541)
+            int result = DllCaller.HEXSaveFile(filename, defVaue, defMark);
+            if (result == DllCaller.Devie_Define.DGC_INVALIDHEXFILE)
                 return;
-            if (flag == 0)
+            if (result == 0)
             {
                 SaveBufferData(); //更新数据至缓冲区
 
@@ -1395,14 +1395,14 @@ namespace ProgramUI
             }
             else
             {
-                int flag = DllCaller.HEXLoadFile(fileName);
+                int result = DllCaller.HEXLoadFile(fileName);
 
-                if (flag == 65541)
+                if (result == DllCaller.Devie_Define.DGC_INVALIDHEXFILE)
                 {
                     MessageBox.Show("加载Hex失败");
                     return;
                 }
-                else if (flag != 0)
+                else if (result != 0)
                 {
                     MessageBox.Show("加载Hex失败");
                     return;
