@@ -397,140 +397,140 @@ namespace UserInterface
             }
             bIsUpdateUI = true;
 
-            foreach (OBJECT_BIT_MAP strTemp in ObjectBitMap)
+            foreach (OBJECT_BIT_MAP bitMap in ObjectBitMap)
             {
-                if (strTemp == null || strTemp.obj == null)
+                if (bitMap == null || bitMap.obj == null)
                 {
                     continue;
                 }
 
-                CheckBox obj = strTemp.obj as CheckBox;
-                if (obj != null)
+                CheckBox checkBox = bitMap.obj as CheckBox;
+                if (checkBox != null)
                 {
                     if (bIn)
                     {
-                        int iValue = obj.Checked ? 1 : 0;
-                        SetValue(strTemp.iPos, strTemp.iLen, iValue);
+                        int iValue = checkBox.Checked ? 1 : 0;
+                        SetValue(bitMap.iPos, bitMap.iLen, iValue);
                     }
                     else
                     {
-                        int iValue = GetValue(strTemp.iPos, strTemp.iLen);
-                        obj.Checked = iValue != 0;
+                        int iValue = GetValue(bitMap.iPos, bitMap.iLen);
+                        checkBox.Checked = iValue != 0;
                     }
                 }
-                NumericUpDown obj1 = strTemp.obj as NumericUpDown;
-                if (obj1 != null)
+                NumericUpDown upDown = bitMap.obj as NumericUpDown;
+                if (upDown != null)
                 {
                     if (bIn)
                     {
                         int iValue = 0;
                         try
                         {
-                            iValue = decimal.ToInt32(obj1.Value);
+                            iValue = decimal.ToInt32(upDown.Value);
                             // Tag "1" marks a control shown one higher than it is stored. A
                             // counter of 1 to 1024 on screen is 0 to 1023 in its 10 bits.
-                            if (obj1.Tag != null && obj1.Tag.ToString() == "1")
+                            if (upDown.Tag != null && upDown.Tag.ToString() == "1")
                             {
                                 iValue--;
                             }
-                            if (iValue < strTemp.iMin)
+                            if (iValue < bitMap.iMin)
                             {
-                                iValue = strTemp.iMin;
+                                iValue = bitMap.iMin;
                                 // The throw jumps to the catch, which writes the clamped value
                                 // back into the control and focuses it. The clamped value is still
                                 // stored below.
                                 throw (new Exception("minimum"));
                             }
-                            if (iValue > strTemp.iMax)
+                            if (iValue > bitMap.iMax)
                             {
-                                iValue = strTemp.iMax;
+                                iValue = bitMap.iMax;
                                 throw (new Exception("maximum"));
                             }
                         }
                         catch (Exception)
                         {
-                            if (obj1.Tag != null && obj1.Tag.ToString() == "1")
+                            if (upDown.Tag != null && upDown.Tag.ToString() == "1")
                             {
-                                obj1.Value = iValue + 1;
+                                upDown.Value = iValue + 1;
                             }
                             else
                             {
-                                obj1.Value = iValue;
+                                upDown.Value = iValue;
                             }
-                            obj1.Select();
+                            upDown.Select();
                         }
 
-                        SetValue(strTemp.iPos, strTemp.iLen, iValue);
+                        SetValue(bitMap.iPos, bitMap.iLen, iValue);
                     }
                     else
                     {
-                        int iValue = GetValue(strTemp.iPos, strTemp.iLen);
-                        if (obj1.Tag != null && obj1.Tag.ToString() == "1")
+                        int iValue = GetValue(bitMap.iPos, bitMap.iLen);
+                        if (upDown.Tag != null && upDown.Tag.ToString() == "1")
                         {
-                            obj1.Value = iValue + 1;
+                            upDown.Value = iValue + 1;
                         }
                         else
                         {
-                            obj1.Value = iValue;
+                            upDown.Value = iValue;
                         }
                     }
                 }
 
-                TextBox obj2 = strTemp.obj as TextBox;
-                if (obj2 != null)
+                TextBox textBox = bitMap.obj as TextBox;
+                if (textBox != null)
                 {
                     if (bIn)
                     {
                         int iValue = 0;
                         try
                         {
-                            if (obj2.Text.Length > 0)
+                            if (textBox.Text.Length > 0)
                             {
                                 // The text is read as hex. On a parse error iValue stays 0, and
                                 // the catch resets the box to "0".
-                                iValue = Convert.ToInt32(obj2.Text, 16);
+                                iValue = Convert.ToInt32(textBox.Text, 16);
                             }
-                            if (iValue < strTemp.iMin)
+                            if (iValue < bitMap.iMin)
                             {
-                                iValue = strTemp.iMin;
+                                iValue = bitMap.iMin;
                                 throw (new Exception("minimum"));
                             }
-                            if (iValue > strTemp.iMax)
+                            if (iValue > bitMap.iMax)
                             {
-                                iValue = strTemp.iMax;
+                                iValue = bitMap.iMax;
                                 throw (new Exception("maximum。"));
                             }
 
                         }
                         catch (Exception)
                         {
-                            obj2.Text = iValue.ToString("X");
-                            obj2.SelectAll();
+                            textBox.Text = iValue.ToString("X");
+                            textBox.SelectAll();
                         }
-                        SetValue(strTemp.iPos, strTemp.iLen, iValue);
+                        SetValue(bitMap.iPos, bitMap.iLen, iValue);
                     }
                     else
                     {
-                        int iValue = GetValue(strTemp.iPos, strTemp.iLen);
-                        obj2.Text = iValue.ToString("X");
+                        int iValue = GetValue(bitMap.iPos, bitMap.iLen);
+                        textBox.Text = iValue.ToString("X");
                     }
 
                 }
 
-                ComboBox obj3 = strTemp.obj as ComboBox;
-                if (obj3 != null)
+                ComboBox comboBox = bitMap.obj as ComboBox;
+                if (comboBox != null)
                 {
                     if (bIn)
                     {
                         // The item index equals the 2-bit code in the item text; for example,
                         // index 2 is "10:WRITE".
-                        int iValue = obj3.SelectedIndex;
-                        SetValue(strTemp.iPos, strTemp.iLen, iValue);
+                        int iValue = comboBox.SelectedIndex;
+                        SetValue(bitMap.iPos, bitMap.iLen, iValue);
                     }
                     else
                     {
-                        int iValue = GetValue(strTemp.iPos, strTemp.iLen);
-                        obj3.SelectedIndex = iValue;
+                        int iValue = GetValue(bitMap.iPos, bitMap.iLen);
+                        comboBox.SelectedIndex = iValue;
                     }
                 }
             }
