@@ -125,85 +125,84 @@ namespace draleLia.iDebugger
 			int result;
 			try
 			{
-				bool flag = false;
-				string[] array = hex_string.Split(new char[]
+				bool addressTooHigh = false;
+				string[] records = hex_string.Split(new char[]
 				{
 					':'
 				});
 				// With no ':' in the text there are no records, so the result is -1.
-				if (array.Length <= 1)
+				if (records.Length <= 1)
 				{
 					result = -1;
 				}
 				else
 				{
-					int num = 0;
-					for (int i = 1; i < array.Length; i++)
+					int upperAddress = 0;
+					for (int i = 1; i < records.Length; i++)
 					{
-						string text = array[i];
-						if (text.EndsWith("\r\n"))
+						string record = records[i];
+						if (record.EndsWith("\r\n"))
 						{
-							text = text.Substring(0, text.Length - 2);
+							record = record.Substring(0, record.Length - 2);
 						}
-						else if (text.EndsWith("\n"))
+						else if (record.EndsWith("\n"))
 						{
-							text = text.Substring(0, text.Length - 1);
+							record = record.Substring(0, record.Length - 1);
 						}
-						int num2 = int.Parse(text.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+						int byteCount = int.Parse(record.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
 						// The line length must equal 2 hex digits per byte for the count, the two
 						// address bytes, the type byte, the data bytes and the checksum. Example:
 						// count 0x10 needs 42 characters.
-						if (text.Length != (4 + num2 + 1) * 2)
+						if (record.Length != (4 + byteCount + 1) * 2)
 						{
 							result = -1;
 							return result;
 						}
-						byte checksum = Utils.GetChecksum(text.Substring(0, text.Length - 2));
-						byte b = Convert.ToByte(text.Substring((num2 + 4) * 2, 2), 16);
+						byte checksum = Utils.GetChecksum(record.Substring(0, record.Length - 2));
+						byte storedChecksum = Convert.ToByte(record.Substring((byteCount + 4) * 2, 2), 16);
 						// Intel HEX rule: the low byte of all record bytes plus the checksum byte
 						// must be zero. Example: record bytes summing to 0x3C need checksum 0xC4.
-						if ((byte)(checksum + b) != 0)
+						if ((byte)(checksum + storedChecksum) != 0)
 						{
 							result = -1;
 							return result;
 						}
-						string a;
-						if ((a = text.Substring(6, 2)) != null)
+						string recordType;
+						if ((recordType = record.Substring(6, 2)) != null)
 						{
-							if (!(a == "00"))
+							if (!(recordType == "00"))
 							{
-								if (!(a == "01"))
+								if (!(recordType == "01"))
 								{
-									if (a == "04")
+									if (recordType == "04")
 									{
 										// A type 04 record sets the upper 16 bits of the address
 										// for later 00 records. Example: 0x0001 gives a base of
 										// 0x10000.
-										num = Convert.ToInt32(text.Substring(8, 4), 16) << 16;
+										upperAddress = Convert.ToInt32(record.Substring(8, 4), 16) << 16;
 									}
 								}
 							}
 							else
 							{
-								int num3 = Convert.ToInt32(text.Substring(2, 4), 16);
-								for (int j = 0; j < num2; j++)
+								int recordAddress = Convert.ToInt32(record.Substring(2, 4), 16);
+								for (int j = 0; j < byteCount; j++)
 								{
-									int num4 = num + num3 + j;
+									int address = upperAddress + recordAddress + j;
 									// Writing stops at the first address of 98304 or more, and the
 									// whole load then returns -1, but bytes already written remain
 									// in data.
-									if (num4 >= 98304)
+									if (address >= 98304)
 									{
-										flag = true;
+										addressTooHigh = true;
 										break;
 									}
-									int num5 = num4;
-									data[num5] = Convert.ToByte(text.Substring((4 + j) * 2, 2), 16);
+									data[address] = Convert.ToByte(record.Substring((4 + j) * 2, 2), 16);
 								}
 							}
 						}
 					}
-					if (flag)
+					if (addressTooHigh)
 					{
 						result = -1;
 					}
