@@ -13,21 +13,21 @@ namespace draleLia.iDebugger
 		{
 			// The CodeBase URI ("file:///C:/..." on Windows, "file:///opt/..." elsewhere) as a local
 			// path: the assembly's own folder even when a test runner shadow-copies it.
-			string text = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
-			return Path.GetDirectoryName(text);
+			string localPath = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
+			return Path.GetDirectoryName(localPath);
 		}
 
 		internal static byte[] ConvertToBytes(string source)
 		{
-			List<byte> list = new List<byte>();
+			List<byte> bytes = new List<byte>();
 			// An odd final character is ignored.
 			for (int i = 0; i < source.Length / 2; i++)
 			{
-				string s = source.Substring(i * 2, 2);
-				int num = Convert.ToInt32(s, 16);
-				list.Add(Convert.ToByte(num));
+				string digits = source.Substring(i * 2, 2);
+				int value = Convert.ToInt32(digits, 16);
+				bytes.Add(Convert.ToByte(value));
 			}
-			return list.ToArray();
+			return bytes.ToArray();
 		}
 
 		internal static void EndianConvert(ref byte[] val, int start, int length)
@@ -36,21 +36,21 @@ namespace draleLia.iDebugger
 			{
 				return;
 			}
-			byte b;
+			byte swap;
 			switch (length)
 			{
 			case 2:
-				b = val[start];
+				swap = val[start];
 				val[start] = val[start + 1];
-				val[start + 1] = b;
+				val[start + 1] = swap;
 				return;
 			case 4:
-				b = val[start];
+				swap = val[start];
 				val[start] = val[start + 3];
-				val[start + 3] = b;
-				b = val[start + 1];
+				val[start + 3] = swap;
+				swap = val[start + 1];
 				val[start + 1] = val[start + 2];
-				val[start + 2] = b;
+				val[start + 2] = swap;
 				return;
 			default:
 				return;
@@ -69,14 +69,14 @@ namespace draleLia.iDebugger
 
 		internal static string ConvertToHexString(byte[] bytes)
 		{
-			string text = "0x";
+			string hex = "0x";
 			for (int i = 0; i < bytes.Length; i++)
 			{
 				// Bytes are written from the last to the first, so the array is read as
 				// little-endian. Example: {0x34, 0x12} gives "0x1234".
-				text += Convert.ToString(bytes[bytes.Length - 1 - i], 16).ToUpper().PadLeft(2, '0');
+				hex += Convert.ToString(bytes[bytes.Length - 1 - i], 16).ToUpper().PadLeft(2, '0');
 			}
-			return text;
+			return hex;
 		}
 
 		internal static bool IsValidHex(string hex, int count)
@@ -221,24 +221,24 @@ namespace draleLia.iDebugger
 
 		public static void LogSymbolMessage(string message)
 		{
-			string text = Application.StartupPath + "\\Log";
-			if (!Directory.Exists(text))
+			string logFolder = Application.StartupPath + "\\Log";
+			if (!Directory.Exists(logFolder))
 			{
-				Directory.CreateDirectory(text);
+				Directory.CreateDirectory(logFolder);
 			}
-			string path = text + "\\SymbolMessage.txt";
+			string path = logFolder + "\\SymbolMessage.txt";
 			// This overwrites the file on each call, while TerminateLog appends.
 			File.WriteAllText(path, message);
 		}
 
 		public static void TerminateLog(string message)
 		{
-			string text = Application.StartupPath + "\\Log";
-			if (!Directory.Exists(text))
+			string logFolder = Application.StartupPath + "\\Log";
+			if (!Directory.Exists(logFolder))
 			{
-				Directory.CreateDirectory(text);
+				Directory.CreateDirectory(logFolder);
 			}
-			string path = text + "\\TerminateLog.txt";
+			string path = logFolder + "\\TerminateLog.txt";
 			File.AppendAllText(path, message);
 		}
 
