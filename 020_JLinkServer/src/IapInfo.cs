@@ -45,9 +45,9 @@ namespace JLinkServer
     private uint get_address(string str)
 		{
 			try {
-				string str1 = str.Substring(str.IndexOf("0x"));
-				str1 = str1.Substring(0, str1.IndexOf(' '));
-				return Convert.ToUInt32(str1, 16);
+				string token = str.Substring(str.IndexOf("0x"));
+				token = token.Substring(0, token.IndexOf(' '));
+				return Convert.ToUInt32(token, 16);
 			}
 			catch (Exception) {
 				
