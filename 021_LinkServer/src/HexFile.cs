@@ -375,26 +375,24 @@ namespace LinkServer
             program_data.Sort(Part.Compare);
             eeprom_data.Sort(Part.Compare);
 
-            uint i1 = 0;
-            foreach (Part v1 in program_data)
+            uint index = 0;
+            foreach (Part v in program_data)
             {
-                Part v = v1;
                 // Keys run from 0 in ascending address order, because get_frame_data walks blocks
                 // by index and not by address.
-                m_program_data[i1] = v;
-                ++i1;
+                m_program_data[index] = v;
+                ++index;
 
                 // The blocks are sorted, so the last block sets this to the end of the highest
                 // block.
                 m_max_valid_addr = v.address + v.length;
             }
 
-            i1 = 0;
-            foreach (Part v1 in eeprom_data)
+            index = 0;
+            foreach (Part v in eeprom_data)
             {
-                Part v = v1;
-                m_eeprom_data[i1] = v;
-                ++i1;
+                m_eeprom_data[index] = v;
+                ++index;
             }
 
             return true;
