@@ -128,10 +128,10 @@ namespace UserInterface
                                         if (__reader.Name == "bit" && __reader.IsStartElement())
                                         {
                                             // create reg item
-                                            TreeListViewItem item1 = new TreeListViewItem(__reader.GetAttribute("name"));
-                                            item1.SubItems.Add("0");
-                                            item1.SubItems.Add(__reader.GetAttribute("offset"));
-                                            item.Items.Add(item1);
+                                            TreeListViewItem bitItem = new TreeListViewItem(__reader.GetAttribute("name"));
+                                            bitItem.SubItems.Add("0");
+                                            bitItem.SubItems.Add(__reader.GetAttribute("offset"));
+                                            item.Items.Add(bitItem);
                                         }
                                     }
 
@@ -183,10 +183,10 @@ namespace UserInterface
                                         if (__reader.Name == "bit" && __reader.IsStartElement())
                                         {
                                             // create reg item
-                                            TreeListViewItem item1 = new TreeListViewItem(__reader.GetAttribute("name"));
-                                            item1.SubItems.Add("0");
-                                            item1.SubItems.Add(__reader.GetAttribute("offset"));
-                                            item.Items.Add(item1);
+                                            TreeListViewItem bitItem = new TreeListViewItem(__reader.GetAttribute("name"));
+                                            bitItem.SubItems.Add("0");
+                                            bitItem.SubItems.Add(__reader.GetAttribute("offset"));
+                                            item.Items.Add(bitItem);
                                         }
                                     }
 
