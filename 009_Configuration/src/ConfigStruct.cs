@@ -89,29 +89,29 @@ namespace Configuration
         /// </summary>
         public object Clone()
         {
-            Peripheral obj = (Peripheral)MemberwiseClone();
+            Peripheral clone = (Peripheral)MemberwiseClone();
             if (AddrBlock != null)
             {
-                obj.AddrBlock = new AddressBlock();
-                obj.AddrBlock.Offset = AddrBlock.Offset;
-                obj.AddrBlock.Size = AddrBlock.Size;
-                obj.AddrBlock.Usage = AddrBlock.Usage;
+                clone.AddrBlock = new AddressBlock();
+                clone.AddrBlock.Offset = AddrBlock.Offset;
+                clone.AddrBlock.Size = AddrBlock.Size;
+                clone.AddrBlock.Usage = AddrBlock.Usage;
             }
             if (Interrupt != null)
             {
-                obj.Interrupt = new Interrupt();
-                obj.Interrupt.Name = Interrupt.Name;
-                obj.Interrupt.Value = Interrupt.Value;
+                clone.Interrupt = new Interrupt();
+                clone.Interrupt.Name = Interrupt.Name;
+                clone.Interrupt.Value = Interrupt.Value;
             }
             if (Registers != null)
             {
-                obj.Registers = new List<Register>();
+                clone.Registers = new List<Register>();
                 foreach (Register reg in Registers)
                 {
-                    obj.Registers.Add(CloneRegister(reg));
+                    clone.Registers.Add(CloneRegister(reg));
                 }
             }
-            return obj;
+            return clone;
         }
 
         /// <summary>
