@@ -95,7 +95,7 @@ namespace IXBEREX.EvnoDex
                                             iEndIndex = currentIndex + 1
                                         };
                                         EVMERIALanguageService handlex = service.GetService(typeof(EVMERIALanguageService)) as EVMERIALanguageService;
-                                        bool flag = false;
+                                        bool parsedFromTopBrace = false;
                                         // TopBraces holds spans keyed by file path. If the caret
                                         // sits inside one of them, the re-parse starts at that
                                         // span's beginning rather than at the top of the file,
@@ -112,12 +112,12 @@ namespace IXBEREX.EvnoDex
                                                     // and its own brace cannot match itself.
                                                     handlex.Parser().ParseHiddenScopeLite(TextView, Source.GetPositionOfLineIndex(list[i].iStartLine, list[i].iStartIndex),
                                                         Source.GetText(list[i].iStartLine, list[i].iStartIndex, currentLine, 0), out span);
-                                                    flag = true;
+                                                    parsedFromTopBrace = true;
                                                     break;
                                                 }
                                             }
                                         }
-                                        if (!flag)
+                                        if (!parsedFromTopBrace)
                                         {
                                             // This is the fallback when no top-level span contains
                                             // the caret: the whole file up to the caret line is
@@ -464,17 +464,17 @@ namespace IXBEREX.EvnoDex
                             if (TextSpanHelper.ContainsInclusive(span, currentLine, currentIndex))
                                 return (int)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_INVISIBLE);
                         }
-                        string str1, str2;
-                        str1 = "";
+                        string charAfter, charBefore;
+                        charAfter = "";
                         // The characters on both sides of the caret are checked, guarded against
                         // the line end and column 0. This lets a brace match whether the caret is
                         // before or after it.
                         if (currentIndex < Source.GetLineLength(currentLine))
-                            str1 = Source.GetText(currentLine, currentIndex, currentLine, currentIndex + 1);
-                        str2 = "";
+                            charAfter = Source.GetText(currentLine, currentIndex, currentLine, currentIndex + 1);
+                        charBefore = "";
                         if (currentIndex > 0)
-                            str2 = Source.GetText(currentLine, currentIndex - 1, currentLine, currentIndex);
-                        if (str2.Equals("{") || str2.Equals("}") || str1.Equals("{") || str1.Equals("}"))
+                            charBefore = Source.GetText(currentLine, currentIndex - 1, currentLine, currentIndex);
+                        if (charBefore.Equals("{") || charBefore.Equals("}") || charAfter.Equals("{") || charAfter.Equals("}"))
                             return (int)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED);
                     }
                     if (nCmdId == 258u)
@@ -492,9 +492,9 @@ namespace IXBEREX.EvnoDex
                         string text = "";
                         textLines.GetLineText(currentLine, 0, currentLine, currentIndex, out text);
                         int count = 0;
-                        bool flag = false;
+                        bool otherCharSeen = false;
                         // The command is enabled only when the first non-whitespace text on the
-                        // line is "#include". Once any other character is seen, flag blocks a
+                        // line is "#include". Once any other character is seen, otherCharSeen blocks a
                         // later '#' from matching. The check count + 7 < text.Length requires at
                         // least one character after "include".
                         while (count < text.Length)
@@ -504,13 +504,13 @@ namespace IXBEREX.EvnoDex
                                 count += 1;
                                 continue;
                             }
-                            else if (text[count] == '#' && flag == false && count + 7 < text.Length && text.Substring(count + 1, 7).Equals("include"))
+                            else if (text[count] == '#' && otherCharSeen == false && count + 7 < text.Length && text.Substring(count + 1, 7).Equals("include"))
                             {
                                 return (int)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED);
                             }
                             else
                             {
-                                flag = true;
+                                otherCharSeen = true;
                                 count++;
                             }
                         }
@@ -537,7 +537,7 @@ namespace IXBEREX.EvnoDex
                         int currentIndex = 0;
                         TextView.GetCaretPos(out currentLine, out currentIndex);
                         DTE dte = service.GetService(typeof(SDTE)) as DTE;
-                        bool flag = false;
+                        bool breakpointOnLine = false;
                         if (dte != null)
                         {
                             foreach (EnvDTE.Breakpoint breakpoint in dte.Debugger.Breakpoints)
@@ -546,19 +546,19 @@ namespace IXBEREX.EvnoDex
                                 // the - 1.
                                 if (breakpoint.File == Source.GetFilePath() && breakpoint.FileLine - 1 == currentLine)
                                 {
-                                    flag = true;
+                                    breakpointOnLine = true;
                                     break;
                                 }
                             }
                         }
                         // If a breakpoint already sits on the caret line, a plain Start is raised
                         // instead of a run to the cursor, because execution stops there anyway.
-                        if (flag)
+                        if (breakpointOnLine)
                         {
-                            object obj = "";
-                            object obj2 = null;
+                            object customIn = "";
+                            object customOut = null;
                             dte.Commands.Raise("{" + typeof(VSConstants.VSStd97CmdID).GUID.ToString() + "}",
-                                (int)VSConstants.VSStd97CmdID.Start, ref obj, ref obj2);
+                                (int)VSConstants.VSStd97CmdID.Start, ref customIn, ref customOut);
                             return VSConstants.S_OK;
                         }
                         else if (Utils.Instance.GotoCursor(Source.GetFilePath(), currentLine + 1) != 0)
@@ -660,15 +660,15 @@ namespace IXBEREX.EvnoDex
                             IVsTextLines textLines = Source.GetTextLines();
                             int lengthLine = 0;
                             textLines.GetLengthOfLine(line, out lengthLine);
-                            string str1 = "", str2 = "";
+                            string charAfter = "", charBefore = "";
                             if (col < lengthLine)
-                                textLines.GetLineText(line, col, line, col + 1, out str1);
+                                textLines.GetLineText(line, col, line, col + 1, out charAfter);
                             if (col > 0)
-                                textLines.GetLineText(line, col - 1, line, col, out str2);
+                                textLines.GetLineText(line, col - 1, line, col, out charBefore);
                             // If the caret is next to any bracket, a HighlightBraces parse is
                             // queued. Otherwise the command falls through to the base handler.
-                            if (str1 != null && str1 != "" && ("})]".Contains(str1) || "{([".Contains(str1))
-                                || str2 != null && str2 != "" && ("})]".Contains(str2) || "{([".Contains(str2)))
+                            if (charAfter != null && charAfter != "" && ("})]".Contains(charAfter) || "{([".Contains(charAfter))
+                                || charBefore != null && charBefore != "" && ("})]".Contains(charBefore) || "{([".Contains(charBefore)))
                             {
                                 EVMERIALanguageService handle = service.GetService(typeof(EVMERIALanguageService)) as EVMERIALanguageService;
                                 if (handle != null)
