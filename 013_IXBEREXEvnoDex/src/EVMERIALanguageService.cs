@@ -847,25 +847,25 @@ namespace IXBEREX.EvnoDex
 
 		            		foreach(TextSpan[] pairs in icons)
 		            		{
-		              			string str1 = "";
-			  					string str2 = "";
+		              			string charAfter = "";
+			  					string charBefore = "";
 		            
-								// str1 is the character after the caret and str2 the character
+								// charAfter is the character after the caret and charBefore the character
 								// before it; each stays empty at the line's end or start.
 								if(req.Col < src.GetLineLength(req.Line))
 								{
-										str1 = src.GetText(req.Line, req.Col, req.Line, req.Col + 1);
+										charAfter = src.GetText(req.Line, req.Col, req.Line, req.Col + 1);
 								}
 								if(req.Col > 0)
 								{
-										str2 = src.GetText(req.Line, req.Col - 1, req.Line, req.Col);
+										charBefore = src.GetText(req.Line, req.Col - 1, req.Line, req.Col);
 								}
 
                     			//match braces
-			  		  			if(("{([").Contains(str2) && pairs[0].iStartLine == req.Line && pairs[0].iStartIndex + 1 == req.Col ||
-									("{([").Contains(str1) && pairs[0].iStartLine == req.Line && pairs[0].iStartIndex == req.Col ||
-									("})]").Contains(str2) && pairs[1].iStartLine == req.Line && pairs[1].iStartIndex + 1 == req.Col ||
-									("})]").Contains(str1) && pairs[1].iStartLine == req.Line && pairs[1].iStartIndex == req.Col)
+			  		  			if(("{([").Contains(charBefore) && pairs[0].iStartLine == req.Line && pairs[0].iStartIndex + 1 == req.Col ||
+									("{([").Contains(charAfter) && pairs[0].iStartLine == req.Line && pairs[0].iStartIndex == req.Col ||
+									("})]").Contains(charBefore) && pairs[1].iStartLine == req.Line && pairs[1].iStartIndex + 1 == req.Col ||
+									("})]").Contains(charAfter) && pairs[1].iStartLine == req.Line && pairs[1].iStartIndex == req.Col)
 
                     			{
 									req.View.HighlightMatchingBrace(0u, 2u, pairs);
