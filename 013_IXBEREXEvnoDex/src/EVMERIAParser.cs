@@ -859,7 +859,7 @@ namespace IXBEREX.EvnoDex
                         ParserBase.FuncSym funcSym = funcsym;
                         ParserBase.SymInfo[] paras = new ParserBase.SymInfo[funcSym.ParaCount];
                         string funName = GetStr(funcSym.NameSID);
-                        string str3 = "";
+                        string dropDownDisplay = "";
                         ParserBase.GetParaList(Filename, funName, paras, funcSym.ParaCount);
                         Method method = new Method();
                         method.Name = funName;
@@ -869,10 +869,10 @@ namespace IXBEREX.EvnoDex
                         // with two int parameters gives "add (int, int)", and with the return type
                         // "int add (int, int)". With parameters, the trailing ", " is cut before
                         // ")".
-                        str3 = str3 + funName + " (";
+                        dropDownDisplay = dropDownDisplay + funName + " (";
                         if (funcSym.ParaCount == 0)
                         {
-                            str3 = str3 + ")";
+                            dropDownDisplay = dropDownDisplay + ")";
                         }
                         else
                         {
@@ -882,12 +882,12 @@ namespace IXBEREX.EvnoDex
                                 item.Name = GetStr(info.NameSID);
                                 item.Display = GetStr(info.SymType);
                                 method.Parameters.Add(item);
-                                str3 = str3 + GetStr(info.SymType) + ", ";
+                                dropDownDisplay = dropDownDisplay + GetStr(info.SymType) + ", ";
                             }
-                            str3 = str3.Substring(0, str3.Length - 2) + ")";
+                            dropDownDisplay = dropDownDisplay.Substring(0, dropDownDisplay.Length - 2) + ")";
                         }
-                        method.DropDownDisplay = str3;
-                        method.Description = GetStr(funcSym.RetType) + " " + str3;
+                        method.DropDownDisplay = dropDownDisplay;
+                        method.Description = GetStr(funcSym.RetType) + " " + dropDownDisplay;
                         // Native rows and columns are 1-based; TextSpan is 0-based.
                         method.span = new TextSpan
                         {
@@ -1007,8 +1007,8 @@ namespace IXBEREX.EvnoDex
                 ParserBase.GetSymDef(filename, identifier, row + 1, col + 1, ref num, ref sym[0]);
                 if (num != 0)
                 {
-                    string str2 = GetStr(sym[0].SymType);
-                    if (string.Equals(str2, ""))
+                    string hoverText = GetStr(sym[0].SymType);
+                    if (string.Equals(hoverText, ""))
                     {
                         if (language_service != null)
                         {
@@ -1017,29 +1017,29 @@ namespace IXBEREX.EvnoDex
                             {
                                 // GetLine is 0-based and Pos.Row 1-based. From disk, Row calls to
                                 // ReadLine leave the Row-th line: for Row 3, the third.
-                                str2 = source.GetLine(sym[0].Pos.Row - 1);
+                                hoverText = source.GetLine(sym[0].Pos.Row - 1);
                             }
                             else
                             {
                                 // Files not open in the editor are read with code page 936.
-                                using (System.IO.StreamReader reader2 = new System.IO.StreamReader(GetStr(sym[0].Pos.FileSID), Encoding.GetEncoding(936)))
+                                using (System.IO.StreamReader reader = new System.IO.StreamReader(GetStr(sym[0].Pos.FileSID), Encoding.GetEncoding(936)))
                                 {
                                     if (System.IO.File.Exists(GetStr(sym[0].Pos.FileSID)))
                                     {
                                         for (int i = 0; i < sym[0].Pos.Row; i++)
                                         {
-                                            str2 = reader2.ReadLine();
+                                            hoverText = reader.ReadLine();
                                         }
                                     }
                                 }
                             }
                         }
-                        if (str2.ToLower().Contains("struct"))
+                        if (hoverText.ToLower().Contains("struct"))
                         {
-                            str2 = "";
+                            hoverText = "";
                         }
                     }
-                    return str2;
+                    return hoverText;
                 }
                 return null;
             }
@@ -1131,16 +1131,16 @@ namespace IXBEREX.EvnoDex
         {
             string project = GetCurrentProject(language_service, file);
 
-            int num2 = 0;
+            int count = 0;
             string curt_line = language_service.GetSource(file).GetLine(line);
             ParserBase.SymInfo[] sym = new ParserBase.SymInfo[1];
             if (!curt_line.Contains("#undef"))
-                ParserBase.GetSymDef(file, identifier, line + 1, col + 1, ref num2, ref sym[0]);
+                ParserBase.GetSymDef(file, identifier, line + 1, col + 1, ref count, ref sym[0]);
             else
-                ParserBase.GetSymDef(file, identifier, line + 1, 1, ref num2, ref sym[0]);
+                ParserBase.GetSymDef(file, identifier, line + 1, 1, ref count, ref sym[0]);
 
             //find the def file and position
-            if (num2 != 0)
+            if (count != 0)
             {
                 // The span covers the identifier on one line, converted from the 1-based native
                 // position.
@@ -1216,13 +1216,13 @@ namespace IXBEREX.EvnoDex
                     }
                     else
                     {
-                        using (System.IO.StreamReader reader2 = new System.IO.StreamReader(sym.filename, Encoding.GetEncoding(936)))
+                        using (System.IO.StreamReader reader = new System.IO.StreamReader(sym.filename, Encoding.GetEncoding(936)))
                         {
                             if (System.IO.File.Exists(sym.filename))
                             {
                                 for (int i = 0; i < sym.line; i++)
                                 {
-                                    sym.source = reader2.ReadLine();
+                                    sym.source = reader.ReadLine();
                                 }
                             }
                         }
