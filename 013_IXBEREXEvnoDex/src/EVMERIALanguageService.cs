@@ -1231,8 +1231,8 @@ namespace IXBEREX.EvnoDex
 					//add goto
 					else if(req.Reason == ParseReason.Goto)
 					{
-					    EnvDTE.DTE dte2 = this.GetService(typeof(SDTE)) as EnvDTE.DTE;
-					    if(null == dte2)
+					    EnvDTE.DTE dte = this.GetService(typeof(SDTE)) as EnvDTE.DTE;
+					    if(null == dte)
 					    {
 					    		return ret;
 					    }
@@ -1255,7 +1255,7 @@ namespace IXBEREX.EvnoDex
 					        //for macros jump begin
 
 							m_parser.ParseGoTo(req.FileName, type, req.Line, tmptokeninfo.StartIndex, row, col_tmp, this);
-					        dte2.ItemOperations.OpenFile(m_parser.GetGotoFile (), "");
+					        dte.ItemOperations.OpenFile(m_parser.GetGotoFile (), "");
 
 					        string mtstr = this.GetSource(m_parser.GetGotoFile()).GetLine(m_parser.GetGotoSpan().iStartLine);
 					        TextSpan spanTmp = new TextSpan();
