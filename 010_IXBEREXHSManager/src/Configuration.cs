@@ -255,9 +255,9 @@ namespace IXBEREX.HSManager
                             // lower-cased, because IsKeywords compares with ==, which is
                             // case-sensitive; "MOV" in the file makes both "MOV" and "mov" match.
                             string[] key = { temp.ToString(), ops.ToString() };
-                            string[] key2 = { temp.ToString().ToLower(), ops.ToString().ToLower() };
+                            string[] lowerKey = { temp.ToString().ToLower(), ops.ToString().ToLower() };
                             keywords.Add(key);
-                            keywords.Add(key2);
+                            keywords.Add(lowerKey);
                         }
                     }
                 }
