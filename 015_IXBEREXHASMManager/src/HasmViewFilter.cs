@@ -249,7 +249,7 @@ namespace IXBEREX.HASMManager
                     // The backup folder sits directly under the user's temp path; both Save and
                     // Save All use it.
                     string dirpath = Path.GetTempPath() + "draleLiaBackup";
-                    if (nCmdId == 331)  // Save
+                    if (nCmdId == (uint)VSConstants.VSStd97CmdID.SaveProjectItem)  // Save
                     {
                         if (!Directory.Exists(dirpath))
                         {
@@ -268,7 +268,7 @@ namespace IXBEREX.HASMManager
                             File.WriteAllText(filepath, this.Source.GetText(), Encoding.GetEncoding(936));
                         }
                     }
-                    if (nCmdId == 224)  // Save All
+                    if (nCmdId == (uint)VSConstants.VSStd97CmdID.SaveSolution)  // Save All
                     {
                         if (!Directory.Exists(dirpath))
                         {
@@ -306,8 +306,8 @@ namespace IXBEREX.HASMManager
             }
             catch (Exception)
             {
-                // Any failure in the base command is turned into a return of 1 here.
-                return 1;
+                // Any failure in the base command is turned into a return of S_FALSE here.
+                return VSConstants.S_FALSE;
             }
         }
     }
