@@ -1409,15 +1409,15 @@ namespace IXBEREX.ProjectManager
             }
             else
             {
-                string target2 = project.GetProjectProperty("ChipType");
+                string chip_type = project.GetProjectProperty("ChipType");
 
-                if (target2 == null || target2 == "$defaultchip$")
+                if (chip_type == null || chip_type == "$defaultchip$")
                 {
                     debug_config.ChipName = chip_config.GetUsefulChips(project.GetProjectProperty("ProjectType", false))[0];
                 }
                 else
                 {
-                    debug_config.ChipName = target2;
+                    debug_config.ChipName = chip_type;
                 }
 
                 UserInterface.DebugSetting debug_setting = new UserInterface.DebugSetting();
@@ -1551,8 +1551,8 @@ namespace IXBEREX.ProjectManager
 
                 MemoryWindow window = (MemoryWindow)FindToolWindow(typeof(MemoryWindow), 0, true);
 
-                IVsWindowFrame frame4 = (IVsWindowFrame)window.Frame;
-                if (frame4.IsVisible() == 0)
+                IVsWindowFrame frame = (IVsWindowFrame)window.Frame;
+                if (frame.IsVisible() == 0)
                     window.Refresh();
             }
             else
@@ -2069,9 +2069,9 @@ namespace IXBEREX.ProjectManager
                     System.Array projects = dep.RequiredProjects as System.Array;
                     if (projects != null)
                     {
-                        foreach (EnvDTE.Project project2 in projects)
+                        foreach (EnvDTE.Project required_project in projects)
                         {
-                            ret_list.Add(project2.Object as ProjectManager.EVMERIAProjectNode);
+                            ret_list.Add(required_project.Object as ProjectManager.EVMERIAProjectNode);
                         }
                     }
                 }
