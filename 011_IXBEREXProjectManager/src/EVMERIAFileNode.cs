@@ -94,9 +94,9 @@ namespace IXBEREX.ProjectManager
 
             int result = base.SetEditLabel(label);
             //清理中间文件
-            string ext2 = Path.GetExtension(label);
-            if (ext2.ToUpper() == ".C" || ext2.ToUpper() == ".ASM" || ext2.ToUpper() == ".OBJ"
-                || ext2.ToUpper() == ".S" || ext2.ToUpper() == ".HRLIB" || ext2.ToUpper() == ".O")
+            string extension = Path.GetExtension(label);
+            if (extension.ToUpper() == ".C" || extension.ToUpper() == ".ASM" || extension.ToUpper() == ".OBJ"
+                || extension.ToUpper() == ".S" || extension.ToUpper() == ".HRLIB" || extension.ToUpper() == ".O")
             {
                 evmeriaMgr.Clean();
             }
