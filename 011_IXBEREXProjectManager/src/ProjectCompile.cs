@@ -51,12 +51,12 @@ namespace IXBEREX.ProjectManager
                     if (fdlg.ShowDialog().Equals(DialogResult.OK))
                     {
                         //make filename be the relative path
-                        Uri u1 = new Uri(base_path);
+                        Uri base_uri = new Uri(base_path);
                         // base_path must be absolute for the Uri constructor. Without a trailing
                         // separator, its last segment counts as a file, so paths become relative
                         // to its parent folder.
-                        Uri u2 = new Uri(fdlg.FileName);
-                        Uri relative_uri = u1.MakeRelativeUri(u2);
+                        Uri file_uri = new Uri(fdlg.FileName);
+                        Uri relative_uri = base_uri.MakeRelativeUri(file_uri);
                         if (relative_uri.IsAbsoluteUri)
                         {
                             return fdlg.FileName;
