@@ -19,12 +19,12 @@ namespace draleLia.iDebugger32.MICmd
         {
             string strCmd = "";
             // A hard breakpoint option takes precedence over a soft one when both are set.
-            object obj1 = cmd_para.GetVal(CmdPara.K_BreakInsertHardBP);
+            object hardBP = cmd_para.GetVal(CmdPara.K_BreakInsertHardBP);
             object obj = cmd_para.GetVal(CmdPara.K_BreakInsertSoftBP);
 
-            if (obj1 != null)
+            if (hardBP != null)
             {
-                strCmd += ((string)obj1) + " ";
+                strCmd += ((string)hardBP) + " ";
             }
             else if (obj != null)
             {
