@@ -1,4 +1,5 @@
 using Microsoft.VisualStudio.Debugger.Interop;
+using Microsoft.VisualStudio;
 using System;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
@@ -103,14 +104,14 @@ namespace draleLia.iDebugEngine
 
 				// The native process is initialized before the target is started. On failure
 				// nothing is launched and E_INVALIDARG is returned.
-				int num = iDebugProcess.Initialize(metadata, callback);
-				if (!Utils.Succeed(num))
+				int initResult = iDebugProcess.Initialize(metadata, callback);
+				if (!Utils.Succeed(initResult))
 				{
 					string msg;
 
-					DebugProcess.GetMessageInfo(num, out msg);
+					DebugProcess.GetMessageInfo(initResult, out msg);
 					Utils.Instance.Logger.LogError2(msg);
-					result = -2147024809;					
+					result = VSConstants.E_INVALIDARG;					
 				}
 				else
 				{
@@ -129,7 +130,7 @@ namespace draleLia.iDebugEngine
 					process_ID.dwProcessId = (uint)iTargetProcess.Id;
 					if (!Utils.Succeed(pPort.GetProcess(process_ID, out ppProcess)))
 					{
-						Utils.Instance.Logger.LogError2(iConstants.Message(16387));
+						Utils.Instance.Logger.LogError2(iConstants.Message(iConstants.E_CANNOTGETPROCESS));
 						// S_FALSE; the target process has already been started at this point.
 						result = 1;
 					}
@@ -164,7 +165,7 @@ namespace draleLia.iDebugEngine
 					return 0;
 				}
 			}
-			return -2147024809;	
+			return VSConstants.E_INVALIDARG;	
 		}
 
 		public int TerminateProcess(IDebugProcess2 pProcess)
@@ -241,7 +242,7 @@ namespace draleLia.iDebugEngine
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugEngine2.ContinueFromSynchronousEvent@draleLia.iDebugEngine.Engine");
 
 			// E_NOTIMPL (0x80004001), returned by every member not handled here.
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int CreatePendingBreakpoint(IDebugBreakpointRequest2 pBPRequest, out IDebugPendingBreakpoint2 ppPendingBP)
@@ -259,20 +260,20 @@ namespace draleLia.iDebugEngine
 			IDebugProcess iDebugProcess = Utils.Instance.IDebugProcess;
 			if (iDebugProcess != null)
 			{
-				IDeviceProcess deviceProcess = (IDeviceProcess)((object)iDebugProcess);
-				int num = deviceProcess.Close();
+				IDeviceProcess deviceProcess = (IDeviceProcess)iDebugProcess;
+				int closeResult = deviceProcess.Close();
 				// Cleared even when Close fails. A later LaunchSuspended then sees null and
 				// returns S_FALSE unless the instance is assigned again.
 				Utils.Instance.IDebugProcess = null;
-				if (Utils.Succeed(num))
+				if (Utils.Succeed(closeResult))
 				{
-					Utils.Instance.Logger.LogMessage(iConstants.Message(3));
+					Utils.Instance.Logger.LogMessage(iConstants.Message(iConstants.S_CONNECTIONCLOSE));
 				}
 				else
 				{
-					string text = "";
-					DebugProcess.GetMessageInfo(num, out text);
-					Utils.Instance.Logger.LogError(text, false);
+					string msg = "";
+					DebugProcess.GetMessageInfo(closeResult, out msg);
+					Utils.Instance.Logger.LogError(msg, false);
 				}
 			}
 			// Always S_OK; a Close failure is only logged.
@@ -284,7 +285,7 @@ namespace draleLia.iDebugEngine
 			ppEnum = null;
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugEngine2.EnumPrograms@draleLia.iDebugEngine.Engine");
 
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int GetEngineId(out System.Guid pguidEngine)
@@ -301,49 +302,49 @@ namespace draleLia.iDebugEngine
 		{
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugEngine2.RemoveAllSetExceptions@draleLia.iDebugEngine.Engine");
 
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int RemoveSetException(EXCEPTION_INFO[] pException)
 		{
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugEngine2.RemoveSetException@draleLia.iDebugEngine.Engine");
 
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int SetException(EXCEPTION_INFO[] pException)
 		{
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugEngine2.SetException@draleLia.iDebugEngine.Engine");
 
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int SetLocale(ushort wLangID)
 		{
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugEngine2.SetLocale@draleLia.iDebugEngine.Engine");
 
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int SetMetric(string pszMetric, object varValue)
 		{
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugEngine2.SetMetric@draleLia.iDebugEngine.Engine");
 
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int SetRegistryRoot(string pszRegistryRoot)
 		{
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugEngine2.SetRegistryRoot@draleLia.iDebugEngine.Engine");
 
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int Attach(IDebugEventCallback2 pCallback)
 		{
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugProgram2.Attach@draleLia.iDebugEngine.Engine");
 
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int CanDetach()
@@ -400,7 +401,7 @@ namespace draleLia.iDebugEngine
 				Utils.Instance.Logger.LogException(ex);
 			}
 			// E_INVALIDARG when the line has no code, the lookup fails or an exception is thrown.
-			return -2147024809;
+			return VSConstants.E_INVALIDARG;
 		}
 
 		public int EnumCodePaths(string pszHint, IDebugCodeContext2 pStart, IDebugStackFrame2 pFrame, int fSource, out IEnumCodePaths2 ppEnum, out IDebugCodeContext2 ppSafety)
@@ -409,7 +410,7 @@ namespace draleLia.iDebugEngine
 
 			ppEnum = null;
 			ppSafety = null;
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int EnumModules(out IEnumDebugModules2 ppEnum)
@@ -417,7 +418,7 @@ namespace draleLia.iDebugEngine
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugProgram2.EnumModules@draleLia.iDebugEngine.Engine");
 
 			ppEnum = null;
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int EnumThreads(out IEnumDebugThreads2 ppEnum)
@@ -456,7 +457,7 @@ namespace draleLia.iDebugEngine
 				DebugProcess.GetMessageInfo(error, out msg);
 				Utils.Instance.Logger.LogError(msg, false);
 
-				return -2147024809;
+				return VSConstants.E_INVALIDARG;
 			}
 		}
 
@@ -465,7 +466,7 @@ namespace draleLia.iDebugEngine
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugProgram2.GetDebugProperty@draleLia.iDebugEngine.Engine");
 
 			ppProperty = null;
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int GetDisassemblyStream(enum_DISASSEMBLY_STREAM_SCOPE dwScope, IDebugCodeContext2 pCodeContext, out IDebugDisassemblyStream2 ppDisassemblyStream)
@@ -482,7 +483,7 @@ namespace draleLia.iDebugEngine
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugProgram2.GetENCUpdate@draleLia.iDebugEngine.Engine");
 
 			ppUpdate = null;
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 
@@ -531,7 +532,7 @@ namespace draleLia.iDebugEngine
 
 			ppProcess = null;
 
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 
 		public int GetProgramId(out System.Guid pguidProgramId)
@@ -606,15 +607,15 @@ namespace draleLia.iDebugEngine
 				// still returns S_OK, including after an exception.
 				if (sk == enum_STEPKIND.STEP_INTO)
 				{
-					DebugErrorEvent.Send(this, iConstants.Message(16399), error);
+					DebugErrorEvent.Send(this, iConstants.Message(iConstants.E_STEPIN), error);
 				}
 				else if (sk == enum_STEPKIND.STEP_OVER)
 				{
-					DebugErrorEvent.Send(this, iConstants.Message(16400), error);
+					DebugErrorEvent.Send(this, iConstants.Message(iConstants.E_STEPOVER), error);
 				}
 				else if (sk == enum_STEPKIND.STEP_OUT)
 				{
-					DebugErrorEvent.Send(this, iConstants.Message(16401), error);
+					DebugErrorEvent.Send(this, iConstants.Message(iConstants.E_STEPOUT), error);
 				}
 				
 			}
@@ -641,7 +642,7 @@ namespace draleLia.iDebugEngine
 		{
 			Utils.Instance.Logger.LogDebugTrace("[NotImplemented] IDebugProgram2.WriteDump@draleLia.iDebugEngine.Engine");
 
-			return -2147467263;
+			return VSConstants.E_NOTIMPL;
 		}
 	}
 }
