@@ -285,7 +285,7 @@ namespace draleLia.iDebugger32
 
             MICmd.Command cmd = null;
             MICmd.CmdPara para = new MICmd.CmdPara();
-            cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_target_remote, para.Add(16, port));
+            cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_target_remote, para.Add(MICmd.CmdPara.K_Port, port));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_target_remote[DebugInitialize]");
@@ -537,7 +537,7 @@ namespace draleLia.iDebugger32
                 if (data_str == "")
                     return 0;
                 para.Clear();
-                para.Add(1, "0x" + Convert.ToString((long)addr, 16)).Add(17, data_str);
+                para.Add(MICmd.CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString((long)addr, 16)).Add(MICmd.CmdPara.K_ProcMemoryData, data_str);
                 if (my_gdb.SynSend(MICmd.CmdGen.Create(MICmd.CmdKind.CK_data_write_memory_bytes, para)) != 0)
                 {
                     ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_data_write_memory_bytes[DownloadFLM]");
@@ -547,7 +547,7 @@ namespace draleLia.iDebugger32
             //设置断点地址
             string bkpt_addr = "*0x" + Convert.ToString((long)flash_info.BKPTAddress, 16);
             para.Clear();
-            para.Add(0, bkpt_addr);
+            para.Add(MICmd.CmdPara.K_BreakInsertLoc, bkpt_addr);
             MICmd.Command cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_break_insert, para);
             if (my_gdb.SynSend(cmd, 10 * 1000) != 0)
             {
@@ -586,7 +586,7 @@ namespace draleLia.iDebugger32
             Logger.Log(string.Format("pc = {0}", flash_info.StartAddress));
             MICmd.Command cmd;
             MICmd.CmdPara para = new MICmd.CmdPara();
-            cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_set_reg, para.Add(18, string.Format("$pc = {0}", flash_info.StartAddress)));
+            cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_set_reg, para.Add(MICmd.CmdPara.K_RegValue, string.Format("$pc = {0}", flash_info.StartAddress)));
             
             if (my_gdb.SynSend(cmd) != 0)
             {
@@ -620,7 +620,7 @@ namespace draleLia.iDebugger32
                 Logger.Log("全擦");
                 string data_str = "03000000";
                 para.Clear();
-                para.Add(1, "0x" + Convert.ToString((long)flash_info.GFuncAddress, 16)).Add(17, data_str);
+                para.Add(MICmd.CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString((long)flash_info.GFuncAddress, 16)).Add(MICmd.CmdPara.K_ProcMemoryData, data_str);
                 if (my_gdb.SynSend(MICmd.CmdGen.Create(MICmd.CmdKind.CK_data_write_memory_bytes, para)) != 0)
                 {
                     ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_data_write_memory_bytes[FlashErase]");
@@ -637,7 +637,7 @@ namespace draleLia.iDebugger32
                     data_str += Convert.ToString(b, 16).PadLeft(2, '0').ToUpper();
                 }
                 para.Clear();
-                para.Add(1, "0x" + Convert.ToString((long)flash_info.GDSTAddress, 16)).Add(17, data_str);
+                para.Add(MICmd.CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString((long)flash_info.GDSTAddress, 16)).Add(MICmd.CmdPara.K_ProcMemoryData, data_str);
                 if (my_gdb.SynSend(MICmd.CmdGen.Create(MICmd.CmdKind.CK_data_write_memory_bytes, para)) != 0)
                 {
                     ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_data_write_memory_bytes[FlashProgram_g_dstAddress]");
@@ -651,7 +651,7 @@ namespace draleLia.iDebugger32
                 }
                 Logger.Log("FlashErase_g_length：" + data_str);
                 para.Clear();
-                para.Add(1, "0x" + Convert.ToString((long)flash_info.GLENGTHAddress, 16)).Add(17, data_str);
+                para.Add(MICmd.CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString((long)flash_info.GLENGTHAddress, 16)).Add(MICmd.CmdPara.K_ProcMemoryData, data_str);
 
                 if (my_gdb.SynSend(MICmd.CmdGen.Create(MICmd.CmdKind.CK_data_write_memory_bytes, para)) != 0)
                 {
@@ -696,7 +696,7 @@ namespace draleLia.iDebugger32
                     Logger.Log("FlashProgram_g_func");
                     string data_str = "01000000";
                     para.Clear();
-                    para.Add(1, "0x" + Convert.ToString((long)flash_info.GFuncAddress, 16)).Add(17, data_str);
+                    para.Add(MICmd.CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString((long)flash_info.GFuncAddress, 16)).Add(MICmd.CmdPara.K_ProcMemoryData, data_str);
                     if (my_gdb.SynSend(MICmd.CmdGen.Create(MICmd.CmdKind.CK_data_write_memory_bytes, para)) != 0)
                     {
                         ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_data_write_memory_bytes[FlashProgram_g_func]");
@@ -711,7 +711,7 @@ namespace draleLia.iDebugger32
                         data_str += Convert.ToString(b, 16).PadLeft(2, '0').ToUpper();
                     }
                     para.Clear();
-                    para.Add(1, "0x" + Convert.ToString((long)flash_info.GDSTAddress, 16)).Add(17, data_str);
+                    para.Add(MICmd.CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString((long)flash_info.GDSTAddress, 16)).Add(MICmd.CmdPara.K_ProcMemoryData, data_str);
                     if (my_gdb.SynSend(MICmd.CmdGen.Create(MICmd.CmdKind.CK_data_write_memory_bytes, para)) != 0)
                     {
                         ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_data_write_memory_bytes[FlashProgram_g_dstAddress]");
@@ -725,7 +725,7 @@ namespace draleLia.iDebugger32
                     }
                     Logger.Log("FlashProgram_g_rwBuffer：" + data_str);
                     para.Clear();
-                    para.Add(1, "0x" + Convert.ToString((long)flash_info.BufferAddress, 16)).Add(17, data_str);
+                    para.Add(MICmd.CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString((long)flash_info.BufferAddress, 16)).Add(MICmd.CmdPara.K_ProcMemoryData, data_str);
                     if (my_gdb.SynSend(MICmd.CmdGen.Create(MICmd.CmdKind.CK_data_write_memory_bytes, para)) != 0)
                     {
                         ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_data_write_memory_bytes[FlashProgram_g_rwBuffer]");
@@ -742,7 +742,7 @@ namespace draleLia.iDebugger32
                     }
                     Logger.Log("FlashProgram_g_length：" + data_str);
                     para.Clear();
-                    para.Add(1, "0x" + Convert.ToString((long)flash_info.GLENGTHAddress, 16)).Add(17, data_str);
+                    para.Add(MICmd.CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString((long)flash_info.GLENGTHAddress, 16)).Add(MICmd.CmdPara.K_ProcMemoryData, data_str);
 
                     if (my_gdb.SynSend(MICmd.CmdGen.Create(MICmd.CmdKind.CK_data_write_memory_bytes, para))!= 0)
                     {
@@ -772,7 +772,7 @@ namespace draleLia.iDebugger32
             MICmd.CmdPara para = new MICmd.CmdPara();
             string data_str = "05000000";
             para.Clear();
-            para.Add(1, "0x" + Convert.ToString((long)flash_info.GFuncAddress, 16)).Add(17, data_str);
+            para.Add(MICmd.CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString((long)flash_info.GFuncAddress, 16)).Add(MICmd.CmdPara.K_ProcMemoryData, data_str);
             if (my_gdb.SynSend(MICmd.CmdGen.Create(MICmd.CmdKind.CK_data_write_memory_bytes, para)) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_data_write_memory_bytes[FlashProgram_g_func]");
@@ -785,14 +785,14 @@ namespace draleLia.iDebugger32
             }
 
             MIBreakpoint[] bkpts = this.bkpt.GetMIBreakpoints();
-            int num = 0;
+            int bkptNumber = 0;
             // If the insert reply listed no breakpoints, the delete is skipped and the step still
             // succeeds.
             if (bkpts.Length >= 1)
             {
-                num = bkpts[0].GetNumber();
+                bkptNumber = bkpts[0].GetNumber();
                 para.Clear();
-                para.Add(14, num);
+                para.Add(MICmd.CmdPara.K_BreakNumber, bkptNumber);
                 cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_break_delete, para);
                 if (my_gdb.SynSend(cmd, 10 * 1000) != 0)
                 {
@@ -860,7 +860,7 @@ namespace draleLia.iDebugger32
             result = 1;
             MICmd.Command cmd;
             MICmd.CmdPara para = new MICmd.CmdPara();
-            para.Add(1, "0x" + Convert.ToString((long)flash_info.GERRORAddress, 16)).Add(2, 4);
+            para.Add(MICmd.CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString((long)flash_info.GERRORAddress, 16)).Add(MICmd.CmdPara.k_ProcMemorySize, 4);
             cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_data_read_memory_bytes, para);
             if (my_gdb.SynSend(cmd) != 0)
             {
@@ -1096,7 +1096,7 @@ namespace draleLia.iDebugger32
             Logger.Log(string.Format("pc = {0}", entry_address));
             MICmd.Command cmd;
             MICmd.CmdPara para = new MICmd.CmdPara();
-            cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_set_reg, para.Add(18, string.Format("$pc = {0}", entry_address)));
+            cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_set_reg, para.Add(MICmd.CmdPara.K_RegValue, string.Format("$pc = {0}", entry_address)));
             if (gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[ResetPC]");
