@@ -79,10 +79,10 @@ namespace draleLia.iDebugger32
                         }
                         // Lines with more than two "=>" separated fields are taken as boards; the
                         // first field, trimmed, gets the "DAPLink" prefix.
-                        string[] str = inputLine.Split(new string[] { "=>" }, StringSplitOptions.RemoveEmptyEntries);
-                        if (str.Length > 2)
+                        string[] fields = inputLine.Split(new string[] { "=>" }, StringSplitOptions.RemoveEmptyEntries);
+                        if (fields.Length > 2)
                         {
-                            slist.Add("DAPLink" + str[0].Trim());
+                            slist.Add("DAPLink" + fields[0].Trim());
                             continue;
                         }
                     }
@@ -236,7 +236,7 @@ namespace draleLia.iDebugger32
             // Connects to the port chosen by StartGDBServer, issues "reset halt", then
             // disconnects, leaving the chip halted after reset for the debugger that attaches
             // later.
-            cmd = CmdGen.Create(CmdKind.CK_target_remote, para.Add(16u, port));
+            cmd = CmdGen.Create(CmdKind.CK_target_remote, para.Add(CmdPara.K_Port, port));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_target_remote[Initialize]");
@@ -244,7 +244,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_monitor, para.Add(19u, "reset halt"));
+            cmd = CmdGen.Create(CmdKind.CK_monitor, para.Add(CmdPara.K_TargetCmd, "reset halt"));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_monitor_reset[Initialize]");
@@ -252,7 +252,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_other, para.Add(20u, "disconnect"));
+            cmd = CmdGen.Create(CmdKind.CK_other, para.Add(CmdPara.K_CmdLn, "disconnect"));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_other[disconnect]");
@@ -342,7 +342,7 @@ namespace draleLia.iDebugger32
             Command cmd = null;
             CmdPara para = new CmdPara();
 
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$r0 = 0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r0 = 0x1"));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -352,7 +352,7 @@ namespace draleLia.iDebugger32
             para.Clear();
             // Example: with iap_end_addr 0x20000800 the stack top is 0x20000A00, so 512 bytes of
             // stack sit above the loader image.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -360,7 +360,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 0x10 + iap_info.iap_init, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 0x10 + iap_info.iap_init, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -372,7 +372,7 @@ namespace draleLia.iDebugger32
             // ram_start, below the image at ram_start + 0x10; this is where download_iap writes
             // the GetGDBCmd regions, so the target stops there and the stop raises
             // stopped_callback.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -411,7 +411,7 @@ namespace draleLia.iDebugger32
             Command cmd = null;
             CmdPara para = new CmdPara();
 
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$r0 = 0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r0 = 0x1"));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -419,7 +419,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -427,7 +427,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 0x10 + iap_info.iap_erase, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 0x10 + iap_info.iap_erase, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -435,7 +435,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -474,7 +474,7 @@ namespace draleLia.iDebugger32
 
             // Unlike the other routines, r0 carries the sector start address rather than the
             // constant 1.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$r0 = 0x" + Convert.ToString(address, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r0 = 0x" + Convert.ToString(address, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -482,7 +482,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -491,7 +491,7 @@ namespace draleLia.iDebugger32
 
             para.Clear();
             uint erase_address = iap_info.ram_start + 0x10 + iap_info.iap_erase_sector;
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$pc = 0x" + Convert.ToString(erase_address, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$pc = 0x" + Convert.ToString(erase_address, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -499,7 +499,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -536,7 +536,7 @@ namespace draleLia.iDebugger32
             Command cmd = null;
             CmdPara para = new CmdPara();
 
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$r0 =0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r0 =0x1"));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -544,7 +544,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 512, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -552,7 +552,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 0x10 + iap_info.iap_uninit, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 0x10 + iap_info.iap_uninit, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -560,7 +560,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -633,7 +633,7 @@ namespace draleLia.iDebugger32
             Command cmd = null;
             CmdPara para = new CmdPara();
 
-            cmd = CmdGen.Create(CmdKind.CK_monitor, para.Add(19u, "reset"));
+            cmd = CmdGen.Create(CmdKind.CK_monitor, para.Add(CmdPara.K_TargetCmd, "reset"));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_monitor_reset[Initialize]");
@@ -671,7 +671,7 @@ namespace draleLia.iDebugger32
             span_buf += (end1 - start);
 
             para.Clear();
-            para.Add(1u, "0x" + Convert.ToString(iap_info.iap_end_addr, 16)).Add(17u, str_para);
+            para.Add(CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString(iap_info.iap_end_addr, 16)).Add(CmdPara.K_ProcMemoryData, str_para);
             cmd = CmdGen.Create(CmdKind.CK_data_write_memory_bytes, para);
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
@@ -681,7 +681,7 @@ namespace draleLia.iDebugger32
             DateTime end2 = DateTime.Now;
             span_memory += (end2 - end1); 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -689,7 +689,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$r0 = 0x" + Convert.ToString(start_addr, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r0 = 0x" + Convert.ToString(start_addr, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -697,7 +697,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$r1 = 0x" + Convert.ToString(buf.Length, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r1 = 0x" + Convert.ToString(buf.Length, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -705,7 +705,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$r2 = 0x" + Convert.ToString(iap_info.iap_end_addr, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r2 = 0x" + Convert.ToString(iap_info.iap_end_addr, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -713,7 +713,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + buf.Length + 512, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + buf.Length + 512, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -721,7 +721,7 @@ namespace draleLia.iDebugger32
             }
 
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18u, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 0x10 + iap_info.iap_program_page, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 0x10 + iap_info.iap_program_page, 16)));
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -1053,7 +1053,7 @@ namespace draleLia.iDebugger32
                     // The loader image is placed 0x10 bytes above ram_start. The bytes below it
                     // are written from the GetGDBCmd regions, and lr = ram_start + 1 returns
                     // there.
-                    para.Add(1u, "0x" + Convert.ToString(iap_info.ram_start + 0x10 + pkts_start_addr, 16)).Add(17u, str_para);
+                    para.Add(CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString(iap_info.ram_start + 0x10 + pkts_start_addr, 16)).Add(CmdPara.K_ProcMemoryData, str_para);
                     cmd = CmdGen.Create(CmdKind.CK_data_write_memory_bytes, para);
                     if (my_gdb.SynSend(cmd, -1) != 0)
                     {
@@ -1073,7 +1073,7 @@ namespace draleLia.iDebugger32
                 foreach (byte ch in region.buf)
                     str_para += Convert.ToString(ch, 16).PadLeft(2, '0');
 
-                para.Add(1u, "0x" + Convert.ToString(region.address, 16)).Add(17u, str_para);
+                para.Add(CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString(region.address, 16)).Add(CmdPara.K_ProcMemoryData, str_para);
                 cmd = CmdGen.Create(CmdKind.CK_data_write_memory_bytes, para);
                 if (my_gdb.SynSend(cmd, -1) != 0)
                 {
