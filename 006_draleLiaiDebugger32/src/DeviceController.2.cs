@@ -1727,7 +1727,7 @@ namespace draleLia.iDebugger32
                     }
                     else
                     {
-                        cmd = CmdGen.Create(CmdKind.CK_monitor, cmd_pra.Add(19u, "reset"));
+                        cmd = CmdGen.Create(CmdKind.CK_monitor, cmd_pra.Add(CmdPara.K_TargetCmd, "reset"));
                     }
                     if (SynSend(cmd) != 0)
                     {
@@ -1735,7 +1735,7 @@ namespace draleLia.iDebugger32
                         return -1;
                     }
                     // GDB still holds the registers it read before the reset: the step below starts at the reset PC.
-                    SynSend(CmdGen.Create(CmdKind.CK_other, new CmdPara().Add(20u, "flushregs")));
+                    SynSend(CmdGen.Create(CmdKind.CK_other, new CmdPara().Add(CmdPara.K_CmdLn, "flushregs")));
                 }
 
                 // Queued breakpoints are applied once after connecting, and the pools are then
@@ -2273,7 +2273,7 @@ namespace draleLia.iDebugger32
 
             CmdPara cmd_pra = new CmdPara();
             uint wdata = BitConverter.ToUInt32(value, 0);
-            cmd_pra.Add(18u, "$" + reg_name + "=" + wdata.ToString());
+            cmd_pra.Add(CmdPara.K_RegValue, "$" + reg_name + "=" + wdata.ToString());
             Command cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_set_reg, cmd_pra);
             if (this.SynSend(cmd, 10 * 1000) != 0)
                 return -1;
