@@ -87,8 +87,8 @@ namespace draleLia.iDebugger32
                     // Frame offsets are relative to the start of the image, and the routine is
                     // placed 16 bytes above ram_start. Example: ram_start 0x20000000 and offset
                     // 0x40 give the target address 0x20000050.
-                    para.Add(1, "0x" + Convert.ToString(iap_info.ram_start + 16 + start_add, 16));
-                    para.Add(17, s_send);
+                    para.Add(CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString(iap_info.ram_start + 16 + start_add, 16));
+                    para.Add(CmdPara.K_ProcMemoryData, s_send);
                     cmd = draleLia.iDebugger32.MICmd.CmdGen.Create(CmdKind.CK_data_write_memory_bytes, para);
                     if (my_gdb.SynSend(cmd) != 0)
                     {
@@ -109,8 +109,8 @@ namespace draleLia.iDebugger32
                 {
                     s_send += Convert.ToString(b, 16).PadLeft(2, '0');
                 }
-                para.Add(1, "0x" + Convert.ToString(p.address, 16));
-                para.Add(17, s_send);
+                para.Add(CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString(p.address, 16));
+                para.Add(CmdPara.K_ProcMemoryData, s_send);
                 cmd = draleLia.iDebugger32.MICmd.CmdGen.Create(CmdKind.CK_data_write_memory_bytes, para);
                 if (my_gdb.SynSend(cmd) != 0)
                 {
@@ -171,7 +171,7 @@ namespace draleLia.iDebugger32
             CmdPara para = new CmdPara();
             // r0 = 1 is the argument handed to the init routine. The same call sequence (r0, sp,
             // pc, lr, continue, wait, read r0) repeats in every routine call below.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$r0 = 0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r0 = 0x1"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -180,7 +180,7 @@ namespace draleLia.iDebugger32
             para.Clear();
             // The stack pointer sits 0x200 above iap_end_addr, so that much RAM past the routine
             // is used as stack. Example: iap_end_addr 0x20000800 puts sp at 0x20000A00.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 0x200, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 0x200, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -189,7 +189,7 @@ namespace draleLia.iDebugger32
             para.Clear();
             // The entry address is ram_start + 16 + the offset read from the map file, matching
             // the address the routine was written at in download_iap.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_init, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_init, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -198,7 +198,7 @@ namespace draleLia.iDebugger32
             para.Clear();
             // lr is ram_start + 1. Bit 0 set keeps Thumb state, the only state a Cortex-M0 has.
             // The return lands at ram_start, and the stop there triggers stopped_callback.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunInit]");
@@ -240,28 +240,28 @@ namespace draleLia.iDebugger32
         {
             Command cmd = null;
             CmdPara para = new CmdPara();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$r0 = 0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r0 = 0x1"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 0x200, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 0x200, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_erase, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_erase, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunErase]");
@@ -298,14 +298,14 @@ namespace draleLia.iDebugger32
         {
             Command cmd = null;
             CmdPara para = new CmdPara();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$r0 = 0x" + Convert.ToString(address, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r0 = 0x" + Convert.ToString(address, 16)));
             if (my_gdb.SynSend(cmd)!= 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 0x200, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 0x200, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -314,14 +314,14 @@ namespace draleLia.iDebugger32
             para.Clear();
 
             uint erase_sector_ram = iap_info.ram_start + 16 + iap_info.iap_erase_sector;
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$pc = 0x" + Convert.ToString(erase_sector_ram, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$pc = 0x" + Convert.ToString(erase_sector_ram, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[EraseSector]");
@@ -358,28 +358,28 @@ namespace draleLia.iDebugger32
         {
             Command cmd = null;
             CmdPara para = new CmdPara();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$r0 =0x1"));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r0 =0x1"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 0x200, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + 0x200, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_uninit, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_uninit, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -442,7 +442,7 @@ namespace draleLia.iDebugger32
             Command cmd = null;
             CmdPara para = new CmdPara();
             // This reset happens after uninit, so the newly written firmware starts from flash.
-            cmd = CmdGen.Create(CmdKind.CK_monitor, para.Add(19, "reset"));
+            cmd = CmdGen.Create(CmdKind.CK_monitor, para.Add(CmdPara.K_TargetCmd, "reset"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_monitor_reset[Initialize]");
@@ -475,7 +475,7 @@ namespace draleLia.iDebugger32
             }
             para.Clear();
             // The frame buffer starts right where the routine ends, at iap_end_addr.
-            para.Add(1, "0x" + Convert.ToString(iap_info.iap_end_addr, 16)).Add(17, s_send);
+            para.Add(CmdPara.K_ProcMemoryStart, "0x" + Convert.ToString(iap_info.iap_end_addr, 16)).Add(CmdPara.K_ProcMemoryData, s_send);
             cmd = draleLia.iDebugger32.MICmd.CmdGen.Create(CmdKind.CK_data_write_memory_bytes, para);
             if (my_gdb.SynSend(cmd) != 0)
             {
@@ -483,28 +483,28 @@ namespace draleLia.iDebugger32
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$lr = 0x" + Convert.ToString(iap_info.ram_start + 1, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$r0 = 0x" + Convert.ToString(start_addr, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r0 = 0x" + Convert.ToString(start_addr, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$r1 = 0x" + Convert.ToString(buf.Length, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r1 = 0x" + Convert.ToString(buf.Length, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$r2 = 0x" + Convert.ToString(iap_info.iap_end_addr, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$r2 = 0x" + Convert.ToString(iap_info.iap_end_addr, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -513,14 +513,14 @@ namespace draleLia.iDebugger32
             para.Clear();
             // The stack is moved above the frame buffer so it cannot overwrite the data. Example:
             // iap_end_addr 0x20000800 and a 0x400 byte frame give sp 0x20000E00.
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + (uint)buf.Length + 0x200, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$sp = 0x" + Convert.ToString(iap_info.iap_end_addr + (uint)buf.Length + 0x200, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
                 return -1;
             }
             para.Clear();
-            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(18, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_program_page, 16)));
+            cmd = CmdGen.Create(CmdKind.CK_set_reg, para.Add(CmdPara.K_RegValue, "$pc = 0x" + Convert.ToString(iap_info.ram_start + 16 + iap_info.iap_program_page, 16)));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_set_reg[RunUninit]");
@@ -800,7 +800,7 @@ namespace draleLia.iDebugger32
             //发送名命令“target remote localhost:port”，连接gdbserver
             Command cmd = null;
             CmdPara para = new CmdPara();
-            cmd = draleLia.iDebugger32.MICmd.CmdGen.Create(CmdKind.CK_target_remote, para.Add(16, this.port));
+            cmd = draleLia.iDebugger32.MICmd.CmdGen.Create(CmdKind.CK_target_remote, para.Add(CmdPara.K_Port, this.port));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_target_remote[Initialize]");
@@ -809,7 +809,7 @@ namespace draleLia.iDebugger32
             para.Clear();
             // The target is reset before programming so the routine is loaded into a known, halted
             // state.
-            cmd = draleLia.iDebugger32.MICmd.CmdGen.Create(CmdKind.CK_monitor,para.Add(19, "reset"));
+            cmd = draleLia.iDebugger32.MICmd.CmdGen.Create(CmdKind.CK_monitor,para.Add(CmdPara.K_TargetCmd, "reset"));
             if (my_gdb.SynSend(cmd) != 0)
             {
                 ErrorInfo.SetLastError(ErrorType.S_ParseCmdFail, "发送命令失败CK_monitor_reset[Initialize]");
