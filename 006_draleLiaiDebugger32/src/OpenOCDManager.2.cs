@@ -218,7 +218,7 @@ namespace draleLia.iDebugger32
             CmdKind ck_run = CmdKind.CK_target_remote;
             CmdPara p_off_wdb = new CmdPara();
             // The server's port is passed as the remote target parameter.
-            p_off_wdb.Add(16u, port);
+            p_off_wdb.Add(CmdPara.K_Port, port);
             Command cmd = CmdGen.Create(ck_run, p_off_wdb);
             if (my_gdb.SynSend(cmd, -1) != 0)
             {
