@@ -145,7 +145,7 @@ namespace draleLia.iDebugger32
 
             Command my_cmd = null;
             CmdPara para = new CmdPara();
-            para.Add(20, "source " + cs_name);
+            para.Add(CmdPara.K_CmdLn, "source " + cs_name);
             my_cmd = CmdGen.Create(CmdKind.CK_other, para);
             if (my_device.SynSend(my_cmd) != 0)
             {
@@ -475,7 +475,7 @@ namespace draleLia.iDebugger32
             CmdPara para = new CmdPara();
             if (update_set.Contains(sym.GetGDBRoot()) == false)
             {
-                para.Add(5, sym.GetGDBRoot());
+                para.Add(CmdPara.K_VarFullName, sym.GetGDBRoot());
                 my_cmd = CmdGen.Create(CmdKind.CK_var_update, para);
                 if (my_device.SynSend(my_cmd) != 0)
                 {
@@ -540,7 +540,7 @@ namespace draleLia.iDebugger32
             if (subname_type_map.ContainsKey(subname) == false)
             {
                 CmdPara para = new CmdPara();
-                para.Add(5, sym.GetGDBRoot() + subname);
+                para.Add(CmdPara.K_VarFullName, sym.GetGDBRoot() + subname);
                 Command my_cmd = CmdGen.Create(CmdKind.CK_var_info_type, para);
                 if (my_device.SynSend(my_cmd, 10000) == 0)
                 {
@@ -570,7 +570,7 @@ namespace draleLia.iDebugger32
                 string mi_children = children.Substring(0, children.LastIndexOf('.'));
                 if (eval_info_map.ContainsKey(sym.GetGDBRoot() + mi_children + "#") == false)
                 {
-                    para.Add(5, sym.GetGDBRoot() + mi_children).Add(6, "--simple-values ");
+                    para.Add(CmdPara.K_VarFullName, sym.GetGDBRoot() + mi_children).Add(CmdPara.K_ListMode, "--simple-values ");
                     my_cmd = CmdGen.Create(CmdKind.CK_var_list_children, para);
                     if (my_device.SynSend(my_cmd, 10000) != 0)
                     {
@@ -596,7 +596,7 @@ namespace draleLia.iDebugger32
             MIVarEvaluateExpressionInfo evaluate_info = null;
             if (eval_info_map.ContainsKey(sym.GetGDBRoot()) == false)
             {
-                para.Add(5, sym.GetGDBRoot());
+                para.Add(CmdPara.K_VarFullName, sym.GetGDBRoot());
                 my_cmd = CmdGen.Create(CmdKind.CK_var_evaluate_expression, para);
                 if (my_device.SynSend(my_cmd) == 0)
                 {
@@ -635,7 +635,7 @@ namespace draleLia.iDebugger32
             if (id_map.ContainsKey(childname) == false)
             {
                 CmdPara para = new CmdPara();
-                para.Add(5, sym.GetGDBRoot() + childname);
+                para.Add(CmdPara.K_VarFullName, sym.GetGDBRoot() + childname);
                 Command my_cmd = CmdGen.Create(CmdKind.CK_var_list_children, para);
                 if (my_device.SynSend(my_cmd) == 0)
                 {
@@ -667,7 +667,7 @@ namespace draleLia.iDebugger32
             if (var_info_map.ContainsKey(sym.GetRoot()) == false)
             {
                 CmdPara para = new CmdPara();
-                para.Add(3, sym.GetRoot()).Add(4, sym.GetGDBRoot());
+                para.Add(CmdPara.K_VarName, sym.GetRoot()).Add(CmdPara.K_VarObjName, sym.GetGDBRoot());
                 Command my_cmd = CmdGen.Create(CmdKind.CK_var_create, para);
                 if (my_device.SynSend(my_cmd) == 0)
                 {
@@ -1052,7 +1052,7 @@ namespace draleLia.iDebugger32
                 string SS = "";
                 //执行ptype命令获得"实际"类型
                 CmdPara para = new CmdPara();
-                para.Add(4, ty);
+                para.Add(CmdPara.K_VarObjName, ty);
                 Command my_cmd = CmdGen.Create(CmdKind.CK_ptype, para);
                 if (my_device.SynSend(my_cmd) == 0)
                 {
@@ -1063,7 +1063,7 @@ namespace draleLia.iDebugger32
                     //若没有找到类型，应该是不是前面没有添加"class"造成的
                     ty = "class " + ty;
                     para = new CmdPara();
-                    para.Add(4, ty);
+                    para.Add(CmdPara.K_VarObjName, ty);
                     my_cmd = CmdGen.Create(CmdKind.CK_ptype, para);
                     if (my_device.SynSend(my_cmd) == 0)
                     {
@@ -1406,7 +1406,7 @@ namespace draleLia.iDebugger32
 
             string sizeof_cmd = "p sizeof(" + internaltype[0] + ")";
             CmdPara para = new CmdPara();
-            para.Add(20, sizeof_cmd);
+            para.Add(CmdPara.K_CmdLn, sizeof_cmd);
             Command my_cmd = CmdGen.Create(CmdKind.CK_other, para);
 
             if (my_device.SynSend(my_cmd, 10000) == 0)
@@ -1456,7 +1456,7 @@ namespace draleLia.iDebugger32
         {
             string realneed = "set $a = " + GetPath(parent.FullName);
             CmdPara para = new CmdPara();
-            para.Add(20, realneed);
+            para.Add(CmdPara.K_CmdLn, realneed);
             Command my_cmd = CmdGen.Create(CmdKind.CK_other, para);
             // Only a reply of -1 is taken as failure here. Any other non-zero result still goes on
             // to the print command.
@@ -1531,7 +1531,7 @@ namespace draleLia.iDebugger32
         {
             string start = "p " + GetPath(sym.FullName);
             CmdPara para = new CmdPara();
-            para.Add(20, start);
+            para.Add(CmdPara.K_CmdLn, start);
             Command my_cmd = CmdGen.Create(CmdKind.CK_other, para);
 
             if (my_device.SynSend(my_cmd, 10000) == 0)
@@ -1633,7 +1633,7 @@ namespace draleLia.iDebugger32
         {
             string order = "p *(int*)" + parent.FullName;
             CmdPara para = new CmdPara();
-            para.Add(20, order);
+            para.Add(CmdPara.K_CmdLn, order);
             Command my_cmd = CmdGen.Create(CmdKind.CK_other, para);
 
             if (my_device.SynSend(my_cmd, 10000) == 0)
@@ -1673,7 +1673,7 @@ namespace draleLia.iDebugger32
             string ks = GetSTLCommand(ref parent, ref middle_flag, ref isPair, internaltype);
 
             CmdPara para = new CmdPara();
-            para.Add(20, ks);
+            para.Add(CmdPara.K_CmdLn, ks);
             Command my_cmd = CmdGen.Create(CmdKind.CK_other, para);
 
             if (my_device.SynSend(my_cmd, 10000) == 0)
@@ -2112,7 +2112,7 @@ namespace draleLia.iDebugger32
                     }
                 }
                 CmdPara para = new CmdPara();
-                para.Add(5, sym.GetGDBRoot() + newsubname).Add(15, value);
+                para.Add(CmdPara.K_VarFullName, sym.GetGDBRoot() + newsubname).Add(CmdPara.K_VarExpr, value);
                 Command my_cmd = CmdGen.Create(CmdKind.CK_var_assign, para);
                 if (my_device.SynSend(my_cmd) == 0)
                 {
@@ -2160,7 +2160,7 @@ namespace draleLia.iDebugger32
 
             }
             CmdPara para = new CmdPara();
-            para.Add(24, fm);
+            para.Add(CmdPara.K_VarFormat, fm);
             Command my_cmd = CmdGen.Create(CmdKind.CK_var_set_g_format, para);
             if (my_device.SynSend(my_cmd) == 0)
             {
