@@ -53,7 +53,7 @@ namespace draleLia.iDebugger32
             MICmd.CmdPara para = new MICmd.CmdPara();
             // Key 23 carries the print-values level for the stack listing. In GDB/MI, 2 selects
             // simple values.
-            para.Add(23, 2);
+            para.Add(MICmd.CmdPara.K_GetVariableType, 2);
             MICmd.Command cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_stack_list_locals, para);
             if (my_device.SynSend(cmd) == 0)
             {
@@ -232,7 +232,7 @@ namespace draleLia.iDebugger32
                 MICmd.CmdPara stack_frame_para = new MICmd.CmdPara();
                 // Key 3 is the expression, which is the global's own name. Key 4 is a fresh
                 // var-object name.
-                stack_frame_para.Add(3, mi_info.GetName()).Add(4, GetVarObjName());
+                stack_frame_para.Add(MICmd.CmdPara.K_VarName, mi_info.GetName()).Add(MICmd.CmdPara.K_VarObjName, GetVarObjName());
                 MICmd.Command stack_frame_cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_var_create, stack_frame_para);
 
 				if (my_device.SynSend(stack_frame_cmd) == 0)
@@ -269,7 +269,7 @@ namespace draleLia.iDebugger32
             MICmd.Command cmd = null; 
 		                
 			MICmd.CmdPara update_para = new MICmd.CmdPara();
-			update_para.Add(5, objname);
+			update_para.Add(MICmd.CmdPara.K_VarFullName, objname);
 			cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_var_update, update_para);
 			
 			if (my_device.SynSend(cmd) != 0)
@@ -293,7 +293,7 @@ namespace draleLia.iDebugger32
             if (child_info_map.ContainsKey(objname) == false)
             {
 				MICmd.CmdPara update_para = new MICmd.CmdPara();
-				update_para.Add(5, objname);
+				update_para.Add(MICmd.CmdPara.K_VarFullName, objname);
 				MICmd.Command cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_var_list_children, update_para);
 				if (my_device.SynSend(cmd) == 0)
 				{
@@ -318,7 +318,7 @@ namespace draleLia.iDebugger32
             if (type_info_map.ContainsKey(objname) == false)
             {
 				MICmd.CmdPara update_para = new MICmd.CmdPara();
-				update_para.Add(5, objname);
+				update_para.Add(MICmd.CmdPara.K_VarFullName, objname);
 				MICmd.Command cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_var_info_type, update_para);
                 // This is the only send here with an explicit wait value. Successful replies are
                 // cached per var object, and failures are retried on the next call.
@@ -341,7 +341,7 @@ namespace draleLia.iDebugger32
 			MICmd.CmdPara paras = new MICmd.CmdPara();
 			MI.MIVarEvaluateExpressionInfo info = null;
 
-			paras.Add(5, var_name);
+			paras.Add(MICmd.CmdPara.K_VarFullName, var_name);
 			cmd = MICmd.CmdGen.Create(MICmd.CmdKind.CK_var_evaluate_expression, paras);
 			if(my_device.SynSend(cmd) == 0)
 			{
