@@ -27,7 +27,8 @@ namespace VSHost.Tests
             Assert.True(start >= 0, command + " not run\n" + output);
             int begin;
             for (begin = start - 1; begin >= 0 && !all[begin].StartsWith("[done] "); begin--) { }
-            return all.Skip(begin + 1).Take(start - begin - 1).ToArray();
+            // 011's refresh thread runs Debug.HexadecimalDisplay 0.3 to 2 s after the session's load event, between any two commands.
+            return all.Skip(begin + 1).Take(start - begin - 1).Where(l => l != "[command] Debug.HexadecimalDisplay ").ToArray();
         }
 
         /// <summary>Where the program stopped after a command.</summary>
