@@ -522,11 +522,7 @@ namespace draleLia.iDebugger
             }
             return Constants.E_DYNAMICLOADNULLOBJECT;
         }
-        /// <summary>
-        /// Passes only the chip type. The delegate takes one argument, unlike the static
-        /// SetChipInfo import, which takes type, ROM size and RAM size.
-        /// </summary>
-        public static sbyte ESVMSetChipInfo(uint type)
+        public static sbyte ESVMSetChipInfo(uint type, uint romsize, uint ramsize)
         {
             LoadModule();
             if (DEVICEMODULE != 0)
@@ -539,7 +535,7 @@ namespace draleLia.iDebugger
                     DEVICEMODULE = 0;
                     return Constants.E_DYNAMICLOADFUNCTION;
                 }
-                return ESVM(type);
+                return ESVM(type, romsize, ramsize);
             }
             return Constants.E_DYNAMICLOADNULLOBJECT;
         }
@@ -594,11 +590,11 @@ namespace draleLia.iDebugger
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate sbyte SetCallBack(DeviceDLL.CallBackDelegate callback);
         /// <summary>
-        /// This one-argument signature must match the export exactly, because stdcall passes the
-        /// wrong stack size if the counts differ.
+        /// Same three arguments as the static SetChipInfo import: stdcall passes the wrong stack
+        /// size if the counts differ.
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate sbyte SetChipInfo(uint type);
+        private delegate sbyte SetChipInfo(uint type, uint romsize, uint ramsize);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate sbyte SetMainAddresss(uint addr);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
