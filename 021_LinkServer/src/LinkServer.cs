@@ -12,8 +12,8 @@ namespace LinkServer
 		/// <summary>
 		/// Reads script lines in a loop. Lines come from the console, or from the file
 		/// "CommandLine" beside the executable. The loop ends on a status block reporting done or
-		/// error, or when reading a line throws; a command that throws is logged and reading goes
-		/// on. When the file is exhausted, strLine stays null and the loop keeps spinning.
+		/// error, when the lines run out, or when reading a line throws; a command that throws is
+		/// logged and reading goes on.
 		/// </summary>
 		public static void ReadLines(Proxy proxy)
 		{
@@ -172,6 +172,10 @@ namespace LinkServer
 								command|=iConstants.Cmd.C_Parameter;
 							}
 						}
+					}
+					else
+					{
+						break;
 					}
 				}
 			}

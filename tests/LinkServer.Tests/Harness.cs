@@ -129,6 +129,8 @@ namespace LinkServer.Tests
 
         public bool WaitForExit(int ms) { return process.WaitForExit(ms); }
 
+        public void CloseInput() { process.StandardInput.Close(); }
+
         /// <summary>Sends one command with its "key = value" lines.</summary>
         public void Send(string command, params string[] parameters)
         {

@@ -142,6 +142,18 @@ namespace LinkServer.Tests
             }
         }
 
+        /// <summary>Input that ends before a done or error status ends command reading and the program.</summary>
+        [Fact]
+        public void ReadLines_EndsWhenInputEnds()
+        {
+            using (Server server = new Server(null))
+            {
+                Assert.NotNull(server.Call("get_device_status"));
+                server.CloseInput();
+                Assert.True(server.WaitForExit(10000));
+            }
+        }
+
         /// <summary>The FPB has four comparators: a fifth breakpoint is refused until one is removed.</summary>
         [Fact]
         public void Breakpoints_FifthIsRefusedUntilOneIsRemoved()
