@@ -115,7 +115,7 @@ namespace JLinkServer
                         {
                             recieve = UnVilidateBufferCache.Concat(recieve_buffer.Dequeue()).ToArray();
                         }
-                        while (recieve.Contains(Convert.ToByte('$')) && !recieve.Contains(Convert.ToByte('#')))
+                        while (recieve.Contains(Convert.ToByte('$')) && (!recieve.Contains(Convert.ToByte('#')) || Array.IndexOf(recieve, Convert.ToByte('#')) > recieve.Length - 3))
                         {
                             if (recieve_buffer.Count == 0)
                             {
