@@ -36,6 +36,7 @@ namespace LinkServer
 		private Queue<byte[]> recieve_buffer;
 		private Queue<byte[]> send_buffer;
 		private byte[] XBuffer;
+		private byte[] recieve_cache;
 
 		public Func<byte,int> intSum= delegate(byte element){return element;};
 		/// <summary>
@@ -134,7 +135,12 @@ namespace LinkServer
 					string cmd=null;
 					lock(safe_visitor)
 					{
-						cmd=ValidateRecieve(recieve_buffer.Dequeue());
+						// A '$' frame whose '#' and two checksum digits have not all come waits in
+						// recieve_cache, and the next chunk is joined to it.
+						byte[] recieve=recieve_cache==null?recieve_buffer.Dequeue():recieve_cache.Concat(recieve_buffer.Dequeue()).ToArray();
+						recieve_cache=recieve.Contains((byte)'$')&&(!recieve.Contains((byte)'#')||Array.IndexOf(recieve,(byte)'#')>recieve.Length-3)?recieve:null;
+						if(recieve_cache==null)
+							cmd=ValidateRecieve(recieve);
 					}
 					if(cmd!=null)
 					{		    

@@ -271,12 +271,17 @@ namespace LinkServer.Tests
             stream = client.GetStream();
         }
 
-        /// <summary>Sends $packet#xx and returns the payload of the reply packet.</summary>
-        public string Packet(string payload)
+        /// <summary>Sends $packet#xx, its last later bytes in a second write, and returns the payload of the reply packet.</summary>
+        public string Packet(string payload, int later = 0)
         {
             int sum = Encoding.ASCII.GetBytes(payload).Sum(b => b) & 0xFF;
             byte[] data = Encoding.ASCII.GetBytes("$" + payload + "#" + sum.ToString("x2"));
-            stream.Write(data, 0, data.Length);
+            stream.Write(data, 0, data.Length - later);
+            if (later > 0)
+            {
+                Thread.Sleep(500);
+                stream.Write(data, data.Length - later, later);
+            }
             StringBuilder reply = new StringBuilder();
             int c;
             while ((c = stream.ReadByte()) != '$')

@@ -59,6 +59,8 @@ namespace LinkServer.Tests
                 using (Rsp gdb = new Rsp(server.GdbPort))
                 {
                     Assert.Equal("T05", gdb.Packet("?"));
+                    // A packet whose two checksum digits come in a later read than its '#' is answered too.
+                    Assert.Equal("T05", gdb.Packet("?", 2));
                     // Vector table of the program, and the config word at ConfigStartAddr.
                     Assert.Equal("0010002041000000", gdb.Packet("m0,8"));
                     Assert.Equal("edcb1234", gdb.Packet("m800,4"));
