@@ -63,6 +63,25 @@ namespace Compiler.Tests
         }
 
         [Fact]
+        public void BuildWithoutHicpFailsAndExits()
+        {
+            // A tool chain whose tools\bin has no hicp.exe: no run starts, and HrccBuild must still end.
+            string project = NewEvmeriaProject("NoHicp8", "int main(void)\n{\n}\n");
+            using (BuildHost bare = new BuildHost())
+            {
+                string chain = Path.Combine(bare.Root, "nohicp");
+                Directory.CreateDirectory(Path.Combine(chain, "tools", "bin"));
+                bare.RegistryValues(@"SOFTWARE\IXBEREX\ToolChains\GCC-Debian", new Dictionary<string, string>
+                {
+                    { "path", chain }, { "name", "arm-none-eabi" }, { "version", "12.2.1" }, { "type", "GCC" },
+                });
+                BuildResult r = bare.Build(project);
+                Assert.Equal(1, r.ExitCode);
+                Assert.Contains("hicp.exe", r.Output);
+            }
+        }
+
+        [Fact]
         public void HasmProjectAssemblesLinksAndMakesTheDebugDatabase()
         {
             string dir = host.NewProject("DemoAsm",
