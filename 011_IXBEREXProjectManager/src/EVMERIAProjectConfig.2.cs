@@ -191,6 +191,8 @@ namespace IXBEREX.ProjectManager
                     string_device = device.GetDeviceName();
             }
             metadata.SetMetadata("UpdateDevice", string_device);
+            // The form is made before the update starts: the updater reports from its own thread at once.
+            update_progress = new draleLia.iDebugger.ProgressForm("更新时序", false, null);
             retval = QUAVONIX.UpdateDevice.UpdateDevice.UpdateDeviceInfo(metadata);
 
             if (retval == QUAVONIX.UpdateDevice.UpdateDevice.S_Ready)
@@ -205,7 +207,6 @@ namespace IXBEREX.ProjectManager
             }
 
             // 显示更新提示
-            update_progress = new draleLia.iDebugger.ProgressForm("更新时序", false, null);
             if (update_progress.ShowDialog() == DialogResult.OK)
             {
                 metadata.SetMetadata("PreUpdated", true);

@@ -121,6 +121,27 @@ namespace VSHost.Tests
         }
 
         [Fact]
+        public void Debug_WithAProgrammerConnected_UpdatesItsTimingFirst()
+        {
+            string project = NewProject("timing");
+            string device = Path.Combine(ide.Root, "burner", "devices", "ESLink2");
+            ide.Folder(Path.Combine("burner", "devices"), "ESLink2", "");
+            ide.Folder(Path.Combine("burner", "timing"), "MCU32A", "timing of MCU32A");
+            try
+            {
+                string output = ide.Run("open " + project, "debug", "stop");
+
+                Assert.True(output.Contains("时序更新成功"), output);
+                Assert.Equal("timing of MCU32A", File.ReadAllText(device));
+                Assert.True(output.Contains("[event] EntryPoint"), output);
+            }
+            finally
+            {
+                File.Delete(device);
+            }
+        }
+
+        [Fact]
         public void ToolWindow_OpensInItsFrame()
         {
             string output = ide.Run("window RunClockWindow", "window FindSymbolWindow");
