@@ -94,7 +94,7 @@ namespace IXBEREX.ProjectManager
         /// <summary>
         /// Matched by substring of the task text, in this order. Only the success text gives
         /// 0x30301, the two error texts give -1, and any other text passes its progress through.
-        /// update_progress is assigned only when UpdateDeviceInfo returns S_OK.
+        /// update_progress is made before UpdateDeviceInfo starts the update.
         /// </summary>
         private void UpdateCallback(string task, int progress)
         {
@@ -166,6 +166,8 @@ namespace IXBEREX.ProjectManager
 
             #region 3.芯片时序预更
             metadata.SetMetadata("UpdateDevice", dev_name);
+            // The form is made before the update starts: the updater reports from its own thread at once.
+            update_progress = new draleLia.iDebugger.ProgressForm("更新时序", false, null);
             ret = QUAVONIX.UpdateDevice.UpdateDevice.UpdateDeviceInfo(metadata);
             if (ret == QUAVONIX.UpdateDevice.UpdateDevice.S_Ready)
             {
@@ -174,7 +176,6 @@ namespace IXBEREX.ProjectManager
             }
             if (ret == QUAVONIX.UpdateDevice.UpdateDevice.S_OK)
             {
-                update_progress = new draleLia.iDebugger.ProgressForm("更新时序", false, null);
                 // Only an OK result from the progress dialog counts as updated. It is followed by
                 // a one-second pause before returning.
                 if (update_progress.ShowDialog() == DialogResult.OK)
