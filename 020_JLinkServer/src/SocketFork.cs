@@ -140,9 +140,10 @@ namespace JLinkServer
 				iRemoteSocket.Close();
 			if (iListenSocket != null)
 				iListenSocket.Close();
-			// Abort ends a Fork that is blocked in Accept or Receive, once the sockets are already
-			// closed.
-			if (iFork != null)
+			// Closing the sockets ends a Fork that is blocked in Accept or Receive; Abort ends one
+			// that has not ended within a second (aborting a thread that is ending on its own stops
+			// Mono with a fatal assertion).
+			if (iFork != null && !iFork.Join(1000))
 				iFork.Abort();
 		}
 
