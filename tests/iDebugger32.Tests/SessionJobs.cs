@@ -344,6 +344,31 @@ namespace iDebugger32.Tests
             });
         }
 
+        [Fact]
+        public void File_statics_are_listed_for_their_file_and_not_as_globals()
+        {
+            Bounded.Run(() =>
+            {
+                using (Session s = new Session())
+                {
+                    s.Open();
+                    Assert.Equal(0, s.Debug.SetBreakpoint(AtLine("L_ADD_RETURN")));
+                    s.Start();
+                    Assert.Equal(0, s.Debug.Execute());
+                    s.WaitStop();
+
+                    // GDB prints each declaration after its line number: "3:\tstatic int s_static;".
+                    List<SymbolInfo> globals;
+                    Assert.Equal(0, s.Debug.GetGlobalSymbols(out globals));
+                    Assert.DoesNotContain(globals, g => g != null && g.Name == "s_static");
+
+                    List<SymbolInfo> statics;
+                    Assert.Equal(0, s.Debug.GetGlobalStaticSymbols(out statics));
+                    Assert.Equal("7", statics.Single(g => g != null && g.Name == "s_static").Value);
+                }
+            });
+        }
+
         // Writes far more to the UART than a pipe holds; with -nographic QEMU prints it on its
         // standard output.
         const string Chatty = @"void written(void)

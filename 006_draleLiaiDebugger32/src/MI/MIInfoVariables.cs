@@ -94,6 +94,9 @@ namespace draleLia.iDebugger32.MI
 						}
 						else if(state == 2)
 						{
+							// GDB puts the line number first, as in "3:\tstatic int s_static;\n"; it goes
+							// before the declaration is read, so "static " starts the line.
+							str = System.Text.RegularExpressions.Regex.Replace(str, @"^\d+:\\t", "");
 							//we are getting the variable
 							bracket_count += GetBracketCount(str);
 							//ignore the definition of struct or union
