@@ -145,6 +145,9 @@ namespace draleLia.iDebugger32.MI
                         }
                         else if (state == 2)
                         {
+                            // GDB puts the line number first, as in "3:\tstatic int s_static;\n"; it
+                            // goes before the declaration is read, so "static " starts the line.
+                            s = System.Text.RegularExpressions.Regex.Replace(s, @"^\d+:\\t", "");
                             bracketCount += GetBracketCount(s);
                             // Lines are parsed only at bracket depth zero, so the inner lines of a
                             // struct body are not taken as globals.
