@@ -168,15 +168,15 @@ namespace draleLia.iDebugger32
                 while(enumerator.MoveNext())
                 {
                     n = 0;
-                    // Sectors of the previous size repeat until one ends at or past the next
-                    // entry's start address. The do-while always emits at least one sector.
+                    // Sectors of the previous size repeat until they reach the next entry's start
+                    // address. The do-while always emits at least one sector.
                     do
                     {
                         uint addr = (uint)(previous.Item2 + (n++ * previous.Item1));
                         uint end = addr + previous.Item1 - 1;
                         current = new Tuple<uint, uint>(addr, end);
                         sectors.Add(current);
-                    } while(current.Item2 < enumerator.Current.Item2);
+                    } while(current.Item2 + 1 < enumerator.Current.Item2);
                     previous = enumerator.Current;
                 }
                 n = 0;
@@ -188,7 +188,7 @@ namespace draleLia.iDebugger32
                     uint end = addr + previous.Item1 - 1;
                     current = new Tuple<uint, uint>(addr, end);
                     sectors.Add(current);
-                } while(current.Item2 < endaddress);
+                } while(startaddress + current.Item2 < endaddress);
             }
             return true;
 
