@@ -172,8 +172,8 @@ namespace draleLia.iDebugger32
                 {
                     UInt32 i = 0;
                     Tuple<UInt32, UInt32> tmp;
-                    // Each descriptor is repeated at its own size until a sector end reaches the
-                    // next descriptor's start. The do-while always adds at least one sector.
+                    // Each descriptor is repeated at its own size until the sectors reach the next
+                    // descriptor's start. The do-while always adds at least one sector.
                     do
                     {
                         UInt32 sector_start_address = current.Item2 + i * current.Item1;
@@ -181,12 +181,13 @@ namespace draleLia.iDebugger32
                         tmp = Tuple.Create<UInt32, UInt32>(sector_start_address, sector_end_address);
                         sectors.Add(tmp);
                         i++;
-                    } while (tmp.Item2 < ienum.Current.Item2);
+                    } while (tmp.Item2 + 1 < ienum.Current.Item2);
                     current = ienum.Current;
                 }
                 UInt32 last_i = 0;
-                // The last descriptor repeats until the sector end reaches flash_end_address. For
-                // example, a size of 0x1000 from 0 with an end of 0x7FFF gives 8 sectors.
+                // The last descriptor repeats until the sector end, an offset from flash_address,
+                // reaches flash_end_address. For example, a size of 0x1000 from 0 with an end of
+                // 0x7FFF gives 8 sectors.
                 do
                 {
                     UInt32 sector_start_address = current.Item2 + last_i * current.Item1;
@@ -195,7 +196,7 @@ namespace draleLia.iDebugger32
                         sector_start_address, sector_end_address);
                     sectors.Add(last_tmp);
                     last_i++;
-                } while (flash_end_address > sectors[sectors.Count - 1].Item2);
+                } while (flash_end_address > flash_address + sectors[sectors.Count - 1].Item2);
             }
 
             return true;
