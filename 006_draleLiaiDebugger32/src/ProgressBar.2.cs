@@ -44,12 +44,12 @@ namespace draleLia.iDebugger32
 
         public DialogResult ShowDialog()
         {
-            // Clears any earlier Set, so a terminal state sent before this call is lost and the
-            // wait never ends.
-            autoResetEvent.Reset();
+            // No Reset: the worker starts first and may already have sent a terminal state, and
+            // its Set must not be lost. OK for done, Cancel, No for an error.
             autoResetEvent.WaitOne();
-            // Always OK, even on "error" or "Cancel".
-            return DialogResult.OK;
+            if (State == "done" || State == "Complete")
+                return DialogResult.OK;
+            return State == "Cancel" ? DialogResult.Cancel : DialogResult.No;
         }
     }
 }
