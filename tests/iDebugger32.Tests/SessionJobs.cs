@@ -320,6 +320,12 @@ namespace iDebugger32.Tests
                     Assert.Equal(0, s.Debug.GetGlobalSymbols(out globals));
                     Assert.Contains(globals, g => g.Name == "g_counter");
                     Assert.Contains(globals, g => g.Name == "g_point");
+                    // GDB prints each declaration after its line number ("3:\tstatic int s_static;"):
+                    // a file static is listed for its file, not among the globals.
+                    Assert.DoesNotContain(globals, g => g != null && g.Name == "s_static");
+                    List<SymbolInfo> statics;
+                    Assert.Equal(0, s.Debug.GetGlobalStaticSymbols(out statics));
+                    Assert.Equal("7", statics.Single(g => g != null && g.Name == "s_static").Value);
     
                     SymbolInfo point;
                     Assert.Equal(0, s.Debug.GetSymbolInfo("g_point", out point));
@@ -340,31 +346,6 @@ namespace iDebugger32.Tests
                     Assert.Equal(0, s.Debug.SetSymbolInfo("g_counter", "41", 10));
                     Assert.Equal(0, s.Debug.GetSymbolInfo("g_counter", out watch));
                     Assert.Equal("41", watch.Value);
-                }
-            });
-        }
-
-        [Fact]
-        public void File_statics_are_listed_for_their_file_and_not_as_globals()
-        {
-            Bounded.Run(() =>
-            {
-                using (Session s = new Session())
-                {
-                    s.Open();
-                    Assert.Equal(0, s.Debug.SetBreakpoint(AtLine("L_ADD_RETURN")));
-                    s.Start();
-                    Assert.Equal(0, s.Debug.Execute());
-                    s.WaitStop();
-
-                    // GDB prints each declaration after its line number: "3:\tstatic int s_static;".
-                    List<SymbolInfo> globals;
-                    Assert.Equal(0, s.Debug.GetGlobalSymbols(out globals));
-                    Assert.DoesNotContain(globals, g => g != null && g.Name == "s_static");
-
-                    List<SymbolInfo> statics;
-                    Assert.Equal(0, s.Debug.GetGlobalStaticSymbols(out statics));
-                    Assert.Equal("7", statics.Single(g => g != null && g.Name == "s_static").Value);
                 }
             });
         }
