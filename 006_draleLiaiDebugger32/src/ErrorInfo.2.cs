@@ -48,8 +48,8 @@ namespace draleLia.iDebugger32
         /// <param name="ext"></param>
         internal static void SetLastError(ErrorType num, String ext = "")
         {
-            // S_OK is never queued.
-            if (num != ErrorType.S_OK)
+            // S_None is never queued.
+            if (num != ErrorType.S_None)
             {
                 err_queue.Add(err_map[num] + " " + ext);
             }
@@ -62,7 +62,7 @@ namespace draleLia.iDebugger32
         /// </summary>
         internal static String GetLastError(int num)
         {
-            if (num != (int)ErrorType.S_INVALD && err_map.ContainsKey((ErrorType)num))
+            if (num != -1 && err_map.ContainsKey((ErrorType)num))
             {
                 return err_map[(ErrorType)num];
             }
