@@ -88,7 +88,7 @@ namespace draleLia.iDebugger32.MI
 
             // The symbol text arrives in stream records, not in the result record. A reply without
             // stream records leaves both collections as they were.
-            List<MIOOBRecord> oobs = output.GetMIOOBRecords();
+            IList<MIOOBRecord> oobs = output.GetMIOOBRecords();
             if (oobs == null || oobs.Count == 0)
             {
                 return;
@@ -187,8 +187,9 @@ namespace draleLia.iDebugger32.MI
                     }
 
                     // Worked example: "static int counter;" has its last space at 10, so var is
-                    // "counter" (the trailing ; is dropped) and vartype is "static int".
-                    String tmp = content.Substring(pos, i - pos + 1).Trim();
+                    // "counter" (the trailing ; is dropped) and vartype is "static int". GDB puts the
+                    // line number first ("3:\tstatic int counter;"); it goes before the split.
+                    String tmp = System.Text.RegularExpressions.Regex.Replace(content.Substring(pos, i - pos + 1).Trim(), @"^\d+:\\t", "");
                     int mm = tmp.LastIndexOf(' ');
                     if (mm != -1)
                     {
